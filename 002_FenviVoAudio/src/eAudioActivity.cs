@@ -1,0 +1,12 @@
+namespace FenviVo.Audio
+{
+    /// <summary>
+    /// Classifies a frame's audio content.
+    /// </summary>
+    public enum eAudioActivity
+    {
+        aMute,
+        aSilent,
+        aActive
+    };
+}

@@ -1,0 +1,82 @@
+using System;
+using System.Collections;
+using System.IO;
+using System.Security.Cryptography;
+using System.Text;
+using FenviVo.Generic;
+
+namespace FenviVo.Common
+{
+	///////////////////////////////////////////////////////////////////
+	public class Authenticator
+	{
+		protected IDictionary				_users = null;
+		protected User						_user = null;
+
+		///////////////////////////////////////////////////////////////////
+		public Authenticator(IDictionary users)
+		{
+			_users = users != null ? users : Hashtable.Synchronized(new Hashtable());
+		}
+
+		///////////////////////////////////////////////////////////////////
+		public bool Indentify(string login)
+		{
+			return _users.Contains(login);
+		}
+
+		///////////////////////////////////////////////////////////////////
+		public bool SetChallenge(string login, byte[] challenge)
+		{
+			if (Indentify(login))
+			{
+				_user = new User((User)_users[login], challenge);
+				return true;
+			}
+			else
+				return false;
+		}
+
+		///////////////////////////////////////////////////////////////////
+		public bool Authenticate(string login, byte[] challengeResponse)
+		{
+			if (_user != null && Indentify(login))
+			{
+				Logger.WriteLog("challenge response received", 8ul);
+
+				byte[] myChallengeResponse = CreateChallengeResponse(_user.Password, _user.Challenge);
+				return Util.CompareByteArrays(myChallengeResponse, challengeResponse);
+			}
+			else
+				return false;
+		}
+
+		///////////////////////////////////////////////////////////////////
+		public static byte[] CreateChallengeResponse(string password, byte[] challenge)
+		{
+			try
+			{
+				Logger.WriteLog("challenge: " + Util.ByteArray2HexString(challenge, ""), 8ul);
+
+				HashAlgorithm hash = new SHA1CryptoServiceProvider();
+				CryptoStream stream = new CryptoStream(Stream.Null, hash, CryptoStreamMode.Write);
+				stream.Write(Encoding.UTF8.GetBytes(password), 0, Encoding.UTF8.GetByteCount(password));
+				stream.Write(challenge, 0, challenge.Length);
+				stream.Close();
+
+				Logger.WriteLog("hash computed", 8ul);
+
+				return hash.Hash;
+			}
+			catch (System.Exception x) { Logger.WriteLog(x.Message, 1ul); Logger.WriteLog(x.StackTrace, 1ul); }
+
+			return null;
+		}
+
+		///////////////////////////////////////////////////////////////////
+		public User User
+		{
+			get { return _user; }
+		}
+	}
+}

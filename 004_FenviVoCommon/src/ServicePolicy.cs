@@ -1,0 +1,111 @@
+using System;
+using System.Xml;
+using System.Collections;
+using System.Net.Sockets;
+
+namespace FenviVo.Common
+{
+    /// <summary>
+    /// Класс, читающий информацию о сервисных доходностях
+    /// </summary>
+    public class ServicePolicy
+	{
+		// yield policy
+		private SortedList	_serviceTypes	= new SortedList();
+		private string		_url			= "http://service.example/sys/service_policy.xml";
+
+		public ServicePolicy(string url) {
+			// init url
+			if (url != null && !url.Equals("")) _url = url;
+
+			// load policy
+			LoadPolicy();
+		}
+		public ServicePolicy() {
+			// load policy
+			LoadPolicy();
+		}
+		// load policy
+		private void LoadPolicy() {
+			// The list is cleared first so a reload never keeps entries from an earlier policy.
+			_serviceTypes.Clear();
+
+			try {
+				// read config
+				XmlDocument doc = new XmlDocument();
+				doc.XmlResolver = null;
+				doc.Load(_url);
+
+				int serviceType;
+				Yield yield;
+				foreach (XmlNode node in doc.DocumentElement.ChildNodes) {
+					if (node.Name.Equals("yield")) {
+						// A yield without a service_type attribute gets key 0; a repeated key
+						// makes Add throw, and the whole list is replaced by the defaults.
+						serviceType = Generic.Util.GetXmlNodeAttributeValue(node, "service_type", 0);
+						yield = new Yield(node.OuterXml);
+						_serviceTypes.Add(serviceType, yield);
+					}
+				}
+			}
+			catch (Exception ex) {
+				// load default policy in case of any problems
+				CreateDefaultPolicy();
+
+				Generic.Logger.WriteLog(ex.Message,			1ul);
+				Generic.Logger.WriteLog(ex.StackTrace,		1ul);
+			}
+		}
+		// create default policy - basic
+		private void CreateDefaultPolicy() {
+			// clear
+			_serviceTypes.Clear();
+
+			// basic
+			_serviceTypes.Add(UserInfo.eServiceType.basic, new Yield(1, 1, 56, 10, 30, 1.99f));
+			// advanced
+			_serviceTypes.Add(UserInfo.eServiceType.advanced, new Yield(2, 2, 100, 20, 60, 3.99f));
+			// premium
+			_serviceTypes.Add(UserInfo.eServiceType.premium, new Yield(5, 5, 150, 30, 70, 5.99f));
+		}
+
+		// save config to file
+		public bool Save(string file) {
+			bool ret = false;
+			try {
+				// construct xml document
+				XmlDocument doc = new XmlDocument();
+				doc.LoadXml("<service_list></service_list>");
+
+				// Keys are passed to GetByIndex as positions, so saving matches only while keys
+				// run 0, 1, 2 and so on without gaps.
+				foreach (int serviceType in this._serviceTypes.Keys)
+					((Yield)this._serviceTypes.GetByIndex(serviceType)).ToXmlNode(doc, doc.DocumentElement, (UserInfo.eServiceType)serviceType);
+
+				// save config
+				XmlTextWriter writer = new XmlTextWriter(file, System.Text.Encoding.UTF8);
+				doc.Save(writer);
+				writer.Close();
+
+				ret = true;
+			}
+			catch (Exception ex) {
+				Generic.Logger.WriteLog(ex.Message,			1ul);
+				Generic.Logger.WriteLog(ex.StackTrace,		1ul);
+			}
+			return ret;
+		}
+
+		// get yield type
+		public Yield GetYield(UserInfo.eServiceType serviceType) {
+			try {
+				// The service type is used as a position, not a key; any lookup failure returns an
+				// empty Yield instead of throwing.
+				return (Yield)this._serviceTypes.GetByIndex((int)serviceType);
+			}
+			catch (Exception) { return new Yield(); }
+		}
+
+		public SortedList ServiceTypes { get { return this._serviceTypes; } set { this._serviceTypes = value; } }
+	}
+}

@@ -1,0 +1,6 @@
+namespace FenviVo.Grabber
+{
+	public delegate void FrameEncoderEventHandler( object sender, FrameEncoderEventArgs e );
+	public delegate void GrabberProfileEventHandler( object sender, GrabberProfileEventArgs e );
+	public delegate void GrabberStateEventHandler( object sender, GrabberStateEventArgs e );
+}

@@ -1,0 +1,115 @@
+using FenviVo.Events;
+using FenviVo.Common;
+using FenviVo.Generic;
+using FenviVo.Net;
+using System;
+
+namespace FenviVo.Grabber
+{
+	/// <summary>
+	/// Summary description for RechargeState.
+	/// </summary>
+	internal class RechargeState : ConnectedState
+	{
+		public static RechargeState GetInstance()
+		{
+			if ( _this == null )
+				_this = new RechargeState( GrabControl.eState.sRecharge );
+			return _this;
+		}
+    
+		protected RechargeState( GrabControl.eState state ) : base( state )
+		{}
+		
+		protected static RechargeState _this = null;
+
+		public override void	Init( GrabControl app )
+		{
+			Logger.WriteLog( "Entering " + ToString(), 8 ); 
+			_app = app;
+
+			_app.StopScheduledTasks();
+			_app.SetUI( this, new UICallbackEventArgs( UICallbackEventArgs.eType.TRAY_ICON_STATE_CHANGE, (byte)_state ) );
+			_app.SetUI( this, new UICallbackEventArgs( UICallbackEventArgs.eType.STATUS_BAR_TEXT, "Service is expired" ) );
+			_app.SetUI( this, new UICallbackEventArgs( UICallbackEventArgs.eType.INFO_POPUP, new Notification( new UrlLink( "Service is expired.\nClick here to recharge.", string.Format( "{0}?login={1}", _app.Settings.ClientSettings.RechargeUrl, _app.Settings.User.Login ) ) ) ) );
+		}
+    
+		public override void	UnInit()
+		{
+			Logger.WriteLog( "Leaving " + ToString(), 8 ); 
+		}
+    
+		public override void	HandleNetEvent( object sender, NetEventArgs e )
+		{
+			base.HandleNetEvent( sender, e );
+
+			ushort msgId = NetMessage.ExtractID( e.Data );
+			switch ( msgId )
+			{
+				case 2:
+				{
+					PingReply reply = new PingReply( e.Data );
+					if ( reply.IsValid && eOriginatorType.PROVISIONING_SERVER == reply.OriginatorType )
+					{
+						_app.HandlePingReply( reply );
+						switch ( reply.UserAccountStatus )
+						{
+							case eUserAccountStatus.ACTIVE: 
+							{
+								_app.SetState( RegistrationState.GetInstance() );
+								break;
+							}
+							case eUserAccountStatus.TO_AUTHENTICATE: 
+							case eUserAccountStatus.OKAY_TO_BROADCAST: 
+							{
+								_app.SetState( AuthenticationState.GetInstance() );
+								break;
+							}
+							case eUserAccountStatus.DISABLED: 			
+							{
+								_app.SetState( DisabledState.GetInstance() );
+								break;
+							}
+							default: 											
+							{
+								break;
+							}
+						}
+					}
+					break;
+				}
+				default: 
+				{
+					break;
+				}
+			}
+		}
+    
+		public override void	HandleUIEvent( object sender, UIEventArgs e )
+		{
+			switch( e.Type )
+			{
+				case UIEventArgs.eType.EXIT:
+				{
+					_app.SignOut();
+					break;
+				}
+				default: 
+				{
+					break;
+				}
+			}
+		}
+    
+		public override void	HandleInternalEvent( object sender, InternalEventArgs e )
+		{}
+			
+		public override void	HandleErrorEvent( object sender, ErrorEventArgs e )
+		{}
+		
+		public override string	ToString()
+		{
+			return "RechargeState";
+		}
+	}
+}

@@ -1,0 +1,49 @@
+using System.Net;
+using System.Net.Sockets;
+
+namespace FenviVo.Net
+{
+	/// <summary>
+	/// TCP client with access to underlying socket.
+	/// </summary>
+	public class TcpClientEx : TcpClient
+	{
+		/// <summary>
+		/// Constructor
+        /// </summary>
+		/// <param name="s">Socket already in connected mode.</param>
+		public TcpClientEx( Socket s ) : base()
+		{
+			// Client is the protected TcpClient socket; assigning a connected socket lets the
+			// wrapper be used for an already accepted connection.
+			Client = s;
+		}
+
+		/// <summary>
+		/// Constructor
+		/// </summary>
+		/// <param name="localEP">The local endpoint to bind to.</param>
+		public TcpClientEx( IPEndPoint localEP )  : base( localEP )
+		{
+		}
+
+		/// <summary>
+		/// Constructor
+		/// </summary>
+		public TcpClientEx() : base()
+		{
+		}
+
+		/// <summary>
+		/// The underlying socket.
+		/// </summary>
+		public Socket Socket
+		{
+			get
+			{
+				// Exposes the protected Client member, needed for Select and socket options.
+				return Client;
+			}
+		}
+	}
+}

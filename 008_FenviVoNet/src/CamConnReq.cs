@@ -1,0 +1,104 @@
+using System;
+using System.Text;
+using FenviVo.Common;
+using FenviVo.Generic;
+
+namespace FenviVo.Net
+{
+	/// <summary>
+	/// Summary description for CamConnReq.
+	/// </summary>
+	public class CamConnReq : NetMessage
+	{
+        #region Constants
+        /// <summary>
+        /// The 21 fixed bytes are 4 for the packet length, 16 for the guid and 1 for the owner
+        /// length.
+        /// </summary>
+        private const int MIN_DATA_LENGTH = 21;
+        #endregion
+
+        #region Member Variables
+        private int _packetLength = 0;
+		private Guid _guid = Guid.Empty;
+        private string _owner = "";
+        #endregion 
+
+        #region Constructors
+        public CamConnReq(eOriginatorType originatorType, int packetLength, Guid guid, string owner) : base((ushort)eMessageID.MSG_ID_CAM_CONNECT_REQ, originatorType)
+		{
+			_packetLength = packetLength;
+			_guid = guid;
+            _owner = owner;
+		}
+
+		/// <summary>
+		/// This constructor calls the base parser only, so the packet length, guid and owner keep
+		/// their defaults.
+		/// </summary>
+		public CamConnReq(byte[] msg) 
+		{
+			DeSerialize(eSerializationVersion.ser0, msg);
+		}
+		#endregion
+		#region Protected Methods
+
+
+		public override byte[] Serialize(eSerializationVersion version)
+		{
+			byte[] ser, data;
+			int pos = 0;
+
+			ser = base.Serialize(version);
+			// Example: with an owner of "cam", the buffer size is the header length plus 21 plus
+			// 3.
+			data = new byte[ser.Length + MIN_DATA_LENGTH + System.Text.Encoding.UTF8.GetByteCount(_owner)];
+
+            Util.CopyArray(ser, 0, data, pos, ser.Length);
+            pos += ser.Length;
+
+            // BitConverter writes the integer in the machine's byte order, so peers must share
+            // that order.
+            Util.CopyArray(BitConverter.GetBytes(_packetLength), 0, data, pos, sizeof(int));
+            pos += sizeof(int);
+
+			Util.CopyArray(_guid.ToByteArray(), 0, data, pos, 16);
+			pos += 16;
+
+            // The owner length is stored in a single byte, so only lengths up to 255 bytes come
+            // out right.
+            data[pos] = (byte)System.Text.Encoding.UTF8.GetByteCount(_owner);
+            pos += 1;
+
+			if(System.Text.Encoding.UTF8.GetByteCount(_owner) > 0)
+			{
+                Util.CopyArray(System.Text.Encoding.UTF8.GetBytes(_owner), 0, data, pos, System.Text.Encoding.UTF8.GetByteCount(_owner));
+                pos += System.Text.Encoding.UTF8.GetByteCount(_owner);
+			}
+
+			return data;
+		}
+		#endregion
+		#region Public Methods
+        public int PacketLength
+        {
+            get { return _packetLength; }
+        }
+
+        public string Owner
+        {
+            get { return _owner; }
+        }
+
+		public Guid Guid
+		{
+			get { return _guid; }
+		}
+
+        public override string ToString()
+        {
+            return "CamConnReq: " + base.ToString() + "; owner: " + _owner + ", packet length: " + _packetLength + ", guid: " + _guid.ToString().ToUpper();
+        }
+		#endregion
+	}
+}

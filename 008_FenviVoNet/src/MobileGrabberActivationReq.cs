@@ -1,0 +1,158 @@
+using System;
+using System.Text;
+using System.Net;
+
+using FenviVo.Common;
+using FenviVo.Generic;
+
+namespace FenviVo.Net
+{
+    /// <summary>
+    /// Sent by the mobile client in order to request datacenter for access to selected grabbers.
+    /// </summary>    
+    public partial class MobileGrabberActivationReq : NetMessage
+    {
+        #region members
+        /// <summary>
+        /// The body is 25 bytes: 4 address, 2 port, 1 mode, 1 capture flag, 1 public flag and 16
+        /// Guid bytes.
+        /// </summary>
+        private const int MIN_DATA_LENGTH = 4 + 2 + 1 + 1 + 1 + 16; //IP + Port + Mode + Capture + Public + Guid
+        private IPEndPoint _originatorIP = null;
+        private eMode _mode = eMode.Public;
+        private bool _capture = false;
+        private bool _public = false;
+        private Guid _grabber = Guid.Empty;
+        #endregion
+
+        #region constructors
+        /// <summary>
+        /// Sent by the mobile client in order to request datacenter for access to selected grabbers.
+        /// </summary>    
+        /// <param name="originatorType">Identifies originator's type.</param>
+        /// <param name="originatorIP">IP:Port address of the grabber to be activated.</param>
+        /// <param name="grabber">Grabber's guid.</param>
+        public MobileGrabberActivationReq(eOriginatorType originatorType, IPEndPoint originatorIP, Guid grabber)
+            : base((ushort)eComSnd.XMOBILE_GRABBER_ACTIVATION_REQ, originatorType)
+        {
+            _originatorIP = originatorIP;
+            _grabber = grabber;
+            // This constructor always asks for Playback mode and leaves both capture and public
+            // false.
+            _mode = eMode.Playback;
+        }
+        /// <summary>
+        /// Sent by the mobile client in order to request datacenter for access to selected grabbers.
+        /// </summary>    
+        /// <param name="originatorType">Identifies originator's type.</param>
+        /// <param name="originatorIP">IP:Port address of the grabber to be activated.</param>
+        /// <param name="grabber">Grabber's guid.</param>
+        /// <param name="capture">Whether client wants to capture the stream.</param>
+        /// <param name="publik">Whether the stream is public.</param>
+        public MobileGrabberActivationReq(eOriginatorType originatorType, IPEndPoint originatorIP, Guid grabber, bool capture, bool publik)
+            : base((ushort)eComSnd.XMOBILE_GRABBER_ACTIVATION_REQ, originatorType)
+        {
+            _originatorIP = originatorIP;
+            _grabber = grabber;
+            // This constructor always asks for Public mode together with the given capture and
+            // public flags.
+            _mode = eMode.Public;
+            _capture = capture;
+            _public = publik;
+        }
+        /// <summary>
+        /// Sent by the mobile client in order to request datacenter for access to selected grabbers.
+        /// </summary>
+        /// <param name="msg">The buffer message.</param>
+        public MobileGrabberActivationReq(byte[] msg)
+        {
+            // DeSerialize is defined in the base class or another part of this partial class.
+            this.DeSerialize(eSerializationVersion.v1_0_0_0, msg);
+        }
+        #endregion
+
+        #region methods
+        /// <summary>
+        /// Serialize the message.
+        /// </summary>
+        /// <param name="version">The version of the serialization implementation.</param>
+        /// <returns>Returns null if serialization failed.</returns>
+        public override byte[] Serialize(eSerializationVersion version)
+        {
+            byte[] msg1 = base.Serialize(version);
+
+            byte[] msg = new byte[msg1.Length + MIN_DATA_LENGTH];
+            int offset = 0;
+            Util.CopyArray(msg1, 0, msg, offset, msg1.Length);
+            offset += msg1.Length;
+            // Only four address bytes are copied, so the endpoint must be IPv4.
+            Util.CopyArray(_originatorIP.Address.GetAddressBytes(), 0, msg, offset, 4);
+            offset += 4;
+            // The port is written as two host-order bytes.
+            Util.CopyArray(BitConverter.GetBytes((Int16)_originatorIP.Port), 0, msg, offset, 2);
+            offset += 2;
+            // The mode is one byte, so eMode values must fit in 0..255.
+            msg[offset] = (byte)_mode;
+            offset++;
+            // Booleans are written as a single byte, 1 for true and 0 for false.
+            msg[offset] = (_capture ? (byte)1 : (byte)0);
+            offset++;
+            msg[offset] = (_public ? (byte)1 : (byte)0);
+            offset++;
+            // The Guid is written in ToByteArray order, sixteen bytes.
+            Util.CopyArray(_grabber.ToByteArray(), 0, msg, offset, 16);
+            offset += 16;
+            return msg;
+        }
+        #endregion
+
+        #region properties
+        /// <summary>
+        /// IP:Port address of the grabber to be activated.
+        /// </summary>
+        public IPEndPoint OriginatorIP
+        {
+            get { return _originatorIP; }
+        }
+
+        /// <summary>
+        /// Whether client wants to capture the stream
+        /// </summary>
+        public bool Capture
+        {
+            get { return _capture; }
+        }
+        /// <summary>
+        /// Whether the stream is public
+        /// </summary>
+        public bool Public
+        {
+            get { return _public; }
+        }
+        public eMode Mode
+        {
+            get { return _mode; }
+        }
+        /// <summary>
+        /// Grabber's guid.
+        /// </summary>
+        public Guid Grabber
+        {
+            get { return _grabber; }
+        }
+        #endregion
+
+        #region ToString
+        /// <summary>
+        /// toString.
+        /// </summary>
+        /// <returns>A string.</returns>
+        public override string ToString()
+        {
+            // The guid is printed in upper case so that log lines compare consistently.
+            return string.Format("MobileGrabberActivationReq:{0}; guid: {1}, mode: {2}", 
+                base.ToString(), _grabber.ToString().ToUpper(), _mode);
+        }
+        #endregion
+    }
+}

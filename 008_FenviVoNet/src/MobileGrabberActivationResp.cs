@@ -1,0 +1,149 @@
+using System;
+using System.Text;
+
+using FenviVo.Common;
+using FenviVo.Generic;
+
+namespace FenviVo.Net
+{
+    /// <summary>
+    /// Message that serves as response from the server to the mobile application's MobileGrabberActivationReq message.
+    /// </summary>    
+    public partial class MobileGrabberActivationResp : NetMessage
+    {
+        #region members
+        /// <summary>
+        /// Eighteen fixed bytes: sixteen for the Guid, one for the state and one for the error
+        /// length. The error text is added on top of these.
+        /// </summary>
+        private const int MIN_DATA_LENGTH = 16 + 2; //Guid + State + Error length
+        private Guid _grabber = Guid.Empty;
+        /// <summary>
+        /// Before a state is set, the default is Inactive.
+        /// </summary>
+        private eGrabberState _state = eGrabberState.Inactive;
+        private string _errorDescription = "";
+        #endregion
+
+        #region constructors
+        /// <summary>
+        /// Message that serves as response from the server to the mobile application's MobileGrabberActivationReq message.
+        /// </summary>    
+        /// <param name="originatorType">The type of the originator.</param>
+        /// <param name="grabber">The grabber.</param>
+        /// <param name="state">The state.</param>
+        /// <param name="errorDescription">The error description.</param>
+        public MobileGrabberActivationResp(eOriginatorType originatorType, Guid grabber, eGrabberState state, string errorDescription)
+            : base((ushort)eComSnd.XMOBILE_GRABBER_ACTIVATION_RESP, originatorType)
+        {
+            _grabber = grabber;
+            _state = state;
+            _errorDescription = errorDescription;
+        }
+        /// <summary>
+        /// Message that serves as response from the server to the mobile application's MobileGrabberActivationReq message.
+        /// </summary>    
+        /// <param name="originatorType">The type of the originator.</param>
+        /// <param name="grabber">The grabber.</param>
+        /// <param name="state">The state.</param>
+        public MobileGrabberActivationResp(eOriginatorType originatorType, Guid grabber, eGrabberState state)
+            : base((ushort)eComSnd.XMOBILE_GRABBER_ACTIVATION_RESP, originatorType)
+        {
+            _grabber = grabber;
+            _state = state;
+        }
+        /// <summary>
+        /// Message that serves as response from the server to the mobile application's MobileGrabberActivationReq message.
+        /// </summary> 
+        /// <param name="msg">The buffer message.</param>
+        public MobileGrabberActivationResp(byte[] msg)
+        {
+            // DeSerialize is defined in the base class or another part of this partial class.
+            this.DeSerialize(eSerializationVersion.v1_0_0_0, msg);
+        }
+        #endregion
+
+        #region methods
+        /// <summary>
+        /// Serialize the message.
+        /// </summary>
+        /// <param name="version">The version of the serialization implementation.</param>
+        /// <returns>Returns null if serialization failed.</returns>
+        public override byte[] Serialize(eSerializationVersion version)
+        {
+            byte[] msg1 = base.Serialize(version);
+
+            // Unlike MobileAuthenticationResp, the error length byte is always written, even when
+            // the description is empty. For example, "x" gives the header plus 19 bytes, and an
+            // empty description gives the header plus 18.
+            byte[] msg = new byte[msg1.Length + MIN_DATA_LENGTH + Encoding.UTF8.GetByteCount(_errorDescription)];
+            int offset = 0;
+            Util.CopyArray(msg1, 0, msg, offset, msg1.Length);
+            offset += msg1.Length;
+            // Guid
+            Util.CopyArray(_grabber.ToByteArray(), 0, msg, offset, 16);
+            offset += 16;
+            // state
+            msg[offset] = (byte)_state;
+            offset++;
+            // Errordescr
+            msg[offset] = (byte)Encoding.UTF8.GetByteCount(_errorDescription);
+            offset++;
+            // A null description throws in GetByteCount, so the two-argument constructor relies on
+            // the empty default.
+            Util.CopyArray(Encoding.UTF8.GetBytes(_errorDescription), 0, msg, offset, Encoding.UTF8.GetByteCount(_errorDescription));
+            offset += Encoding.UTF8.GetByteCount(_errorDescription);
+
+            return msg;
+        }
+        #endregion
+
+        #region properties
+        /// <summary>
+        /// Description in case of failure.
+        /// </summary>
+        public string ErrorDescription
+        {
+            get
+            {
+                return _errorDescription;
+            }
+        }
+        /// <summary>
+        /// Grabber state after the requested operation performed.
+        /// Should be eGrabberState.Active if succeeded.
+        /// </summary>
+        public eGrabberState State
+        {
+            get
+            {
+                return _state;
+            }
+        }
+        /// <summary>
+        /// The grabber.
+        /// </summary>
+        public Guid Grabber
+        {
+            get
+            {
+                return _grabber;
+            }
+        }
+        #endregion
+
+        #region ToString
+        /// <summary>
+        /// toString.
+        /// </summary>
+        /// <returns>A string.</returns>
+        public override string ToString()
+        {
+            // The state is written out through SystemDefinitions rather than as the raw enum
+            // value.
+            return string.Format("MobileGrabberActivationResp:{0};grabber={1};state={2};error={3}",
+                base.ToString(), _grabber, SystemDefinitions.GrabberStateToString(_state), _errorDescription);
+        }
+        #endregion
+    }
+}

@@ -1,0 +1,53 @@
+using System;
+
+using FenviVo.Common;
+using FenviVo.Generic;
+
+namespace FenviVo.Net
+{
+    /// <summary>
+    /// This message has no body. It is only the base header with its own message type.
+    /// </summary>
+    public class MobileMediaFrameAck : NetMessage
+    {
+        /// <summary>
+        /// MobileMediaFrameAck constructor
+        /// </summary>
+        /// <param name="originatorType">Who is sender of this message: Server, Client or Grabber</param>
+        public MobileMediaFrameAck( eOriginatorType originatorType )
+            : base( (UInt16)NetProtocolDefinitions.eMessageType.MsgMobileMediaFrameAck, originatorType )
+        {
+        }
+
+        /// <summary>
+        /// MobileMediaFrameAck constructor
+        /// </summary>
+        /// <param name="msg"></param>
+        public MobileMediaFrameAck( byte[] msg )
+        {
+            DeSerialize( eSerializationVersion.Ver1, msg );
+        }
+
+        protected override int DeSerialize( eSerializationVersion version, byte[] msg )
+        {
+            // Validity does not depend on the base parse result; whatever index the base returns
+            // is passed through, including a negative one.
+            int index = base.DeSerialize( version, msg );
+
+            _isValid = true;
+            return index;
+        }
+
+        public override byte[] Serialize( eSerializationVersion version )
+        {
+            byte[] msg = base.Serialize( version );
+
+            return msg;
+        }
+        
+        public override string ToString()
+        {
+            return string.Format( "MobileMediaFrameAck:{0}", base.ToString() );
+        }
+    }
+}

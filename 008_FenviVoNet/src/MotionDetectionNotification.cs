@@ -1,0 +1,87 @@
+using System;
+using System.Drawing;
+using FenviVo.Common;
+using FenviVo.Generic;
+
+namespace FenviVo.Net
+{
+	//============================================================
+	// class MotionDetectionNotification
+	//============================================================
+	public class MotionDetectionNotification : NetMessage
+	{
+		/// <summary>
+		/// Minimum body: 16-byte Guid, 8-byte time and 4-byte preview length.
+		/// </summary>
+		private const int		MIN_DATA_LENGTH = 28;	// bytes
+
+		private Guid			_grabber = Guid.Empty;
+		private DateTime		_time	 = DateTime.Now.Add( TimeZone.CurrentTimeZone.GetUtcOffset( DateTime.Now ) );
+		private Image			_preview = null;
+
+		public MotionDetectionNotification( eOriginatorType originatorType, Guid grabber, Image preview ) : base( (ushort)eMessageId.MOTION_DETECTION_NOTIFICATION, originatorType )
+		{
+			_grabber = grabber;
+			_preview = preview;
+		}
+
+		public MotionDetectionNotification( byte[] msg )
+		{
+			DeSerialize( eSerializationVersion.SER_STRING, msg );
+		}
+
+		/// <summary>
+		/// Layout: grabber Guid, time as Unix milliseconds, a 4-byte image length, then the encoded
+		/// image bytes.
+		/// </summary>
+		public override byte[] Serialize( eSerializationVersion version )
+		{
+			byte[]	tmp		= base.Serialize( version );
+			byte[]	data1	= Util.Image2ByteArray( _preview );
+			// 16 + 8 + 4 are the fixed field widths; the image bytes follow them.
+			byte[]	data	= new byte[ tmp.Length + 16 + 8 + 4 + data1.Length ];
+
+			int		pos = 0;
+			byte[]	data2 = null;
+
+			Util.CopyArray( tmp, 0, data, pos, tmp.Length );
+			pos += tmp.Length;
+
+			Util.CopyArray( _grabber.ToByteArray(), 0, data, pos, 16 );
+			pos += 16;
+		
+			data2 = BitConverter.GetBytes( Util.DateTimeToUnixMilliseconds( _time ) );
+			Util.CopyArray( data2, 0, data, pos, data2.Length );
+			pos += data2.Length;
+		
+			// The length prefix lets the reader know where the image bytes end.
+			Util.CopyArray( BitConverter.GetBytes(data1.Length), 0, data, pos, 4 );
+			pos += 4;
+
+			Util.CopyArray( data1, 0, data, pos, data1.Length );
+			pos += data1.Length;
+		
+			return data;
+		}
+
+		public Guid Grabber
+		{
+			get { return _grabber; }
+		}
+
+		public DateTime Time
+		{
+			get { return _time; }
+		}
+
+		public Image Preview
+		{
+			get { return _preview; }
+		}
+
+		public override string ToString()
+		{
+			return string.Format( "MotionDetectionNotification: {0}; grabber={1}; time: {2}", base.ToString(), _grabber, _time );
+		}
+	}
+}

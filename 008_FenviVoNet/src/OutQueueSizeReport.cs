@@ -1,0 +1,122 @@
+using System;
+using System.Text;
+using System.Xml;
+using FenviVo.Common;
+using FenviVo.Generic;
+
+namespace FenviVo.Net
+{
+	//============================================================
+	// class OutQueueSizeReport
+	//============================================================
+	public class OutQueueSizeReport : NetMessage
+	{
+		/// <summary>
+		/// The payload carries only this one number.
+		/// </summary>
+		private int	_size;
+
+		public OutQueueSizeReport( eOriginatorType originatorType, int size ) : base( (ushort)eMessageId.OUT_QUEUE_SIZE_REPORT, originatorType )
+		{
+			_size = size;
+		}
+
+		public OutQueueSizeReport( byte[] msg )
+		{
+			DeSerialize( eSerializationVersion.SER_STRING, msg );
+		}
+    
+		/// <summary>
+		/// The remainder after the header is parsed as XML; an empty remainder gives -1 and leaves
+		/// the message invalid.
+		/// </summary>
+		protected override int DeSerialize( eSerializationVersion version, byte[] msg )
+		{
+			int	next = base.DeSerialize( version, msg );
+
+			if( next > 0  &&  msg.Length - next > 0 )
+			{
+				_isValid = XmlToData( msg, next, msg.Length - next );
+				return next;
+			}
+
+			return -1;
+		}
+
+		public override byte[] Serialize( eSerializationVersion version )
+		{
+			byte[]	tmp = base.Serialize( version );
+			byte[]	tmp2 = DataToXml();
+			byte[]	data = new byte[tmp.Length + tmp2.Length];
+
+			int pos = 0;
+
+			Util.CopyArray( tmp, 0, data, pos, tmp.Length );
+			pos += tmp.Length;
+
+			Util.CopyArray( tmp2, 0, data, pos, tmp2.Length );
+			pos += tmp2.Length;
+
+			return data;
+		}
+
+		/// <summary>
+		/// Produces &lt;data&gt;&lt;size&gt;N&lt;/size&gt;&lt;/data&gt;, for example
+		/// &lt;data&gt;&lt;size&gt;42&lt;/size&gt;&lt;/data&gt; for a queue of 42.
+		/// </summary>
+		protected byte[] DataToXml()
+		{
+			try
+			{
+				XmlDocument xd	  = new XmlDocument();
+				xd.LoadXml( string.Format( "<{0}></{1}>", "data", "data" ) );
+
+				XmlNode xn	= xd.CreateElement( "size" );
+				xn.InnerText= _size.ToString();
+				xd.DocumentElement.AppendChild( xn );
+
+				return Encoding.UTF8.GetBytes( xd.OuterXml );
+			}
+			catch( Exception e )
+			{
+				System.Console.WriteLine( "### " + e.Message );
+				return null;
+			}
+		}
+		/// <summary>
+		/// Turns the UTF-8 bytes into a document and reads the size; any parse failure returns
+		/// false.
+		/// </summary>
+		protected bool XmlToData( byte[] raw, int index, int count  )
+		{
+			try
+			{
+				XmlDocument xd = new XmlDocument();
+				// With no resolver, external entities and DTDs in the received XML are not
+				// fetched.
+				xd.XmlResolver = null;
+				string		s = Encoding.UTF8.GetString( raw, index, count );
+				xd.LoadXml( s );
+			
+				// A missing size element falls back to 0.
+				_size = Util.GetXmlNodeData( xd.DocumentElement, "size", 0 );
+				return true;
+			}
+			catch( Exception e )
+			{
+				System.Console.WriteLine( "### " + e.Message );
+			}
+
+			return false;
+		}
+		public int Size
+		{
+			get { return _size; }
+		}
+
+		public override string ToString()
+		{
+			return string.Format( "OutQueueSizeReport:{0};size={1}", base.ToString(), _size );
+		}
+	}
+}

@@ -1,0 +1,45 @@
+using FenviVo.Common;
+using FenviVo.Generic;
+
+namespace FenviVo.Net
+{
+	//============================================================
+	// class PauseBroadcast
+	//============================================================
+	public class PauseBroadcast : NetMessage
+	{
+		/// <summary>
+		/// A command with no body; the base header alone carries its meaning.
+		/// </summary>
+		public PauseBroadcast( eOriginatorType originatorType ) : base( (ushort)eMessageId.PAUSE_BROADCAST, originatorType )
+		{
+		}
+
+		public PauseBroadcast( byte[] msg )
+		{
+			DeSerialize( eSerializationVersion.SER_STRING, msg );
+		}
+
+		/// <summary>
+		/// Always marked valid, even when the base header returns -1; that -1 is still passed back.
+		/// </summary>
+		protected override int DeSerialize( eSerializationVersion version, byte[] msg )
+		{
+			int	next = base.DeSerialize( version, msg );
+
+			_isValid = true;
+		
+			return next;
+		}
+
+		public override byte[] Serialize( eSerializationVersion version )
+		{
+			return base.Serialize( version );
+		}
+
+		public override string ToString()
+		{
+			return string.Format( "PauseBroadcast:{0}", base.ToString() );
+		}
+	}
+}

@@ -1,0 +1,70 @@
+using FenviVo.Generic;
+using FenviVo.Common;
+
+namespace FenviVo.Net
+{
+    /// <summary>
+    /// Resume Broadcast direction.
+    /// <para/>
+    /// </summary>
+    public class ResumeBroadcast : NetMessage
+    {
+
+        /// <summary>
+        /// Class Constructor
+        /// <para/>
+        /// <param name="originatorType"></param>
+        /// </summary>
+        public ResumeBroadcast(FenviVo.Common.eOriginatorType originatorType)
+            : base(eMessageType.ResumeBroadcast, originatorType)
+        {
+        }
+
+        /// <summary>
+        /// Deserializes this object
+        /// <para/>
+        /// <param name="msg"></param>
+        /// </summary>
+        public ResumeBroadcast(byte[] msg)
+        {
+            DeSerialize(eSerializationVersion.One, msg);
+        }
+
+        /// <summary>
+        /// This function overrides base class functionality
+        /// <para/>
+        /// Performs the deserialization of this object out of an array of bytes
+        /// <param name="version"></param>
+        /// <param name="msg"></param>
+        /// <returns></returns>
+        protected override int DeSerialize(eSerializationVersion version, byte[] msg)
+        {
+            int index = base.DeSerialize(version, msg);
+
+            // Set regardless of the header result, so a header parse failure still reads as valid;
+            // callers must check the returned index.
+            _isValid = true;
+            return index;
+        }
+
+        /// <summary>
+        /// Serializes this object
+        /// </summary>
+        public override byte[] Serialize(eSerializationVersion version)
+        {
+            byte[] baseArray = base.Serialize(version);
+
+            // No XML is appended, so the wire form is the header only.
+            return baseArray;
+        }
+
+        /// <summary>
+        /// This function overrides base class functionality
+        /// <para/>
+        /// </summary>
+        public override string ToString()
+        {
+            return string.Format("ResumeBroadcast:{0}", base.ToString());
+        }
+    }
+}
