@@ -6,7 +6,7 @@ cd "$(dirname "$0")"
 export MONO_IOMAP=all
 dotnet build tests/FenviVo.Tests.csproj -nologo -v q || exit 1
 out=bin/test-results.xml
-xvfb-run -a mono bin/xunit/xunit.console.exe bin/FenviVo.Tests.dll -noappdomain -parallel none -xml "$out"
+timeout 1800 xvfb-run -a mono bin/xunit/xunit.console.exe bin/FenviVo.Tests.dll -noappdomain -parallel none -xml "$out"
 rc=$?
 if [ ! -f "$out" ]; then echo "0 passed, 1 failed"; exit 1; fi
 total=$(grep -o '<assembly [^>]*' "$out" | grep -o ' total="[0-9]*"' | grep -o '[0-9]*')

@@ -62,6 +62,9 @@ namespace FenviVo.Threading
 					{
 						// otherwise, wait for new thread message
 						_queueNotEmpty.Reset();
+						// A message enqueued between the Count check and the Reset lost its Set.
+						if (_queue.Count > 0)
+							_queueNotEmpty.Set();
 						// Another waiter may have taken the message; reset and wait again.
 						return Dequeue(out msg);
 					}
