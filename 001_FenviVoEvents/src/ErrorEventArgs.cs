@@ -49,7 +49,8 @@ namespace FenviVo.Events
         public enum eType
         {
             udp_socket_error,
-            tcp_socket_error
+            tcp_socket_error,
+            loss_of_connection
         }
     }
 }

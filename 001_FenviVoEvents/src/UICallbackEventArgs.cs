@@ -86,7 +86,8 @@ namespace FenviVo.Events
             tClientHandlerCountChanged,
             tUserCountChanged,
             tUserInfoRetrieved,
-            tRenderFrame
+            tRenderFrame,
+            tEnableControls
         }
     }
 }

@@ -253,7 +253,11 @@ namespace FenviVo.Common
     public enum eMode
     {
         on,
-        off
+        off,
+        public_access,
+        playback,
+        media,
+        command
     }
 
     public enum eSerializationVersion
@@ -265,7 +269,9 @@ namespace FenviVo.Common
     public enum eGrabberMode
     {
         web,
-        mobile
+        mobile,
+        file,
+        none
     }
 
     public enum eAuthenticationResult
@@ -273,7 +279,8 @@ namespace FenviVo.Common
         rOk,
         rInvalidLogin,
         rInvalidPassword,
-        rInvalidStationIdentifier
+        rInvalidStationIdentifier,
+        rAccessDenied
     }
 
     public enum eVersionUpdateStatus
@@ -302,7 +309,8 @@ namespace FenviVo.Common
     {
         endpoint_retrieval,
         connection,
-        authentication
+        authentication,
+        broadcast_list_update
     }
 
     public enum ePlayerCommand
@@ -310,14 +318,17 @@ namespace FenviVo.Common
         play,
         stop,
         pause,
-        set_position
+        set_position,
+        end
     }
 
     public enum eTransport
     {
         tcp,
         udp,
-        wap
+        wap,
+        http,
+        gsm
     }
 
     public enum eFrameFormat
@@ -325,7 +336,9 @@ namespace FenviVo.Common
         jpeg,
         png,
         bmp,
-        g711
+        g711,
+        pcm,
+        unknown
     }
 
     public enum eActivationType
@@ -340,7 +353,8 @@ namespace FenviVo.Common
         sValid,
         sAboutToExpire,
         sExpired,
-        sDisabled
+        sDisabled,
+        sUnknown
     }
 
     /// <summary>
@@ -356,7 +370,9 @@ namespace FenviVo.Common
         starting,
         idle,
         stopping,
-        error
+        error,
+        recording,
+        aborted
     }
 
     public enum eErrorType
