@@ -174,6 +174,8 @@ namespace FenviVo.Grabber
                     case ePlayerCommand.play:
                         if (StartReader(device))
                         {
+                            // The file plays at its own frame rate.
+                            SetFrameRate(_reader.FrameRate);
                             // The requested position is kept only if more than 10 whole seconds
                             // remain; otherwise playback starts at frame 1. Example: 3000 frames
                             // at 25 fps, position 2800 leaves 200/25 = 8, so frame 1.
@@ -199,6 +201,7 @@ namespace FenviVo.Grabber
                         }
                         else if (StartReader(device))
                         {
+                            SetFrameRate(_reader.FrameRate);
                             _reader.CurrentFrame = 1;
                             Logger.WriteLog(String.Format("FILE READER started and set pos: {0}", _reader.CurrentFrame), 8);
                             return true;

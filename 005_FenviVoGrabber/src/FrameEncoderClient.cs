@@ -40,6 +40,16 @@ namespace FenviVo.Grabber
         /// All frames are scaled to this size before encoding.
         /// </summary>
         protected Size _frameSize = new Size(800, 600);
+        #region constructor
+        public FrameEncoderClient(IPEndPoint endpoint, FrameStreamQuality quality, ImageCodecInfo codec, EncoderParameters codecParameters)
+        {
+            _endpoint = endpoint;
+            _quality = quality;
+            _codec = codec;
+            _codecParameters = codecParameters;
+            _hash = (ulong)TcpServer.IP2Hash(endpoint);
+        }
+        #endregion constructor
         #region conversion and utilities
         private void AdjustQuality()
         {
@@ -204,7 +214,7 @@ namespace FenviVo.Grabber
                             int length = Math.Min(_packetLength, frame.Length - index);
                             // Each packet advances the timestamp by one, e.g. timestamp 100 in 4
                             // packets gives 100 to 103.
-                            sent = commHandler.SendTo(new MobileMediaFrame(eOriginatorType.grabber, timestamp + (counter - 1), (byte)counter, (byte)total, format, frame, index, length).Serialize(eSerializationVersion.full), _endpoint);
+                            sent = commHandler.SendTo(new MobileMediaFrame(eOriginatorType.grabber, timestamp + (counter - 1), (byte)counter, (byte)total, format, frame, index, length).Serialize(eSerializationVersion.v1), _endpoint);
                             index += length;
                             // The first failed packet ends the frame; the rest are not sent and
                             // the call returns false.
@@ -219,7 +229,7 @@ namespace FenviVo.Grabber
                     else
                     {
                         // Non-UDP handlers get the whole frame as a single 1/1 packet.
-                        sent = commHandler.SendTo(new MobileMediaFrame(eOriginatorType.grabber, timestamp, 1, 1, format, frame, 0, frame.Length).Serialize(eSerializationVersion.full), _endpoint);
+                        sent = commHandler.SendTo(new MobileMediaFrame(eOriginatorType.grabber, timestamp, 1, 1, format, frame, 0, frame.Length).Serialize(eSerializationVersion.v1), _endpoint);
                         if (!sent)
                         {
                             Logger.WriteLog(String.Format("FrameEncoder: {0} frame {1}B to {2} ({3}/{4}/{5})", sent ? "sent" : "failed to send", frame.Length, _endpoint, format, 1, 1), 8);
