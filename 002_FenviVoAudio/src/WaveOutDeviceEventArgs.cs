@@ -1,6 +1,6 @@
 using System;
 
-using Events;
+using FenviVo.Events;
 
 namespace FenviVo.Audio
 {
