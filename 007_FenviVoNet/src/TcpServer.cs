@@ -171,7 +171,7 @@ namespace FenviVo.Net
 				{
 					Logger.WriteLog(e.Message, Logger.tracelevel.ALL);
 					Logger.WriteLog(e.StackTrace, Logger.tracelevel.ALL);
-					DispatchEvent(new ErrorEventArgs(ErrorEventArgs.eType.INIT, e.Message));
+					DispatchEvent(new ErrorEventArgs(ErrorEventArgs.eType.tcp_socket_error, e.Message));
 				}
 			}
 
@@ -222,7 +222,7 @@ namespace FenviVo.Net
 				if(_thrdListener != null && _thrdListener.IsAlive)
 				{
 					// let the listener run its course and quit
-					_listenerThreadQueue.Enqueue(new CommThreadMessage(CommThreadMessage.QUIT));
+					_listenerThreadQueue.Enqueue(new CommThreadMessage(ThreadMessage.TM_QUIT));
 					// Join blocks until the listener thread leaves its loop, which depends on
 					// _socket already being null.
 					_thrdListener.Join();
@@ -233,7 +233,7 @@ namespace FenviVo.Net
 				if(_thrdDispatcher != null && _thrdDispatcher.IsAlive)
 				{
 					// let the dispatcher run its course and quit
-					_dispatcherThreadQueue.Enqueue(new DispatcherThreadMessage(DispatcherThreadMessage.QUIT));
+					_dispatcherThreadQueue.Enqueue(new DispatcherThreadMessage(ThreadMessage.TM_QUIT));
 					// The dispatcher is stopped last so events queued during shutdown can still be
 					// delivered first.
 					_thrdDispatcher.Join();
@@ -308,7 +308,7 @@ namespace FenviVo.Net
 		{
 			// Events are queued rather than raised directly so callbacks run on the dispatcher
 			// thread instead of the listener or timer thread.
-			_dispatcherThreadQueue.Enqueue(new DispatcherThreadMessage(DispatcherThreadMessage.ERROR, e));
+			_dispatcherThreadQueue.Enqueue(new DispatcherThreadMessage(DispatcherThreadMessage.TM_DISPATCH_ERROR_EVENT, e));
 		}
 
 		/// <summary>
@@ -317,7 +317,7 @@ namespace FenviVo.Net
 		/// <param name="e"></param>
 		protected void DispatchEvent(InternalEventArgs e)
 		{
-			_dispatcherThreadQueue.Enqueue(new DispatcherThreadMessage(DispatcherThreadMessage.INTERNAL, e));
+			_dispatcherThreadQueue.Enqueue(new DispatcherThreadMessage(DispatcherThreadMessage.TM_DISPATCH_INTERNAL_EVENT, e));
 		}
 
 
@@ -344,7 +344,7 @@ namespace FenviVo.Net
 
 				commHandler = null;
 
-                DispatchEvent(new InternalEventArgs(InternalEventArgs.eType.CLIENT_DISCONNECTED, client));
+                DispatchEvent(new InternalEventArgs(InternalEventArgs.eType.tClientHandlerRemoved, client));
 				
 				Logger.WriteLog(String.Format("{0}removed ({1}), {2}/{3} connections", ToString(), client, _commHandlerList.Count, _maxConnections), Logger.tracelevel.HIGH);
 			}
@@ -447,7 +447,7 @@ namespace FenviVo.Net
 									// add to our list
 									ch.Hash = IP2Hash(ch.RemoteEP);
 									_commHandlerList.Add(ch.Hash, ch);
-									DispatchEvent(new InternalEventArgs(InternalEventArgs.eType.CLIENT_CONNECTED, ch.RemoteEP));
+									DispatchEvent(new InternalEventArgs(InternalEventArgs.eType.tClientHandlerAdded, ch.RemoteEP));
 									Logger.WriteLog(String.Format("{0}{1}/{2} connections", ToString(), _commHandlerList.Count, _maxConnections), Logger.tracelevel.HIGH);
 								}
 								else
@@ -467,7 +467,7 @@ namespace FenviVo.Net
 							Logger.WriteLog(e.StackTrace, Logger.tracelevel.ALL);
 							if(_reportErrors == true)
 							{
-								DispatchEvent(new ErrorEventArgs(ErrorEventArgs.eType.LISTENER, e.Message));
+								DispatchEvent(new ErrorEventArgs(ErrorEventArgs.eType.tcp_socket_error, e.Message));
 							}
 
 							// After a non-fatal accept failure the listener is rebuilt on the same
@@ -505,7 +505,7 @@ namespace FenviVo.Net
 
 					if(_reportErrors == true)
 					{
-						DispatchEvent(new ErrorEventArgs(ErrorEventArgs.eType.LISTENER, e.Message));
+						DispatchEvent(new ErrorEventArgs(ErrorEventArgs.eType.tcp_socket_error, e.Message));
 					}
 					
 					_isActive = false;
@@ -528,13 +528,13 @@ namespace FenviVo.Net
 			{
 				switch(msg.ID)
 				{
-					case DispatcherThreadMessage.ERROR:
+					case DispatcherThreadMessage.TM_DISPATCH_ERROR_EVENT:
 					{
 						NotifyEventListeners((ErrorEventArgs)((DispatcherThreadMessage)msg).Event);
 						break;
 					}
 
-					case DispatcherThreadMessage.INTERNAL:
+					case DispatcherThreadMessage.TM_DISPATCH_INTERNAL_EVENT:
 					{
 						NotifyEventListeners((InternalEventArgs)((DispatcherThreadMessage)msg).Event);
 						break;

@@ -55,13 +55,13 @@ namespace FenviVo.Net
 			{
 				switch(msg.ID)
 				{
-					case DispatcherThreadMessage.NETEVENT:
+					case DispatcherThreadMessage.TM_DISPATCH_NET_EVENT:
 					{
 						NotifyNetEventListeners((NetEventArgs)((DispatcherThreadMessage)msg).Event);
 						break;
 					}
 
-					case DispatcherThreadMessage.ERROR:
+					case DispatcherThreadMessage.TM_DISPATCH_ERROR_EVENT:
 					{
 						NotifyErrorEventListeners((ErrorEventArgs)((DispatcherThreadMessage)msg).Event);
 						break;
@@ -117,7 +117,7 @@ namespace FenviVo.Net
 					// closing causes is not reported as an error.
 					if(_reportErrors == true && _isActive == true)
 					{
-						DispatchEvent(new ErrorEventArgs(ErrorEventArgs.eType.RECEIVER, e.Message));
+						DispatchEvent(new ErrorEventArgs(ErrorEventArgs.eType.udp_socket_error, e.Message));
 					}
 							
 					Logger.WriteLog(ToString() + "active: " + _isActive, 4ul);
@@ -274,7 +274,7 @@ namespace FenviVo.Net
 						Logger.WriteLog(ToString() + e.StackTrace, Logger.tracelevel.ALL);
 						// Send errors are raised on the caller's thread, not through the
 						// dispatcher queue.
-						NotifyErrorEventListeners(new ErrorEventArgs(ErrorEventArgs.eType.SEND, e.Message));
+						NotifyErrorEventListeners(new ErrorEventArgs(ErrorEventArgs.eType.udp_socket_error, e.Message));
 					}
 				}
 			}
@@ -411,7 +411,7 @@ namespace FenviVo.Net
 			if(_thrdDispatcher != null && _thrdDispatcher.IsAlive)
 			{
 				// let the dispatcher run its course and quit
-				_dispatcherThreadQueue.Enqueue(new DispatcherThreadMessage(DispatcherThreadMessage.QUIT));
+				_dispatcherThreadQueue.Enqueue(new DispatcherThreadMessage(ThreadMessage.TM_QUIT));
 				_thrdDispatcher.Join();
 				_thrdDispatcher = null;
 			}
@@ -431,7 +431,7 @@ namespace FenviVo.Net
 		/// <param name="e"></param>
 		protected override void DispatchEvent(NetEventArgs e)
 		{
-			_dispatcherThreadQueue.Enqueue(new DispatcherThreadMessage(DispatcherThreadMessage.NETEVENT, e));
+			_dispatcherThreadQueue.Enqueue(new DispatcherThreadMessage(DispatcherThreadMessage.TM_DISPATCH_NET_EVENT, e));
 		}
 
 		/// <summary>
@@ -440,7 +440,7 @@ namespace FenviVo.Net
 		/// <param name="e"></param>
 		protected override void DispatchEvent(ErrorEventArgs e)
 		{
-			_dispatcherThreadQueue.Enqueue(new DispatcherThreadMessage(DispatcherThreadMessage.ERROR, e));
+			_dispatcherThreadQueue.Enqueue(new DispatcherThreadMessage(DispatcherThreadMessage.TM_DISPATCH_ERROR_EVENT, e));
 		}
 	}
 }
