@@ -16,7 +16,7 @@ namespace FenviVo.Net
 
 		public AuthChallengeRequest(byte[] msg)
 		{
-			DeSerialize(Common.eSerializationVersion.FIRST_VERSION, msg);
+			DeSerialize(Common.eSerializationVersion.v1, msg);
 		}
 
 		public AuthChallengeRequest(Common.eOriginatorType originatorType, string login, byte[] challenge) : base(ID_AUTH_CHALLENGE_REQUEST, originatorType)

@@ -16,7 +16,7 @@ namespace FenviVo.Net
 
 		public AuthChallengeResponse(byte[] msg)
 		{
-			DeSerialize(Common.eSerializationVersion.FIRST_VERSION, msg);
+			DeSerialize(Common.eSerializationVersion.v1, msg);
 		}
 
 		public AuthChallengeResponse(Common.eOriginatorType originatorType, string login, byte[] response) : base(ID_AUTH_CHALLENGE_RESPONSE, originatorType)

@@ -16,7 +16,7 @@ namespace FenviVo.Net
 
 		public AuthIdentificationRequest(byte[] msg)
 		{
-			DeSerialize(Common.eSerializationVersion.FIRST_VERSION, msg);
+			DeSerialize(Common.eSerializationVersion.v1, msg);
 		}
 
 		public AuthIdentificationRequest(Common.eOriginatorType originatorType, Version version, string login) : base(ID_AUTH_IDENTIFICATION_REQUEST, originatorType)

@@ -35,10 +35,10 @@ namespace FenviVo.Net
 		#region Constructors
 		public AuthResult(byte[] msg)
 		{
-			DeSerialize(eSerializationVersion.ser0, msg);
+			DeSerialize(eSerializationVersion.v1, msg);
 		}
 
-        public AuthResult(eOriginatorType originatorType, string login, eType type, string error) : base((ushort)eMessageID.MSG_ID_AUTH_RESULT, originatorType)
+        public AuthResult(eOriginatorType originatorType, string login, eType type, string error) : base((ushort)NetMessage.ID_AUTH_RESULT, originatorType)
 		{
 			_login = login;
 			_type = type;

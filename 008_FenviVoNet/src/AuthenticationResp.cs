@@ -10,7 +10,7 @@ namespace FenviVo.Net
 	/// </summary>
 	public class AuthenticationResp : NetMessage
 	{
-		private Common.eAuthenticationResult _authResult = Common.eAuthenticationResult.ACCESS_DENIED;
+		private Common.eAuthenticationResult _authResult = Common.eAuthenticationResult.rAccessDenied;
 		private string _errorDescription = "";
 
 		public AuthenticationResp(Common.eOriginatorType originatorType, Common.eAuthenticationResult authResult, string errorDescription) : base(ID_AUTHENTICATION_RESP, originatorType)
@@ -101,7 +101,7 @@ namespace FenviVo.Net
 
 				// A missing auth_res element falls back to ACCESS_DENIED, so an incomplete reply
 				// reads as a denial.
-				this._authResult = (Common.eAuthenticationResult)Generic.Util.GetXmlNodeData(root, "auth_res", (byte)Common.eAuthenticationResult.ACCESS_DENIED);
+				this._authResult = (Common.eAuthenticationResult)Generic.Util.GetXmlNodeData(root, "auth_res", (byte)Common.eAuthenticationResult.rAccessDenied);
 				this._errorDescription = Generic.Util.GetXmlNodeData(root,"descr");
 
 				return true;

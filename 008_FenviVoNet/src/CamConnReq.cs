@@ -25,7 +25,7 @@ namespace FenviVo.Net
         #endregion 
 
         #region Constructors
-        public CamConnReq(eOriginatorType originatorType, int packetLength, Guid guid, string owner) : base((ushort)eMessageID.MSG_ID_CAM_CONNECT_REQ, originatorType)
+        public CamConnReq(eOriginatorType originatorType, int packetLength, Guid guid, string owner) : base((ushort)NetMessage.ID_CAM_CONNECTION_REQUEST, originatorType)
 		{
 			_packetLength = packetLength;
 			_guid = guid;
@@ -38,7 +38,7 @@ namespace FenviVo.Net
 		/// </summary>
 		public CamConnReq(byte[] msg) 
 		{
-			DeSerialize(eSerializationVersion.ser0, msg);
+			DeSerialize(eSerializationVersion.v1, msg);
 		}
 		#endregion
 		#region Protected Methods

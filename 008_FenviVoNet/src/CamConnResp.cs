@@ -26,12 +26,12 @@ namespace FenviVo.Net
 		/// <summary>
 		/// A response with no description means success; passing a description means failure.
 		/// </summary>
-		public CamConnResp(eOriginatorType originatorType) : base((ushort)eMessageID.MSG_ID_CAM_CONNECT_RESP, originatorType)
+		public CamConnResp(eOriginatorType originatorType) : base((ushort)NetMessage.ID_CAM_CONNECTION_RESPONSE, originatorType)
 		{
 			_success = true;
 		}
 
-		public CamConnResp(eOriginatorType originatorType, string description) : base((ushort)eMessageID.MSG_ID_CAM_CONNECT_RESP, originatorType)
+		public CamConnResp(eOriginatorType originatorType, string description) : base((ushort)NetMessage.ID_CAM_CONNECTION_RESPONSE, originatorType)
 		{
 			_success = false;
 			_description = description;
@@ -39,7 +39,7 @@ namespace FenviVo.Net
 
 		public CamConnResp(byte[] msg)
 		{
-			DeSerialize(eSerializationVersion.ser0, msg);
+			DeSerialize(eSerializationVersion.v1, msg);
 		}
 
 		#endregion

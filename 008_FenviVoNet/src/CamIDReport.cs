@@ -23,7 +23,7 @@ namespace FenviVo.Net
 
         #region Constructors
         public CamIDReport(eOriginatorType originatorType, Guid guid, string owner, string alias, int id)
-            : base((ushort)eMessageID.MSG_ID_CAMID_REPORT, originatorType)
+            : base((ushort)NetMessage.ID_CAM_ID_REPORT, originatorType)
         {
             _guid = guid;
             _owner = owner;
@@ -35,7 +35,7 @@ namespace FenviVo.Net
         {
             // Parsing calls XmlToData, which is declared outside this file because the class is
             // partial.
-            DeSerialize(eSerializationVersion.ser0, msg);
+            DeSerialize(eSerializationVersion.v1, msg);
         }
         #endregion
         #region Protected Methods

@@ -19,7 +19,7 @@ namespace FenviVo.Net
 		#endregion 
 
 		#region Constructors
-		public ClientAddedReport(eOriginatorType originatorType, ClientInfo client) : base((ushort)eMessageID.MSG_ID_CLIENT_ADDED, originatorType)
+		public ClientAddedReport(eOriginatorType originatorType, ClientInfo client) : base((ushort)NetMessage.ID_CLIENT_ADDED, originatorType)
 		{
 			_client = client;
 		}
@@ -30,7 +30,7 @@ namespace FenviVo.Net
 		/// </summary>
 		public ClientAddedReport(byte[] msg) 
 		{
-			DeSerialize(eSerializationVersion.ser0, msg);
+			DeSerialize(eSerializationVersion.v1, msg);
 		}
 		#endregion
 		#region Protected Methods

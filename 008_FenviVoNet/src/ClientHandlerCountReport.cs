@@ -20,7 +20,7 @@ namespace FenviVo.Net
         #endregion
 
         #region Constructors
-        public ClientHandlerCountReport(eOriginatorType originatorType, int active, int total) : base((ushort)eMessageID.MSG_ID_CLIENT_HANDLER_COUNT, originatorType)
+        public ClientHandlerCountReport(eOriginatorType originatorType, int active, int total) : base((ushort)NetMessage.ID_CLIENT_HANDLER_COUNT_REPORT, originatorType)
         {
             _active = active;
             _total = total;
@@ -28,7 +28,7 @@ namespace FenviVo.Net
 
         public ClientHandlerCountReport(byte[] msg)
         {
-            DeSerialize(eSerializationVersion.ser0, msg);
+            DeSerialize(eSerializationVersion.v1, msg);
         }
         #endregion
         #region Protected Methods

@@ -21,7 +21,7 @@ namespace FenviVo.Net
         #endregion
 
         #region Constructors
-        public ClientIpReport(eOriginatorType originatorType, IPEndPoint ip, string ua) : base((ushort)eMessageID.MSG_ID_CLIENT_IP_REPORT, originatorType)
+        public ClientIpReport(eOriginatorType originatorType, IPEndPoint ip, string ua) : base((ushort)NetMessage.ID_CLIENT_IP_REPORT, originatorType)
         {
             _ip = ip;
             _userAgent = ua;
@@ -29,7 +29,7 @@ namespace FenviVo.Net
 
         public ClientIpReport(byte[] msg)
         {
-            DeSerialize(eSerializationVersion.ser0, msg);
+            DeSerialize(eSerializationVersion.v1, msg);
         }
         #endregion
         #region Protected Methods

@@ -15,18 +15,18 @@ namespace FenviVo.Net
         /// Holds the kind of client the sender wants listed; it stays eUnknown until it is set or
         /// parsed.
         /// </summary>
-        private eOriginatorType _clientType = eOriginatorType.eUnknown;
+        private eOriginatorType _clientType = eOriginatorType.undefined;
         #endregion
 
         #region Constructors
-        public ClientListReq(eOriginatorType originatorType, eOriginatorType listType) : base((ushort)eMessageID.MSG_ID_CLIENT_LIST_REQ, originatorType)
+        public ClientListReq(eOriginatorType originatorType, eOriginatorType listType) : base((ushort)NetMessage.ID_CLIENT_LIST_REQ, originatorType)
         {
             _clientType = listType;
         }
 
         public ClientListReq(byte[] msg)
         {
-            DeSerialize(eSerializationVersion.ser0, msg);
+            DeSerialize(eSerializationVersion.v1, msg);
         }
         #endregion
         #region Protected Methods

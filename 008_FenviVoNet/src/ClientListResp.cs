@@ -20,14 +20,14 @@ namespace FenviVo.Net
         #endregion 
 
         #region Constructors
-        public ClientListResp(eOriginatorType originatorType, ArrayList clientList) : base((ushort)eMessageID.MSG_ID_CLIENT_LIST_RESP, originatorType)
+        public ClientListResp(eOriginatorType originatorType, ArrayList clientList) : base((ushort)NetMessage.ID_CLIENT_LIST_RESP, originatorType)
         {
             _clientList = clientList;
         }
 
         public ClientListResp(byte[] msg)
         {
-            DeSerialize(eSerializationVersion.ser0, msg);
+            DeSerialize(eSerializationVersion.v1, msg);
         }
         #endregion
         #region Protected Methods

@@ -45,7 +45,7 @@ namespace FenviVo.Net
 		/// </summary>
 		public GrabberStatusResp(byte[] msg)
 		{
-			DeSerialize(eSerializationVersion.Vesion_1_0, msg);
+			DeSerialize(eSerializationVersion.v1, msg);
 		}
 
 		protected override int DeSerialize(eSerializationVersion version, byte[] msg)

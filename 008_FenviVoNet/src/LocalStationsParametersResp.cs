@@ -24,7 +24,7 @@ namespace FenviVo.Net
 		/// </summary>
 		public LocalStationsParametersResp(byte[] msg)
 		{
-			DeSerialize(eSerializationVersion.Vesion_1_0, msg);
+			DeSerialize(eSerializationVersion.v1, msg);
 		}
 
 		protected override int DeSerialize(eSerializationVersion version, byte[] msg)

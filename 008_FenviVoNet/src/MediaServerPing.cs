@@ -33,7 +33,7 @@ namespace FenviVo.Net
 
         public MediaServerPing(byte[] msg)
         {
-            DeSerialize(eSerializationVersion.Vesion_1_0, msg);
+            DeSerialize(eSerializationVersion.v1, msg);
         }
 
         protected override int DeSerialize(eSerializationVersion version, byte[] msg)

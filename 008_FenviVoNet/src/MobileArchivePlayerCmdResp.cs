@@ -25,7 +25,7 @@ namespace FenviVo.Net
 		
 		public MobileArchivePlayerCmdResp(byte[] msg)
 		{
-			DeSerialize(eSerializationVersion.Vesion_1_0, msg);
+			DeSerialize(eSerializationVersion.v1, msg);
 		}
 
 		protected override int DeSerialize(eSerializationVersion version, byte[] msg)

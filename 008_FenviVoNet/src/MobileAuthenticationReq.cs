@@ -26,7 +26,7 @@ namespace FenviVo.Net
         /// <param name="password">The password.</param>
         /// <param name="imei">The imei of the mobile phone. May be an empty string, as it isn't taken into account from the server side.</param>
         public MobileAuthenticationReq(eOriginatorType originatorType, string login, string password, string imei)
-            : base((ushort)eComSnd.XMOBILE_AUTHENTICATION_REQ, originatorType)
+            : base((ushort)NetMessage.ID_MOBILE_AUTHENTICATION_REQ, originatorType)
         {
             _login = login;
             _password = password;
@@ -38,7 +38,7 @@ namespace FenviVo.Net
         /// <param name="msg">The buffer message.</param>
         public MobileAuthenticationReq(byte[] msg)
         {
-            this.DeSerialize(eSerializationVersion.v1_0_0_0, msg);
+            this.DeSerialize(eSerializationVersion.v1, msg);
         }
         #endregion
 

@@ -15,7 +15,7 @@ namespace FenviVo.Net
         /// <summary>
         /// Before a result is set or parsed, the default is AccessDenied.
         /// </summary>
-        private eAuthenticationResult _authResult = eAuthenticationResult.AccessDenied;
+        private eAuthenticationResult _authResult = eAuthenticationResult.rAccessDenied;
         private string _errorDescription = "";
         #endregion
 
@@ -27,7 +27,7 @@ namespace FenviVo.Net
         /// <param name="authResult">Result of client request for user's credentials on server side.</param>
         /// <param name="errorDescription">If error, have to specify error's description.</param>
         public MobileAuthenticationResp(eOriginatorType originatorType, eAuthenticationResult authResult, string errorDescription)
-            : base((ushort)eComSnd.XMOBILE_AUTHENTICATION_RESP, originatorType)
+            : base((ushort)NetMessage.ID_MOBILE_AUTHENTICATION_RESP, originatorType)
         {
             _authResult = authResult;
             _errorDescription = errorDescription;
@@ -38,7 +38,7 @@ namespace FenviVo.Net
         /// <param name="authResult">Result of client request for user's credentials on server side.</param>
         /// <param name="originatorType">Identifies originator's type.</param>
         public MobileAuthenticationResp(eOriginatorType originatorType, eAuthenticationResult authResult)
-            : base((ushort)eComSnd.XMOBILE_AUTHENTICATION_RESP, originatorType)
+            : base((ushort)NetMessage.ID_MOBILE_AUTHENTICATION_RESP, originatorType)
         {
             _authResult = authResult;
         }
@@ -48,7 +48,7 @@ namespace FenviVo.Net
         /// <param name="msg">The buffer message.</param>
         public MobileAuthenticationResp(byte[] msg)
         {
-            this.DeSerialize(eSerializationVersion.v1_0_0_0, msg);
+            this.DeSerialize(eSerializationVersion.v1, msg);
         }
         #endregion
 

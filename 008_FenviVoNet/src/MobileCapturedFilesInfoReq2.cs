@@ -28,7 +28,7 @@ namespace FenviVo.Net
         /// <param name="originatorIP">The originator IP.</param>
         /// <param name="guid">The guid.</param>
         public MobileCapturedFilesInfoReq2(eOriginatorType originatorType, IPEndPoint originatorIP, Guid guid)
-            : base((ushort)eComSnd.XMOBILE_CAPTURED_FILES_INFO_REQ2, originatorType)
+            : base((ushort)NetMessage.ID_MOBILE_CAPTURED_FILES_INFO_REQ2, originatorType)
         {
             _originatorIP = originatorIP;
             _guid = guid;
@@ -41,7 +41,7 @@ namespace FenviVo.Net
         {
             // DeSerialize here comes from the base class or another part of this partial class;
             // this file adds no guid parsing.
-            this.DeSerialize(eSerializationVersion.v1_0_0_0, msg);
+            this.DeSerialize(eSerializationVersion.v1, msg);
         }
         #endregion
 

@@ -30,7 +30,7 @@ namespace FenviVo.Net
         /// <param name="device">The device GrabberStatus</param>
         /// <param name="info">The info.</param>
         public MobileCapturedFilesInfoResp(eOriginatorType originatorType, GrabberStatus device, ArrayList info)
-            : base((ushort)eComSnd.XMOBILE_CAPTURED_FILES_INFO_RESP, originatorType)
+            : base((ushort)NetMessage.ID_MOBILE_CAPTURED_FILES_INFO_RESP, originatorType)
         {
             _device = device;
             _info = info;
@@ -41,7 +41,7 @@ namespace FenviVo.Net
         /// <param name="msg">The buffer message.</param>
         public MobileCapturedFilesInfoResp(byte[] msg)
         {
-            this.DeSerialize(eSerializationVersion.v1_0_0_0, msg);
+            this.DeSerialize(eSerializationVersion.v1, msg);
         }
         #endregion
 

@@ -26,7 +26,7 @@ namespace FenviVo.Net
         /// <param name="originatorType">Identifies originator's type.</param>
         /// <param name="ip">IP address of the remote mobile client.</param>
         public MobileClientIpReport(eOriginatorType originatorType, IPEndPoint ip)
-            : base((ushort)eComSnd.XMOBILE_CLIENT_IP_REPORT, originatorType)
+            : base((ushort)NetMessage.ID_MOBILE_CLIENT_IP_REPORT, originatorType)
         {
             _ip = ip;
         }
@@ -36,7 +36,7 @@ namespace FenviVo.Net
         /// <param name="msg">The buffer message.</param>
         public MobileClientIpReport(byte[] msg)
         {
-            this.DeSerialize(eSerializationVersion.v1_0_0_0, msg);
+            this.DeSerialize(eSerializationVersion.v1, msg);
         }
         #endregion
 

@@ -14,7 +14,7 @@ namespace FenviVo.Net
         /// </summary>    
         /// <param name="originatorType">Identifies originator's type.</param>
         public MobileEndOfVideoSession(eOriginatorType originatorType)
-            : base((ushort)eComSnd.XMOBILE_END_OF_VIDEO_SESSION, originatorType)
+            : base((ushort)NetMessage.ID_MOBILE_END_OF_VIDEO_SESSION, originatorType)
         {
         }
         /// <summary>
@@ -23,7 +23,7 @@ namespace FenviVo.Net
         /// <param name="msg">The buffer message.</param>
         public MobileEndOfVideoSession(byte[] msg)
         {
-            this.DeSerialize(eSerializationVersion.v1_0_0_0, msg);
+            this.DeSerialize(eSerializationVersion.v1, msg);
         }
         #endregion
 

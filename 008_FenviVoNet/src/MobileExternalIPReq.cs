@@ -14,7 +14,7 @@ namespace FenviVo.Net
         /// </summary>    
         /// <param name="originatorType">Identifies originator's type.</param>
         public MobileExternalIPReq(eOriginatorType originatorType)
-            : base((ushort)eComSnd.XMOBILE_EXTERNAL_IP_REQ, originatorType)
+            : base((ushort)NetMessage.ID_MOBILE_EXTERNAL_IP_REQ, originatorType)
         {
         }
         /// <summary>
@@ -23,7 +23,7 @@ namespace FenviVo.Net
         /// <param name="msg">The buffer message.</param>
         public MobileExternalIPReq(byte[] msg)
         {
-            this.DeSerialize(eSerializationVersion.v1_0_0_0, msg);
+            this.DeSerialize(eSerializationVersion.v1, msg);
         }
         #endregion
 

@@ -26,7 +26,7 @@ namespace FenviVo.Net
         /// <param name="originatorType">Identifies originator's type.</param>
         /// <param name="ip">External ip address of the mobile client.</param>
         public MobileExternalIPResp(eOriginatorType originatorType, IPEndPoint ip)
-            : base((ushort)eComSnd.XMOBILE_EXTERNAL_IP_RESP, originatorType)
+            : base((ushort)NetMessage.ID_MOBILE_EXTERNAL_IP_RESP, originatorType)
         {
             _ip = ip;
         }
@@ -36,7 +36,7 @@ namespace FenviVo.Net
         /// <param name="msg">The buffer message.</param>
         public MobileExternalIPResp(byte[] msg)
         {
-            this.DeSerialize(eSerializationVersion.v1_0_0_0, msg);
+            this.DeSerialize(eSerializationVersion.v1, msg);
         }
         #endregion
 

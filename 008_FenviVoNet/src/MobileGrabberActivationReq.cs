@@ -19,7 +19,7 @@ namespace FenviVo.Net
         /// </summary>
         private const int MIN_DATA_LENGTH = 4 + 2 + 1 + 1 + 1 + 16; //IP + Port + Mode + Capture + Public + Guid
         private IPEndPoint _originatorIP = null;
-        private eMode _mode = eMode.Public;
+        private eMode _mode = eMode.public_access;
         private bool _capture = false;
         private bool _public = false;
         private Guid _grabber = Guid.Empty;
@@ -33,13 +33,13 @@ namespace FenviVo.Net
         /// <param name="originatorIP">IP:Port address of the grabber to be activated.</param>
         /// <param name="grabber">Grabber's guid.</param>
         public MobileGrabberActivationReq(eOriginatorType originatorType, IPEndPoint originatorIP, Guid grabber)
-            : base((ushort)eComSnd.XMOBILE_GRABBER_ACTIVATION_REQ, originatorType)
+            : base((ushort)NetMessage.ID_MOBILE_GRABBER_ACTIVATION_REQ, originatorType)
         {
             _originatorIP = originatorIP;
             _grabber = grabber;
             // This constructor always asks for Playback mode and leaves both capture and public
             // false.
-            _mode = eMode.Playback;
+            _mode = eMode.playback;
         }
         /// <summary>
         /// Sent by the mobile client in order to request datacenter for access to selected grabbers.
@@ -50,13 +50,13 @@ namespace FenviVo.Net
         /// <param name="capture">Whether client wants to capture the stream.</param>
         /// <param name="publik">Whether the stream is public.</param>
         public MobileGrabberActivationReq(eOriginatorType originatorType, IPEndPoint originatorIP, Guid grabber, bool capture, bool publik)
-            : base((ushort)eComSnd.XMOBILE_GRABBER_ACTIVATION_REQ, originatorType)
+            : base((ushort)NetMessage.ID_MOBILE_GRABBER_ACTIVATION_REQ, originatorType)
         {
             _originatorIP = originatorIP;
             _grabber = grabber;
             // This constructor always asks for Public mode together with the given capture and
             // public flags.
-            _mode = eMode.Public;
+            _mode = eMode.public_access;
             _capture = capture;
             _public = publik;
         }
@@ -67,7 +67,7 @@ namespace FenviVo.Net
         public MobileGrabberActivationReq(byte[] msg)
         {
             // DeSerialize is defined in the base class or another part of this partial class.
-            this.DeSerialize(eSerializationVersion.v1_0_0_0, msg);
+            this.DeSerialize(eSerializationVersion.v1, msg);
         }
         #endregion
 

@@ -21,7 +21,7 @@ namespace FenviVo.Net
         /// <summary>
         /// Before a state is set, the default is Inactive.
         /// </summary>
-        private eGrabberState _state = eGrabberState.Inactive;
+        private eGrabberState _state = eGrabberState.idle;
         private string _errorDescription = "";
         #endregion
 
@@ -34,7 +34,7 @@ namespace FenviVo.Net
         /// <param name="state">The state.</param>
         /// <param name="errorDescription">The error description.</param>
         public MobileGrabberActivationResp(eOriginatorType originatorType, Guid grabber, eGrabberState state, string errorDescription)
-            : base((ushort)eComSnd.XMOBILE_GRABBER_ACTIVATION_RESP, originatorType)
+            : base((ushort)NetMessage.ID_MOBILE_GRABBER_ACTIVATION_RESP, originatorType)
         {
             _grabber = grabber;
             _state = state;
@@ -47,7 +47,7 @@ namespace FenviVo.Net
         /// <param name="grabber">The grabber.</param>
         /// <param name="state">The state.</param>
         public MobileGrabberActivationResp(eOriginatorType originatorType, Guid grabber, eGrabberState state)
-            : base((ushort)eComSnd.XMOBILE_GRABBER_ACTIVATION_RESP, originatorType)
+            : base((ushort)NetMessage.ID_MOBILE_GRABBER_ACTIVATION_RESP, originatorType)
         {
             _grabber = grabber;
             _state = state;
@@ -59,7 +59,7 @@ namespace FenviVo.Net
         public MobileGrabberActivationResp(byte[] msg)
         {
             // DeSerialize is defined in the base class or another part of this partial class.
-            this.DeSerialize(eSerializationVersion.v1_0_0_0, msg);
+            this.DeSerialize(eSerializationVersion.v1, msg);
         }
         #endregion
 

@@ -26,7 +26,7 @@ namespace FenviVo.Net
         /// <param name="originatorType">The type of the originator.</param>
         /// <param name="originatorIP">The originator IP.</param>
         public MobileGrabberStatusReq(eOriginatorType originatorType, IPEndPoint originatorIP)
-            : base((ushort)eComSnd.XMOBILE_GRABBER_STATUS_REQ, originatorType)
+            : base((ushort)NetMessage.ID_MOBILE_GRABBER_STATUS_REQ, originatorType)
         {
             _originatorIP = originatorIP;
         }
@@ -36,7 +36,7 @@ namespace FenviVo.Net
         /// <param name="msg">The buffer message.</param>
         public MobileGrabberStatusReq(byte[] msg)
         {
-            this.DeSerialize(eSerializationVersion.v1_0_0_0, msg);
+            this.DeSerialize(eSerializationVersion.v1, msg);
         }
         #endregion
 

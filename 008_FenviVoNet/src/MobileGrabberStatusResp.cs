@@ -26,7 +26,7 @@ namespace FenviVo.Net
         /// <param name="originatorType">The type of the originator.</param>
         /// <param name="status">The status.</param>
         public MobileGrabberStatusResp(eOriginatorType originatorType, ArrayList status)
-            : base((ushort)eComSnd.XMOBILE_GRABBER_STATUS_RESP, originatorType)
+            : base((ushort)NetMessage.ID_MOBILE_GRABBER_STATUS_RESP, originatorType)
         {
             _status = status;
         }
@@ -36,7 +36,7 @@ namespace FenviVo.Net
         /// <param name="msg">The buffer message.</param>
         public MobileGrabberStatusResp(byte[] msg)
         {
-            this.DeSerialize(eSerializationVersion.v1_0_0_4, msg);
+            this.DeSerialize(eSerializationVersion.v2, msg);
         }
         #endregion
 

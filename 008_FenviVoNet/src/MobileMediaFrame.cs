@@ -20,7 +20,7 @@ namespace FenviVo.Net
         private Int64 _timestamp = 0;
         private byte _serial = 0;
         private byte _total = 0;
-        private eFrameFormat _format = eFrameFormat.Unkown;
+        private eFrameFormat _format = eFrameFormat.unknown;
         private byte[] _data = new byte[0];
 
         /// <summary>
@@ -36,7 +36,7 @@ namespace FenviVo.Net
         /// <param name="length">length of portion of data array</param>
         public MobileMediaFrame( eOriginatorType originatorType,
             long timestamp, byte serial, byte total, eFrameFormat format, byte[] data, int offset, int length )
-            : base( (UInt16)NetProtocolDefinitions.eMessageType.MsgMobileMediaFrame, originatorType )
+            : base( (UInt16)NetMessage.ID_MOBILE_MEDIA_FRAME, originatorType )
         {
             _timestamp = timestamp;
             _serial = serial;
@@ -53,7 +53,7 @@ namespace FenviVo.Net
         /// <param name="msg"></param>
         public MobileMediaFrame( byte[] msg )
         {
-            DeSerialize( eSerializationVersion.Ver1, msg );
+            DeSerialize( eSerializationVersion.v1, msg );
         }
 
         protected override int DeSerialize( eSerializationVersion version, byte[] msg )

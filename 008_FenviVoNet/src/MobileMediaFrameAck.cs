@@ -15,7 +15,7 @@ namespace FenviVo.Net
         /// </summary>
         /// <param name="originatorType">Who is sender of this message: Server, Client or Grabber</param>
         public MobileMediaFrameAck( eOriginatorType originatorType )
-            : base( (UInt16)NetProtocolDefinitions.eMessageType.MsgMobileMediaFrameAck, originatorType )
+            : base( (UInt16)NetMessage.ID_MOBILE_MEDIA_FRAME_ACK, originatorType )
         {
         }
 
@@ -25,7 +25,7 @@ namespace FenviVo.Net
         /// <param name="msg"></param>
         public MobileMediaFrameAck( byte[] msg )
         {
-            DeSerialize( eSerializationVersion.Ver1, msg );
+            DeSerialize( eSerializationVersion.v1, msg );
         }
 
         protected override int DeSerialize( eSerializationVersion version, byte[] msg )

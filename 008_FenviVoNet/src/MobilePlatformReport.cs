@@ -19,14 +19,14 @@ namespace FenviVo.Net
 
         private String _platform = "";
         private String _imei = "";
-        private eTransport _transport = eTransport.GSM;
+        private eTransport _transport = eTransport.gsm;
 
         /// <summary>
         /// MobilePlatformReport constructor
         /// </summary>
         /// <param name="originatorType">Who is sender of this message: Server, Client or Grabber</param>
         public MobilePlatformReport( eOriginatorType originatorType, String platform, String imei, eTransport transport )
-            : base( (UInt16)NetProtocolDefinitions.eMessageType.MsgMobilePlatformReport, originatorType )
+            : base( (UInt16)NetMessage.ID_MOBILE_PLATFORM_REPORT, originatorType )
         {
             _platform = platform;
             _imei = imei;
@@ -39,7 +39,7 @@ namespace FenviVo.Net
         /// <param name="msg"></param>
         public MobilePlatformReport( byte[] msg )
         {
-            DeSerialize( eSerializationVersion.Ver1, msg );
+            DeSerialize( eSerializationVersion.v1, msg );
         }
 
         protected override int DeSerialize( eSerializationVersion version, byte[] msg )

@@ -23,7 +23,7 @@ namespace FenviVo.Net
         /// <param name="password">password</param>
         /// <param name="imei">IMEI of mobile device</param>
         public MobileRegistrationReq( eOriginatorType originatorType, String login, String password, String imei )
-            : base( (UInt16)NetProtocolDefinitions.eMessageType.MsgMobileRegistrationReq, originatorType )
+            : base( (UInt16)NetMessage.ID_MOBILE_REGISTRATION_REQ, originatorType )
         {
             _login = login;
             _password = password;
@@ -36,7 +36,7 @@ namespace FenviVo.Net
         /// <param name="msg"></param>
         public MobileRegistrationReq( byte[] msg )
         {
-            DeSerialize( eSerializationVersion.Ver1, msg );
+            DeSerialize( eSerializationVersion.v1, msg );
         }
 
         protected override int DeSerialize( eSerializationVersion version, byte[] msg )

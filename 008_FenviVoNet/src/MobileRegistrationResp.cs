@@ -12,7 +12,7 @@ namespace FenviVo.Net
     /// </summary>
     public class MobileRegistrationResp : NetMessage
     {
-        private eUserAccountStatus _userAccountStatus = eUserAccountStatus.Unknown;
+        private eUserAccountStatus _userAccountStatus = eUserAccountStatus.sUnknown;
         private String _errorDescription = "";
         
         /// <summary>
@@ -20,7 +20,7 @@ namespace FenviVo.Net
         /// </summary>
         /// <param name="originatorType">Who is sender of this message: Server, Client or Grabber</param>
         public MobileRegistrationResp(eOriginatorType originatorType, eUserAccountStatus userAccountStatus, String errorDescription )
-            : base( (UInt16)NetProtocolDefinitions.eMessageType.MsgMobileRegistrationResp, originatorType )
+            : base( (UInt16)NetMessage.ID_MOBILE_REGISTRATION_RESP, originatorType )
         {            
             _userAccountStatus = userAccountStatus;
             _errorDescription = errorDescription;
@@ -30,7 +30,7 @@ namespace FenviVo.Net
         /// This constructor leaves the error description empty, so no description field is written.
         /// </summary>
         public MobileRegistrationResp( eOriginatorType originatorType, eUserAccountStatus userAccountStatus )
-            : base( (UInt16)NetProtocolDefinitions.eMessageType.MsgMobileRegistrationResp, originatorType )
+            : base( (UInt16)NetMessage.ID_MOBILE_REGISTRATION_RESP, originatorType )
         {            
             _userAccountStatus = userAccountStatus;
         }
@@ -41,7 +41,7 @@ namespace FenviVo.Net
         /// <param name="msg"></param>
         public MobileRegistrationResp( byte[] msg )
         {
-            DeSerialize( eSerializationVersion.Ver1, msg );
+            DeSerialize( eSerializationVersion.v1, msg );
         }
 
         protected override int DeSerialize( eSerializationVersion version, byte[] msg )

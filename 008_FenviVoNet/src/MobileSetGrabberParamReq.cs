@@ -17,7 +17,7 @@ namespace FenviVo.Net
         private const int MIN_DATA_LENGTH = 25;
 
         private IPEndPoint _originatorIP = null;
-        private eMode _mode = eMode.Media;
+        private eMode _mode = eMode.media;
         private bool _capture = false;
         private bool _public = false;
         private Guid _grabber = Guid.Empty;
@@ -29,12 +29,12 @@ namespace FenviVo.Net
         /// <param name="originatorType">Who is sender of this message: Server, Client or Grabber</param>
         /// <param name="originatorIP">Originator IP & Port</param>
         public MobileSetGrabberParamReq( eOriginatorType originatorType, IPEndPoint originatorIP, Guid grabber )
-            : base( (UInt16)NetProtocolDefinitions.eMessageType.MsgMobileSetGrabberParamReq, originatorType )
+            : base( (UInt16)NetMessage.ID_MOBILE_SET_GRABBER_PARAM_REQ, originatorType )
         {            
             _originatorIP = originatorIP;
             _grabber = grabber;
             // The Command form leaves the capture and public flags false.
-            _mode = eMode.Command;
+            _mode = eMode.command;
         }
 
         /// <summary>
@@ -46,11 +46,11 @@ namespace FenviVo.Net
         /// <param name="capture">On/Off capture of media flow from this grabber</param>
         /// <param name="publik">Do we make grabber public if it was private</param>
         public MobileSetGrabberParamReq( eOriginatorType originatorType, IPEndPoint originatorIP, Guid grabber, bool capture, bool publik )
-            : base( (UInt16)NetProtocolDefinitions.eMessageType.MsgMobileSetGrabberParamReq, originatorType )
+            : base( (UInt16)NetMessage.ID_MOBILE_SET_GRABBER_PARAM_REQ, originatorType )
         {
             _originatorIP = originatorIP;
             _grabber = grabber;
-            _mode = eMode.Media;
+            _mode = eMode.media;
             _capture = capture;
             _public = publik;
         }
@@ -61,7 +61,7 @@ namespace FenviVo.Net
         /// <param name="msg"></param>
         public MobileSetGrabberParamReq( byte[] msg )
         {
-            DeSerialize( eSerializationVersion.Ver1, msg );
+            DeSerialize( eSerializationVersion.v1, msg );
         }
 
         public override byte[] Serialize( eSerializationVersion version )

@@ -16,7 +16,7 @@ namespace FenviVo.Net
         private const int MIN_DATA_LENGTH = 26;
 
         private IPEndPoint _originatorIP = null;
-        private eMode _mode = eMode.Media;
+        private eMode _mode = eMode.media;
         private bool _capture = false;
         private bool _public = false;
         private Guid _grabber = Guid.Empty;
@@ -30,12 +30,12 @@ namespace FenviVo.Net
         /// <param name="originatorType">Who is sender of this message: Server, Client or Grabber</param>
         /// <param name="originatorIP">Originator IP & Port</param>
         public MobileSetGrabberParamReq2( eOriginatorType originatorType, IPEndPoint originatorIP, Guid grabber )
-            : base( (UInt16)NetProtocolDefinitions.eMessageType.MsgMobileSetGrabberParamReq2, originatorType )
+            : base( (UInt16)NetMessage.ID_MOBILE_SET_GRABBER_PARAM_REQ2, originatorType )
         {            
             // The Command form leaves capture, public and audio all false.
             _originatorIP = originatorIP;
             _grabber = grabber;
-            _mode = eMode.Command;
+            _mode = eMode.command;
         }
 
         /// <summary>
@@ -47,11 +47,11 @@ namespace FenviVo.Net
         /// <param name="capture">On/Off capture of media flow from this grabber</param>
         /// <param name="publik">Do we make grabber public if it was private</param>
         public MobileSetGrabberParamReq2( eOriginatorType originatorType, IPEndPoint originatorIP, Guid grabber, bool capture, bool publik, bool audio )
-            : base( (UInt16)NetProtocolDefinitions.eMessageType.MsgMobileSetGrabberParamReq2, originatorType )
+            : base( (UInt16)NetMessage.ID_MOBILE_SET_GRABBER_PARAM_REQ2, originatorType )
         {
             _originatorIP = originatorIP;
             _grabber = grabber;
-            _mode = eMode.Media;
+            _mode = eMode.media;
             _capture = capture;
             _public = publik;
             _audio = audio; // New in version 2. Audio may only be On if it was turn On in corresponding request (MsgAudioModifierReq)
@@ -63,7 +63,7 @@ namespace FenviVo.Net
         /// <param name="msg"></param>
         public MobileSetGrabberParamReq2( byte[] msg )
         {
-            DeSerialize( eSerializationVersion.Ver1, msg );
+            DeSerialize( eSerializationVersion.v1, msg );
         }
 
         public override byte[] Serialize( eSerializationVersion version )

@@ -15,7 +15,7 @@ namespace FenviVo.Net
         private const int MIN_DATA_LENGTH = 18;
 
         private Guid _grabber = Guid.Empty;
-        private eGrabberState _state = eGrabberState.Error;
+        private eGrabberState _state = eGrabberState.error;
         private String _errorDescription = "";
 
         /// <summary>
@@ -25,7 +25,7 @@ namespace FenviVo.Net
         /// <param name="grabber">GUID of grabber which send request</param>
         /// <param name="errorDescription">Description of error. Can be empty.</param>
         public MobileSetGrabberParamResp( eOriginatorType originatorType, Guid grabber, eGrabberState state, String errorDescription )
-            : base( (UInt16)NetProtocolDefinitions.eMessageType.MsgMobileSetGrabberParamResp, originatorType )
+            : base( (UInt16)NetMessage.ID_MOBILE_SET_GRABBER_PARAM_RESP, originatorType )
         {
             _grabber = grabber;
             _state = state;
@@ -38,7 +38,7 @@ namespace FenviVo.Net
         /// <param name="originatorType">Who is sender of this message: Server, Client or Grabber</param>
         /// <param name="grabber">GUID of grabber which send request</param>
         public MobileSetGrabberParamResp( eOriginatorType originatorType, Guid grabber, eGrabberState state )
-            : base( (UInt16)NetProtocolDefinitions.eMessageType.MsgMobileSetGrabberParamResp, originatorType )
+            : base( (UInt16)NetMessage.ID_MOBILE_SET_GRABBER_PARAM_RESP, originatorType )
         {
             // Without a description the field is still written, as a zero length byte.
             _grabber = grabber;
@@ -51,7 +51,7 @@ namespace FenviVo.Net
         /// <param name="msg"></param>
         public MobileSetGrabberParamResp( byte[] msg )
         {
-            DeSerialize( eSerializationVersion.Ver1, msg );
+            DeSerialize( eSerializationVersion.v1, msg );
         }
 
         public override byte[] Serialize( eSerializationVersion version )

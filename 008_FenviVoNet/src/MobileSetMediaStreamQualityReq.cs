@@ -21,7 +21,7 @@ namespace FenviVo.Net
         private IPEndPoint _originatorIP = null;
 
         public MobileSetMediaStreamQualityReq( eOriginatorType originatorType, FrameStreamQuality quality, IPEndPoint originatorIP )
-            : base( (UInt16)NetProtocolDefinitions.eMessageType.MsgMobileSetMediaStreamQualityReq, originatorType )
+            : base( (UInt16)NetMessage.ID_MOBILE_SET_MEDIA_STREAM_QUALITY_REQ, originatorType )
         {
             _quality = quality;
             _originatorIP = originatorIP;
@@ -33,7 +33,7 @@ namespace FenviVo.Net
         /// <param name="msg"></param>
         public MobileSetMediaStreamQualityReq( byte[] msg )
         {
-            DeSerialize( eSerializationVersion.Ver1, msg );
+            DeSerialize( eSerializationVersion.v1, msg );
         }
 
         protected override int DeSerialize( eSerializationVersion version, byte[] msg )

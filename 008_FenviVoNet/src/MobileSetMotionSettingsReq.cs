@@ -30,7 +30,7 @@ namespace FenviVo.Net
         /// <param name="originatorIP">Originator IP & Port</param>
         /// <param name="setting">MotionSettings object</param>
         public MobileSetMotionSettingsReq( eOriginatorType originatorType, IPEndPoint originatorIP, Guid grabber, MotionSettings setting )
-            : base( (UInt16)NetProtocolDefinitions.eMessageType.MsgMobileSetMotionSettingsReq, originatorType )
+            : base( (UInt16)NetMessage.ID_MOBILE_SET_MOTION_SETTINGS_REQ, originatorType )
         {            
             _originatorIP = originatorIP;
             _grabber = grabber;
@@ -43,7 +43,7 @@ namespace FenviVo.Net
         /// <param name="msg"></param>
         public MobileSetMotionSettingsReq( byte[] msg )
         {
-            DeSerialize( eSerializationVersion.Ver1, msg );
+            DeSerialize( eSerializationVersion.v1, msg );
         }
 
         public override byte[] Serialize( eSerializationVersion version )

@@ -14,14 +14,14 @@ namespace FenviVo.Net
 		/// </summary>
 		private UserSettings	_settings = new UserSettings();
 	
-		public MobileUpdateUserSettingsReq( eOriginatorType originatorType, UserSettings settings ) : base( (ushort)eMessageId.MOBILE_UPDATE_USER_SETTINGS_REQ, originatorType )
+		public MobileUpdateUserSettingsReq( eOriginatorType originatorType, UserSettings settings ) : base( (ushort)NetMessage.ID_MOBILE_UPDATE_USER_SETTINGS_REQ, originatorType )
 		{
 			_settings = settings;
 		}
 
 		public MobileUpdateUserSettingsReq( byte[] msg )
 		{
-			DeSerialize( eSerializationVersion.SER_STRING, msg );
+			DeSerialize( eSerializationVersion.v1, msg );
 		}
 
 		/// <summary>

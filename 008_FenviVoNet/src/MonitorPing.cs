@@ -15,11 +15,11 @@ namespace FenviVo.Net
 		private long				_connDurationMillisec = 0;
 		private DateTime			_connTime = DateTime.Now;
 		private byte				_attempt = 0;
-		private eConnectionStage	_stage = eConnectionStage.UPDATE_LIST_BROADCASTS;
+		private eConnectionStage	_stage = eConnectionStage.broadcast_list_update;
 	
 		public MonitorPing( byte[] msg )
 		{
-			DeSerialize( eSerializationVersion.SER_STRING, msg );
+			DeSerialize( eSerializationVersion.v1, msg );
 		}
 
 		/// <summary>

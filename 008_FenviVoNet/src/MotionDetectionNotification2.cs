@@ -23,7 +23,7 @@ namespace FenviVo.Net
 		/// </summary>
 		private ArrayList		_recipients = new ArrayList();
 	
-		public MotionDetectionNotification2( eOriginatorType originatorType, Guid cam, byte[] preview, ArrayList recipients ) : base( (ushort)eMessageId.MOTION_DETECTION_NOTIFICATION2, originatorType )
+		public MotionDetectionNotification2( eOriginatorType originatorType, Guid cam, byte[] preview, ArrayList recipients ) : base( (ushort)NetMessage.ID_MOTION_DETECTION_NOTIFICATION_2, originatorType )
 		{
 			_cam		= cam;
 			_preview	= preview;
@@ -32,7 +32,7 @@ namespace FenviVo.Net
 
 		public MotionDetectionNotification2( byte[] msg )
 		{
-			DeSerialize( eSerializationVersion.SER_STRING, msg );
+			DeSerialize( eSerializationVersion.v1, msg );
 		}
 
 		/// <summary>

@@ -16,14 +16,14 @@ namespace FenviVo.Net
 		/// </summary>
 		private int	_size;
 
-		public OutQueueSizeReport( eOriginatorType originatorType, int size ) : base( (ushort)eMessageId.OUT_QUEUE_SIZE_REPORT, originatorType )
+		public OutQueueSizeReport( eOriginatorType originatorType, int size ) : base( (ushort)NetMessage.ID_OUT_QUEUE_SIZE_REPORT, originatorType )
 		{
 			_size = size;
 		}
 
 		public OutQueueSizeReport( byte[] msg )
 		{
-			DeSerialize( eSerializationVersion.SER_STRING, msg );
+			DeSerialize( eSerializationVersion.v1, msg );
 		}
     
 		/// <summary>

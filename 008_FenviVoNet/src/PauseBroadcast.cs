@@ -11,13 +11,13 @@ namespace FenviVo.Net
 		/// <summary>
 		/// A command with no body; the base header alone carries its meaning.
 		/// </summary>
-		public PauseBroadcast( eOriginatorType originatorType ) : base( (ushort)eMessageId.PAUSE_BROADCAST, originatorType )
+		public PauseBroadcast( eOriginatorType originatorType ) : base( (ushort)NetMessage.ID_PAUSE_BROADCAST, originatorType )
 		{
 		}
 
 		public PauseBroadcast( byte[] msg )
 		{
-			DeSerialize( eSerializationVersion.SER_STRING, msg );
+			DeSerialize( eSerializationVersion.v1, msg );
 		}
 
 		/// <summary>

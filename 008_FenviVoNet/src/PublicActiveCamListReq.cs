@@ -14,9 +14,9 @@ namespace FenviVo.Net
 	{
 		private IPEndPoint			_originatorIP = null;
 		private string				_user = "";
-		private eGrabberMode		_mode = eGrabberMode.USE_LOCAL;
+		private eGrabberMode		_mode = eGrabberMode.none;
 
-		public PublicActiveCamListReq( eOriginatorType originatorType, string user, eGrabberMode mode, IPEndPoint originatorIP ) : base( (ushort)eMessageId.PUBLIC_ACTIVE_CAM_LIST_REQ, originatorType )
+		public PublicActiveCamListReq( eOriginatorType originatorType, string user, eGrabberMode mode, IPEndPoint originatorIP ) : base( (ushort)NetMessage.ID_PUBLIC_ACTIVE_CAM_LIST_REQ, originatorType )
 		{
 			_originatorIP	= originatorIP;
 			_user			= user;
@@ -25,7 +25,7 @@ namespace FenviVo.Net
 
 		public PublicActiveCamListReq( byte[] msg )
 		{
-			DeSerialize( eSerializationVersion.SER_STRING, msg );
+			DeSerialize( eSerializationVersion.v1, msg );
 		}
 
 		/// <summary>
@@ -132,7 +132,7 @@ namespace FenviVo.Net
 				_originatorIP = new IPEndPoint( IPAddress.Parse( Util.GetXmlNodeData( xd, "/data/ip/addr" ) ), Int32.Parse( Util.GetXmlNodeData( xd, "/data/ip/port" ) ) );
 
 				// A missing grab_mode element falls back to USE_LOCAL.
-				_mode = (eGrabberMode)Util.GetXmlNodeData( xd, "/data/grab_mode", (byte)eGrabberMode.USE_LOCAL );
+				_mode = (eGrabberMode)Util.GetXmlNodeData( xd, "/data/grab_mode", (byte)eGrabberMode.none );
 
 				return true;
 			}

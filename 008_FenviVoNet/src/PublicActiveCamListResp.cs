@@ -24,7 +24,7 @@ namespace FenviVo.Net
 										 string sender,
 										 ArrayList grabberStatusList,
 										 string receiver)
-			: base(eMessageType.PublicActiveCamListResp, originatorType)
+			: base(NetMessage.ID_PUBLIC_ACTIVE_CAM_LIST_RESP, originatorType)
 		{
 			_grabberStatusList = grabberStatusList;
 			_sender = sender;
@@ -36,7 +36,7 @@ namespace FenviVo.Net
 		/// </summary>
 		public PublicActiveCamListResp(byte[] msg)
 		{
-			DeSerialize(eSerializationVersion.One, msg);
+			DeSerialize(eSerializationVersion.v1, msg);
 		}
 
 		/// <summary>

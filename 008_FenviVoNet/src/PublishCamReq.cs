@@ -22,7 +22,7 @@ namespace FenviVo.Net
 							   IPEndPoint originatorIP,
 							   string grabber, string user,
 							   bool publik )
-			: base ( eMessageType.PublishCamReq, originatorType )
+			: base ( NetMessage.ID_PUBLISH_CAM_REQ, originatorType )
 		{
 			_originatorIP = originatorIP;
 			_grabber = grabber;
@@ -35,7 +35,7 @@ namespace FenviVo.Net
 		/// </summary>
 		public PublishCamReq(byte[] msg)
 		{
-			DeSerialize(eSerializationVersion.One, msg);
+			DeSerialize(eSerializationVersion.v1, msg);
 		}
 
 		/// <summary>

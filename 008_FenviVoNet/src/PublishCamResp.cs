@@ -20,7 +20,7 @@ namespace FenviVo.Net
 		public PublishCamResp(  eOriginatorType originatorType,
 								string grabber,
 								bool state  )
-			: base(eMessageType.PublishCamResp, originatorType)
+			: base(NetMessage.ID_PUBLISH_CAM_RESP, originatorType)
 		{
 			_grabber = grabber;
 			_public = state;
@@ -33,7 +33,7 @@ namespace FenviVo.Net
 		{
 			// Unlike the other messages, the grabber has no accessor, so after deserializing it is
 			// visible only through ToString.
-			DeSerialize(eSerializationVersion.One, msg);
+			DeSerialize(eSerializationVersion.v1, msg);
 		}
 
 		/// <summary>

@@ -19,7 +19,7 @@ namespace FenviVo.Net
 		/// </summary>
 		public PurgeClientsReq(FenviVo.Common.eOriginatorType originatorType,
 							   ArrayList clientList)
-			: base(eMessageType.PurgeClientsReq, originatorType)
+			: base(NetMessage.ID_PURGE_CLIENTS_REQ, originatorType)
 		{
 			_clientList = clientList;
 		}
@@ -29,7 +29,7 @@ namespace FenviVo.Net
 		/// </summary>
 		public PurgeClientsReq(byte[] msg)
 		{
-			DeSerialize(eSerializationVersion.One, msg);
+			DeSerialize(eSerializationVersion.v1, msg);
 		}
 
 		/// <summary>

@@ -19,7 +19,7 @@ namespace FenviVo.Net
 		/// </summary>
 		public PurgeUsersReq(FenviVo.Common.eOriginatorType originatorType,
 							   ArrayList userList)
-			: base(eMessageType.PurgeUsersReq, originatorType)
+			: base(NetMessage.ID_PURGE_USERS_REQ, originatorType)
 		{
 			_userList = userList;
 		}
@@ -29,7 +29,7 @@ namespace FenviVo.Net
 		/// </summary>
 		public PurgeUsersReq(byte[] msg)
 		{
-			DeSerialize(eSerializationVersion.One, msg);
+			DeSerialize(eSerializationVersion.v1, msg);
 		}
 
 		/// <summary>

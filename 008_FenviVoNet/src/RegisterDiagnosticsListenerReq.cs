@@ -27,7 +27,7 @@ namespace FenviVo.Net
 		/// </summary>
         public RegisterDiagnosticsListenerReq( FenviVo.Common.eOriginatorType originatorType,
 											   ArrayList diagnosticsTypes)
-            : base(eMessageType.RegisterDiagnosticsListenerReq, originatorType)
+            : base(NetMessage.ID_REGISTER_DIAGNOSTICS_LISTENER_REQ, originatorType)
 		{
 			_diagnosticsTypes = diagnosticsTypes;
 		}
@@ -39,7 +39,7 @@ namespace FenviVo.Net
 		/// </summary>
         public RegisterDiagnosticsListenerReq(byte[] msg)
 		{
-			DeSerialize(eSerializationVersion.One, msg);
+			DeSerialize(eSerializationVersion.v1, msg);
 		}
 
 		/// <summary>

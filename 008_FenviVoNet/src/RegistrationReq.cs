@@ -21,7 +21,7 @@ namespace FenviVo.Net
 		/// </summary>
 		public RegistrationReq( FenviVo.Common.eOriginatorType originatorType,
                                 UserInfo user )
-			: base(eMessageType.RegistrationReq, originatorType)
+			: base(NetMessage.ID_REGISTRATION_REQ, originatorType)
 		{
 			_user = user;
 		}
@@ -32,7 +32,7 @@ namespace FenviVo.Net
 		/// </summary>
 		public RegistrationReq(byte[] msg)
 		{
-			DeSerialize(eSerializationVersion.One, msg);
+			DeSerialize(eSerializationVersion.v1, msg);
 		}
 
 		/// <summary>

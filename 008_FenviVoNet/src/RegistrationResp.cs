@@ -14,7 +14,7 @@ namespace FenviVo.Net
         /// <summary>
         /// Defaults to ERROR so a reply built or parsed without a status never reads as success.
         /// </summary>
-        FenviVo.Common.eUserAccountStatus _userAccountStatus = eUserAccountStatus.ERROR;
+        FenviVo.Common.eUserAccountStatus _userAccountStatus = eUserAccountStatus.sUnknown;
 		string _errorDescription = "";
 
 		/// <summary>
@@ -26,7 +26,7 @@ namespace FenviVo.Net
 		public RegistrationResp(	FenviVo.Common.eOriginatorType originatorType,
 									FenviVo.Common.eUserAccountStatus userAccountStatus,
 		                          	string errorDescription)
-            : base(eMessageType.RegistrationResp, originatorType)
+            : base(NetMessage.ID_REGISTRATION_RESP, originatorType)
 		{
 			_userAccountStatus = userAccountStatus;
 			_errorDescription = errorDescription;
@@ -37,7 +37,7 @@ namespace FenviVo.Net
 		/// </summary>
 		public RegistrationResp(FenviVo.Common.eOriginatorType originatorType,
                                 FenviVo.Common.eUserAccountStatus userAccountStatus)
-			: base(eMessageType.RegistrationResp, originatorType)
+			: base(NetMessage.ID_REGISTRATION_RESP, originatorType)
 		{
 			_userAccountStatus = userAccountStatus;
 		}
@@ -49,7 +49,7 @@ namespace FenviVo.Net
 		/// </summary>
 		public RegistrationResp(byte[] msg)
 		{
-			DeSerialize(eSerializationVersion.One, msg);
+			DeSerialize(eSerializationVersion.v1, msg);
 		}
 
 		/// <summary>
@@ -145,7 +145,7 @@ namespace FenviVo.Net
 				XmlNode rootNode = xmlDoc.FirstChild;
 
                 // A missing account_status becomes ERROR rather than failing the parse.
-                _userAccountStatus = (eUserAccountStatus)Util.GetXmlNodeData(rootNode, "account_status", (byte)eUserAccountStatus.ERROR);
+                _userAccountStatus = (eUserAccountStatus)Util.GetXmlNodeData(rootNode, "account_status", (byte)eUserAccountStatus.sUnknown);
                 // FirstChild as root assumes no XML declaration precedes data, which holds for
                 // payloads from DataToXml.
                 _errorDescription = Util.GetXmlNodeData(rootNode, "descr");

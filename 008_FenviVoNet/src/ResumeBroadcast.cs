@@ -16,7 +16,7 @@ namespace FenviVo.Net
         /// <param name="originatorType"></param>
         /// </summary>
         public ResumeBroadcast(FenviVo.Common.eOriginatorType originatorType)
-            : base(eMessageType.ResumeBroadcast, originatorType)
+            : base(NetMessage.ID_RESUME_BROADCAST, originatorType)
         {
         }
 
@@ -27,7 +27,7 @@ namespace FenviVo.Net
         /// </summary>
         public ResumeBroadcast(byte[] msg)
         {
-            DeSerialize(eSerializationVersion.One, msg);
+            DeSerialize(eSerializationVersion.v1, msg);
         }
 
         /// <summary>

@@ -19,7 +19,7 @@ namespace FenviVo.Net
         private bool _capture = false;
         private bool _public = false;
         private bool _audio = false;
-        private eGrabberMode _grabberMode = eGrabberMode.eHighQuality;
+        private eGrabberMode _grabberMode = eGrabberMode.web;
         #endregion
 
 
@@ -30,7 +30,7 @@ namespace FenviVo.Net
         /// serialization reads its address and port.
         /// </summary>
         public SetGrabberParamReq(eOriginatorType originatorType, IPEndPoint originatorIP, string grabber, 
-            bool capture, bool publik, bool audio, eGrabberMode grabberMode) : base((ushort)eReqResp.eSetGrabberParamReq, originatorType)
+            bool capture, bool publik, bool audio, eGrabberMode grabberMode) : base((ushort)NetMessage.ID_SET_GRABBER_PARAM_REQ, originatorType)
         {
             _originatorIP = originatorIP;
             _grabber = grabber;
@@ -46,7 +46,7 @@ namespace FenviVo.Net
         /// </summary>
         public SetGrabberParamReq(byte[] msg)
         {
-            DeSerialize(eSerializationVersion.cVersion1, msg);
+            DeSerialize(eSerializationVersion.v1, msg);
         }
 
 
@@ -178,7 +178,7 @@ namespace FenviVo.Net
                 _capture = Util.GetXmlNodeData(root, "capture", false);
                 _public = Util.GetXmlNodeData(root, "public", false);
                 _audio = Util.GetXmlNodeData(root, "audio_on", false);
-                _grabberMode = (eGrabberMode)Util.GetXmlNodeData(root, "grab_mode", (byte)eGrabberMode.eHighQuality);
+                _grabberMode = (eGrabberMode)Util.GetXmlNodeData(root, "grab_mode", (byte)eGrabberMode.web);
 
                 return true;
             }

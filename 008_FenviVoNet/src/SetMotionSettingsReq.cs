@@ -27,7 +27,7 @@ namespace FenviVo.Net
         /// serialized body.
         /// </summary>
         public SetMotionSettingsReq(eOriginatorType originatorType, IPEndPoint originatorIP, string grabber, MotionSettings settings) : 
-            base((ushort)eReqResp.eSetMotionSettingsReq, originatorType)
+            base((ushort)NetMessage.ID_SET_MOTION_SETTINGS_REQ, originatorType)
         {
             _originatorIP = originatorIP;
             _grabber = grabber;
@@ -36,7 +36,7 @@ namespace FenviVo.Net
 
         public SetMotionSettingsReq(byte[] msg)
         {
-            DeSerialize(eSerializationVersion.cVersion1, msg);
+            DeSerialize(eSerializationVersion.v1, msg);
         }
 
 

@@ -24,7 +24,7 @@ namespace FenviVo.Net
         /// The restart flag travels with the settings in the same request.
         /// </summary>
         public SetPresenceServerSettingsReq(eOriginatorType originatorType, PresenceServerSettings settings, 
-            bool restart) : base((ushort)eReqResp.eSetPresenceServerSettingsReq, originatorType)
+            bool restart) : base((ushort)NetMessage.ID_SET_PRESENCE_SERVER_SETTINGS_REQ, originatorType)
         {
             _settings = settings;
             _restart = restart;
@@ -32,7 +32,7 @@ namespace FenviVo.Net
 
         public SetPresenceServerSettingsReq(byte[] msg)
         {
-            DeSerialize(eSerializationVersion.cVersion1, msg);
+            DeSerialize(eSerializationVersion.v1, msg);
         }
 
 

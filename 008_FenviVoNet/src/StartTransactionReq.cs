@@ -15,7 +15,7 @@ namespace FenviVo.Net
         #region Private members
         private string _invoice = "";
         private string _user = "";
-        private UserInfo.eServiceType _service = UserInfo.eServiceType.eBasic;
+        private UserInfo.eServiceType _service = UserInfo.eServiceType.basic;
         private int _period = 0;
         private float _fee = 0;
         #endregion
@@ -27,7 +27,7 @@ namespace FenviVo.Net
         /// Starts a payment transaction for an invoice, user, service, period and fee.
         /// </summary>
         public StartTransactionReq(eOriginatorType originatorType, string invoice, string user,
-            UserInfo.eServiceType service, int period, float fee) : base((ushort)eReqResp.eStartTransactionReq, originatorType)
+            UserInfo.eServiceType service, int period, float fee) : base((ushort)NetMessage.ID_START_TRANSACTION_REQ, originatorType)
         {
             _invoice = invoice;
             _user = user;
@@ -38,7 +38,7 @@ namespace FenviVo.Net
 
         public StartTransactionReq(byte[] msg)
         {
-            DeSerialize(eSerializationVersion.cVersion1, msg);
+            DeSerialize(eSerializationVersion.v1, msg);
         }
 
 

@@ -23,14 +23,14 @@ namespace FenviVo.Net
         /// Reply carrying only the invoice of the transaction started.
         /// </summary>
         public StartTransactionResp(eOriginatorType originatorType, string invoice) : 
-            base((ushort)eReqResp.eStartTransactionResp, originatorType)
+            base((ushort)NetMessage.ID_START_TRANSACTION_RESP, originatorType)
         {
             _invoice = invoice;
         }
 
         public StartTransactionResp(byte[] msg)
         {
-            DeSerialize(eSerializationVersion.cVersion1, msg);
+            DeSerialize(eSerializationVersion.v1, msg);
         }
 
 

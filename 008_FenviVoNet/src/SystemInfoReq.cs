@@ -17,13 +17,13 @@ namespace FenviVo.Net
         /// <summary>
         /// The request has no payload; the body is an empty data element.
         /// </summary>
-        public SystemInfoReq(eOriginatorType originatorType) : base((ushort)eReqResp.eHostMonitorInfoReq, originatorType)
+        public SystemInfoReq(eOriginatorType originatorType) : base((ushort)NetMessage.ID_SYSTEM_INFO_REQ, originatorType)
         {
         }
 
         public SystemInfoReq(byte[] msg)
         {
-            DeSerialize(eSerializationVersion.cVersion1, msg);
+            DeSerialize(eSerializationVersion.v1, msg);
         }
 
 

@@ -23,14 +23,14 @@ namespace FenviVo.Net
         /// A null info is replaced by a fresh one so serialization always has an object to write.
         /// </summary>
         public SystemInfoResp(eOriginatorType originatorType, SystemInfo info) : 
-            base((ushort)eReqResp.eHostMonitorInfoResp, originatorType)
+            base((ushort)NetMessage.ID_SYSTEM_INFO_RESP, originatorType)
         {
             _info = (null == info) ? new SystemInfo() : info;
         }
 
         public SystemInfoResp(byte[] msg)
         {
-            DeSerialize(eSerializationVersion.cVersion1, msg);
+            DeSerialize(eSerializationVersion.v1, msg);
         }
 
 

@@ -25,7 +25,7 @@ namespace FenviVo.Net
         /// message.
         /// </summary>
         public TunnelTransporter(eOriginatorType originatorType, IPEndPoint destinationIP, byte[] transportedMessage) : 
-            base((ushort)eReqResp.eTunnelTransporter, originatorType)
+            base((ushort)NetMessage.ID_TUNNEL_TRANSPORTER, originatorType)
         {
             _destinationIP = destinationIP;
 
@@ -35,7 +35,7 @@ namespace FenviVo.Net
 
         public TunnelTransporter(byte[] msg)
         {
-            DeSerialize(eSerializationVersion.cVersion1, msg);
+            DeSerialize(eSerializationVersion.v1, msg);
         }
 
 
