@@ -19,10 +19,9 @@ namespace FenviVo.Net
 			_errorDescription = errorDescription;
 		}
 		/// <summary>
-		/// This overload builds the header with ID_REGISTRATION_RESP rather than
-		/// ID_AUTHENTICATION_RESP, and it leaves the description as "".
+		/// This overload leaves the description as "".
 		/// </summary>
-		public AuthenticationResp(Common.eOriginatorType originatorType, Common.eAuthenticationResult authResult) : base(ID_REGISTRATION_RESP, originatorType)
+		public AuthenticationResp(Common.eOriginatorType originatorType, Common.eAuthenticationResult authResult) : base(ID_AUTHENTICATION_RESP, originatorType)
 		{
 			_authResult = authResult;
 		}

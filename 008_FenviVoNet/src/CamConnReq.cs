@@ -32,16 +32,48 @@ namespace FenviVo.Net
             _owner = owner;
 		}
 
-		/// <summary>
-		/// This constructor calls the base parser only, so the packet length, guid and owner keep
-		/// their defaults.
-		/// </summary>
 		public CamConnReq(byte[] msg) 
 		{
 			DeSerialize(eSerializationVersion.v1, msg);
 		}
 		#endregion
 		#region Protected Methods
+
+		protected override int DeSerialize(eSerializationVersion version, byte[] msg) 
+		{
+			int pos = base.DeSerialize(version, msg);
+
+			try
+			{
+				if(pos > 0 && (msg.Length - pos) >= MIN_DATA_LENGTH) 
+				{
+					_packetLength = BitConverter.ToInt32(msg, pos);
+					pos += sizeof(int);
+
+					byte[] guid = new byte[16];
+					Util.CopyArray(msg, pos, guid, 0, 16);
+					_guid = new Guid(guid);
+					pos += 16;
+
+					int ownerLen = msg[pos];
+					pos += 1;
+					if(ownerLen > 0)
+					{
+						// GetString throws if ownerLen runs past the buffer, and the catch then
+						// returns -1.
+						_owner = System.Text.Encoding.UTF8.GetString(msg, pos, ownerLen);
+						pos += ownerLen;
+					}
+					_isValid = true;
+					return pos;
+				}
+			}
+			catch(Exception e)
+			{
+				Console.WriteLine("### " + e.Message);
+			}
+			return -1;
+		}
 
 
 		public override byte[] Serialize(eSerializationVersion version)

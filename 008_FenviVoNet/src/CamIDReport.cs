@@ -33,8 +33,7 @@ namespace FenviVo.Net
 
         public CamIDReport(byte[] msg)
         {
-            // Parsing calls XmlToData, which is declared outside this file because the class is
-            // partial.
+            // Parsing calls XmlToData, the mirror of DataToXml.
             DeSerialize(eSerializationVersion.v1, msg);
         }
         #endregion
@@ -103,6 +102,29 @@ namespace FenviVo.Net
                 Console.WriteLine("### " + e.Message);
                 return null;
             }
+        }
+
+        protected bool XmlToData(byte[] raw, int index, int count)
+        {
+            try
+            {
+                XmlDocument xmlDoc = new XmlDocument();
+                xmlDoc.XmlResolver = null;
+                xmlDoc.LoadXml(System.Text.Encoding.UTF8.GetString(raw, index, count));
+
+                // A missing or malformed guid makes new Guid throw, and the message is invalid.
+                _guid = new Guid(Util.GetXmlNodeData(xmlDoc.DocumentElement, "guid"));
+                _owner = Util.GetXmlNodeData(xmlDoc.DocumentElement, "owner");
+                _alias = Util.GetXmlNodeData(xmlDoc.DocumentElement, "alias");
+                _sysID = Util.GetXmlNodeData(xmlDoc.DocumentElement, "id", 0);
+
+                return true;
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine("### " + e.Message);
+            }
+            return false;
         }
         #endregion
         #region Public Methods

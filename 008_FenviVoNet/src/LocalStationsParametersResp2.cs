@@ -93,9 +93,8 @@ namespace FenviVo.Net
 				// create document
 				doc.LoadXml(str);
 
-				// This absolute path is matched against the whole document, so under a <data> root
-				// it finds nothing unless the root itself is local_station_params.
-				XmlNodeList nodes = doc.FirstChild.SelectNodes("/local_station_params");
+				// The entries are the local_station_params children of the <data> root.
+				XmlNodeList nodes = doc.FirstChild.SelectNodes("local_station_params");
 				foreach(XmlNode node in nodes)
 				{
 					LocalStationParameters p = new LocalStationParameters(node.OuterXml);

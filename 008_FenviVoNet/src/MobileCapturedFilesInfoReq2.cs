@@ -39,13 +39,42 @@ namespace FenviVo.Net
         /// <param name="msg">The buffer message.</param>
         public MobileCapturedFilesInfoReq2(byte[] msg)
         {
-            // DeSerialize here comes from the base class or another part of this partial class;
-            // this file adds no guid parsing.
             this.DeSerialize(eSerializationVersion.v1, msg);
         }
         #endregion
 
         #region methods
+        /// <summary>
+        /// DeSerializing the buffer message.
+        /// </summary>
+        /// <param name="version">The version of the serialization implementation.</param>
+        /// <param name="msg">The buffer message.</param>
+        /// <returns>Returns the index of the buffer message from which parsing should continue, -1 if the deserialization failed.</returns>
+        protected override int DeSerialize(eSerializationVersion version, byte[] msg)
+        {
+            int offset = base.DeSerialize(version, msg);
+            try
+            {
+                if (offset > 0 && msg.Length - offset >= MIN_DATA_LENGTH)
+                {
+                    UInt32 ip = BitConverter.ToUInt32(msg, offset);
+                    offset += 4;
+                    _originatorIP = new IPEndPoint(new IPAddress(ip), (int)BitConverter.ToUInt16(msg, offset));
+                    offset += 2;
+                    byte[] guid = new byte[16];
+                    Util.CopyArray(msg, offset, guid, 0, 16);
+                    _guid = new Guid(guid);
+                    offset += 16;
+                    _isValid = true;
+                    return offset;
+                }
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine("### " + ex.Message);
+            }
+            return -1;
+        }
         /// <summary>
         /// Serialize the message.
         /// </summary>

@@ -58,12 +58,46 @@ namespace FenviVo.Net
         /// <param name="msg">The buffer message.</param>
         public MobileGrabberActivationResp(byte[] msg)
         {
-            // DeSerialize is defined in the base class or another part of this partial class.
             this.DeSerialize(eSerializationVersion.v1, msg);
         }
         #endregion
 
         #region methods
+        /// <summary>
+        /// DeSerializing the buffer message.
+        /// </summary>
+        /// <param name="version">The version of the serialization implementation.</param>
+        /// <param name="msg">The buffer message.</param>
+        /// <returns>Returns the index of the buffer message from which parsing should continue, -1 if the deserialization failed.</returns>
+        protected override int DeSerialize(eSerializationVersion version, byte[] msg)
+        {
+            int offset = base.DeSerialize(version, msg);
+            try
+            {
+                if (offset > 0 && msg.Length - offset >= MIN_DATA_LENGTH)
+                {
+                    byte[] guid = new byte[16];
+                    Util.CopyArray(msg, offset, guid, 0, 16);
+                    _grabber = new Guid(guid);
+                    offset += 16;
+                    _state = (eGrabberState)msg[offset];
+                    offset++;
+                    int len = msg[offset];
+                    offset++;
+                    // GetString throws if the length runs past the buffer, and the catch then
+                    // returns -1.
+                    _errorDescription = Encoding.UTF8.GetString(msg, offset, len);
+                    offset += len;
+                    _isValid = true;
+                    return offset;
+                }
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine("### " + ex.Message);
+            }
+            return -1;
+        }
         /// <summary>
         /// Serialize the message.
         /// </summary>

@@ -66,6 +66,38 @@ namespace FenviVo.Net
             DeSerialize( eSerializationVersion.v1, msg );
         }
 
+        protected override int DeSerialize( eSerializationVersion version, byte[] msg )
+        {
+            int index = base.DeSerialize( version, msg );
+            try
+            {
+                if ( index > 0 && msg.Length - index >= MIN_DATA_LENGTH )
+                {
+                    // originator IP & port
+                    UInt32 ip = BitConverter.ToUInt32( msg, index ); index += 4;
+                    _originatorIP = new IPEndPoint( new IPAddress( ip ), (int)BitConverter.ToUInt16( msg, index ) ); index += 2;
+                    // mode, capture, public
+                    _mode = (eMode)msg[index]; ++index;
+                    _capture = ( msg[index] != 0 ); ++index;
+                    _public = ( msg[index] != 0 ); ++index;
+                    // grabber id
+                    byte[] guid = new byte[16];
+                    Util.CopyArray( msg, index, guid, 0, 16 ); index += 16;
+                    _grabber = new Guid( guid );
+                    // New in version 2
+                    _audio = ( msg[index] != 0 ); ++index;
+
+                    _isValid = true;
+                    return index;
+                }
+            }
+            catch ( Exception e )
+            {
+                Console.WriteLine( "### " + e.Message );
+            }
+            return -1;
+        }
+
         public override byte[] Serialize( eSerializationVersion version )
         {
             byte[] msg = base.Serialize( version );

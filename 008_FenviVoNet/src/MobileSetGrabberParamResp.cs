@@ -54,6 +54,35 @@ namespace FenviVo.Net
             DeSerialize( eSerializationVersion.v1, msg );
         }
 
+        protected override int DeSerialize( eSerializationVersion version, byte[] msg )
+        {
+            int index = base.DeSerialize( version, msg );
+            try
+            {
+                if ( index > 0 && msg.Length - index >= MIN_DATA_LENGTH )
+                {
+                    // grabber id
+                    byte[] guid = new byte[16];
+                    Util.CopyArray( msg, index, guid, 0, 16 ); index += 16;
+                    _grabber = new Guid( guid );
+                    // response status
+                    _state = (eGrabberState)msg[index]; ++index;
+                    // error description; GetString throws if its length runs past the buffer
+                    int len = msg[index]; ++index;
+                    _errorDescription = System.Text.Encoding.UTF8.GetString( msg, index, len );
+                    index += len;
+
+                    _isValid = true;
+                    return index;
+                }
+            }
+            catch ( Exception e )
+            {
+                Console.WriteLine( "### " + e.Message );
+            }
+            return -1;
+        }
+
         public override byte[] Serialize( eSerializationVersion version )
         {
         	byte[] msg = base.Serialize( version );

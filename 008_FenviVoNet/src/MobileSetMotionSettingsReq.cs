@@ -11,8 +11,7 @@ namespace FenviVo.Net
 {
     /// <summary>
     /// The body is IPv4 endpoint (6) + grabber GUID (16) + serialized MotionSettings; 22 bytes are
-    /// fixed before the settings. No DeSerialize override appears, so reading the body depends on
-    /// the base class.
+    /// fixed before the settings.
     /// </summary>
     public class MobileSetMotionSettingsReq : NetMessage
     {
@@ -44,6 +43,34 @@ namespace FenviVo.Net
         public MobileSetMotionSettingsReq( byte[] msg )
         {
             DeSerialize( eSerializationVersion.v1, msg );
+        }
+
+        protected override int DeSerialize( eSerializationVersion version, byte[] msg )
+        {
+            int index = base.DeSerialize( version, msg );
+            try
+            {
+                if ( index > 0 && msg.Length - index >= MIN_DATA_LENGTH + _settings.MinSerializedLength )
+                {
+                    // originator IP & port
+                    UInt32 ip = BitConverter.ToUInt32( msg, index ); index += 4;
+                    _originatorIP = new IPEndPoint( new IPAddress( ip ), (int)BitConverter.ToUInt16( msg, index ) ); index += 2;
+                    // grabber id
+                    byte[] guid = new byte[16];
+                    Util.CopyArray( msg, index, guid, 0, 16 ); index += 16;
+                    _grabber = new Guid( guid );
+                    // MotionSettings
+                    index = _settings.DeSerialize( version, msg, index );
+
+                    _isValid = index > 0;
+                    return index;
+                }
+            }
+            catch ( Exception e )
+            {
+                Console.WriteLine( "### " + e.Message );
+            }
+            return -1;
         }
 
         public override byte[] Serialize( eSerializationVersion version )

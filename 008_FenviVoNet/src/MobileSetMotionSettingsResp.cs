@@ -52,6 +52,50 @@ namespace FenviVo.Net
 		}
 
 		/// <summary>
+		/// Reads back what Serialize writes; a description length past the end of the buffer makes
+		/// GetString throw, and -1 is returned.
+		/// </summary>
+		protected override int DeSerialize( eSerializationVersion version, byte[] msg )
+		{
+			int	next = base.DeSerialize( version, msg );
+
+			try
+			{
+				if( next > 0  &&  msg.Length - next >= MIN_DATA_LENGTH + _settings.MinSerializedLength )
+				{
+					byte[]	guid = new byte[16];
+					Util.CopyArray( msg, next, guid, 0, 16 );
+					_grabber = new Guid( guid );
+					next += 16;
+
+					next = _settings.DeSerialize( version, msg, next );
+					if( next < 0 )
+					{
+						return -1;
+					}
+
+					_success = msg[next] > 0;
+					next++;
+
+					int	len = msg[next];
+					next++;
+					_errorDescription = Encoding.UTF8.GetString( msg, next, len );
+					next += len;
+
+					_isValid = true;
+
+					return next;
+				}
+			}
+			catch( Exception e )
+			{
+				System.Console.WriteLine( "### " + e.Message );
+			}
+
+			return -1;
+		}
+
+		/// <summary>
 		/// Layout after the base header: 16-byte grabber Guid, settings, a success byte (1 or 0), a
 		/// one-byte UTF-8 length, then the error text.
 		/// </summary>

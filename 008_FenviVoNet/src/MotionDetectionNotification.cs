@@ -31,6 +31,47 @@ namespace FenviVo.Net
 		}
 
 		/// <summary>
+		/// Reads back what Serialize writes; an image length past the end of the buffer throws, and
+		/// the catch returns -1.
+		/// </summary>
+		protected override int DeSerialize( eSerializationVersion version, byte[] msg )
+		{
+			int	next = base.DeSerialize( version, msg );
+
+			try
+			{
+				if( next > 0  &&  msg.Length - next >= MIN_DATA_LENGTH )
+				{
+					byte[]	guid = new byte[16];
+					Util.CopyArray( msg, next, guid, 0, 16 );
+					_grabber = new Guid( guid );
+					next += 16;
+
+					_time = Util.UnixMillisecondsToDateTime( BitConverter.ToInt64( msg, next ) );
+					next += 8;
+
+					int	len = BitConverter.ToInt32( msg, next );
+					next += 4;
+
+					byte[]	data = new byte[len];
+					Util.CopyArray( msg, next, data, 0, len );
+					_preview = Util.ByteArray2Image( data );
+					next += len;
+
+					_isValid = true;
+
+					return next;
+				}
+			}
+			catch( Exception e )
+			{
+				System.Console.WriteLine( "### " + e.Message );
+			}
+
+			return -1;
+		}
+
+		/// <summary>
 		/// Layout: grabber Guid, time as Unix milliseconds, a 4-byte image length, then the encoded
 		/// image bytes.
 		/// </summary>

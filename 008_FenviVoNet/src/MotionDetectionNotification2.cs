@@ -117,6 +117,36 @@ namespace FenviVo.Net
 			}
 		}
 
+		/// <summary>
+		/// Reads back what DataToXml writes; a missing or malformed guid makes the message invalid.
+		/// </summary>
+		protected bool XmlToData( byte[] raw, int index, int count )
+		{
+			try
+			{
+				XmlDocument xd = new XmlDocument();
+				xd.XmlResolver = null;
+				xd.LoadXml( Encoding.UTF8.GetString( raw, index, count ) );
+
+				_cam		= new Guid( Util.GetXmlNodeData( xd.DocumentElement, "guid" ) );
+				_preview	= Util.HexString2ByteArray( Util.GetXmlNodeData( xd.DocumentElement, "preview" ) );
+				_timestamp	= Util.UnixMillisecondsToDateTime( Util.GetXmlNodeData( xd.DocumentElement, "ts", 0L ) );
+
+				_recipients = new ArrayList();
+				foreach( XmlNode xn in xd.DocumentElement.SelectNodes( "recipients/recipient" ) )
+				{
+					_recipients.Add( xn.InnerText );
+				}
+
+				return true;
+			}
+			catch( Exception e )
+			{
+				System.Console.WriteLine( "### " + e.Message );
+			}
+			return false;
+		}
+
 		public Guid Cam
 		{
 			get { return _cam; }

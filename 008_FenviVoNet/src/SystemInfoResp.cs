@@ -109,7 +109,8 @@ namespace FenviVo.Net
         }
 
         /// <summary>
-        /// Parses the XML but returns the local info, which stays null here.
+        /// Returns null when the XML does not parse. Only the inner XML of the root element is
+        /// passed to SystemInfo, so the &lt;data&gt; wrapper is stripped.
         /// </summary>
         public SystemInfo XmlToData(byte[] raw, int index, int count)
         {
@@ -120,6 +121,8 @@ namespace FenviVo.Net
                 doc.XmlResolver = null;
                 string xmlStr = Encoding.UTF8.GetString(raw, index, count);
                 doc.LoadXml(xmlStr);
+
+                info = new SystemInfo(doc.DocumentElement.InnerXml);
             }
             catch (Exception exc)
             {

@@ -63,8 +63,8 @@ namespace FenviVo.Net
                 offset += _transportedMessage.Length;
 
                 _isValid = true;
+                return offset;
             }
-            // Returns -1 on both paths; callers must check the validity flag.
             return -1;
         }
 
