@@ -382,6 +382,20 @@ namespace FenviVo.Common
     }
 
     /// <summary>
+    /// The reports a diagnostics listener registers for (RegisterDiagnosticsListenerReq), one per
+    /// server report message. Travels as its byte value: append new members at the end.
+    /// </summary>
+    public enum eDiagnosticsType : byte
+    {
+        upload_download_rate,
+        in_queue_size,
+        out_queue_size,
+        client_handler_count,
+        client_list,
+        user_list
+    }
+
+    /// <summary>
     /// Per-tier service limits: simultaneous broadcasts, simultaneous viewers, bitrate, frame rate,
     /// smoothness, a fee and a free-text bonus. The object is read-only after construction and
     /// round-trips through a yield element.

@@ -162,6 +162,22 @@ namespace FenviVo.Common
 			}
 			return -1;
 		}
+
+		/// <summary>
+		/// Writes the 8-byte record DeSerialize reads; the version argument is not consulted.
+		/// </summary>
+		public byte[] Serialize(eSerializationVersion version)
+		{
+			byte[] data = new byte[MinSerializedLength];
+
+			data[0] = (byte)(( _notifyOnMotion ? 0x01 : 0 ) | ( _activateCaptureOnMotionDetection ? 0x02 : 0 ));
+			data[1] = (byte)_motionDetectionSensitivity;
+			data[2] = (byte)_minMotionDetectionInterval;
+			data[3] = (byte)_captureLength;
+			// bytes 4 to 7 stay reserved (zero)
+
+			return data;
+		}
 		#endregion
 
 		public bool NotifyOnMotion

@@ -38,12 +38,46 @@ namespace FenviVo.Common
 		}
 
 		/// <summary>
-		/// FromXmlNode is not defined in this class; parsing must come from elsewhere in the type
-		/// for this constructor to compile.
+		/// Reads a permission-response element (see FromXmlNode).
 		/// </summary>
 		public PermissionResponse( string xml )
 		{
 			FromXmlNode( xml );
+		}
+
+		/// <summary>
+		/// Reads the permission-response element: cam, success, description, level and action
+		/// (enum names, as PermissionRequest writes its action, or numbers). A missing element
+		/// keeps its default; param is not read.
+		/// </summary>
+		protected void FromXmlNode( string xml )
+		{
+			try
+			{
+				System.Xml.XmlDocument doc = new System.Xml.XmlDocument();
+				doc.XmlResolver = null;
+				doc.LoadXml( xml );
+
+				System.Xml.XmlNode root = doc.DocumentElement;
+
+				string cam = Generic.Util.GetXmlNodeData( root, Xml.NODE_CAM );
+				if( cam.Length > 0 )
+					_cam = new Guid( cam );
+				_success = Generic.Util.GetXmlNodeData( root, Xml.NODE_SUCCESS, _success );
+				_description = Generic.Util.GetXmlNodeData( root, Xml.NODE_DESCRIPTION2, _description );
+
+				string level = Generic.Util.GetXmlNodeData( root, Xml.NODE_LEVEL );
+				if( level.Length > 0 )
+					_level = (eLevel)Enum.Parse( typeof(eLevel), level, true );
+				string action = Generic.Util.GetXmlNodeData( root, Xml.NODE_ACTION );
+				if( action.Length > 0 )
+					_action = (PermissionRequest.eAction)Enum.Parse( typeof(PermissionRequest.eAction), action, true );
+			}
+			catch ( Exception exc )
+			{
+				Generic.Logger.WriteLog( exc.Message, Generic.errorlevel.diagnostics );
+				Generic.Logger.WriteLog( exc.StackTrace, Generic.errorlevel.diagnostics );
+			}
 		}
 
 		

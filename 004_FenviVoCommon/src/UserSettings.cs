@@ -228,6 +228,23 @@ namespace FenviVo.Common {
 
             return -1;
         }
+        /// <summary>
+        /// Writes the 8 bytes DeSerialize reads: flags, the interval as a ushort, 5 reserved
+        /// bytes. version is not used.
+        /// </summary>
+        public byte[] Serialize(eSerializationVersion version) {
+            byte[] data = new byte[MinSerializedLength];
+
+            // settings flags
+            data[0] = (byte)((_showForeignCams ? 0x01 : 0) | (_notifyOnMotionDetection ? 0x02 : 0) | (_allowSystemNotifications ? 0x04 : 0));
+
+            // min motion interval
+            Util.CopyArray(BitConverter.GetBytes((ushort)_minMotionNotificationInterval), 0, data, 1, 2);
+
+            // bytes 3 to 7 are reserved for future use
+
+            return data;
+        }
 
         #endregion
 
