@@ -1,6 +1,8 @@
 using System;
 using System.Drawing;
 using System.Collections;
+using System.Xml;
+using FenviVo.Generic;
 
 namespace FenviVo.Common
 {
@@ -96,6 +98,136 @@ namespace FenviVo.Common
         /// </summary>
         protected string _logUrl = null;
         protected bool _webLogOn = false;
+		
+		// CONSTRUCTION
+		
+		/// <summary>
+		/// Loads the settings document at url + login (an empty url means URL). The document:
+		/// settings/{log_level, direct_broadcast, signaling_transport, signaling_port, ping_freq,
+		/// server_absence_timeout, support_email, help_url, recharge_url, cam_control_url,
+		/// latest_grabber, latest_grabber_version, latest_remote_access, conn_tester,
+		/// conn_timeout_ms, media_base_port}, settings/stream_frame/size/{width, height},
+		/// settings/preview_frame/size/{width, height}, settings/preview_frame/update_interval,
+		/// settings/audio_frame/{duration, codec}, settings/motion_detection/service_level/level
+		/// (one UserInfo.eServiceType each) and settings/log/{url, client} (client: web log on).
+		/// Times are in milliseconds; enums by name or number. An unreachable or bad document
+		/// leaves the defaults and is logged.
+		/// </summary>
+		public ClientSettings(string url, string login)
+		{
+			SetDefaults();
+			
+			_url = ((url != null && !url.Equals("")) ? url : URL) + login;
+			
+			Load();
+		}
+		
+		protected void SetDefaults()
+		{
+			_logLevel = 1;
+			_directBroadcast = false;
+			_signalingChannel = eTransport.tcp;
+			_signalingPort = 15001;
+			_pingFreq = 10000;
+			_serverAbsenceTimeout = 30000;
+			_supportEmail = "";
+			_helpUrl = "";
+			_rechargeUrl = "";
+			_camControlUrl = "";
+			_latestGrabber = "";
+			_latestGrabberVersion = new Version(0, 0, 0, 0);
+			_latestRemoteAccess = "";
+			_connTesterUrl = "";
+			_connTimeout = 5000;
+			_mediaBasePort = 16000;
+			_streamFrameSize = new Size(320, 240);
+			_previewFrameSize = new Size(160, 120);
+			_previewUpdateInterval = 5000;
+			_audioFrameDuration = 20;
+			_audioFrameCodec = eFrameFormat.g711;
+			_motionDetectionServiceLevels = new ArrayList();
+			_logUrl = null;
+			_webLogOn = false;
+		}
+		
+		protected bool Load()
+		{
+			try
+			{
+				XmlDocument doc = new XmlDocument();
+				doc.XmlResolver = null;
+				doc.Load(_url);
+				
+				XmlNode settings = Util.GetXmlNode(doc, NODE_SETTINGS);
+				
+				ulong logLevel;
+				if (ulong.TryParse(Util.GetXmlNodeData(settings, NODE_LOG_LEVEL).Trim(), out logLevel))
+					_logLevel = logLevel;
+				_directBroadcast = Util.GetXmlNodeData(settings, NODE_DIRECT_BROADCAST, _directBroadcast);
+				_signalingChannel = (eTransport)ParseEnum(typeof(eTransport), Util.GetXmlNodeData(settings, NODE_SIGNALING_CHANNEL), _signalingChannel);
+				_signalingPort = Util.GetXmlNodeData(settings, NODE_SIGNALING_PORT, _signalingPort);
+				_pingFreq = Util.GetXmlNodeData(settings, NODE_PING_FREQ, _pingFreq);
+				_serverAbsenceTimeout = Util.GetXmlNodeData(settings, NODE_SERVER_ABSENCE_TIMEOUT, _serverAbsenceTimeout);
+				_supportEmail = Util.GetXmlNodeData(settings, NODE_SUPPORT_EMAIL, _supportEmail);
+				_helpUrl = Util.GetXmlNodeData(settings, NODE_HELP_URL, _helpUrl);
+				_rechargeUrl = Util.GetXmlNodeData(settings, NODE_RECHARGE_URL, _rechargeUrl);
+				_camControlUrl = Util.GetXmlNodeData(settings, NODE_CAM_CONTROL_URL, _camControlUrl);
+				_latestGrabber = Util.GetXmlNodeData(settings, NODE_LATEST_GRABBER, _latestGrabber);
+				string version = Util.GetXmlNodeData(settings, NODE_LATEST_GRABBER_VERSION).Trim();
+				if (version.Length > 0)
+					_latestGrabberVersion = new Version(version);
+				_latestRemoteAccess = Util.GetXmlNodeData(settings, NODE_LATEST_REMOTE_ACCESS, _latestRemoteAccess);
+				_connTesterUrl = Util.GetXmlNodeData(settings, NODE_CONN_TESTER, _connTesterUrl);
+				_connTimeout = Util.GetXmlNodeData(settings, NODE_CONN_TIMEOUT_MS, _connTimeout);
+				_mediaBasePort = Util.GetXmlNodeData(settings, NODE_MEDIA_BASE_PORT, _mediaBasePort);
+				
+				_streamFrameSize = ReadSize(settings, NODE_STREAM_FRAME, _streamFrameSize);
+				_previewFrameSize = ReadSize(settings, NODE_PREVIEW_FRAME, _previewFrameSize);
+				_previewUpdateInterval = Util.GetXmlNodeData(settings, NODE_PREVIEW_FRAME + "/" + NODE_UPDATE_INTERVAL, _previewUpdateInterval);
+				
+				_audioFrameDuration = Util.GetXmlNodeData(settings, NODE_AUIDIO_FRAME + "/" + NODE_DURATION, _audioFrameDuration);
+				_audioFrameCodec = (eFrameFormat)ParseEnum(typeof(eFrameFormat), Util.GetXmlNodeData(settings, NODE_AUIDIO_FRAME + "/" + NODE_CODEC), _audioFrameCodec);
+				
+				foreach (XmlNode n in settings.SelectNodes(NODE_MOTION_DETECTION + "/" + NODE_SERVICE_LEVEL + "/" + NODE_LEVEL))
+				{
+					_motionDetectionServiceLevels.Add((UserInfo.eServiceType)Enum.Parse(typeof(UserInfo.eServiceType), n.InnerText.Trim(), true));
+				}
+				
+				string logUrl = Util.GetXmlNodeData(settings, NODE_LOG + "/" + NODE_URL);
+				if (logUrl.Length > 0)
+					_logUrl = logUrl;
+				_webLogOn = Util.GetXmlNodeData(settings, NODE_LOG + "/" + NODE_CLIENT, _webLogOn);
+				
+				Logger.WriteLog(string.Format("Client settings loaded from {0}", _url), 8ul);
+				
+				return true;
+			}
+			catch (Exception e)
+			{
+				// A bad document leaves every default, not a mix.
+				SetDefaults();
+				Logger.WriteLog(e.Message, 1ul);
+				Logger.WriteLog(e.StackTrace, 1ul);
+			}
+			
+			return false;
+		}
+		
+		/// <summary>
+		/// An enum member by name or number; def when the text is empty.
+		/// </summary>
+		protected static object ParseEnum(Type type, string text, object def)
+		{
+			text = text.Trim();
+			
+			return text.Length > 0 ? Enum.Parse(type, text, true) : def;
+		}
+		
+		protected static Size ReadSize(XmlNode settings, string frame, Size def)
+		{
+			return new Size(Util.GetXmlNodeData(settings, frame + "/" + NODE_SIZE + "/" + NODE_WIDTH, def.Width),
+				Util.GetXmlNodeData(settings, frame + "/" + NODE_SIZE + "/" + NODE_HEIGHT, def.Height));
+		}
 		
 		// PUBLIC PROPERTIES
 		

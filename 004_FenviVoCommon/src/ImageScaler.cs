@@ -115,4 +115,24 @@ namespace FenviVo.Common {
             return System.Drawing.Imaging.ImageFormat.Bmp;
         }
     }
+
+	/// <summary>
+	/// Image.Scale, as FrameEncoderClient calls it on a frame.
+	/// </summary>
+	public static class ImageScalerExtensions {
+		/// <summary>
+		/// Returns a new image of exactly width x height holding img stretched over it (no
+		/// aspect ratio kept; ImageScaler.ScaleImage keeps it).
+		/// </summary>
+		public static System.Drawing.Image Scale( this System.Drawing.Image img, int width, int height ) {
+			Bitmap image = new Bitmap( width, height );
+
+			using( Graphics g = Graphics.FromImage( image ) ) {
+				g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBilinear;
+				g.DrawImage( img, 0, 0, width, height );
+			}
+
+			return image;
+		}
+	}
 }

@@ -224,7 +224,63 @@ namespace FenviVo.Common {
             return false;
         }
 
+        /// <summary>
+        /// Reads the system_info element ToXmlNode writes. The in and out queue figures share
+        /// their element names, so they are told apart by order (in first, then out). A missing
+        /// element keeps the current value.
+        /// </summary>
         private void FromXmlNode(string xml) {
+            try {
+                XmlDocument doc = new XmlDocument();
+                doc.XmlResolver = null;
+                doc.LoadXml(xml);
+
+                XmlNode root = doc.DocumentElement;
+
+                XmlNodeList sizes = root.SelectNodes("in_queue_size");
+                XmlNodeList rates = root.SelectNodes("in_queue_proc_rate");
+                _inQueueSize = ReadInt(sizes, 0, _inQueueSize);
+                _inQueueProcRate = ReadInt(rates, 0, _inQueueProcRate);
+                _outQueueSize = ReadInt(sizes, 1, _outQueueSize);
+                _outQueueProcRate = ReadInt(rates, 1, _outQueueProcRate);
+
+                _totalClientHandlerCount = Util.GetXmlNodeData(root, "total_client_handler_count", _totalClientHandlerCount);
+                _activeClientHandlerCount = Util.GetXmlNodeData(root, "active_client_handler_count", _activeClientHandlerCount);
+                _uploadRate = Util.GetXmlNodeData(root, "upload_rate", _uploadRate);
+                _downloadRate = Util.GetXmlNodeData(root, "download_rate", _downloadRate);
+                _userCount = Util.GetXmlNodeData(root, "user_count", _userCount);
+                _clientCount = Util.GetXmlNodeData(root, "client_count", _clientCount);
+                _tcpServerThreads = Util.GetXmlNodeData(root, "tcp_server_threads_count", _tcpServerThreads);
+                _timestamp = Util.UnixMillisecondsToDateTime(Util.GetXmlNodeData(root, "ts", Util.DateTimeToUnixMilliseconds(_timestamp))).ToLocalTime();
+                _startTime = Util.UnixMillisecondsToDateTime(Util.GetXmlNodeData(root, "start_time", Util.DateTimeToUnixMilliseconds(_startTime))).ToLocalTime();
+
+                // only major and minor travel
+                if(Util.GetXmlNode(root, "version") != null) {
+                    _version = new Version(Util.GetXmlNodeData(root, "version/major", 0), Util.GetXmlNodeData(root, "version/minor", 0));
+                }
+
+                _onlineUsersCount = Util.GetXmlNodeData(root, "online_users_count", _onlineUsersCount);
+                _totalCamsCount = Util.GetXmlNodeData(root, "cams_count", _totalCamsCount);
+                _onlineCamsCount = Util.GetXmlNodeData(root, "online_cams_count", _onlineCamsCount);
+                _publicCamsCount = Util.GetXmlNodeData(root, "public_cams_count", _publicCamsCount);
+                _capturingCamsCount = Util.GetXmlNodeData(root, "capturing_cams_count", _capturingCamsCount);
+
+                // one element per client type, named after its eOriginatorType member
+                XmlNode clients = Util.GetXmlNode(root, "clients_count");
+                if(clients != null) {
+                    foreach(XmlNode n in clients.ChildNodes) {
+                        SetClientsCount((eOriginatorType)Enum.Parse(typeof(eOriginatorType), n.Name), int.Parse(n.InnerText));
+                    }
+                }
+            } catch(Exception e) {
+                Logger.WriteLog(e.Message, Logger.eLogLevel.lError);
+                Logger.WriteLog(e.StackTrace, Logger.eLogLevel.lError);
+            }
+        }
+
+        private static int ReadInt(XmlNodeList nodes, int index, int def) {
+            int value;
+            return (nodes.Count > index && int.TryParse(nodes[index].InnerText, out value)) ? value : def;
         }
 
         #region Properties
