@@ -23,7 +23,7 @@ namespace FenviVo.Net
 
         #region Constructors
         public CamIDReport(eOriginatorType originatorType, Guid guid, string owner, string alias, int id)
-            : base((ushort)eMessageID.MSG_ID_CAMID_REPORT, originatorType)
+            : base((ushort)NetMessage.ID_CAM_ID_REPORT, originatorType)
         {
             _guid = guid;
             _owner = owner;
@@ -33,9 +33,8 @@ namespace FenviVo.Net
 
         public CamIDReport(byte[] msg)
         {
-            // Parsing calls XmlToData, which is declared outside this file because the class is
-            // partial.
-            DeSerialize(eSerializationVersion.ser0, msg);
+            // Parsing calls XmlToData, the mirror of DataToXml.
+            DeSerialize(eSerializationVersion.v1, msg);
         }
         #endregion
         #region Protected Methods
@@ -103,6 +102,29 @@ namespace FenviVo.Net
                 Console.WriteLine("### " + e.Message);
                 return null;
             }
+        }
+
+        protected bool XmlToData(byte[] raw, int index, int count)
+        {
+            try
+            {
+                XmlDocument xmlDoc = new XmlDocument();
+                xmlDoc.XmlResolver = null;
+                xmlDoc.LoadXml(System.Text.Encoding.UTF8.GetString(raw, index, count));
+
+                // A missing or malformed guid makes new Guid throw, and the message is invalid.
+                _guid = new Guid(Util.GetXmlNodeData(xmlDoc.DocumentElement, "guid"));
+                _owner = Util.GetXmlNodeData(xmlDoc.DocumentElement, "owner");
+                _alias = Util.GetXmlNodeData(xmlDoc.DocumentElement, "alias");
+                _sysID = Util.GetXmlNodeData(xmlDoc.DocumentElement, "id", 0);
+
+                return true;
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine("### " + e.Message);
+            }
+            return false;
         }
         #endregion
         #region Public Methods

@@ -21,7 +21,7 @@ namespace FenviVo.Net
         /// <summary>
         /// Before a state is set, the default is Inactive.
         /// </summary>
-        private eGrabberState _state = eGrabberState.Inactive;
+        private eGrabberState _state = eGrabberState.idle;
         private string _errorDescription = "";
         #endregion
 
@@ -34,7 +34,7 @@ namespace FenviVo.Net
         /// <param name="state">The state.</param>
         /// <param name="errorDescription">The error description.</param>
         public MobileGrabberActivationResp(eOriginatorType originatorType, Guid grabber, eGrabberState state, string errorDescription)
-            : base((ushort)eComSnd.XMOBILE_GRABBER_ACTIVATION_RESP, originatorType)
+            : base((ushort)NetMessage.ID_MOBILE_GRABBER_ACTIVATION_RESP, originatorType)
         {
             _grabber = grabber;
             _state = state;
@@ -47,7 +47,7 @@ namespace FenviVo.Net
         /// <param name="grabber">The grabber.</param>
         /// <param name="state">The state.</param>
         public MobileGrabberActivationResp(eOriginatorType originatorType, Guid grabber, eGrabberState state)
-            : base((ushort)eComSnd.XMOBILE_GRABBER_ACTIVATION_RESP, originatorType)
+            : base((ushort)NetMessage.ID_MOBILE_GRABBER_ACTIVATION_RESP, originatorType)
         {
             _grabber = grabber;
             _state = state;
@@ -58,12 +58,46 @@ namespace FenviVo.Net
         /// <param name="msg">The buffer message.</param>
         public MobileGrabberActivationResp(byte[] msg)
         {
-            // DeSerialize is defined in the base class or another part of this partial class.
-            this.DeSerialize(eSerializationVersion.v1_0_0_0, msg);
+            this.DeSerialize(eSerializationVersion.v1, msg);
         }
         #endregion
 
         #region methods
+        /// <summary>
+        /// DeSerializing the buffer message.
+        /// </summary>
+        /// <param name="version">The version of the serialization implementation.</param>
+        /// <param name="msg">The buffer message.</param>
+        /// <returns>Returns the index of the buffer message from which parsing should continue, -1 if the deserialization failed.</returns>
+        protected override int DeSerialize(eSerializationVersion version, byte[] msg)
+        {
+            int offset = base.DeSerialize(version, msg);
+            try
+            {
+                if (offset > 0 && msg.Length - offset >= MIN_DATA_LENGTH)
+                {
+                    byte[] guid = new byte[16];
+                    Util.CopyArray(msg, offset, guid, 0, 16);
+                    _grabber = new Guid(guid);
+                    offset += 16;
+                    _state = (eGrabberState)msg[offset];
+                    offset++;
+                    int len = msg[offset];
+                    offset++;
+                    // GetString throws if the length runs past the buffer, and the catch then
+                    // returns -1.
+                    _errorDescription = Encoding.UTF8.GetString(msg, offset, len);
+                    offset += len;
+                    _isValid = true;
+                    return offset;
+                }
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine("### " + ex.Message);
+            }
+            return -1;
+        }
         /// <summary>
         /// Serialize the message.
         /// </summary>

@@ -9,15 +9,14 @@ namespace FenviVo.Net
 {
     /// <summary>
     /// The body is IPv4 address (4) + port (2) + mode + capture + public flags + grabber GUID (16)
-    /// = 25 bytes. No DeSerialize override appears here, so reading the body depends on the base
-    /// class.
+    /// = 25 bytes.
     /// </summary>
     public class MobileSetGrabberParamReq : NetMessage
     {
         private const int MIN_DATA_LENGTH = 25;
 
         private IPEndPoint _originatorIP = null;
-        private eMode _mode = eMode.Media;
+        private eMode _mode = eMode.media;
         private bool _capture = false;
         private bool _public = false;
         private Guid _grabber = Guid.Empty;
@@ -29,12 +28,12 @@ namespace FenviVo.Net
         /// <param name="originatorType">Who is sender of this message: Server, Client or Grabber</param>
         /// <param name="originatorIP">Originator IP & Port</param>
         public MobileSetGrabberParamReq( eOriginatorType originatorType, IPEndPoint originatorIP, Guid grabber )
-            : base( (UInt16)NetProtocolDefinitions.eMessageType.MsgMobileSetGrabberParamReq, originatorType )
+            : base( (UInt16)NetMessage.ID_MOBILE_SET_GRABBER_PARAM_REQ, originatorType )
         {            
             _originatorIP = originatorIP;
             _grabber = grabber;
             // The Command form leaves the capture and public flags false.
-            _mode = eMode.Command;
+            _mode = eMode.command;
         }
 
         /// <summary>
@@ -46,11 +45,11 @@ namespace FenviVo.Net
         /// <param name="capture">On/Off capture of media flow from this grabber</param>
         /// <param name="publik">Do we make grabber public if it was private</param>
         public MobileSetGrabberParamReq( eOriginatorType originatorType, IPEndPoint originatorIP, Guid grabber, bool capture, bool publik )
-            : base( (UInt16)NetProtocolDefinitions.eMessageType.MsgMobileSetGrabberParamReq, originatorType )
+            : base( (UInt16)NetMessage.ID_MOBILE_SET_GRABBER_PARAM_REQ, originatorType )
         {
             _originatorIP = originatorIP;
             _grabber = grabber;
-            _mode = eMode.Media;
+            _mode = eMode.media;
             _capture = capture;
             _public = publik;
         }
@@ -61,7 +60,37 @@ namespace FenviVo.Net
         /// <param name="msg"></param>
         public MobileSetGrabberParamReq( byte[] msg )
         {
-            DeSerialize( eSerializationVersion.Ver1, msg );
+            DeSerialize( eSerializationVersion.v1, msg );
+        }
+
+        protected override int DeSerialize( eSerializationVersion version, byte[] msg )
+        {
+            int index = base.DeSerialize( version, msg );
+            try
+            {
+                if ( index > 0 && msg.Length - index >= MIN_DATA_LENGTH )
+                {
+                    // originator IP & port
+                    UInt32 ip = BitConverter.ToUInt32( msg, index ); index += 4;
+                    _originatorIP = new IPEndPoint( new IPAddress( ip ), (int)BitConverter.ToUInt16( msg, index ) ); index += 2;
+                    // mode, capture, public
+                    _mode = (eMode)msg[index]; ++index;
+                    _capture = ( msg[index] != 0 ); ++index;
+                    _public = ( msg[index] != 0 ); ++index;
+                    // grabber id
+                    byte[] guid = new byte[16];
+                    Util.CopyArray( msg, index, guid, 0, 16 ); index += 16;
+                    _grabber = new Guid( guid );
+
+                    _isValid = true;
+                    return index;
+                }
+            }
+            catch ( Exception e )
+            {
+                Console.WriteLine( "### " + e.Message );
+            }
+            return -1;
         }
 
         public override byte[] Serialize( eSerializationVersion version )

@@ -23,14 +23,14 @@ namespace FenviVo.Net
         /// A null info is replaced by a fresh one so serialization always has an object to write.
         /// </summary>
         public SystemInfoResp(eOriginatorType originatorType, SystemInfo info) : 
-            base((ushort)eReqResp.eHostMonitorInfoResp, originatorType)
+            base((ushort)NetMessage.ID_SYSTEM_INFO_RESP, originatorType)
         {
             _info = (null == info) ? new SystemInfo() : info;
         }
 
         public SystemInfoResp(byte[] msg)
         {
-            DeSerialize(eSerializationVersion.cVersion1, msg);
+            DeSerialize(eSerializationVersion.v1, msg);
         }
 
 
@@ -109,7 +109,8 @@ namespace FenviVo.Net
         }
 
         /// <summary>
-        /// Parses the XML but returns the local info, which stays null here.
+        /// Returns null when the XML does not parse. Only the inner XML of the root element is
+        /// passed to SystemInfo, so the &lt;data&gt; wrapper is stripped.
         /// </summary>
         public SystemInfo XmlToData(byte[] raw, int index, int count)
         {
@@ -120,6 +121,8 @@ namespace FenviVo.Net
                 doc.XmlResolver = null;
                 string xmlStr = Encoding.UTF8.GetString(raw, index, count);
                 doc.LoadXml(xmlStr);
+
+                info = new SystemInfo(doc.DocumentElement.InnerXml);
             }
             catch (Exception exc)
             {
