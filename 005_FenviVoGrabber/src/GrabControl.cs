@@ -10,9 +10,7 @@ using FenviVo.Common;
 using FenviVo.Generic;
 using FenviVo.Audio;
 using FenviVo.Net;
-using FenviVo.NetProtocol;
 
-using media = FenviVo.NetProtocol;
 
 namespace FenviVo.Grabber
 {
@@ -84,6 +82,33 @@ namespace FenviVo.Grabber
         private object _pingerLock;
 
         /// <summary>
+        /// Settings come from grabber.xml in the working directory and the profiles from
+        /// PROFILE_DB_FILE beside it; the grabbers themselves are made in Init, once the net
+        /// handler exists. The last ping reply counts from now, so the first pings are not taken
+        /// for a lost connection.
+        /// </summary>
+        private GrabControl()
+        {
+            _internalEventLock = new object();
+            _netEventLock = new object();
+            _uiEventLock = new object();
+            _uiCallbackEventLock = new object();
+            _errorEventLock = new object();
+            _pingerLock = new object();
+
+            BETWIXT_GRABBERS_START_INTERVAL = new TimeSpan(0, 0, 10);
+
+            _settings = new Settings(null);
+            _settings.Load();
+
+            _db = new GrabberProfileDatabase(PROFILE_DB_FILE);
+            _grabberProfiles = new ArrayList();
+            _grabbers = new SortedList();
+
+            _lastPingReply = DateTime.Now;
+        }
+
+        /// <summary>
         /// The log is opened before the instance is built, so it is ready for everything the
         /// instance writes later. Creation has no lock, so first calls from two threads can each
         /// build an instance.
@@ -139,7 +164,7 @@ namespace FenviVo.Grabber
 
             if (_netHandler != null)
             {
-                _netHandler.SendMessageToPresenceServer(new EndOfSessionReport(eOriginatorType.ltGrabber));
+                _netHandler.SendMessageToPresenceServer(new EndOfSessionReport(eOriginatorType.broadcaster));
                 _netHandler.UnInit();
             }
             
@@ -152,7 +177,7 @@ namespace FenviVo.Grabber
         /// </summary>
         public void SignOut()
         {
-            _netHandler.SendMessageToPresenceServer(new EndOfSessionReport(eOriginatorType.ltGrabber));
+            _netHandler.SendMessageToPresenceServer(new EndOfSessionReport(eOriginatorType.broadcaster));
             _netHandler.Init();
 
             _settings.User = new UserInfo("", "", _settings.Guid);
@@ -239,7 +264,7 @@ namespace FenviVo.Grabber
                 {
                     // A lost connection is handled here and never reaches the current state's
                     // error handler.
-                    case (Events.ErrorEventArgs.eType.etLossOfConnection):
+                    case (Events.ErrorEventArgs.eType.loss_of_connection):
                         {
                             // set eDisconnected state
                             HandleConnectionLoss();
@@ -298,6 +323,11 @@ namespace FenviVo.Grabber
                                             new NetEventHandler(OnNetEvent),
                                             new Events.ErrorEventHandler(OnErrorEvent));
 
+            LoadConfiguration();
+            for (int i = 0; i < _grabberProfiles.Count; i++)
+            {
+                InitGrabber(i, (GrabberProfile)_grabberProfiles[i]);
+            }
 
             if (_netHandler.Init())
             {
@@ -307,7 +337,7 @@ namespace FenviVo.Grabber
 
         private void OnEncoderEvent(object sender, FrameEncoderEventArgs e)
         {
-            _state.HandleInternalEvent(sender, new InternalEventArgs(InternalEventArgs.eType.itFrameReady, e.Data));
+            _state.HandleInternalEvent(sender, new InternalEventArgs(InternalEventArgs.eType.tFrameEncoderEvent, e.Data));
         }
 
         /// <summary>
@@ -318,10 +348,10 @@ namespace FenviVo.Grabber
         {
             DistributeGrabberStatus((Grabber)sender);
 
-            if (eGrabberState.gsActive == e.State)
+            if (eGrabberState.running == e.State)
             {
                 // A grabber is active. Disable the start button.
-                SetUI(this, new UICallbackEventArgs(UICallbackEventArgs.eType.utGuiEnabled, (byte)0));
+                SetUI(this, new UICallbackEventArgs(UICallbackEventArgs.eType.tEnableControls, (byte)0));
             }
             else
             {
@@ -331,7 +361,7 @@ namespace FenviVo.Grabber
                 bool active = false;
                 foreach (Grabber grabber in _grabbers.Values)
                 {
-                    if (grabber.State == eGrabberState.gsActive)
+                    if (grabber.State == eGrabberState.running)
                     {
                         active = true;
                         break;
@@ -340,16 +370,16 @@ namespace FenviVo.Grabber
 
                 if (!active)
                 {
-                    SetUI(this, new UICallbackEventArgs(UICallbackEventArgs.eType.utGuiEnabled, (byte)1));
+                    SetUI(this, new UICallbackEventArgs(UICallbackEventArgs.eType.tEnableControls, (byte)1));
                 }
             }
 
-            _state.HandleInternalEvent(sender, new InternalEventArgs(InternalEventArgs.eType.itGrabberStateChanged));
+            _state.HandleInternalEvent(sender, new InternalEventArgs(InternalEventArgs.eType.tGrabberStateChanged));
         }
 
         private void OnMotionDetectionEvent(object sender, EventArgs e)
         {
-            _state.HandleInternalEvent(sender, new InternalEventArgs(InternalEventArgs.eType.itMotionDetected));
+            _state.HandleInternalEvent(sender, new InternalEventArgs(InternalEventArgs.eType.tMotionDetected));
         }
 
         public void DistributeGrabberStatus(ArrayList grabbers)
@@ -358,44 +388,44 @@ namespace FenviVo.Grabber
 
             foreach (Grabber grabber in grabbers)
             {
-                status.Add(new GrabberStatus(grabber.Profile.ID, _externalIP, Dns.GetHostName(), grabber.Profile.Alias, grabber.Profile.Grabber, _settings.MediaTransport, grabber.Profile.PublishingPoint, grabber.Profile.On.ToString(), grabber.Profile.Off.ToString(), grabber.Profile.AlwaysOn, grabber.State, grabber.Profile.Mode, grabber.Guid, grabber.Profile.SaveCapture, grabber.Profile.Public, eGrabberState.gsError == grabber.State ? grabber.LastErrorDescription : "", grabber.LastFrame, grabber.Profile.AudioOn, grabber.Profile.AudioDevice, grabber.Profile.MotionSettings));
+                status.Add(new GrabberStatus(grabber.Profile.ID, _externalIP, Dns.GetHostName(), grabber.Profile.Alias, grabber.Profile.Grabber, _settings.MediaTransport, grabber.Profile.PublishingPoint, grabber.Profile.On.ToString(), grabber.Profile.Off.ToString(), grabber.Profile.AlwaysOn, grabber.State, grabber.Profile.Mode, grabber.Guid, grabber.Profile.SaveCapture, grabber.Profile.Public, eGrabberState.error == grabber.State ? grabber.LastErrorDescription : "", grabber.LastFrame, grabber.Profile.AudioOn, grabber.Profile.AudioDevice, grabber.Profile.MotionSettings));
             }
 
-            _netHandler.SendMessageToPresenceServer(new GrabberStatusResp(eOriginatorType.ltGrabber, _settings.User.Login, status, ""));
+            _netHandler.SendMessageToPresenceServer(new GrabberStatusResp(eOriginatorType.broadcaster, _settings.User.Login, status, ""));
         }
 
         public void DistributeGrabberStatus(Grabber g)
         {
             ArrayList status = new ArrayList();
 
-            status.Add(new GrabberStatus(g.Profile.ID, _externalIP, Dns.GetHostName(), g.Profile.Alias, g.Profile.Grabber, _settings.MediaTransport, g.Profile.PublishingPoint, g.Profile.On.ToString(), g.Profile.Off.ToString(), g.Profile.AlwaysOn, g.State, g.Profile.Mode, g.Guid, g.Profile.SaveCapture, g.Profile.Public, eGrabberState.gsError == g.State ? g.LastErrorDescription : "", g.LastFrame, g.Profile.AudioOn, g.Profile.AudioDevice, g.Profile.MotionSettings));
+            status.Add(new GrabberStatus(g.Profile.ID, _externalIP, Dns.GetHostName(), g.Profile.Alias, g.Profile.Grabber, _settings.MediaTransport, g.Profile.PublishingPoint, g.Profile.On.ToString(), g.Profile.Off.ToString(), g.Profile.AlwaysOn, g.State, g.Profile.Mode, g.Guid, g.Profile.SaveCapture, g.Profile.Public, eGrabberState.error == g.State ? g.LastErrorDescription : "", g.LastFrame, g.Profile.AudioOn, g.Profile.AudioDevice, g.Profile.MotionSettings));
 
-            _netHandler.SendMessageToPresenceServer(new GrabberStatusResp(eOriginatorType.ltGrabber, _settings.User.Login, status, ""));
+            _netHandler.SendMessageToPresenceServer(new GrabberStatusResp(eOriginatorType.broadcaster, _settings.User.Login, status, ""));
         }
 
         public void DistributeGrabberActivationReport(Grabber g, eMode mode, eActivationType activeType)
         {
             // Activation report
-            _netHandler.SendMessageToPresenceServer(new GrabberActivationReport(eOriginatorType.ltGrabber, g.Profile.Alias, activeType, mode, 1, g.Profile.PublishingPoint, g.Profile.Public, g.Profile.Mode));
+            _netHandler.SendMessageToPresenceServer(new GrabberActivationReport(eOriginatorType.broadcaster, g.Profile.Alias, activeType, mode, 1, g.Profile.PublishingPoint, g.Profile.Public, g.Profile.Mode));
         }
 
         public bool SendRegistrationRequest(UserInfo user)
         {
-            bool isSent = _netHandler.SendMessageToPresenceServer(new RegistrationReq(eOriginatorType.ltGrabber, user));
+            bool isSent = _netHandler.SendMessageToPresenceServer(new RegistrationReq(eOriginatorType.broadcaster, user));
 
-            SetUI(this, new UICallbackEventArgs(UICallbackEventArgs.eType.utRegistration, isSent ? "Registering, please wait..." : "Registration request hasn not been sent"));
+            SetUI(this, new UICallbackEventArgs(UICallbackEventArgs.eType.tSetStatusMessage, isSent ? "Registering, please wait..." : "Registration request hasn not been sent"));
 
             return isSent;
         }
 
         public bool SendAuthenticationRequest(UserInfo user)
         {
-            return _netHandler.SendMessageToPresenceServer(new AuthenticationReq(eOriginatorType.ltGrabber, user));
+            return _netHandler.SendMessageToPresenceServer(new AuthenticationReq(eOriginatorType.broadcaster, user));
         }
 
         public bool SendGrabberActivationAllowedRequest(Grabber g, eGrabberMode mode)
         {
-            return _netHandler.SendMessageToPresenceServer(new GrabberActivationAllowedReq(eOriginatorType.ltGrabber, 1, g.Guid, eActivationType.atManual, mode));
+            return _netHandler.SendMessageToPresenceServer(new GrabberActivationAllowedReq(eOriginatorType.broadcaster, 1, g.Guid, eActivationType.local, mode));
         }
 
         public bool LoadConfiguration()
@@ -421,7 +451,7 @@ namespace FenviVo.Grabber
             _tmrScheduler.Enabled = true;
 
             {
-                SetUI(this, new UICallbackEventArgs(UICallbackEventArgs.eType.utSchedulerState, (byte)0));
+                SetUI(this, new UICallbackEventArgs(UICallbackEventArgs.eType.tSchedulerStateChanged, (byte)0));
             }
         }
 
@@ -442,7 +472,7 @@ namespace FenviVo.Grabber
                 grabber.Stop();
             }
 
-            SetUI(this, new UICallbackEventArgs(UICallbackEventArgs.eType.utSchedulerState, (byte)1));
+            SetUI(this, new UICallbackEventArgs(UICallbackEventArgs.eType.tSchedulerStateChanged, (byte)1));
         }
 
         /// <summary>
@@ -471,7 +501,7 @@ namespace FenviVo.Grabber
             {
                 if (ShouldGrabberBeActive(grabber.Profile))
                 {
-                    if (grabber.State == eGrabberState.gsStopped)
+                    if (grabber.State == eGrabberState.idle)
                     {
                         DateTime now = DateTime.Now;
 
@@ -489,7 +519,7 @@ namespace FenviVo.Grabber
                 }
                 else
                 {
-                    if (grabber.State == eGrabberState.gsActive)
+                    if (grabber.State == eGrabberState.running)
                     {
                         DateTime now = DateTime.Now;
 
@@ -581,7 +611,7 @@ namespace FenviVo.Grabber
                 }
             }
 
-            if (!_netHandler.SendMessageToPresenceServer(new Ping(eOriginatorType.ltGrabber, _settings.User.Login, Version)))
+            if (!_netHandler.SendMessageToPresenceServer(new Ping(eOriginatorType.broadcaster, _settings.User.Login, Version)))
             {
                 HandleConnectionLoss();
             }
@@ -614,11 +644,11 @@ namespace FenviVo.Grabber
 
             switch (_netHandler.Transport)
             {
-                case eTransport.TCPIP:
+                case eTransport.tcp:
                     {
                         return;
                     }
-                case eTransport.UDP:
+                case eTransport.udp:
                     {
                         _netHandler.Init();
 
@@ -647,8 +677,8 @@ namespace FenviVo.Grabber
                     {
                         switch (g.State)
                         {
-                            case eGrabberState.gsActive:
-                            case eGrabberState.gsRecording:
+                            case eGrabberState.running:
+                            case eGrabberState.recording:
                                 {
                                     g.Stop();
                                     g.Start(_settings.DirectBroadcast, _settings.MediaTransport, true);
@@ -684,8 +714,8 @@ namespace FenviVo.Grabber
 
                     foreach (Grabber g in this._grabbers.Values)
                     {
-                        if (eGrabberState.gsStopped != g.State &&
-                            eGrabberState.gsError != g.State)
+                        if (eGrabberState.idle != g.State &&
+                            eGrabberState.error != g.State)
                         {
                             count++;
                         }
@@ -724,8 +754,30 @@ namespace FenviVo.Grabber
             thread.Start();
         }
 
+        /// <summary>
+        /// Saves the file ClientSettings.LatestGrabber names into the working directory, under the
+        /// last part of its URL, and tells the user where it went or why it failed.
+        /// </summary>
         private void UpdateDownloadThreadProc()
         {
+            try
+            {
+                Uri uri = new Uri(_settings.ClientSettings.LatestGrabber);
+                string file = Path.Combine(Environment.CurrentDirectory, Path.GetFileName(uri.LocalPath));
+
+                using (WebClient client = new WebClient())
+                {
+                    client.DownloadFile(uri, file);
+                }
+
+                Logger.WriteLog("latest version downloaded to " + file, 8);
+                SetUI(this, new UICallbackEventArgs(UICallbackEventArgs.eType.tShowPopupNotifier, new Notification("The latest version has been downloaded to " + file)));
+            }
+            catch (Exception exc)
+            {
+                Logger.WriteLog(exc.Message, 1);
+                SetUI(this, new UICallbackEventArgs(UICallbackEventArgs.eType.tShowPopupNotifier, new Notification("The latest version could not be downloaded: " + exc.Message, Notification.eType.tError)));
+            }
         }
 
         public IPEndPoint ExternalIP
@@ -808,7 +860,7 @@ namespace FenviVo.Grabber
 
                 string[] audioDevices = null;
 
-                uint audioDeviceNumber = WavePlayerRecorder.QuerySoundDevices(WavePlayerRecorder.eConfig.scRecord, ref audioDevices);
+                uint audioDeviceNumber = WavePlayerRecorder.QuerySoundDevices(WavePlayerRecorder.eConfig.cRecorder, ref audioDevices);
 
                 string[] retVal = new string[1 + audioDeviceNumber];
 

@@ -29,9 +29,9 @@ namespace FenviVo.Grabber
 			_app = app;
 
 			_app.StopScheduledTasks();
-			_app.SetUI( this, new UICallbackEventArgs( UICallbackEventArgs.eType.TRAY_ICON_STATE_CHANGE, (byte)_state ) );
-			_app.SetUI( this, new UICallbackEventArgs( UICallbackEventArgs.eType.STATUS_BAR_TEXT, "Service is expired" ) );
-			_app.SetUI( this, new UICallbackEventArgs( UICallbackEventArgs.eType.INFO_POPUP, new Notification( new UrlLink( "Service is expired.\nClick here to recharge.", string.Format( "{0}?login={1}", _app.Settings.ClientSettings.RechargeUrl, _app.Settings.User.Login ) ) ) ) );
+			_app.SetUI( this, new UICallbackEventArgs( UICallbackEventArgs.eType.tControlStateChanged, (byte)_state ) );
+			_app.SetUI( this, new UICallbackEventArgs( UICallbackEventArgs.eType.tSetStatusMessage, "Service is expired" ) );
+			_app.SetUI( this, new UICallbackEventArgs( UICallbackEventArgs.eType.tShowPopupNotifier, new Notification( new UrlLink( "Service is expired.\nClick here to recharge.", string.Format( "{0}?login={1}", _app.Settings.ClientSettings.RechargeUrl, _app.Settings.User.Login ) ) ) ) );
 		}
     
 		public override void	UnInit()
@@ -49,23 +49,23 @@ namespace FenviVo.Grabber
 				case 2:
 				{
 					PingReply reply = new PingReply( e.Data );
-					if ( reply.IsValid && eOriginatorType.PROVISIONING_SERVER == reply.OriginatorType )
+					if ( reply.IsValid && eOriginatorType.presence_server == reply.OriginatorType )
 					{
 						_app.HandlePingReply( reply );
 						switch ( reply.UserAccountStatus )
 						{
-							case eUserAccountStatus.ACTIVE: 
+							case eUserAccountStatus.sNotRegistered: 
 							{
 								_app.SetState( RegistrationState.GetInstance() );
 								break;
 							}
-							case eUserAccountStatus.TO_AUTHENTICATE: 
-							case eUserAccountStatus.OKAY_TO_BROADCAST: 
+							case eUserAccountStatus.sValid: 
+							case eUserAccountStatus.sAboutToExpire: 
 							{
 								_app.SetState( AuthenticationState.GetInstance() );
 								break;
 							}
-							case eUserAccountStatus.DISABLED: 			
+							case eUserAccountStatus.sDisabled: 			
 							{
 								_app.SetState( DisabledState.GetInstance() );
 								break;
@@ -89,7 +89,7 @@ namespace FenviVo.Grabber
 		{
 			switch( e.Type )
 			{
-				case UIEventArgs.eType.EXIT:
+				case UIEventArgs.eType.tSignOut:
 				{
 					_app.SignOut();
 					break;

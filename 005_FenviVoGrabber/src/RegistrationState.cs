@@ -27,8 +27,8 @@ namespace FenviVo.Grabber
 			_app = app;
 			_app.Settings.User.Login = "";
 			_app.Settings.User.Password = "";
-			_app.SetUI( this, new UICallbackEventArgs( UICallbackEventArgs.eType.TRAY_ICON_STATE_CHANGE, (byte)_state ) );
-			_app.SetUI( this, new UICallbackEventArgs( UICallbackEventArgs.eType.STATUS_BAR_TEXT, "Welcome to FenviVo, please register" ) );
+			_app.SetUI( this, new UICallbackEventArgs( UICallbackEventArgs.eType.tControlStateChanged, (byte)_state ) );
+			_app.SetUI( this, new UICallbackEventArgs( UICallbackEventArgs.eType.tSetStatusMessage, "Welcome to FenviVo, please register" ) );
 		}
     
 		public override void	UnInit()
@@ -48,7 +48,7 @@ namespace FenviVo.Grabber
 				case 2:
 				{
 					PingReply reply = new PingReply( e.Data );
-					if ( reply.IsValid && eOriginatorType.PROVISIONING_SERVER == reply.OriginatorType )
+					if ( reply.IsValid && eOriginatorType.presence_server == reply.OriginatorType )
 					{
 						_app.HandlePingReply( reply );
 					}
@@ -57,12 +57,12 @@ namespace FenviVo.Grabber
 				case 11:
 				{
 					RegistrationResp reply = new RegistrationResp( e.Data );
-					if ( reply.IsValid && eOriginatorType.PROVISIONING_SERVER == reply.OriginatorType )
+					if ( reply.IsValid && eOriginatorType.presence_server == reply.OriginatorType )
 					{
 						switch ( reply.UserAccountStatus )
 						{
-							case eUserAccountStatus.TO_AUTHENTICATE: 
-							case eUserAccountStatus.OKAY_TO_BROADCAST: 
+							case eUserAccountStatus.sValid: 
+							case eUserAccountStatus.sAboutToExpire: 
 							{
 								_app.Settings.Save();
 								_app.SetState( AuthenticationState.GetInstance() );
@@ -71,9 +71,9 @@ namespace FenviVo.Grabber
 							default: 
 							{
 								StopControlTimer();
-								_app.SetUI( this, new UICallbackEventArgs( UICallbackEventArgs.eType.STATUS_BAR_TEXT, reply.ErrorDescription ) );
-								_app.SetUI( this, new UICallbackEventArgs( UICallbackEventArgs.eType.INFO_POPUP, new Notification( reply.ErrorDescription, 10 * 1000, Notification.eType.ERROR ) ) );
-								_app.SetUI( this, new UICallbackEventArgs( UICallbackEventArgs.eType.CMD_ENABLE_CONTROLS ) );
+								_app.SetUI( this, new UICallbackEventArgs( UICallbackEventArgs.eType.tSetStatusMessage, reply.ErrorDescription ) );
+								_app.SetUI( this, new UICallbackEventArgs( UICallbackEventArgs.eType.tShowPopupNotifier, new Notification( reply.ErrorDescription, 10 * 1000, Notification.eType.tError ) ) );
+								_app.SetUI( this, new UICallbackEventArgs( UICallbackEventArgs.eType.tEnableControls ) );
 								break;
 							}
 						}
@@ -83,11 +83,11 @@ namespace FenviVo.Grabber
 				case 13:
 				{
 					AuthenticationResp reply = new AuthenticationResp( e.Data );
-					if ( reply.IsValid && eOriginatorType.PROVISIONING_SERVER == reply.OriginatorType )
+					if ( reply.IsValid && eOriginatorType.presence_server == reply.OriginatorType )
 					{
 						switch ( reply.Result )
 						{
-							case eAuthenticationResult.SUCCESSFULL: 
+							case eAuthenticationResult.rOk: 
 							{
 								_app.Settings.IsAuthenticated = true;
 								_app.SetState( ReadyState.GetInstance() );
@@ -95,9 +95,9 @@ namespace FenviVo.Grabber
 							}
 							default: 
 							{
-								_app.SetUI( this, new UICallbackEventArgs( UICallbackEventArgs.eType.STATUS_BAR_TEXT, reply.ErrorDescription ) );
-								_app.SetUI( this, new UICallbackEventArgs( UICallbackEventArgs.eType.INFO_POPUP, new Notification( reply.ErrorDescription, Notification.eType.ERROR ) ) );
-								_app.SetUI( this, new UICallbackEventArgs( UICallbackEventArgs.eType.CMD_ENABLE_CONTROLS ) );
+								_app.SetUI( this, new UICallbackEventArgs( UICallbackEventArgs.eType.tSetStatusMessage, reply.ErrorDescription ) );
+								_app.SetUI( this, new UICallbackEventArgs( UICallbackEventArgs.eType.tShowPopupNotifier, new Notification( reply.ErrorDescription, Notification.eType.tError ) ) );
+								_app.SetUI( this, new UICallbackEventArgs( UICallbackEventArgs.eType.tEnableControls ) );
 								StopControlTimer();
 									break;
 							}
@@ -116,17 +116,17 @@ namespace FenviVo.Grabber
 		{
 			switch( e.Type )
 			{
-				case UIEventArgs.eType.REGISTER_EVENT:
+				case UIEventArgs.eType.tRegister:
 				{
-					_app.SetUI( this, new UICallbackEventArgs( UICallbackEventArgs.eType.STATUS_BAR_TEXT, "Registering, please wait..." ) );
-					_message = new RegistrationReq( eOriginatorType.GLS_CLIENT, _app.Settings.User );
+					_app.SetUI( this, new UICallbackEventArgs( UICallbackEventArgs.eType.tSetStatusMessage, "Registering, please wait..." ) );
+					_message = new RegistrationReq( eOriginatorType.broadcaster, _app.Settings.User );
 					StartControlTimer( 0, 10 * 1000 );
 					break;
 				}
-				case UIEventArgs.eType.AUTHENTICATE_EVENT:
+				case UIEventArgs.eType.tAuthenticate:
 				{
-					_app.SetUI( this, new UICallbackEventArgs( UICallbackEventArgs.eType.STATUS_BAR_TEXT, "Authenticating, please wait..." ) );
-					_message = new AuthenticationReq( eOriginatorType.GLS_CLIENT, _app.Settings.User );
+					_app.SetUI( this, new UICallbackEventArgs( UICallbackEventArgs.eType.tSetStatusMessage, "Authenticating, please wait..." ) );
+					_message = new AuthenticationReq( eOriginatorType.broadcaster, _app.Settings.User );
 					StartControlTimer( 0, 5 * 1000 );
 					break;
 				}

@@ -55,7 +55,7 @@ namespace FenviVo.Grabber
 			_isAuthenticated	= false;
 			_clientSettings		= null;
 			_directBroadcast	= false;
-			_mediaTransport		= eTransport.UDP;
+			_mediaTransport		= eTransport.udp;
 			_clientSettingsUrl	= "";
 			_ipSettingsUrl		= "";
 			_checkForUpdateOnStartup = true;
@@ -64,7 +64,7 @@ namespace FenviVo.Grabber
 			_clientSettings = new ClientSettings( "", "" );
 			_servicePolicy = new ServicePolicy();
 			_user = new UserInfo();
-			if ( _clientSettings.SignalingChannel.Equals( eTransport.HTTP ) )
+			if ( _clientSettings.SignalingChannel.Equals( eTransport.http ) )
 			{
 				_presenceServer = new PresenceServer( "", "" );
 			}
@@ -100,7 +100,7 @@ namespace FenviVo.Grabber
 				
 				int version = Util.GetXmlNodeData( doc, VERSION_NODE_XPATH, (int)1 );
 				_user = new UserInfo( Util.GetXmlNodeData( doc, LOGIN_NODE_XPATH ), Util.GetXmlNodeData( doc, PASSWORD_NODE_XPATH ), Guid );
-				_user.Level = UserInfo.eLevel.PROSUMER;
+				_user.Level = UserInfo.eLevel.lRestricted;
 				if ( version >= VERSION )
 				{
 					_user.Password = System.Text.Encoding.UTF8.GetString( Convert.FromBase64String( _user.Password ) );
@@ -108,7 +108,8 @@ namespace FenviVo.Grabber
 				_checkForUpdateOnStartup = Util.GetXmlNodeData( doc, CHECK_FOR_UPDATE_XPATH, true );
 				_ipSettingsUrl			 = Util.GetXmlNodeData( doc, IP_SETTINGS_URL_XPATH );
 				_clientSettingsUrl		 = Util.GetXmlNodeData( doc, CLIENT_SETTINGS_URL_XPATH );
-				_clientSettings			 = new ClientSettings( _clientSettingsUrl, _user.Login );
+				// Through the property, so the presence server is resolved from the ip_settings_url read above.
+				ClientSettings			 = new ClientSettings( _clientSettingsUrl, _user.Login );
 				Logger.Type = _clientSettings.LogLevel;	
 				Logger.Url  = _clientSettings.WebLog ? _clientSettings.LogUrl : "";	
 				isSuccess = true;
@@ -226,7 +227,7 @@ namespace FenviVo.Grabber
 			set 
 			{ 
 				_clientSettings		= value;
-				if ( _clientSettings.SignalingChannel.Equals( eTransport.HTTP ) )
+				if ( _clientSettings.SignalingChannel.Equals( eTransport.http ) )
 				{
 					_presenceServer = new PresenceServer( _ipSettingsUrl, _user.Login );
 				}

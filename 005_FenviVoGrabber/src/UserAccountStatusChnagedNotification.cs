@@ -4,7 +4,7 @@ namespace FenviVo.Grabber
 {
 	public class UserAccountStatusChnagedNotification
 	{
-		eUserAccountStatus	_status			= eUserAccountStatus.TO_AUTHENTICATE;
+		eUserAccountStatus	_status			= eUserAccountStatus.sValid;
 		string				_description	= "";
 
 		public UserAccountStatusChnagedNotification( eUserAccountStatus status )

@@ -162,17 +162,17 @@ namespace FenviVo.Grabber
 		{
 			switch( e.State )
 			{
-				case eGrabberState.START:
-				case eGrabberState.GET_READY:
+				case eGrabberState.idle:
+				case eGrabberState.error:
 					EnableControls( true );
 					break;
 						
-				case eGrabberState.UNKNOWN:
-				case eGrabberState.WAIT:
-				case eGrabberState.SESSION:
-				case eGrabberState.CONNECTED:
-				case eGrabberState.RECONNECTING:
-				case eGrabberState.CONNECT_FAILED:
+				case eGrabberState.preprocess:
+				case eGrabberState.paused:
+				case eGrabberState.running:
+				case eGrabberState.starting:
+				case eGrabberState.pausing:
+				case eGrabberState.stopping:
 					EnableControls( false );
 					break;
 
@@ -245,7 +245,7 @@ namespace FenviVo.Grabber
 			catch( Exception exc )
 			{
 				// Notification
-				SetUI( this, new UICallbackEventArgs( UICallbackEventArgs.eType.NOTIFY_REQUIRED, new Notification( exc.Message, Notification.eType.ERROR ) ) );
+				SetUI( this, new UICallbackEventArgs( UICallbackEventArgs.eType.tShowPopupNotifier, new Notification( exc.Message, Notification.eType.ERROR ) ) );
 			}
 		}
 
@@ -579,7 +579,8 @@ namespace FenviVo.Grabber
 			// 
 			// pictureBox1
 			// 
-			this.pictureBox1.Image = ((System.Drawing.Image)(resources.GetObject("pictureBox1.Image")));
+			// The icon resource is not in the repository: a blank placeholder of the box's size.
+			this.pictureBox1.Image = new System.Drawing.Bitmap(18, 18);
 			this.pictureBox1.Location = new System.Drawing.Point(14, 29);
 			this.pictureBox1.Name = "pictureBox1";
 			this.pictureBox1.Size = new System.Drawing.Size(18, 18);

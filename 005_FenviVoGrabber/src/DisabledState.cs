@@ -1,0 +1,114 @@
+using FenviVo.Events;
+using FenviVo.Common;
+using FenviVo.Generic;
+using FenviVo.Net;
+using System;
+
+namespace FenviVo.Grabber
+{
+	/// <summary>
+	/// The account is disabled: nothing runs, the user is told whom to contact, and the ping
+	/// replies are watched for the account to come back.
+	/// </summary>
+	internal class DisabledState : ConnectedState
+	{
+		public static DisabledState	GetInstance()
+		{
+			if ( _this == null )
+				_this = new DisabledState( GrabControl.eState.sDisabled );
+			return _this;
+		}
+
+		protected DisabledState( GrabControl.eState state ) : base( state )
+		{}
+
+		protected static DisabledState	_this = null;
+
+		public override void	Init( GrabControl app )
+		{
+			Logger.WriteLog( "Entering " + ToString(), 8 ); 
+			_app = app;
+			_app.StopScheduledTasks();
+			_app.SetUI( this, new UICallbackEventArgs( UICallbackEventArgs.eType.tControlStateChanged, (byte)_state ) );
+			_app.SetUI( this, new UICallbackEventArgs( UICallbackEventArgs.eType.tSetStatusMessage, "Account is disabled" ) );
+			_app.SetUI( this, new UICallbackEventArgs( UICallbackEventArgs.eType.tShowPopupNotifier, new Notification( "Your account is disabled.\nPlease contact " + _app.Settings.ClientSettings.SupportEmail, Notification.eType.tError ) ) );
+		}
+
+		public override void	UnInit()
+		{
+			Logger.WriteLog( "Leaving " + ToString(), 8 ); 
+		}
+
+		public override void	HandleNetEvent( object sender, NetEventArgs e )
+		{
+			base.HandleNetEvent( sender, e );
+
+			switch ( NetMessage.ExtractID( e.Data ) )
+			{
+				case NetMessage.ID_PING_REPLY:
+				{
+					PingReply reply = new PingReply( e.Data );
+					if ( reply.IsValid && eOriginatorType.presence_server == reply.OriginatorType )
+					{
+						_app.HandlePingReply( reply );
+						switch ( reply.UserAccountStatus )
+						{
+							case eUserAccountStatus.sNotRegistered:
+							{
+								_app.SetState( RegistrationState.GetInstance() );
+								break;
+							}
+							case eUserAccountStatus.sValid:
+							case eUserAccountStatus.sAboutToExpire:
+							{
+								_app.SetState( AuthenticationState.GetInstance() );
+								break;
+							}
+							case eUserAccountStatus.sExpired:
+							{
+								_app.SetState( RechargeState.GetInstance() );
+								break;
+							}
+							default:
+							{
+								break;
+							}
+						}
+					}
+					break;
+				}
+				default:
+				{
+					break;
+				}
+			}
+		}
+
+		public override void	HandleUIEvent( object sender, UIEventArgs e )
+		{
+			switch( e.Type )
+			{
+				case UIEventArgs.eType.tSignOut:
+				{
+					_app.SignOut();
+					break;
+				}
+				default:
+				{
+					break;
+				}
+			}
+		}
+
+		public override void	HandleInternalEvent( object sender, InternalEventArgs e )
+		{}
+
+		public override void	HandleErrorEvent( object sender, ErrorEventArgs e )
+		{}
+
+		public override string	ToString()
+		{
+			return "DisabledState";
+		}
+	}
+}
