@@ -16,7 +16,7 @@ namespace FenviVo.Net
         private const int MIN_DATA_LENGTH = 26;
 
         private IPEndPoint _originatorIP = null;
-        private eMode _mode = eMode.Media;
+        private eMode _mode = eMode.media;
         private bool _capture = false;
         private bool _public = false;
         private Guid _grabber = Guid.Empty;
@@ -30,12 +30,12 @@ namespace FenviVo.Net
         /// <param name="originatorType">Who is sender of this message: Server, Client or Grabber</param>
         /// <param name="originatorIP">Originator IP & Port</param>
         public MobileSetGrabberParamReq2( eOriginatorType originatorType, IPEndPoint originatorIP, Guid grabber )
-            : base( (UInt16)NetProtocolDefinitions.eMessageType.MsgMobileSetGrabberParamReq2, originatorType )
+            : base( (UInt16)NetMessage.ID_MOBILE_SET_GRABBER_PARAM_REQ2, originatorType )
         {            
             // The Command form leaves capture, public and audio all false.
             _originatorIP = originatorIP;
             _grabber = grabber;
-            _mode = eMode.Command;
+            _mode = eMode.command;
         }
 
         /// <summary>
@@ -47,11 +47,11 @@ namespace FenviVo.Net
         /// <param name="capture">On/Off capture of media flow from this grabber</param>
         /// <param name="publik">Do we make grabber public if it was private</param>
         public MobileSetGrabberParamReq2( eOriginatorType originatorType, IPEndPoint originatorIP, Guid grabber, bool capture, bool publik, bool audio )
-            : base( (UInt16)NetProtocolDefinitions.eMessageType.MsgMobileSetGrabberParamReq2, originatorType )
+            : base( (UInt16)NetMessage.ID_MOBILE_SET_GRABBER_PARAM_REQ2, originatorType )
         {
             _originatorIP = originatorIP;
             _grabber = grabber;
-            _mode = eMode.Media;
+            _mode = eMode.media;
             _capture = capture;
             _public = publik;
             _audio = audio; // New in version 2. Audio may only be On if it was turn On in corresponding request (MsgAudioModifierReq)
@@ -63,7 +63,39 @@ namespace FenviVo.Net
         /// <param name="msg"></param>
         public MobileSetGrabberParamReq2( byte[] msg )
         {
-            DeSerialize( eSerializationVersion.Ver1, msg );
+            DeSerialize( eSerializationVersion.v1, msg );
+        }
+
+        protected override int DeSerialize( eSerializationVersion version, byte[] msg )
+        {
+            int index = base.DeSerialize( version, msg );
+            try
+            {
+                if ( index > 0 && msg.Length - index >= MIN_DATA_LENGTH )
+                {
+                    // originator IP & port
+                    UInt32 ip = BitConverter.ToUInt32( msg, index ); index += 4;
+                    _originatorIP = new IPEndPoint( new IPAddress( ip ), (int)BitConverter.ToUInt16( msg, index ) ); index += 2;
+                    // mode, capture, public
+                    _mode = (eMode)msg[index]; ++index;
+                    _capture = ( msg[index] != 0 ); ++index;
+                    _public = ( msg[index] != 0 ); ++index;
+                    // grabber id
+                    byte[] guid = new byte[16];
+                    Util.CopyArray( msg, index, guid, 0, 16 ); index += 16;
+                    _grabber = new Guid( guid );
+                    // New in version 2
+                    _audio = ( msg[index] != 0 ); ++index;
+
+                    _isValid = true;
+                    return index;
+                }
+            }
+            catch ( Exception e )
+            {
+                Console.WriteLine( "### " + e.Message );
+            }
+            return -1;
         }
 
         public override byte[] Serialize( eSerializationVersion version )
