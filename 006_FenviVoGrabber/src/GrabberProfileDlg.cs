@@ -245,7 +245,7 @@ namespace FenviVo.Grabber
 			catch( Exception exc )
 			{
 				// Notification
-				SetUI( this, new UICallbackEventArgs( UICallbackEventArgs.eType.tShowPopupNotifier, new Notification( exc.Message, Notification.eType.ERROR ) ) );
+				SetUI( this, new UICallbackEventArgs( UICallbackEventArgs.eType.tShowPopupNotifier, new Notification( exc.Message, Notification.eType.tError ) ) );
 			}
 		}
 

@@ -7,7 +7,8 @@
 //  - Signaling on one port over UDP and TCP (4-byte length prefix): Ping -> PingReply with the
 //    user's account status; RegistrationReq registers a new login or refuses a taken one;
 //    AuthenticationReq succeeds only for a registered login with its password (the client's
-//    address goes back first in a ClientIpReport); GrabberStatusResp, GrabberActivationReport
+//    address goes back first in a ClientIpReport); GrabberActivationAllowedReq -> GrabberActivation-
+//    AllowedResp (allowed to a signed-in valid account); GrabberStatusResp, GrabberActivationReport
 //    and EndOfSessionReport are logged.
 //  - Users and their account status come from users.xml in its folder, read again whenever the
 //    file changes, so a status can be changed while it runs.
@@ -316,6 +317,17 @@ namespace FenviVo.Stubs
                     case NetMessage.ID_GRABBER_ACTIVATION_REPORT:
                         {
                             Write(new GrabberActivationReport(data).ToString());
+                            break;
+                        }
+                    case NetMessage.ID_GRABBER_ACTIVATION_ALLOWED_REQ:
+                        {
+                            // Allowed to a signed-in user whose account is valid.
+                            GrabberActivationAllowedReq req = new GrabberActivationAllowedReq(data);
+                            if (!req.IsValid) break;
+                            User user = (User)_users[(string)_authenticated[remote.ToString()] ?? ""];
+                            bool allowed = user != null && (user.Status == eUserAccountStatus.sValid || user.Status == eUserAccountStatus.sAboutToExpire);
+                            Write(req.ToString() + ": " + (allowed ? "allowed" : "refused"));
+                            answers.Add(new GrabberActivationAllowedResp(eOriginatorType.presence_server, req.Grabber, allowed).Serialize(eSerializationVersion.v1));
                             break;
                         }
                     case NetMessage.ID_END_OF_SESSION_REPORT:
