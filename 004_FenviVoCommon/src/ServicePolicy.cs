@@ -62,11 +62,11 @@ namespace FenviVo.Common
 			_serviceTypes.Clear();
 
 			// basic
-			_serviceTypes.Add(UserInfo.eServiceType.basic, new Yield(1, 1, 56, 10, 30, 1.99f));
+			_serviceTypes.Add((int)UserInfo.eServiceType.basic, new Yield(1, 1, 56, 10, 30, 1.99f));
 			// advanced
-			_serviceTypes.Add(UserInfo.eServiceType.advanced, new Yield(2, 2, 100, 20, 60, 3.99f));
+			_serviceTypes.Add((int)UserInfo.eServiceType.advanced, new Yield(2, 2, 100, 20, 60, 3.99f));
 			// premium
-			_serviceTypes.Add(UserInfo.eServiceType.premium, new Yield(5, 5, 150, 30, 70, 5.99f));
+			_serviceTypes.Add((int)UserInfo.eServiceType.premium, new Yield(5, 5, 150, 30, 70, 5.99f));
 		}
 
 		// save config to file
@@ -77,10 +77,9 @@ namespace FenviVo.Common
 				XmlDocument doc = new XmlDocument();
 				doc.LoadXml("<service_list></service_list>");
 
-				// Keys are passed to GetByIndex as positions, so saving matches only while keys
-				// run 0, 1, 2 and so on without gaps.
+				// Keys are the service types (ints), each saved with its own yield.
 				foreach (int serviceType in this._serviceTypes.Keys)
-					((Yield)this._serviceTypes.GetByIndex(serviceType)).ToXmlNode(doc, doc.DocumentElement, (UserInfo.eServiceType)serviceType);
+					((Yield)this._serviceTypes[serviceType]).ToXmlNode(doc, doc.DocumentElement, (UserInfo.eServiceType)serviceType);
 
 				// save config
 				XmlTextWriter writer = new XmlTextWriter(file, System.Text.Encoding.UTF8);
@@ -99,9 +98,10 @@ namespace FenviVo.Common
 		// get yield type
 		public Yield GetYield(UserInfo.eServiceType serviceType) {
 			try {
-				// The service type is used as a position, not a key; any lookup failure returns an
-				// empty Yield instead of throwing.
-				return (Yield)this._serviceTypes.GetByIndex((int)serviceType);
+				// The service type is the key; a type with no yield, or any lookup failure, returns
+				// a default Yield instead of throwing.
+				Yield yield = (Yield)this._serviceTypes[(int)serviceType];
+				return yield != null ? yield : new Yield();
 			}
 			catch (Exception) { return new Yield(); }
 		}
