@@ -55,7 +55,7 @@ namespace FenviVo.Audio
             /// <summary>
             /// frameId is the value passed to Play, handed back when that buffer finishes.
             /// </summary>
-            public delegate void WavePlayerCallBack(Int64 id, [Out] uint frameId);
+            public delegate void WavePlayerCallBack(Int64 id, uint frameId);
         }
 
         public class WinMMAPI
