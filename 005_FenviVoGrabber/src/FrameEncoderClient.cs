@@ -214,7 +214,7 @@ namespace FenviVo.Grabber
                             int length = Math.Min(_packetLength, frame.Length - index);
                             // Each packet advances the timestamp by one, e.g. timestamp 100 in 4
                             // packets gives 100 to 103.
-                            sent = commHandler.SendTo(new MobileMediaFrame(eOriginatorType.grabber, timestamp + (counter - 1), (byte)counter, (byte)total, format, frame, index, length).Serialize(eSerializationVersion.v1), _endpoint);
+                            sent = commHandler.SendTo(new MobileMediaFrame(eOriginatorType.broadcaster, timestamp + (counter - 1), (byte)counter, (byte)total, format, frame, index, length).Serialize(eSerializationVersion.v1), _endpoint);
                             index += length;
                             // The first failed packet ends the frame; the rest are not sent and
                             // the call returns false.
@@ -229,7 +229,7 @@ namespace FenviVo.Grabber
                     else
                     {
                         // Non-UDP handlers get the whole frame as a single 1/1 packet.
-                        sent = commHandler.SendTo(new MobileMediaFrame(eOriginatorType.grabber, timestamp, 1, 1, format, frame, 0, frame.Length).Serialize(eSerializationVersion.v1), _endpoint);
+                        sent = commHandler.SendTo(new MobileMediaFrame(eOriginatorType.broadcaster, timestamp, 1, 1, format, frame, 0, frame.Length).Serialize(eSerializationVersion.v1), _endpoint);
                         if (!sent)
                         {
                             Logger.WriteLog(String.Format("FrameEncoder: {0} frame {1}B to {2} ({3}/{4}/{5})", sent ? "sent" : "failed to send", frame.Length, _endpoint, format, 1, 1), 8);

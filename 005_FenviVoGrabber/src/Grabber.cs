@@ -22,6 +22,16 @@ namespace FenviVo.Grabber
         private Image _lastFrame = null;
         private string _lastErrorDescription = "";
         private object _lock = new object();
+        private FrameEncoder _encoder = null;
+        private bool _direct = false;
+        private eTransport _transport = eTransport.udp;
+        private bool _restart = false;
+        private System.Threading.Timer _restartTimer = null;
+
+        /// <summary>
+        /// Wait before a grabber whose media server was out of reach starts again (ms).
+        /// </summary>
+        public const int RESTART_DELAY = 2000;
 
         public Grabber(int id, GrabberProfile profile, GrabControl app)
         {
@@ -41,19 +51,123 @@ namespace FenviVo.Grabber
         }
 
         /// <summary>
-        /// Broadcasting needs the frame encoders, which are not in the build yet: the grabber
-        /// reports an error instead, so the scheduler does not try it again and the server is told
-        /// why.
+        /// A capture file as device (".lsm") plays through a FileFrameEncoder: to the media server
+        /// of the ip document, or, direct, to the viewers that connect on the media base port plus
+        /// the profile's id. Other devices have no frame encoder here: the grabber reports an error.
         /// </summary>
         public bool Start(bool direct, eTransport transport, bool restart)
         {
-            SetState(eGrabberState.error, "No frame encoder for " + _profile.Grabber);
-            return false;
+            string device = _profile.Grabber;
+            if (device == null || !device.EndsWith("." + SystemDefinitions.FENVIVO_MEDIA_FILE_EXT, StringComparison.OrdinalIgnoreCase))
+            {
+                SetState(eGrabberState.error, "No frame encoder for " + device);
+                return false;
+            }
+
+            StopEncoder();
+            string user = _app.Settings.User.Login;
+            FileFrameEncoder encoder = new FileFrameEncoder(this);
+            encoder.StateEventHandler += new GrabberStateEventHandler(OnEncoderStateEvent);
+            encoder.EncoderEventHandler += new FrameEncoderEventHandler(OnEncoderEvent);
+            lock (_lock)
+            {
+                _encoder = encoder;
+                _direct = direct;
+                _transport = transport;
+                _restart = restart;
+            }
+            SetState(eGrabberState.starting, "");
+            if (!encoder.Start(device, new MediaServer(_app.Settings.IPSettingsUrl, user).IP[0], _app.ClientSettings.MediaBasePort, transport, direct, user))
+            {
+                return false;
+            }
+            if (!encoder.SetMedia(device, ePlayerCommand.play, 1))
+            {
+                StopEncoder();
+                SetState(eGrabberState.error, "Cannot play " + device);
+                return false;
+            }
+            return true;
         }
 
         public void Stop()
         {
+            StopEncoder();
             SetState(eGrabberState.idle, "");
+        }
+
+        /// <summary>
+        /// The encoder's listeners are taken off first: its last events (idle, aborted) are the
+        /// grabber's own to tell.
+        /// </summary>
+        private void StopEncoder()
+        {
+            FrameEncoder encoder;
+            lock (_lock)
+            {
+                encoder = _encoder;
+                _encoder = null;
+                if (_restartTimer != null)
+                {
+                    _restartTimer.Dispose();
+                    _restartTimer = null;
+                }
+            }
+            if (encoder != null)
+            {
+                encoder.StateEventHandler -= new GrabberStateEventHandler(OnEncoderStateEvent);
+                encoder.EncoderEventHandler -= new FrameEncoderEventHandler(OnEncoderEvent);
+                encoder.Stop();
+            }
+        }
+
+        /// <summary>
+        /// An error that asks for a restart (the media server out of reach) starts the grabber
+        /// again after RESTART_DELAY, when it was started with restart.
+        /// </summary>
+        private void OnEncoderStateEvent(object sender, GrabberStateEventArgs e)
+        {
+            if (sender != _encoder)
+            {
+                return;
+            }
+            SetState(e.State, e.Description);
+            if (e.State == eGrabberState.error && e.Restart && _restart)
+            {
+                lock (_lock)
+                {
+                    if (_restartTimer == null)
+                    {
+                        _restartTimer = new System.Threading.Timer(new System.Threading.TimerCallback(OnRestart), sender, RESTART_DELAY, System.Threading.Timeout.Infinite);
+                    }
+                }
+            }
+        }
+
+        private void OnRestart(object encoder)
+        {
+            lock (_lock)
+            {
+                if (encoder != _encoder)
+                {
+                    return;
+                }
+                _restartTimer = null;
+            }
+            Logger.WriteLog(string.Format("grabber {0}: restarting", _profile.Alias), 8);
+            Start(_direct, _transport, _restart);
+        }
+
+        private void OnEncoderEvent(object sender, FrameEncoderEventArgs e)
+        {
+            if (e.Type == FrameEncoderEventArgs.eType.frame)
+            {
+                _lastFrame = (Image)e.Data;
+            }
+            if (EncoderEventHandler != null)
+            {
+                EncoderEventHandler(this, e);
+            }
         }
 
         /// <summary>
