@@ -97,6 +97,11 @@ namespace FenviVo.Grabber
                                                                                            Generic.Util.GetXmlNodeData(node, NODE_MIN_MOTION_ALERT_INTERVAL, 1),
                                                                                            Generic.Util.GetXmlNodeData(node, NODE_ACTIVATE_CAPTURE_ON_MOTION_DETECT, false),
                                                                                            Generic.Util.GetXmlNodeData(node, NODE_CAPTURE_LENGTH, 1)));
+                            // The schedule: on and off as times of day; a profile without one is
+                            // always on.
+                            profile.On = DateTime.Parse(Generic.Util.GetXmlNodeData(node, NODE_ON, "00:00:00"), System.Globalization.CultureInfo.InvariantCulture);
+                            profile.Off = DateTime.Parse(Generic.Util.GetXmlNodeData(node, NODE_OFF, "00:00:00"), System.Globalization.CultureInfo.InvariantCulture);
+                            profile.AlwaysOn = Generic.Util.GetXmlNodeData(node, NODE_ALWAYS_ON, true);
                             profiles.Add(profile);
                         }
                     }
@@ -203,6 +208,18 @@ namespace FenviVo.Grabber
 
                     node = doc.CreateElement(NODE_CAPTURE_LENGTH);
                     node.InnerText = gp.MotionSettings.CaptureLength.ToString();
+                    current.AppendChild(node);
+
+                    node = doc.CreateElement(NODE_ON);
+                    node.InnerText = gp.On.ToString("HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
+                    current.AppendChild(node);
+
+                    node = doc.CreateElement(NODE_OFF);
+                    node.InnerText = gp.Off.ToString("HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
+                    current.AppendChild(node);
+
+                    node = doc.CreateElement(NODE_ALWAYS_ON);
+                    node.InnerText = gp.AlwaysOn.ToString();
                     current.AppendChild(node);
                 }
 

@@ -81,6 +81,23 @@ namespace FenviVo.Grabber
 					}
 					break;
 				}
+				case NetMessage.ID_GRABBER_ACTIVATION_ALLOWED_RESP:
+				{
+					// The by-hand start of one grabber (SendGrabberActivationAllowedRequest), once the
+					// server allows it and the service's simultaneous-broadcast limit is not reached;
+					// its running state is reported as switched on.
+					GrabberActivationAllowedResp resp = new GrabberActivationAllowedResp( e.Data );
+					Grabber grabber = resp.IsValid ? (Grabber)_app.Grabbers[resp.Grabber.ToString().ToUpper()] : null;
+					if ( grabber != null && resp.Allowed && _app.CanGrabberBeStarted( grabber ) )
+					{
+						grabber.Start( _app.Settings.DirectBroadcast, _app.Settings.MediaTransport, true );
+					}
+					else if ( grabber != null )
+					{
+						_app.SetUI( this, new UICallbackEventArgs( UICallbackEventArgs.eType.tShowPopupNotifier, new Notification( grabber.Profile.Alias + " can't be started now.", Notification.eType.tError ) ) );
+					}
+					break;
+				}
 				default:
 				{
 					break;

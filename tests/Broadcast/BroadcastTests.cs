@@ -470,3 +470,100 @@ namespace FenviVo.Tests.Broadcast
 		}
 	}
 }
+
+namespace FenviVo.Tests.Broadcast
+{
+	using Grabber = FenviVo.Grabber.Grabber;
+
+	/// <summary>
+	/// The grabber program signed in at the presence-server stand-in (alice, a basic account: one
+	/// broadcast at a time), its media server a loopback peer, with two capture-file grabbers; the
+	/// settings documents are files named by the url + login rule.
+	/// </summary>
+	internal sealed class SignedInHost : IDisposable
+	{
+		public readonly string Dir = Path.Combine(Path.GetTempPath(), "fenvivo-schedule-" + Guid.NewGuid().ToString("N"));
+		public readonly FenviVo.Stubs.PresenceStandIn Presence;
+		public readonly MediaPeer Media = new MediaPeer();
+		public readonly GrabControl App;
+		private readonly string _cwd = Environment.CurrentDirectory;
+
+		public SignedInHost(string schedule)
+		{
+			Directory.CreateDirectory(Dir);
+			File.WriteAllText(Path.Combine(Dir, "users.xml"), "<users><user><login>alice</login><psw>alice1</psw><account_status>sValid</account_status></user></users>");
+			Presence = new FenviVo.Stubs.PresenceStandIn(Dir, 0, 0, eTransport.udp, 200, 3000);
+			Presence.Start();
+			string server = "<ip><address>127.0.0.1</address><port>{0}</port></ip>";
+			File.WriteAllText(Path.Combine(Dir, "ip_alice"), "<server><presence>" + string.Format(server, Presence.SignalingPort) + "</presence><dedicated>" +
+				string.Format(server, Presence.SignalingPort) + "</dedicated><media>" + string.Format(server, Media.Port) + "</media></server>");
+			File.WriteAllText(Path.Combine(Dir, "cs_alice"), "<settings><signaling_transport>udp</signaling_transport><signaling_port>" + Presence.SignalingPort +
+				"</signaling_port><ping_freq>200</ping_freq><server_absence_timeout>3000</server_absence_timeout><media_base_port>" + FenviVo.Tests.Broadcast.Media.FreePort() + "</media_base_port></settings>");
+			File.WriteAllText(Path.Combine(Dir, "grabber.xml"), "<grab><version>2</version><user_inf><login>alice</login><psw>YWxpY2Ux</psw></user_inf><check_for_update>False</check_for_update>" +
+				"<client_settings_url>" + Path.Combine(Dir, "cs_") + "</client_settings_url><ip_settings_url>" + Path.Combine(Dir, "ip_") + "</ip_settings_url></grab>");
+			FenviVo.Tests.Broadcast.Media.WriteCapture(Path.Combine(Dir, "cam.lsm"), 5, eFrameFormat.jpeg, FenviVo.Tests.Broadcast.Media.Jpeg(Color.Red));
+			string profile = "<grabber_profile><alias>{0}</alias><id>{1}</id><grabber>cam.lsm</grabber><audio_on>False</audio_on>{2}</grabber_profile>";
+			File.WriteAllText(Path.Combine(Dir, "grabprofdb.xml"), "<fenvivo>" + string.Format(profile, "first", 0, schedule) + string.Format(profile, "second", 1, schedule) + "</fenvivo>");
+			Environment.CurrentDirectory = Dir;
+			App = GrabControl.GetInstance();
+			App.Init();
+			Assert.True(FenviVo.Tests.Broadcast.Media.Wait(() => App.State == GrabControl.eState.sReady, 10000));
+		}
+
+		public Grabber this[int i] { get { return App.Grabbers.Values.Cast<Grabber>().First(g => g.Profile.ID == i); } }
+
+		public int Reports(string mode) { return Presence.Log.Count(l => l.Contains("GrabberActivationReport") && l.Contains(mode)); }
+
+		public void Dispose()
+		{
+			GrabControl.DestroyInstance();
+			Environment.CurrentDirectory = _cwd;
+			Presence.Dispose();
+			Media.Dispose();
+			try { Directory.Delete(Dir, true); } catch (Exception) { }
+		}
+	}
+
+	public class ScheduleTests
+	{
+		[Fact]
+		public void TheSchedulerStartsAGrabberAtItsOnTimeAndStopsItAtItsOffTime()
+		{
+			DateTime on = DateTime.Now.AddSeconds(4), off = on.AddSeconds(3);
+			using (SignedInHost host = new SignedInHost("<always_on>False</always_on><on>" + on.ToString("HH:mm:ss") + "</on><off>" + off.ToString("HH:mm:ss") + "</off>"))
+			{
+				Grabber first = host[0];
+				Assert.Equal(on.ToString("HH:mm:ss"), first.Profile.On.ToString("HH:mm:ss"));
+				Assert.False(first.Profile.AlwaysOn);
+				Assert.True(Media.Wait(() => DateTime.Now >= on.AddSeconds(-1), 10000));
+				Assert.Equal(eGrabberState.idle, first.State);
+				Assert.True(Media.Wait(() => first.State == eGrabberState.running, 3000));
+				DateTime started = DateTime.Now;
+				Assert.True(Media.Wait(() => host.Media.Images > 0, 3000));
+				// one scheduler start or stop per 10 s: the second grabber waits, the first stops
+				// at the off time once 10 s have passed since it started
+				Assert.True(Media.Wait(() => first.State == eGrabberState.idle, 14000));
+				Assert.InRange((DateTime.Now - started).TotalSeconds, 9, 12);
+				Assert.True(Media.Wait(() => host.Reports("mode: off") >= 1, 3000));
+			}
+		}
+
+		[Fact]
+		public void AGrabberStartedByHandIsAllowedUpToTheServicesLimit()
+		{
+			using (SignedInHost host = new SignedInHost("<always_on>False</always_on>"))
+			{
+				Grabber first = host[0], second = host[1];
+				host.App.StopScheduledTasks();
+				Assert.True(host.App.CanGrabberBeStarted(first));
+				Assert.True(host.App.SendGrabberActivationAllowedRequest(first, first.Profile.Mode));
+				Assert.True(Media.Wait(() => first.State == eGrabberState.running, 5000));
+				Assert.True(Media.Wait(() => host.Reports("mode: on") == 1, 3000));
+				Assert.False(host.App.CanGrabberBeStarted(second));
+				first.Stop();
+				Assert.True(Media.Wait(() => host.Reports("mode: off") == 1, 3000));
+				Assert.True(host.App.CanGrabberBeStarted(second));
+			}
+		}
+	}
+}
