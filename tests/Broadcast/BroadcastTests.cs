@@ -548,6 +548,25 @@ namespace FenviVo.Tests.Broadcast
 			}
 		}
 
+		[Theory]
+		[InlineData(0, 60, false, true)]
+		[InlineData(-60, 0, false, false)]
+		[InlineData(2, 60, false, false)]
+		[InlineData(60, -60, false, false)]
+		[InlineData(60, -60, true, true)]
+		public void AGrabberIsActiveFromItsOnTimeUpToItsOffTime(int on, int off, bool alwaysOn, bool active)
+		{
+			using (GrabberHost host = new GrabberHost(Media.FreePort()))
+			{
+				GrabberProfile profile = host.NewGrabber("cam.lsm", new List<eGrabberState>()).Profile;
+				DateTime now = DateTime.Now;
+				profile.On = now.AddSeconds(on);
+				profile.Off = now.AddSeconds(off);
+				profile.AlwaysOn = alwaysOn;
+				Assert.Equal(active, host.App.ShouldGrabberBeActive(profile));
+			}
+		}
+
 		[Fact]
 		public void AGrabberStartedByHandIsAllowedUpToTheServicesLimit()
 		{
