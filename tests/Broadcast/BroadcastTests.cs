@@ -252,6 +252,39 @@ namespace FenviVo.Tests.Broadcast
 			}
 		}
 
+		private sealed class DeviceEncoder : FrameEncoder
+		{
+			public DeviceEncoder(Grabber owner) : base(owner) { }
+			protected override void OnCaptureTimer(object source, System.Timers.ElapsedEventArgs eea) { }
+		}
+
+		[Fact]
+		public void TheProfilesSoundDeviceIsRecordedToTheMediaServerUntilStop()
+		{
+			using (MediaPeer peer = new MediaPeer())
+			{
+				Grabber g = new Grabber(0, new GrabberProfile("", "cam", 100, false, "", 0, "Camera 1", eGrabberMode.web, false, true, "Default", new MotionSettings()), null);
+				DeviceEncoder encoder = new DeviceEncoder(g);
+				try
+				{
+					Assert.True(encoder.Start("Camera 1", new IPEndPoint(IPAddress.Loopback, peer.Port), Media.FreePort(), eTransport.udp, false, "alice"));
+					Assert.True(Media.Wait(() => { lock (peer) return peer.Frames.Count >= 5; }, 5000));
+				}
+				finally { encoder.Stop(); }
+				int frames;
+				lock (peer)
+				{
+					Assert.All(peer.Frames, f => Assert.Equal(eFrameFormat.pcm, f.Key));
+					Assert.All(peer.Frames, f => Assert.Equal(FrameEncoder.AUDIO_FRAME_LENGTH, f.Value.Length));
+					Assert.Contains(peer.Frames, f => f.Value.Any(b => b != 0));
+					frames = peer.Frames.Count;
+				}
+				Assert.True(Media.Wait(() => peer.Ended == 1, 2000));
+				Thread.Sleep(200);
+				Assert.InRange(peer.Frames.Count, frames, frames + 1);
+			}
+		}
+
 		[Fact]
 		public void ViewerQualityPauseResumeAndEndOfSessionChangeWhatIsSent()
 		{
