@@ -19,7 +19,7 @@ namespace FenviVo.Net
         /// </summary>
         private const int MIN_DATA_LENGTH = 4 + 2 + 1 + 1 + 1 + 16; //IP + Port + Mode + Capture + Public + Guid
         private IPEndPoint _originatorIP = null;
-        private eMode _mode = eMode.Public;
+        private eMode _mode = eMode.public_access;
         private bool _capture = false;
         private bool _public = false;
         private Guid _grabber = Guid.Empty;
@@ -33,13 +33,13 @@ namespace FenviVo.Net
         /// <param name="originatorIP">IP:Port address of the grabber to be activated.</param>
         /// <param name="grabber">Grabber's guid.</param>
         public MobileGrabberActivationReq(eOriginatorType originatorType, IPEndPoint originatorIP, Guid grabber)
-            : base((ushort)eComSnd.XMOBILE_GRABBER_ACTIVATION_REQ, originatorType)
+            : base((ushort)NetMessage.ID_MOBILE_GRABBER_ACTIVATION_REQ, originatorType)
         {
             _originatorIP = originatorIP;
             _grabber = grabber;
             // This constructor always asks for Playback mode and leaves both capture and public
             // false.
-            _mode = eMode.Playback;
+            _mode = eMode.playback;
         }
         /// <summary>
         /// Sent by the mobile client in order to request datacenter for access to selected grabbers.
@@ -50,13 +50,13 @@ namespace FenviVo.Net
         /// <param name="capture">Whether client wants to capture the stream.</param>
         /// <param name="publik">Whether the stream is public.</param>
         public MobileGrabberActivationReq(eOriginatorType originatorType, IPEndPoint originatorIP, Guid grabber, bool capture, bool publik)
-            : base((ushort)eComSnd.XMOBILE_GRABBER_ACTIVATION_REQ, originatorType)
+            : base((ushort)NetMessage.ID_MOBILE_GRABBER_ACTIVATION_REQ, originatorType)
         {
             _originatorIP = originatorIP;
             _grabber = grabber;
             // This constructor always asks for Public mode together with the given capture and
             // public flags.
-            _mode = eMode.Public;
+            _mode = eMode.public_access;
             _capture = capture;
             _public = publik;
         }
@@ -66,12 +66,48 @@ namespace FenviVo.Net
         /// <param name="msg">The buffer message.</param>
         public MobileGrabberActivationReq(byte[] msg)
         {
-            // DeSerialize is defined in the base class or another part of this partial class.
-            this.DeSerialize(eSerializationVersion.v1_0_0_0, msg);
+            this.DeSerialize(eSerializationVersion.v1, msg);
         }
         #endregion
 
         #region methods
+        /// <summary>
+        /// DeSerializing the buffer message.
+        /// </summary>
+        /// <param name="version">The version of the serialization implementation.</param>
+        /// <param name="msg">The buffer message.</param>
+        /// <returns>Returns the index of the buffer message from which parsing should continue, -1 if the deserialization failed.</returns>
+        protected override int DeSerialize(eSerializationVersion version, byte[] msg)
+        {
+            int offset = base.DeSerialize(version, msg);
+            try
+            {
+                if (offset > 0 && msg.Length - offset >= MIN_DATA_LENGTH)
+                {
+                    UInt32 ip = BitConverter.ToUInt32(msg, offset);
+                    offset += 4;
+                    _originatorIP = new IPEndPoint(new IPAddress(ip), (int)BitConverter.ToUInt16(msg, offset));
+                    offset += 2;
+                    _mode = (eMode)msg[offset];
+                    offset++;
+                    _capture = (msg[offset] != 0);
+                    offset++;
+                    _public = (msg[offset] != 0);
+                    offset++;
+                    byte[] guid = new byte[16];
+                    Util.CopyArray(msg, offset, guid, 0, 16);
+                    _grabber = new Guid(guid);
+                    offset += 16;
+                    _isValid = true;
+                    return offset;
+                }
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine("### " + ex.Message);
+            }
+            return -1;
+        }
         /// <summary>
         /// Serialize the message.
         /// </summary>

@@ -24,7 +24,7 @@ namespace FenviVo.Net
 		/// Success response: the error description stays empty, so it packs as a zero length byte
 		/// and no text.
 		/// </summary>
-		public MobileSetMotionSettingsResp( eOriginatorType originatorType, Guid grabber, MotionSettings settings ) : base( (ushort)eMessageId.MOBILE_SET_MOTION_SETTINGS_RESP, originatorType )
+		public MobileSetMotionSettingsResp( eOriginatorType originatorType, Guid grabber, MotionSettings settings ) : base( (ushort)NetMessage.ID_MOBILE_SET_MOTION_SETTINGS_RESP, originatorType )
 		{
 			_grabber	= grabber;
 			_settings	= settings;
@@ -35,7 +35,7 @@ namespace FenviVo.Net
 		/// Failure response: marks the result unsuccessful and carries the reason text to the
 		/// client.
 		/// </summary>
-		public MobileSetMotionSettingsResp( eOriginatorType originatorType, Guid grabber, MotionSettings settings, string errorDescription ) : base( (ushort)eMessageId.MOBILE_SET_MOTION_SETTINGS_RESP, originatorType )
+		public MobileSetMotionSettingsResp( eOriginatorType originatorType, Guid grabber, MotionSettings settings, string errorDescription ) : base( (ushort)NetMessage.ID_MOBILE_SET_MOTION_SETTINGS_RESP, originatorType )
 		{
 			_grabber			= grabber;
 			_settings			= settings;
@@ -48,7 +48,51 @@ namespace FenviVo.Net
 		/// </summary>
 		public MobileSetMotionSettingsResp( byte[] msg )
 		{
-			DeSerialize( eSerializationVersion.SER_STRING, msg );
+			DeSerialize( eSerializationVersion.v1, msg );
+		}
+
+		/// <summary>
+		/// Reads back what Serialize writes; a description length past the end of the buffer makes
+		/// GetString throw, and -1 is returned.
+		/// </summary>
+		protected override int DeSerialize( eSerializationVersion version, byte[] msg )
+		{
+			int	next = base.DeSerialize( version, msg );
+
+			try
+			{
+				if( next > 0  &&  msg.Length - next >= MIN_DATA_LENGTH + _settings.MinSerializedLength )
+				{
+					byte[]	guid = new byte[16];
+					Util.CopyArray( msg, next, guid, 0, 16 );
+					_grabber = new Guid( guid );
+					next += 16;
+
+					next = _settings.DeSerialize( version, msg, next );
+					if( next < 0 )
+					{
+						return -1;
+					}
+
+					_success = msg[next] > 0;
+					next++;
+
+					int	len = msg[next];
+					next++;
+					_errorDescription = Encoding.UTF8.GetString( msg, next, len );
+					next += len;
+
+					_isValid = true;
+
+					return next;
+				}
+			}
+			catch( Exception e )
+			{
+				System.Console.WriteLine( "### " + e.Message );
+			}
+
+			return -1;
 		}
 
 		/// <summary>
