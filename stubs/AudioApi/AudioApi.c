@@ -25,6 +25,7 @@
  * Char pointers are 16-bit (C# char). The DllImport default calling convention (Winapi) is the
  * platform's C convention here. Error codes are the MMSYSERR_* values of WavePlayerRecorder.
  */
+#include <dlfcn.h>
 #include <errno.h>
 #include <math.h>
 #include <pthread.h>
@@ -183,6 +184,28 @@ typedef struct device
 } device_t;
 
 static __thread device_t *t_device;	/* the device whose worker runs on this thread */
+static pthread_key_t g_worker_key;	/* the worker running on this thread */
+static pthread_once_t g_worker_key_once = PTHREAD_ONCE_INIT;
+
+/* Windows' runtime treats native threads that call into managed code as background threads, while
+ * Mono waits at exit for a thread that its callbacks attached. So a worker attaches itself to Mono
+ * before its first callback (looked up at run time; nothing happens outside Mono) as a background
+ * thread that Mono need not wait for; at exit Mono ends it when it next calls back. */
+static int never_wait(void *thread)
+{
+	(void)thread;
+	return 0;
+}
+
+static void attach_as_background(void)
+{
+	void *(*root_domain)(void) = (void *(*)(void))dlsym(RTLD_DEFAULT, "mono_get_root_domain");
+	void *(*attach)(void *) = (void *(*)(void *))dlsym(RTLD_DEFAULT, "mono_thread_attach");
+	void (*set_manage)(void *, int (*)(void *)) =
+		(void (*)(void *, int (*)(void *)))dlsym(RTLD_DEFAULT, "mono_thread_set_manage_callback");
+	if (root_domain && attach && set_manage && root_domain())
+		set_manage(attach(root_domain()), never_wait);
+}
 
 static void free_buffers(device_t *d)
 {
@@ -240,6 +263,7 @@ static int wait_until(device_t *d, worker_t *w, const struct timespec *deadline)
 
 static void end_worker(device_t *d, worker_t *w)
 {
+	pthread_setspecific(g_worker_key, NULL);
 	if (d->worker == w)
 		d->worker = NULL;
 	d->workers--;
@@ -247,6 +271,20 @@ static void end_worker(device_t *d, worker_t *w)
 	pthread_mutex_unlock(&d->lock);
 	free(w);
 	release_object(&d->base);
+}
+
+/* A worker ended by its runtime (Mono ends attached threads at exit with pthread_exit, between
+ * callbacks' managed frames) still ends as a worker, so Stop and Destroy do not wait for it. */
+static void worker_gone(void *w)
+{
+	device_t *d = ((worker_t *)w)->device;
+	pthread_mutex_lock(&d->lock);
+	end_worker(d, w);
+}
+
+static void make_worker_key(void)
+{
+	pthread_key_create(&g_worker_key, worker_gone);
 }
 
 static void fill_frame(device_t *d, uint8_t *frame, int length)
@@ -281,6 +319,8 @@ static void *record_thread(void *arg)
 	uint8_t *frame = malloc(d->frame_length);
 	struct timespec next;
 	t_device = d;
+	pthread_setspecific(g_worker_key, w);
+	attach_as_background();
 	clock_gettime(CLOCK_MONOTONIC, &next);
 	d->on_start(id);
 	pthread_mutex_lock(&d->lock);
@@ -306,7 +346,9 @@ static void *play_thread(void *arg)
 	worker_t *w = arg;
 	device_t *d = w->device;
 	int64_t id = d->base.id;
+	int attached = 0;
 	t_device = d;
+	pthread_setspecific(g_worker_key, w);
 	pthread_mutex_lock(&d->lock);
 	while (!w->stop && d->head)
 	{
@@ -322,6 +364,8 @@ static void *play_thread(void *arg)
 		if (!d->head)
 			d->tail = NULL;
 		pthread_mutex_unlock(&d->lock);
+		if (!attached++)
+			attach_as_background();
 		b->callback(id, b->frame_id);
 		free(b->data);
 		free(b);
@@ -340,6 +384,7 @@ static uint32_t start_worker(device_t *d, void *(*run)(void *))
 	if (!w)
 		return MMSYSERR_NOMEM;
 	w->device = d;
+	pthread_once(&g_worker_key_once, make_worker_key);
 	pthread_attr_init(&attr);
 	pthread_attr_setdetachstate(&attr, PTHREAD_CREATE_DETACHED);
 	pthread_mutex_lock(&g_lock);
