@@ -121,6 +121,11 @@ namespace FenviVo.Stubs
             Stop();
         }
 
+        /// <summary>
+        /// Where the log lines are also written as they come; none when null.
+        /// </summary>
+        public TextWriter Output { get; set; }
+
         public int HttpPort { get { return _httpPort; } }
         public int SignalingPort { get { return _signalingPort; } }
 
@@ -537,7 +542,10 @@ namespace FenviVo.Stubs
             {
                 _log.Add(line);
             }
-            Console.WriteLine(line);
+            if (Output != null)
+            {
+                Output.WriteLine(line);
+            }
         }
     }
 }

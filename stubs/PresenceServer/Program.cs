@@ -18,6 +18,7 @@ namespace FenviVo.Stubs
             int absence = args.Length > 4 ? int.Parse(args[4]) : 6000;
 
             PresenceStandIn server = new PresenceStandIn(".", httpPort, signalingPort, transport, pingFreq, absence);
+            server.Output = Console.Out;
             server.Start();
 
             Thread.Sleep(Timeout.Infinite);
