@@ -109,8 +109,10 @@ namespace FenviVo.Grabber
 					break;
 
 				case UICallbackEventArgs.eType.tEnableControls:
-					// No data means enable; otherwise the byte says 0 disable, 1 enable.
+					// No data means enable; otherwise the byte says 0 disable, 1 enable. Grabber
+					// state changes send it too, so the list is shown again.
 					_btnRegister.Enabled = _btnSignIn.Enabled = e.Data == null || (byte)e.Data != 0;
+					RefreshGrabbers();
 					break;
 
 				case UICallbackEventArgs.eType.tSchedulerStateChanged:
