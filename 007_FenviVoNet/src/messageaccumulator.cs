@@ -36,6 +36,9 @@ namespace FenviVo.Net
 		protected int _currentPos				= 0;
 		// announced length of the message being accumulated
 		private int _messageLength				= 0;
+		// length prefix bytes received so far
+		private byte[] _header					= new byte[DATA_LENGTH_PART];
+		private int _headerPos					= 0;
 		// endpoint
 		protected IPEndPoint _endpoint			=  null;
 		
@@ -52,23 +55,25 @@ namespace FenviVo.Net
 				// & start with it	
 				if (_buffer == null)
 				{
-					// we need at least DATA_LENGTH_PART bytes of chunk to find out the length
-					if (length < MessageAccumulator.DATA_LENGTH_PART)
+					// we need DATA_LENGTH_PART bytes to find out the length; a length split
+					// across reads is kept in _header until its last byte arrives
+					int lenOfHeader = Math.Min(length, MessageAccumulator.DATA_LENGTH_PART - _headerPos);
+					Util.CopyArray(chunk, index, _header, _headerPos, lenOfHeader);
+					_headerPos += lenOfHeader;
+					index += lenOfHeader;
+					length -= lenOfHeader;
+					if (_headerPos < MessageAccumulator.DATA_LENGTH_PART)
 					{
-						// A header split across reads is dropped here instead of kept, so the
-						// stream falls out of step; this relies on each read holding the whole
-						// 4-byte prefix.
-						return false;
+						break;
 					}
+					_headerPos = 0;
 							
 					// The length uses machine byte order, matching TcpCommHandler.Send.
-					int messageLength = BitConverter.ToInt32( chunk, index);
+					int messageLength = BitConverter.ToInt32( _header, 0);
 					if (messageLength < 0)
 					{
 						throw new ProtocolViolationException( "Invalid message length: " + messageLength );
 					}
-					index += MessageAccumulator.DATA_LENGTH_PART;
-					length -= MessageAccumulator.DATA_LENGTH_PART;
 
 					// the buffer grows with the received data up to the announced length
 					_messageLength = messageLength;
@@ -135,6 +140,7 @@ namespace FenviVo.Net
 			_buffer = null;
 			_currentPos = 0;
 			_messageLength = 0;
+			_headerPos = 0;
 		}
 
 		/// <summary>
