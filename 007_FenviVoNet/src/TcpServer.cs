@@ -146,6 +146,14 @@ namespace FenviVo.Net
 					// internal receive buffer size
 					_socket.Socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveBuffer, int.MaxValue);
 
+					// look for idle clients once per time to live; without a limit none can be idle
+					if(_commHandlerTimeToLive != TimeSpan.MaxValue)
+					{
+						_tmrInactivityDetection = new System.Timers.Timer(_commHandlerTimeToLive.TotalMilliseconds);
+						_tmrInactivityDetection.Elapsed += new ElapsedEventHandler(OnInactivityDetectionTimerEvent);
+						_tmrInactivityDetection.Start();
+					}
+
 					// start our internal dispatcher thread
 					_thrdDispatcher = new Thread(new ThreadStart(DispatcherThreadProc));
 					_dispatcherThreadQueue = new ThreadQueue(_thrdDispatcher);
@@ -214,8 +222,11 @@ namespace FenviVo.Net
 				{
 					// Stopping the listener makes the blocking AcceptSocket call throw, and
 					// nulling the field ends the listener loop, so the Join below can return.
-					_socket.Stop();
+					// The field is nulled first: woken while it still held the listener, the
+					// loop would build a new listener and block in it again.
+					TcpListenerEx socket = _socket;
 					_socket = null;
+					socket.Stop();
 				}
 
 				// stop the listener thread
