@@ -197,14 +197,16 @@ namespace FenviVo.Net
 				// Get local port
 				_localPort    = (ushort)((IPEndPoint)_socket.Socket.LocalEndPoint).Port;	
 
-				success       = this.StartThreads();
+				// Set before the receiver starts: a connection that ends at once clears it there.
+				_isActive     = true;
 
-				_isActive     = success;		
+				success       = this.StartThreads();
             }
             catch(Exception e)
             {
                 Logger.WriteLog( this.ToString() + e.Message, 1 );
                 Logger.WriteLog( this.ToString() + e.StackTrace, 1 );
+				_isActive = false;
 
 				// A failed connect leaves the socket unusable, so it is discarded and the next
 				// Init creates a new one.
