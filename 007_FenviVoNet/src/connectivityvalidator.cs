@@ -138,7 +138,12 @@ namespace FenviVo.Net
                     }
                 }
             }
-            catch(Exception){}
+            catch(Exception)
+            {
+                // A failed request stops the listener too, so the blocked AcceptSocket ends.
+                TcpListenerEx server = _server;
+                if( server != null ) server.Stop();
+            }
         }
     }
 }
