@@ -30,6 +30,8 @@ namespace FenviVo.Grabber
 		private System.Windows.Forms.GroupBox	_groupGrabbers;
 		private System.Windows.Forms.ListBox	_lstGrabbers;
 		private System.Windows.Forms.Button		_btnProfile;
+		private System.Windows.Forms.Button		_btnStart;
+		private System.Windows.Forms.Button		_btnStop;
 		private System.Windows.Forms.Button		_btnSignOut;
 		private System.Windows.Forms.Button		_btnDownload;
 		private System.Windows.Forms.Button		_btnExit;
@@ -164,6 +166,7 @@ namespace FenviVo.Grabber
 				_lstGrabbers.SelectedIndex = 0;
 
 			_btnProfile.Enabled = _lstGrabbers.Items.Count > 0;
+			_btnStart.Enabled = _btnStop.Enabled = _lstGrabbers.Items.Count > 0;
 		}
 
 		protected override void OnLoad( EventArgs e )
@@ -221,6 +224,32 @@ namespace FenviVo.Grabber
 		}
 
 		/// <summary>
+		/// The by-hand start: refused here past the service's limit of simultaneous broadcasts,
+		/// else the server is asked, and the ready state starts the grabber on its reply.
+		/// </summary>
+		private void OnBtnStart( object sender, System.EventArgs e )
+		{
+			GrabberItem item = _lstGrabbers.SelectedItem as GrabberItem;
+			if( item == null )
+				return;
+
+			if( _grabControl.CanGrabberBeStarted( item.Grabber ) )
+				_grabControl.SendGrabberActivationAllowedRequest( item.Grabber, item.Grabber.Profile.Mode );
+			else
+				ShowNotification( new Notification( "No more grabbers can broadcast at once with your service.", Notification.eType.tError ) );
+		}
+
+		private void OnBtnStop( object sender, System.EventArgs e )
+		{
+			GrabberItem item = _lstGrabbers.SelectedItem as GrabberItem;
+			if( item == null )
+				return;
+
+			item.Grabber.Stop();
+			RefreshGrabbers();
+		}
+
+		/// <summary>
 		/// A list entry: the grabber's alias and state.
 		/// </summary>
 		private class GrabberItem
@@ -262,6 +291,8 @@ namespace FenviVo.Grabber
 			this._groupGrabbers = new System.Windows.Forms.GroupBox();
 			this._lstGrabbers = new System.Windows.Forms.ListBox();
 			this._btnProfile = new System.Windows.Forms.Button();
+			this._btnStart = new System.Windows.Forms.Button();
+			this._btnStop = new System.Windows.Forms.Button();
 			this._btnSignOut = new System.Windows.Forms.Button();
 			this._btnDownload = new System.Windows.Forms.Button();
 			this._btnExit = new System.Windows.Forms.Button();
@@ -343,6 +374,8 @@ namespace FenviVo.Grabber
 			// 
 			this._groupGrabbers.Controls.Add(this._lstGrabbers);
 			this._groupGrabbers.Controls.Add(this._btnProfile);
+			this._groupGrabbers.Controls.Add(this._btnStart);
+			this._groupGrabbers.Controls.Add(this._btnStop);
 			this._groupGrabbers.FlatStyle = System.Windows.Forms.FlatStyle.System;
 			this._groupGrabbers.Location = new System.Drawing.Point(10, 119);
 			this._groupGrabbers.Name = "_groupGrabbers";
@@ -367,6 +400,26 @@ namespace FenviVo.Grabber
 			this._btnProfile.TabIndex = 1;
 			this._btnProfile.Text = "&Profile...";
 			this._btnProfile.Click += new System.EventHandler(this.OnBtnProfile);
+			// 
+			// _btnStart
+			// 
+			this._btnStart.Enabled = false;
+			this._btnStart.FlatStyle = System.Windows.Forms.FlatStyle.System;
+			this._btnStart.Location = new System.Drawing.Point(166, 97);
+			this._btnStart.Name = "_btnStart";
+			this._btnStart.TabIndex = 2;
+			this._btnStart.Text = "&Start";
+			this._btnStart.Click += new System.EventHandler(this.OnBtnStart);
+			// 
+			// _btnStop
+			// 
+			this._btnStop.Enabled = false;
+			this._btnStop.FlatStyle = System.Windows.Forms.FlatStyle.System;
+			this._btnStop.Location = new System.Drawing.Point(247, 97);
+			this._btnStop.Name = "_btnStop";
+			this._btnStop.TabIndex = 3;
+			this._btnStop.Text = "S&top";
+			this._btnStop.Click += new System.EventHandler(this.OnBtnStop);
 			// 
 			// _btnSignOut
 			// 
