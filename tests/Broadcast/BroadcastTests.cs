@@ -510,8 +510,9 @@ namespace FenviVo.Tests.Broadcast
 
 	/// <summary>
 	/// The grabber program signed in at the presence-server stand-in (alice, a basic account: one
-	/// broadcast at a time), its media server a loopback peer, with two capture-file grabbers; the
-	/// settings documents are files named by the url + login rule.
+	/// broadcast at a time), its media server a loopback peer, with two capture-file grabbers (the
+	/// first on the schedule given, the second never scheduled); the settings documents are files
+	/// named by the url + login rule.
 	/// </summary>
 	internal sealed class SignedInHost : IDisposable
 	{
@@ -536,7 +537,7 @@ namespace FenviVo.Tests.Broadcast
 				"<client_settings_url>" + Path.Combine(Dir, "cs_") + "</client_settings_url><ip_settings_url>" + Path.Combine(Dir, "ip_") + "</ip_settings_url></grab>");
 			FenviVo.Tests.Broadcast.Media.WriteCapture(Path.Combine(Dir, "cam.lsm"), 5, eFrameFormat.jpeg, FenviVo.Tests.Broadcast.Media.Jpeg(Color.Red));
 			string profile = "<grabber_profile><alias>{0}</alias><id>{1}</id><grabber>cam.lsm</grabber><audio_on>False</audio_on>{2}</grabber_profile>";
-			File.WriteAllText(Path.Combine(Dir, "grabprofdb.xml"), "<fenvivo>" + string.Format(profile, "first", 0, schedule) + string.Format(profile, "second", 1, schedule) + "</fenvivo>");
+			File.WriteAllText(Path.Combine(Dir, "grabprofdb.xml"), "<fenvivo>" + string.Format(profile, "first", 0, schedule) + string.Format(profile, "second", 1, "<always_on>False</always_on>") + "</fenvivo>");
 			Environment.CurrentDirectory = Dir;
 			App = GrabControl.GetInstance();
 			App.Init();
@@ -573,8 +574,8 @@ namespace FenviVo.Tests.Broadcast
 				Assert.True(Media.Wait(() => first.State == eGrabberState.running, 3000));
 				DateTime started = DateTime.Now;
 				Assert.True(Media.Wait(() => host.Media.Images > 0, 3000));
-				// one scheduler start or stop per 10 s: the second grabber waits, the first stops
-				// at the off time once 10 s have passed since it started
+				// one scheduler start or stop per 10 s: the grabber stops at its off time once 10 s
+				// have passed since it started
 				Assert.True(Media.Wait(() => first.State == eGrabberState.idle, 14000));
 				Assert.InRange((DateTime.Now - started).TotalSeconds, 9, 12);
 				Assert.True(Media.Wait(() => host.Reports("mode: off") >= 1, 3000));
