@@ -40,8 +40,8 @@ namespace FenviVo.Net
 		/// </summary>
 		protected bool                _isInactivityDetectionTimerActive	  = false;
 		/// <summary>
-		/// Only subclasses write this; TcpCommHandler.Send updates it on every successful write,
-		/// the receive path does not.
+		/// Only subclasses write this; TcpCommHandler updates it on every successful write and
+		/// on every read.
 		/// </summary>
 		protected DateTime			  _lastSendReceiveOccuredAt			  = DateTime.Now;
 		/// <summary>

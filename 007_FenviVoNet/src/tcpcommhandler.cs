@@ -110,6 +110,8 @@ namespace FenviVo.Net
 					// Throws ProtocolViolationException on a negative length prefix, which ends
 					// the connection through the catch below.
 					_messageAccumulator.Append( buffer, 0, totalBytesRead );
+					// Reads count as activity too, so the server's idle sweep spares a client that sends.
+					_lastSendReceiveOccuredAt = DateTime.Now;
 				}					
 			}
 			catch (Exception e)

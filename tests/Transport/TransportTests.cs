@@ -138,31 +138,40 @@ namespace FenviVo.Tests.Transport
 		{
 			ArrayList internals = new ArrayList();
 			TcpServer server = new TcpServer(0);
-			server.MaxConnections = 1;
+			server.MaxConnections = 2;
 			server.CommHandlerTimeToLive = TimeSpan.FromMilliseconds(1000);
 			server.InternalEventHandler += (s, e) => { lock(internals) internals.Add(e); };
 			Assert.True(server.Init());
-			TcpCommHandler first = null, second = null;
+			TcpCommHandler silent = null, chatty = null, refused = null;
 			try
 			{
 				Assert.True(Loop.WaitFor(() => server.LocalEndPoint.Port != 0));
-				first = Connect(server, null);
-				Assert.True(Loop.WaitFor(() => server.ConnectedClients == 1));
+				silent = Connect(server, null);
+				chatty = Connect(server, null);
+				Assert.True(Loop.WaitFor(() => server.ConnectedClients == 2));
 
 				// accepted then closed at once: its receiver sees the end of the stream
-				second = Connect(server, null);
-				Assert.True(Loop.WaitFor(() => !second.IsActive));
-				Assert.Equal(1, Count(internals, InternalEventArgs.eType.tClientHandlerAdded));
+				refused = Connect(server, null);
+				Assert.True(Loop.WaitFor(() => !refused.IsActive));
+				Assert.Equal(2, Count(internals, InternalEventArgs.eType.tClientHandlerAdded));
 
-				// the first client stays silent: the server drops it and the client sees it go
-				Assert.True(Loop.WaitFor(() => server.ConnectedClients == 0));
+				// the silent client is dropped and sees it go; the one that keeps sending stays
+				Assert.True(Loop.WaitFor(() => chatty.Send(new byte[1]) && server.ConnectedClients == 1));
 				Assert.True(Loop.WaitFor(() => Count(internals, InternalEventArgs.eType.tClientHandlerRemoved) == 1));
-				Assert.True(Loop.WaitFor(() => !first.IsActive));
+				Assert.True(Loop.WaitFor(() => !silent.IsActive));
+				for(int i = 0; i < 15; i++)
+				{
+					Assert.True(chatty.Send(new byte[1]));
+					Thread.Sleep(100);
+				}
+				Assert.Equal(1, server.ConnectedClients);
+				Assert.True(chatty.IsActive);
 			}
 			finally
 			{
-				if(first != null) first.UnInit();
-				if(second != null) second.UnInit();
+				if(silent != null) silent.UnInit();
+				if(chatty != null) chatty.UnInit();
+				if(refused != null) refused.UnInit();
 				Assert.True(Loop.Returns(server.UnInit));
 			}
 		}
