@@ -335,6 +335,36 @@ namespace FenviVo.Tests.Broadcast
 		}
 
 		[Fact]
+		public void ADirectViewerOverTcpGetsEachImageWholeInOneMessage()
+		{
+			using (GrabberHost host = new GrabberHost(Media.FreePort()))
+			{
+				string file = Path.Combine(host.Dir, "cam.lsm");
+				Media.WriteCapture(file, 5, Enumerable.Range(0, 20).SelectMany(i => new object[] { eFrameFormat.jpeg, Media.Jpeg(COLORS[i % 4]) }).ToArray());
+				Grabber g = host.NewGrabber(file, new List<eGrabberState>());
+				try
+				{
+					Assert.True(g.Start(true, eTransport.tcp, false));
+					using (TcpClient viewer = new TcpClient())
+					{
+						viewer.Connect(IPAddress.Loopback, host.MediaBasePort);
+						viewer.ReceiveTimeout = 3000;
+						BinaryReader reader = new BinaryReader(viewer.GetStream());
+						byte[] req = new CamConnReq(eOriginatorType.mobile, 256, g.Guid, "").Serialize(eSerializationVersion.v1);
+						viewer.GetStream().Write(BitConverter.GetBytes(req.Length).Concat(req).ToArray(), 0, req.Length + 4);
+						Assert.True(new CamConnResp(reader.ReadBytes(reader.ReadInt32())).Success);
+						MobileMediaFrame frame = new MobileMediaFrame(reader.ReadBytes(reader.ReadInt32()));
+						Assert.Equal(eFrameFormat.jpeg, frame.Format);
+						Assert.Equal(1, frame.Serial);
+						Assert.Equal(1, frame.Total);
+						Assert.NotNull(Util.ByteArray2Image(frame.Data));
+					}
+				}
+				finally { g.Stop(); }
+			}
+		}
+
+		[Fact]
 		public void MediaServerOutOfReachIsAnErrorAndTheGrabberStartsAgainWhenItAnswers()
 		{
 			using (MediaPeer peer = new MediaPeer())
