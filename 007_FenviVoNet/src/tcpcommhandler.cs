@@ -110,6 +110,8 @@ namespace FenviVo.Net
 					// Throws ProtocolViolationException on a negative length prefix, which ends
 					// the connection through the catch below.
 					_messageAccumulator.Append( buffer, 0, totalBytesRead );
+					// Reads count as activity too, so the server's idle sweep spares a client that sends.
+					_lastSendReceiveOccuredAt = DateTime.Now;
 				}					
 			}
 			catch (Exception e)
@@ -197,14 +199,16 @@ namespace FenviVo.Net
 				// Get local port
 				_localPort    = (ushort)((IPEndPoint)_socket.Socket.LocalEndPoint).Port;	
 
-				success       = this.StartThreads();
+				// Set before the receiver starts: a connection that ends at once clears it there.
+				_isActive     = true;
 
-				_isActive     = success;		
+				success       = this.StartThreads();
             }
             catch(Exception e)
             {
                 Logger.WriteLog( this.ToString() + e.Message, 1 );
                 Logger.WriteLog( this.ToString() + e.StackTrace, 1 );
+				_isActive = false;
 
 				// A failed connect leaves the socket unusable, so it is discarded and the next
 				// Init creates a new one.
