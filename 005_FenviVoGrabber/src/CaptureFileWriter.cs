@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Drawing;
 using System.IO;
 
@@ -205,6 +206,83 @@ namespace FenviVo.Grabber
             return drive.AvailableFreeSpace;
         }
         #endregion free space
+
+        #region capture files
+        /// <summary>
+        /// The file of a capture that starts at the given time: the alias (characters a file name
+        /// can't hold as '_') and the time, e.g. "cam1_20261213_190501.lsm".
+        /// </summary>
+        public static string GetFileName(string dir, string alias, DateTime start)
+        {
+            foreach (char c in Path.GetInvalidFileNameChars())
+            {
+                alias = alias.Replace(c, '_');
+            }
+            return Path.Combine(dir, String.Format("{0}_{1:yyyyMMdd_HHmmss}.{2}", alias, start, SystemDefinitions.FENVIVO_MEDIA_FILE_EXT));
+        }
+
+        /// <summary>
+        /// A CaptureInfo for each capture file in the directory, by name; none when the directory
+        /// is missing. A file whose header can't be read is left out.
+        /// </summary>
+        public static ArrayList GetCaptureInfos(string dir)
+        {
+            ArrayList infos = new ArrayList();
+            if (!Directory.Exists(dir))
+            {
+                return infos;
+            }
+            string[] files = Directory.GetFiles(dir, "*." + SystemDefinitions.FENVIVO_MEDIA_FILE_EXT);
+            Array.Sort(files);
+            foreach (string file in files)
+            {
+                try
+                {
+                    infos.Add(GetCaptureInfo(file));
+                }
+                catch (Exception e)
+                {
+                    Logger.WriteLog(String.Format("capture {0}: {1}", file, e.Message), 1);
+                }
+            }
+            return infos;
+        }
+
+        /// <summary>
+        /// Walks the frame headers: the frames count is that of the frames in the file (a capture
+        /// still being written has 0 in its header), the length that of its images at the file's
+        /// frame rate, and the start time the last write less the length.
+        /// </summary>
+        private static CaptureInfo GetCaptureInfo(string file)
+        {
+            using (BinaryReader reader = new BinaryReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+            {
+                Stream stream = reader.BaseStream;
+                int frameRate = reader.ReadInt32();
+                reader.ReadInt32();
+                int frames = 0;
+                long images = 0;
+                while (stream.Length - stream.Position >= 5)
+                {
+                    byte codec = reader.ReadByte();
+                    int length = reader.ReadInt32();
+                    if (length < 0 || length > stream.Length - stream.Position)
+                    {
+                        break;
+                    }
+                    stream.Seek(length, SeekOrigin.Current);
+                    frames++;
+                    if (codec != (byte)eFrameFormat.pcm)
+                    {
+                        images++;
+                    }
+                }
+                long milliseconds = frameRate > 0 ? images * 1000 / frameRate : 0;
+                FileInfo info = new FileInfo(file);
+                return new CaptureInfo(info.Name, info.LastWriteTime.AddMilliseconds(-milliseconds), milliseconds, frames, info.Length);
+            }
+        }
+        #endregion capture files
 
         #region properties
         public bool IsActive
