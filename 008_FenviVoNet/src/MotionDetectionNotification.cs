@@ -19,7 +19,7 @@ namespace FenviVo.Net
 		private DateTime		_time	 = DateTime.Now.Add( TimeZone.CurrentTimeZone.GetUtcOffset( DateTime.Now ) );
 		private Image			_preview = null;
 
-		public MotionDetectionNotification( eOriginatorType originatorType, Guid grabber, Image preview ) : base( (ushort)eMessageId.MOTION_DETECTION_NOTIFICATION, originatorType )
+		public MotionDetectionNotification( eOriginatorType originatorType, Guid grabber, Image preview ) : base( (ushort)NetMessage.ID_MOTION_DETECTION_NOTIFICATION, originatorType )
 		{
 			_grabber = grabber;
 			_preview = preview;
@@ -27,7 +27,48 @@ namespace FenviVo.Net
 
 		public MotionDetectionNotification( byte[] msg )
 		{
-			DeSerialize( eSerializationVersion.SER_STRING, msg );
+			DeSerialize( eSerializationVersion.v1, msg );
+		}
+
+		/// <summary>
+		/// Reads back what Serialize writes; an image length past the end of the buffer throws, and
+		/// the catch returns -1.
+		/// </summary>
+		protected override int DeSerialize( eSerializationVersion version, byte[] msg )
+		{
+			int	next = base.DeSerialize( version, msg );
+
+			try
+			{
+				if( next > 0  &&  msg.Length - next >= MIN_DATA_LENGTH )
+				{
+					byte[]	guid = new byte[16];
+					Util.CopyArray( msg, next, guid, 0, 16 );
+					_grabber = new Guid( guid );
+					next += 16;
+
+					_time = Util.UnixMillisecondsToDateTime( BitConverter.ToInt64( msg, next ) );
+					next += 8;
+
+					int	len = BitConverter.ToInt32( msg, next );
+					next += 4;
+
+					byte[]	data = new byte[len];
+					Util.CopyArray( msg, next, data, 0, len );
+					_preview = Util.ByteArray2Image( data );
+					next += len;
+
+					_isValid = true;
+
+					return next;
+				}
+			}
+			catch( Exception e )
+			{
+				System.Console.WriteLine( "### " + e.Message );
+			}
+
+			return -1;
 		}
 
 		/// <summary>

@@ -23,7 +23,7 @@ namespace FenviVo.Net
 		/// </summary>
 		private ArrayList		_recipients = new ArrayList();
 	
-		public MotionDetectionNotification2( eOriginatorType originatorType, Guid cam, byte[] preview, ArrayList recipients ) : base( (ushort)eMessageId.MOTION_DETECTION_NOTIFICATION2, originatorType )
+		public MotionDetectionNotification2( eOriginatorType originatorType, Guid cam, byte[] preview, ArrayList recipients ) : base( (ushort)NetMessage.ID_MOTION_DETECTION_NOTIFICATION_2, originatorType )
 		{
 			_cam		= cam;
 			_preview	= preview;
@@ -32,7 +32,7 @@ namespace FenviVo.Net
 
 		public MotionDetectionNotification2( byte[] msg )
 		{
-			DeSerialize( eSerializationVersion.SER_STRING, msg );
+			DeSerialize( eSerializationVersion.v1, msg );
 		}
 
 		/// <summary>
@@ -115,6 +115,36 @@ namespace FenviVo.Net
 				System.Console.WriteLine( "### " + e.Message );
 				return null;
 			}
+		}
+
+		/// <summary>
+		/// Reads back what DataToXml writes; a missing or malformed guid makes the message invalid.
+		/// </summary>
+		protected bool XmlToData( byte[] raw, int index, int count )
+		{
+			try
+			{
+				XmlDocument xd = new XmlDocument();
+				xd.XmlResolver = null;
+				xd.LoadXml( Encoding.UTF8.GetString( raw, index, count ) );
+
+				_cam		= new Guid( Util.GetXmlNodeData( xd.DocumentElement, "guid" ) );
+				_preview	= Util.HexString2ByteArray( Util.GetXmlNodeData( xd.DocumentElement, "preview" ) );
+				_timestamp	= Util.UnixMillisecondsToDateTime( Util.GetXmlNodeData( xd.DocumentElement, "ts", 0L ) );
+
+				_recipients = new ArrayList();
+				foreach( XmlNode xn in xd.DocumentElement.SelectNodes( "recipients/recipient" ) )
+				{
+					_recipients.Add( xn.InnerText );
+				}
+
+				return true;
+			}
+			catch( Exception e )
+			{
+				System.Console.WriteLine( "### " + e.Message );
+			}
+			return false;
 		}
 
 		public Guid Cam
