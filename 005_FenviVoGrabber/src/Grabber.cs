@@ -119,6 +119,7 @@ namespace FenviVo.Grabber
                 encoder.EncoderEventHandler -= new FrameEncoderEventHandler(OnEncoderEvent);
                 encoder.Stop();
             }
+            StopCapture();
         }
 
         /// <summary>
@@ -163,6 +164,7 @@ namespace FenviVo.Grabber
             if (e.Type == FrameEncoderEventArgs.eType.frame)
             {
                 _lastFrame = (Image)e.Data;
+                HandleFrame(_lastFrame);
             }
             if (EncoderEventHandler != null)
             {
@@ -193,6 +195,100 @@ namespace FenviVo.Grabber
                 StateEventHandler(this, new GrabberStateEventArgs(_profile.Mode, state, description));
             }
         }
+
+        #region capture and motion detection (issue 9)
+        private CaptureFileWriter _captureWriter = null;
+        private MotionDetector _motionDetector = null;
+
+        /// <summary>
+        /// Each frame of the grabber: with NotifyOnMotion (and a service that allows it) it
+        /// feeds the motion detector, whose motion raises MotionDetectionEventHandler and, with
+        /// ActivateCaptureOnMotionDetection, starts a capture of CaptureLength minutes; with
+        /// SaveCapture it goes into a capture that lasts while the grabber runs (one that stopped on low
+        /// drive space, putting the grabber in error with the description, starts again with the
+        /// grabber).
+        /// </summary>
+        private void HandleFrame(Image frame)
+        {
+            MotionSettings motion = _profile.MotionSettings;
+            if (motion.NotifyOnMotion && _app.IsMotionDetectionAllowed)
+            {
+                if (_motionDetector == null)
+                {
+                    _motionDetector = new MotionDetector(motion);
+                }
+                if (_motionDetector.Detect(frame, DateTime.Now))
+                {
+                    Logger.WriteLog(string.Format("grabber {0}: motion level {1:F2}", _profile.Alias, _motionDetector.MotionLevel), 8);
+                    if (motion.ActivateCaptureOnMotionDetection && _captureWriter == null)
+                    {
+                        StartCapture(DateTime.Now.AddMinutes(motion.CaptureLength));
+                    }
+                    if (MotionDetectionEventHandler != null)
+                    {
+                        MotionDetectionEventHandler(this, EventArgs.Empty);
+                    }
+                }
+            }
+            if (_profile.SaveCapture && _captureWriter == null && _state == eGrabberState.running)
+            {
+                StartCapture(DateTime.MaxValue);
+            }
+            CaptureFileWriter writer = _captureWriter;
+            if (writer != null && !writer.WriteFrame(frame))
+            {
+                _captureWriter = null;
+                if (writer.LastErrorDescription != "")
+                {
+                    SetState(eGrabberState.error, writer.LastErrorDescription);
+                }
+            }
+        }
+
+        /// <summary>
+        /// The capture plays back at the rate of the capture file the grabber plays.
+        /// </summary>
+        private void StartCapture(DateTime stopTime)
+        {
+            int frameRate = FrameEncoder.DEFAULT_FRAME_RATE;
+            CaptureFileReader reader = CaptureFileReaderFactory.GetInstance(_profile.Grabber);
+            if (reader != null && reader.Start(_profile.Grabber))
+            {
+                frameRate = reader.FrameRate;
+                reader.Stop();
+            }
+            CaptureFileWriter writer = new CaptureFileWriter(frameRate, _profile.MinFreeDriveSpaceMB);
+            _captureWriter = writer;
+            if (!writer.Start(CaptureFileWriter.GetFileName(_profile.CaptureDir, _profile.Alias, DateTime.Now), stopTime))
+            {
+                _captureWriter = null;
+                SetState(eGrabberState.error, writer.LastErrorDescription);
+            }
+        }
+
+        private void StopCapture()
+        {
+            CaptureFileWriter writer = _captureWriter;
+            _captureWriter = null;
+            if (writer != null)
+            {
+                writer.Stop();
+            }
+            if (_motionDetector != null)
+            {
+                _motionDetector.Reset();
+            }
+        }
+
+        /// <summary>
+        /// An archive-player command for a grabber that plays a capture file: false for others.
+        /// </summary>
+        public bool SetMedia(string file, ePlayerCommand command, long position)
+        {
+            FileFrameEncoder player = _encoder as FileFrameEncoder;
+            return player != null && player.SetMedia(file, command, position);
+        }
+        #endregion capture and motion detection (issue 9)
 
         public int ID { get { return _id; } }
         public eGrabberState State { get { return _state; } }

@@ -47,6 +47,7 @@ namespace FenviVo.Grabber
 		public override void	HandleNetEvent( object sender, NetEventArgs e )
 		{
 			base.HandleNetEvent( sender, e );
+			HandleArchiveRequest( e );
 
 			switch ( NetMessage.ExtractID( e.Data ) )
 			{
@@ -110,6 +111,10 @@ namespace FenviVo.Grabber
 		public override void	HandleInternalEvent( object sender, InternalEventArgs e )
 		{
 			Grabber grabber = sender as Grabber;
+			if ( e.Type == InternalEventArgs.eType.tMotionDetected && grabber != null )
+			{
+				_app.NetHandler.SendMessageToPresenceServer( new MotionDetectionNotification( eOriginatorType.broadcaster, grabber.Guid, grabber.LastFrame ) );
+			}
 			if ( e.Type == InternalEventArgs.eType.tGrabberStateChanged && grabber != null )
 			{
 				switch ( grabber.State )
@@ -134,6 +139,82 @@ namespace FenviVo.Grabber
 
 		public override void	HandleErrorEvent( object sender, ErrorEventArgs e )
 		{}
+
+		#region archive (issue 9)
+		/// <summary>
+		/// A viewer's archive requests: MobileCapturedFilesInfoReq gets one response for each
+		/// grabber with the captures in its capture directory, MobileCapturedFilesInfoReq2 the one
+		/// of the grabber it names; MobileArchivePlayerCmdReq goes to the SetMedia of the first
+		/// grabber that plays a capture file, for the named capture of any grabber's directory.
+		/// </summary>
+		private void	HandleArchiveRequest( NetEventArgs e )
+		{
+			switch ( NetMessage.ExtractID( e.Data ) )
+			{
+				case NetMessage.ID_MOBILE_CAPTURED_FILES_INFO_REQ:
+				{
+					if ( new MobileCapturedFilesInfoReq( e.Data ).IsValid )
+					{
+						SendCapturedFilesInfo( Guid.Empty );
+					}
+					break;
+				}
+				case NetMessage.ID_MOBILE_CAPTURED_FILES_INFO_REQ2:
+				{
+					MobileCapturedFilesInfoReq2 req = new MobileCapturedFilesInfoReq2( e.Data );
+					if ( req.IsValid )
+					{
+						SendCapturedFilesInfo( req.Guid );
+					}
+					break;
+				}
+				case NetMessage.ID_MOBILE_ARCHIVE_PLAYER_CMD_REQ:
+				{
+					MobileArchivePlayerCmdReq req = new MobileArchivePlayerCmdReq( e.Data );
+					if ( !req.IsValid )
+					{
+						break;
+					}
+					string file = null;
+					foreach ( Grabber grabber in _app.Grabbers.Values )
+					{
+						string path = System.IO.Path.Combine( grabber.Profile.CaptureDir, System.IO.Path.GetFileName( req.Name ) );
+						if ( file == null && System.IO.File.Exists( path ) )
+						{
+							file = path;
+						}
+					}
+					string error = file == null ? "No capture " + req.Name : "No archive player";
+					foreach ( Grabber grabber in _app.Grabbers.Values )
+					{
+						if ( file != null && grabber.SetMedia( file, req.Command, req.Position ) )
+						{
+							error = "";
+							break;
+						}
+					}
+					_app.NetHandler.SendMessageToPresenceServer( new MobileArchivePlayerCmdResp( eOriginatorType.broadcaster, req.Name, req.Command, error ) );
+					break;
+				}
+				default:
+				{
+					break;
+				}
+			}
+		}
+
+		private void	SendCapturedFilesInfo( Guid guid )
+		{
+			foreach ( Grabber g in _app.Grabbers.Values )
+			{
+				if ( guid.Equals( Guid.Empty ) || guid.Equals( g.Guid ) )
+				{
+					GrabberStatus status = new GrabberStatus( g.Profile.ID, _app.ExternalIP, System.Net.Dns.GetHostName(), g.Profile.Alias, g.Profile.Grabber, _app.Settings.MediaTransport, g.Profile.PublishingPoint, g.Profile.On.ToString(), g.Profile.Off.ToString(), g.Profile.AlwaysOn, g.State, g.Profile.Mode, g.Guid, g.Profile.SaveCapture, g.Profile.Public, eGrabberState.error == g.State ? g.LastErrorDescription : "", g.LastFrame, g.Profile.AudioOn, g.Profile.AudioDevice, g.Profile.MotionSettings );
+					_app.NetHandler.SendMessageToPresenceServer( new MobileCapturedFilesInfoResp( eOriginatorType.broadcaster, status, CaptureFileWriter.GetCaptureInfos( g.Profile.CaptureDir ) ) );
+				}
+			}
+		}
+		#endregion archive (issue 9)
 
 		public override string	ToString()
 		{

@@ -10,6 +10,10 @@
 //    address goes back first in a ClientIpReport); GrabberActivationAllowedReq -> GrabberActivation-
 //    AllowedResp (allowed to a signed-in valid account); GrabberStatusResp, GrabberActivationReport
 //    and EndOfSessionReport are logged.
+//  - Viewer's archive requests (issue 9): SendArchiveRequest sends, to the client that pinged
+//    last, a line typed at the console: "files [guid]", "play <name> [position]",
+//    "position <name> <position>", "stop <name>"; the answers and motion-detection
+//    notifications are logged.
 //  - Users and their account status come from users.xml in its folder, read again whenever the
 //    file changes, so a status can be changed while it runs.
 using System;
@@ -49,6 +53,8 @@ namespace FenviVo.Stubs
         private Hashtable _authenticated = new Hashtable();
         private ArrayList _log = new ArrayList();
         private object _lock = new object();
+        private IPEndPoint _lastClient = null;
+        private Hashtable _tcpStreams = new Hashtable();
 
         /// <summary>
         /// Port 0 takes free ports. The signaling transport and ping timings go into the client
@@ -200,6 +206,7 @@ namespace FenviVo.Stubs
             try
             {
                 NetworkStream stream = client.GetStream();
+                _tcpStreams[remote.ToString()] = stream;
                 byte[] header = new byte[4];
                 while (_running && ReadFully(stream, header))
                 {
@@ -264,6 +271,7 @@ namespace FenviVo.Stubs
                         {
                             Ping ping = new Ping(data);
                             if (!ping.IsValid) break;
+                            _lastClient = remote;
                             User user = (User)_users[ping.Login];
                             eUserAccountStatus status = user != null ? user.Status : eUserAccountStatus.sNotRegistered;
                             bool authenticated = _authenticated.ContainsKey(remote.ToString()) && ping.Login.Equals(_authenticated[remote.ToString()]);
@@ -341,6 +349,26 @@ namespace FenviVo.Stubs
                             Write(new EndOfSessionReport(data).ToString());
                             break;
                         }
+                    case NetMessage.ID_MOTION_DETECTION_NOTIFICATION:
+                        {
+                            Write(new MotionDetectionNotification(data).ToString());
+                            break;
+                        }
+                    case NetMessage.ID_MOBILE_CAPTURED_FILES_INFO_RESP:
+                        {
+                            MobileCapturedFilesInfoResp resp = new MobileCapturedFilesInfoResp(data);
+                            Write(resp.ToString());
+                            foreach (CaptureInfo info in resp.Info)
+                            {
+                                Write("  " + info);
+                            }
+                            break;
+                        }
+                    case NetMessage.ID_MOBILE_ARCHIVE_PLAYER_CMD_RESP:
+                        {
+                            Write(new MobileArchivePlayerCmdResp(data).ToString());
+                            break;
+                        }
                     default:
                         {
                             Write(string.Format("message {0} from {1} not handled", id, remote));
@@ -350,6 +378,51 @@ namespace FenviVo.Stubs
             }
 
             return answers;
+        }
+
+        #endregion
+
+        #region Archive requests (issue 9)
+
+        /// <summary>
+        /// Sends the request a console line names to the client that pinged last, over the
+        /// channel it pings on; false when the line names none or no client has pinged.
+        /// </summary>
+        public bool SendArchiveRequest(string line)
+        {
+            string[] words = line.Trim().Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            IPEndPoint viewer = new IPEndPoint(IPAddress.Loopback, _signalingPort);
+            NetMessage msg = null;
+            if (words.Length >= 1 && words[0].Equals("files"))
+            {
+                msg = words.Length > 1 ? (NetMessage)new MobileCapturedFilesInfoReq2(eOriginatorType.mobile, viewer, new Guid(words[1])) : new MobileCapturedFilesInfoReq(eOriginatorType.mobile, viewer);
+            }
+            else if (words.Length >= 2 && (words[0].Equals("play") || words[0].Equals("position") || words[0].Equals("stop")))
+            {
+                ePlayerCommand command = words[0].Equals("play") ? ePlayerCommand.play : words[0].Equals("stop") ? ePlayerCommand.stop : ePlayerCommand.set_position;
+                msg = new MobileArchivePlayerCmdReq(eOriginatorType.mobile, viewer, words[1], command, words.Length > 2 ? long.Parse(words[2]) : 1);
+            }
+            IPEndPoint client = _lastClient;
+            if (msg == null || client == null)
+            {
+                Write(string.Format("'{0}' not sent: {1}", line, msg == null ? "files [guid] | play <name> [position] | position <name> <position> | stop <name>" : "no client"));
+                return false;
+            }
+            byte[] data = msg.Serialize(eSerializationVersion.v1);
+            NetworkStream stream = (NetworkStream)_tcpStreams[client.ToString()];
+            if (stream != null)
+            {
+                byte[] frame = new byte[4 + data.Length];
+                BitConverter.GetBytes(data.Length).CopyTo(frame, 0);
+                data.CopyTo(frame, 4);
+                stream.Write(frame, 0, frame.Length);
+            }
+            else
+            {
+                _udp.Send(data, data.Length, client);
+            }
+            Write(string.Format("sent to {0}: {1}", client, msg));
+            return true;
         }
 
         #endregion

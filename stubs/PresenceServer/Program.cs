@@ -1,6 +1,7 @@
 // STAND-IN: starts the presence-server stand-in (PresenceStandIn.cs) in the current directory,
 // which holds its users.xml and latest/ folder. Arguments: [http port] [signaling port]
-// [udp|tcp] [ping period ms] [server absence timeout ms]; it runs until it is killed.
+// [udp|tcp] [ping period ms] [server absence timeout ms]; it runs until it is killed. Lines typed
+// at its console are sent to the grabber as a viewer's archive requests (issue 9).
 using System;
 using System.Threading;
 using FenviVo.Common;
@@ -20,6 +21,12 @@ namespace FenviVo.Stubs
             PresenceStandIn server = new PresenceStandIn(".", httpPort, signalingPort, transport, pingFreq, absence);
             server.Output = Console.Out;
             server.Start();
+
+            string line;
+            while ((line = Console.ReadLine()) != null)
+            {
+                server.SendArchiveRequest(line);
+            }
 
             Thread.Sleep(Timeout.Infinite);
         }
