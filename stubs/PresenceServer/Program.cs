@@ -1,7 +1,7 @@
 // STAND-IN: starts the presence-server stand-in (PresenceStandIn.cs) in the current directory,
 // which holds its users.xml and latest/ folder. Arguments: [http port] [signaling port]
-// [udp|tcp] [ping period ms] [server absence timeout ms]; it runs until it is killed. Lines typed
-// at its console are sent to the grabber as a viewer's archive requests (issue 9).
+// [udp|tcp] [ping period ms] [server absence timeout ms]; it runs until it is killed. With -console
+// (anywhere), lines typed at its console go to the grabber as a viewer's archive requests (issue 9).
 using System;
 using System.Threading;
 using FenviVo.Common;
@@ -12,6 +12,8 @@ namespace FenviVo.Stubs
     {
         public static void Main(string[] args)
         {
+            bool console = Array.IndexOf(args, "-console") >= 0;
+            args = Array.FindAll(args, a => a != "-console");
             int httpPort = args.Length > 0 ? int.Parse(args[0]) : 18080;
             int signalingPort = args.Length > 1 ? int.Parse(args[1]) : 15001;
             eTransport transport = args.Length > 2 ? (eTransport)Enum.Parse(typeof(eTransport), args[2], true) : eTransport.udp;
@@ -23,7 +25,7 @@ namespace FenviVo.Stubs
             server.Start();
 
             string line;
-            while ((line = Console.ReadLine()) != null)
+            while (console && (line = Console.ReadLine()) != null)
             {
                 server.SendArchiveRequest(line);
             }
