@@ -59,27 +59,33 @@ namespace FenviVo.Tests.Capture
 
 	public class CaptureFileWriterTests
 	{
+		// A capture on motion lasts CaptureLength: writes past its stop time close the file, with no
+		// error and the frames count in its header.
 		[Fact]
-		public void ACaptureDoesNotStartUnderTheMinimumFreeSpace()
+		public void ACaptureEndsWithoutErrorOnceItsLengthHasPassed()
 		{
-			string dir = Path.Combine(Path.GetTempPath(), "fenvivo-capture-" + Guid.NewGuid());
-			string file = Path.Combine(dir, "low.lsm");
+			string file = Path.Combine(Path.GetTempPath(), "fenvivo-capture-" + Guid.NewGuid() + ".lsm");
 			try
 			{
-				CaptureFileWriter writer = new CaptureFileWriter(25, 1L << 40);
+				CaptureFileWriter writer = new CaptureFileWriter(10, 0);
+				DateTime stop = DateTime.Now.AddMilliseconds(300);
+				Assert.True(writer.Start(file, stop));
+				int written = 0;
+				while (written < 100 && writer.WriteFrame(MotionDetectorTests.Frame(written)))
+				{
+					written++;
+					System.Threading.Thread.Sleep(20);
+				}
 
-				Assert.False(writer.Start(file));
+				Assert.True(DateTime.Now >= stop);
 				Assert.False(writer.IsActive);
-				Assert.Contains("under the minimum", writer.LastErrorDescription);
-				Assert.False(writer.WriteFrame(MotionDetectorTests.Frame(0)));
-				Assert.False(File.Exists(file));
+				Assert.Equal("", writer.LastErrorDescription);
+				Assert.InRange(written, 1, 99);
+				Assert.Equal(written, BitConverter.ToInt32(File.ReadAllBytes(file), 4));
 			}
 			finally
 			{
-				if (Directory.Exists(dir))
-				{
-					Directory.Delete(dir, true);
-				}
+				File.Delete(file);
 			}
 		}
 	}
