@@ -222,12 +222,14 @@ namespace FenviVo.Grabber
         }
 
         /// <summary>
-        /// A CaptureInfo for each capture file in the directory, by name; none when the directory
-        /// is missing. A file whose header can't be read is left out.
+        /// A CaptureInfo for each capture file in the directory (an empty one is the working
+        /// directory, where GetFileName puts captures then), by name; none when the directory is
+        /// missing. A file whose header can't be read is left out.
         /// </summary>
         public static ArrayList GetCaptureInfos(string dir)
         {
             ArrayList infos = new ArrayList();
+            dir = dir == "" ? "." : dir;
             if (!Directory.Exists(dir))
             {
                 return infos;
