@@ -204,9 +204,9 @@ namespace FenviVo.Grabber
         /// Each frame of the grabber: with NotifyOnMotion (and a service that allows it) it
         /// feeds the motion detector, whose motion raises MotionDetectionEventHandler and, with
         /// ActivateCaptureOnMotionDetection, starts a capture of CaptureLength minutes; with
-        /// SaveCapture it goes into a capture that lasts while the grabber runs (one that stopped on low
-        /// drive space, putting the grabber in error with the description, starts again with the
-        /// grabber).
+        /// SaveCapture it goes into a capture that lasts while the grabber runs. A capture that
+        /// stops on low drive space puts the grabber in error, with the description; with
+        /// SaveCapture it starts again when the grabber does.
         /// </summary>
         private void HandleFrame(Image frame)
         {
