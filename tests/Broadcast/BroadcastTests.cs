@@ -335,6 +335,36 @@ namespace FenviVo.Tests.Broadcast
 		}
 
 		[Fact]
+		public void ADirectViewerOverTcpGetsEachImageWholeInOneMessage()
+		{
+			using (GrabberHost host = new GrabberHost(Media.FreePort()))
+			{
+				string file = Path.Combine(host.Dir, "cam.lsm");
+				Media.WriteCapture(file, 5, Enumerable.Range(0, 20).SelectMany(i => new object[] { eFrameFormat.jpeg, Media.Jpeg(COLORS[i % 4]) }).ToArray());
+				Grabber g = host.NewGrabber(file, new List<eGrabberState>());
+				try
+				{
+					Assert.True(g.Start(true, eTransport.tcp, false));
+					using (TcpClient viewer = new TcpClient())
+					{
+						viewer.Connect(IPAddress.Loopback, host.MediaBasePort);
+						viewer.ReceiveTimeout = 3000;
+						BinaryReader reader = new BinaryReader(viewer.GetStream());
+						byte[] req = new CamConnReq(eOriginatorType.mobile, 256, g.Guid, "").Serialize(eSerializationVersion.v1);
+						viewer.GetStream().Write(BitConverter.GetBytes(req.Length).Concat(req).ToArray(), 0, req.Length + 4);
+						Assert.True(new CamConnResp(reader.ReadBytes(reader.ReadInt32())).Success);
+						MobileMediaFrame frame = new MobileMediaFrame(reader.ReadBytes(reader.ReadInt32()));
+						Assert.Equal(eFrameFormat.jpeg, frame.Format);
+						Assert.Equal(1, frame.Serial);
+						Assert.Equal(1, frame.Total);
+						Assert.NotNull(Util.ByteArray2Image(frame.Data));
+					}
+				}
+				finally { g.Stop(); }
+			}
+		}
+
+		[Fact]
 		public void MediaServerOutOfReachIsAnErrorAndTheGrabberStartsAgainWhenItAnswers()
 		{
 			using (MediaPeer peer = new MediaPeer())
@@ -510,8 +540,9 @@ namespace FenviVo.Tests.Broadcast
 
 	/// <summary>
 	/// The grabber program signed in at the presence-server stand-in (alice, a basic account: one
-	/// broadcast at a time), its media server a loopback peer, with two capture-file grabbers; the
-	/// settings documents are files named by the url + login rule.
+	/// broadcast at a time), its media server a loopback peer, with two capture-file grabbers (the
+	/// first on the schedule given, the second never scheduled); the settings documents are files
+	/// named by the url + login rule.
 	/// </summary>
 	internal sealed class SignedInHost : IDisposable
 	{
@@ -536,7 +567,7 @@ namespace FenviVo.Tests.Broadcast
 				"<client_settings_url>" + Path.Combine(Dir, "cs_") + "</client_settings_url><ip_settings_url>" + Path.Combine(Dir, "ip_") + "</ip_settings_url></grab>");
 			FenviVo.Tests.Broadcast.Media.WriteCapture(Path.Combine(Dir, "cam.lsm"), 5, eFrameFormat.jpeg, FenviVo.Tests.Broadcast.Media.Jpeg(Color.Red));
 			string profile = "<grabber_profile><alias>{0}</alias><id>{1}</id><grabber>cam.lsm</grabber><audio_on>False</audio_on>{2}</grabber_profile>";
-			File.WriteAllText(Path.Combine(Dir, "grabprofdb.xml"), "<fenvivo>" + string.Format(profile, "first", 0, schedule) + string.Format(profile, "second", 1, schedule) + "</fenvivo>");
+			File.WriteAllText(Path.Combine(Dir, "grabprofdb.xml"), "<fenvivo>" + string.Format(profile, "first", 0, schedule) + string.Format(profile, "second", 1, "<always_on>False</always_on>") + "</fenvivo>");
 			Environment.CurrentDirectory = Dir;
 			App = GrabControl.GetInstance();
 			App.Init();
@@ -573,8 +604,8 @@ namespace FenviVo.Tests.Broadcast
 				Assert.True(Media.Wait(() => first.State == eGrabberState.running, 3000));
 				DateTime started = DateTime.Now;
 				Assert.True(Media.Wait(() => host.Media.Images > 0, 3000));
-				// one scheduler start or stop per 10 s: the second grabber waits, the first stops
-				// at the off time once 10 s have passed since it started
+				// one scheduler start or stop per 10 s: the grabber stops at its off time once 10 s
+				// have passed since it started
 				Assert.True(Media.Wait(() => first.State == eGrabberState.idle, 14000));
 				Assert.InRange((DateTime.Now - started).TotalSeconds, 9, 12);
 				Assert.True(Media.Wait(() => host.Reports("mode: off") >= 1, 3000));
