@@ -276,6 +276,7 @@ namespace FenviVo.Grabber
         /// </summary>
         protected void DistributeAudio(byte[] data, long timestamp)
         {
+            _owner.HandleAudio(data);
             foreach (FrameEncoderClient client in GetClients())
             {
                 client.SendFrame(data, timestamp, GetCommHandler(client), eFrameFormat.pcm);

@@ -246,6 +246,18 @@ namespace FenviVo.Grabber
         }
 
         /// <summary>
+        /// Each audio frame of the grabber goes into its capture, when one runs.
+        /// </summary>
+        internal void HandleAudio(byte[] data)
+        {
+            CaptureFileWriter writer = _captureWriter;
+            if (writer != null)
+            {
+                writer.WriteAudio(data);
+            }
+        }
+
+        /// <summary>
         /// The capture plays back at the rate of the capture file the grabber plays.
         /// </summary>
         private void StartCapture(DateTime stopTime)

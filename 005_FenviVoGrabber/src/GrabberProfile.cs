@@ -4,9 +4,9 @@ using FenviVo.Common;
 namespace FenviVo.Grabber
 {
     /// <summary>
-    /// The settings of one grabber as GrabberProfileDatabase keeps them, plus its schedule and
-    /// publishing point, which the database does not store: a loaded profile is always on, and
-    /// publishes under its guid.
+    /// The settings of one grabber as GrabberProfileDatabase keeps them, its schedule (on, off,
+    /// always on) among them, plus its publishing point, which the database does not store: a
+    /// loaded profile publishes under its guid.
     /// </summary>
     public class GrabberProfile
     {

@@ -136,6 +136,11 @@ namespace FenviVo.Stubs
         public int SignalingPort { get { return _signalingPort; } }
 
         /// <summary>
+        /// The media server the ip document names, on 127.0.0.1; 0 names the signaling port + 1.
+        /// </summary>
+        public int MediaPort { get; set; }
+
+        /// <summary>
         /// The lines logged so far.
         /// </summary>
         public string[] Log
@@ -544,7 +549,8 @@ namespace FenviVo.Stubs
             if (path.Equals("/ip.xml"))
             {
                 string ip = string.Format("<ip><address>127.0.0.1</address><port>{0}</port></ip>", _signalingPort);
-                body = Encoding.UTF8.GetBytes(string.Format("<server><presence>{0}</presence><dedicated>{0}</dedicated></server>", ip));
+                string media = string.Format("<ip><address>127.0.0.1</address><port>{0}</port></ip>", MediaPort != 0 ? MediaPort : _signalingPort + 1);
+                body = Encoding.UTF8.GetBytes(string.Format("<server><presence>{0}</presence><dedicated>{0}</dedicated><media>{1}</media></server>", ip, media));
             }
             else if (path.Equals("/client_settings.xml"))
             {
