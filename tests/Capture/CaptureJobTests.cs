@@ -72,7 +72,7 @@ namespace FenviVo.Tests.Capture
 			using (GrabberHost host = new GrabberHost(Media.FreePort()))
 			{
 				string captures = Path.Combine(host.Dir, "captures");
-				Media.WriteCapture(Path.Combine(host.Dir, "cam.lsm"), 10, Player.Images(colors));
+				Media.WriteCapture(Path.Combine(host.Dir, "cam.lsm"), 10, Player.Images(colors).Concat(new object[] { eFrameFormat.pcm, Media.Pcm(320, 7) }).ToArray());
 				Grabber g = host.NewGrabber(Path.Combine(host.Dir, "cam.lsm"), new List<eGrabberState>());
 				g.Profile.SaveCapture = true;
 				g.Profile.CaptureDir = captures;
@@ -85,6 +85,15 @@ namespace FenviVo.Tests.Capture
 				finally { g.Stop(); }
 
 				string capture = Directory.GetFiles(captures).Single();
+				CaptureFileReader reader = CaptureFileReaderFactory.GetInstance(capture);
+				Assert.True(reader.Start(capture));
+				Frame frame, audio = null;
+				while ((frame = reader.ReadNext()) != null)
+					if (frame.Codec == eFrameFormat.pcm)
+						audio = frame;
+				reader.Stop();
+				Assert.Equal(Media.Pcm(320, 7), audio.Data);
+
 				Grabber back = host.NewGrabber(capture, new List<eGrabberState>());
 				Player playback = new Player(back);
 				try
