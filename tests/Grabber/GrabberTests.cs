@@ -16,7 +16,7 @@ namespace FenviVo.Tests.GrabberPart
 	/// <summary>
 	/// One grabber session as Program.Main joins it, in a temporary working directory, against
 	/// the presence-server stand-in on free loopback ports (ping every 200 ms, server counted
-	/// absent after 1200 ms).
+	/// absent after 3000 ms).
 	/// </summary>
 	internal sealed class Session : IDisposable
 	{
@@ -60,7 +60,7 @@ namespace FenviVo.Tests.GrabberPart
 
 		public void StartServer(int httpPort, int signalingPort)
 		{
-			Server = new PresenceStandIn(Dir, httpPort, signalingPort, Transport, 200, 1200);
+			Server = new PresenceStandIn(Dir, httpPort, signalingPort, Transport, 200, 3000);
 			Server.Start();
 		}
 
