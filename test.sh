@@ -4,6 +4,7 @@
 set -o pipefail
 cd "$(dirname "$0")"
 export MONO_IOMAP=all
+dotnet build stubs/MediaServer/MediaServer.csproj -nologo -v q || exit 1
 dotnet build tests/FenviVo.Tests.csproj -nologo -v q || exit 1
 out=bin/test-results.xml
 timeout 1800 xvfb-run -a mono bin/xunit/xunit.console.exe bin/FenviVo.Tests.dll -noappdomain -parallel none -xml "$out"
