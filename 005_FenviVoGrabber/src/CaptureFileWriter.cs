@@ -40,14 +40,6 @@ namespace FenviVo.Grabber
 
         #region writing
         /// <summary>
-        /// Starts a capture with no end of its own.
-        /// </summary>
-        public bool Start(string file)
-        {
-            return Start(file, DateTime.MaxValue);
-        }
-
-        /// <summary>
         /// Creates the file (and its directory) and writes the header; writes after stopTime close
         /// it. False, with LastErrorDescription, when the drive is already under the minimum free
         /// space or the file can't be made.
@@ -251,38 +243,32 @@ namespace FenviVo.Grabber
         }
 
         /// <summary>
-        /// Walks the frame headers: the frames count is that of the frames in the file (a capture
-        /// still being written has 0 in its header), the length that of its images at the file's
-        /// frame rate, and the start time the last write less the length.
+        /// Reads the file through CaptureFileReader: the frames count is that of the frames in
+        /// the file (a capture still being written has 0 in its header), the length that of its
+        /// images at the file's frame rate, and the start time the last write less the length.
         /// </summary>
         private static CaptureInfo GetCaptureInfo(string file)
         {
-            using (BinaryReader reader = new BinaryReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+            CaptureFileReader reader = new CaptureFileReader();
+            if (!reader.Start(file))
             {
-                Stream stream = reader.BaseStream;
-                int frameRate = reader.ReadInt32();
-                reader.ReadInt32();
-                int frames = 0;
-                long images = 0;
-                while (stream.Length - stream.Position >= 5)
-                {
-                    byte codec = reader.ReadByte();
-                    int length = reader.ReadInt32();
-                    if (length < 0 || length > stream.Length - stream.Position)
-                    {
-                        break;
-                    }
-                    stream.Seek(length, SeekOrigin.Current);
-                    frames++;
-                    if (codec != (byte)eFrameFormat.pcm)
-                    {
-                        images++;
-                    }
-                }
-                long milliseconds = frameRate > 0 ? images * 1000 / frameRate : 0;
-                FileInfo info = new FileInfo(file);
-                return new CaptureInfo(info.Name, info.LastWriteTime.AddMilliseconds(-milliseconds), milliseconds, frames, info.Length);
+                throw new IOException("no capture header");
             }
+            int frames = 0;
+            long images = 0;
+            Frame frame;
+            while ((frame = reader.ReadNext()) != null)
+            {
+                frames++;
+                if (frame.Codec != eFrameFormat.pcm)
+                {
+                    images++;
+                }
+            }
+            reader.Stop();
+            long milliseconds = images * 1000 / reader.FrameRate;
+            FileInfo info = new FileInfo(file);
+            return new CaptureInfo(info.Name, info.LastWriteTime.AddMilliseconds(-milliseconds), milliseconds, frames, info.Length);
         }
         #endregion capture files
 
@@ -290,19 +276,6 @@ namespace FenviVo.Grabber
         public bool IsActive
         {
             get { return _writer != null; }
-        }
-
-        public string File
-        {
-            get { return _file; }
-        }
-
-        /// <summary>
-        /// Frames written so far, pcm frames included.
-        /// </summary>
-        public int FramesCount
-        {
-            get { return _framesCount; }
         }
 
         /// <summary>
