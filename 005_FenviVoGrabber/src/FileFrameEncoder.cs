@@ -68,24 +68,11 @@ namespace FenviVo.Grabber
 
             lock (_lock)
             {
-                if (IsClientMode())
+                // With no comm handler, or a failed ping, the whole tick is skipped and no frame
+                // is read.
+                if (!KeepProxyPinged(eGrabberMode.file))
                 {
-                    // Client mode pings the proxy at most once every 5 seconds. A failed ping
-                    // reports an error with restart requested and skips this tick's frame.
-                    if (DateTime.Now.Subtract(_lastPingTime).TotalSeconds > 5)
-                    {
-                        if (_commHandler == null)
-                        {
-                            // With no comm handler the whole tick is skipped and no frame is read.
-                            return;
-                        }
-                        if (!PingProxy())
-                        {
-                            NotifyStateEventListeners(new GrabberStateEventArgs(eGrabberMode.file, eGrabberState.error, "Media server inaccessible.", true));
-                            return;
-                        }
-                        _lastPingTime = DateTime.Now;
-                    }
+                    return;
                 }
 
                 try

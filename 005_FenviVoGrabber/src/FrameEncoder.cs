@@ -10,6 +10,7 @@ using FenviVo.Events;
 using FenviVo.Generic;
 using FenviVo.Common;
 using FenviVo.Audio;
+using FenviVo.Stubs;
 
 using Timer = System.Timers.Timer;
 
@@ -20,10 +21,11 @@ namespace FenviVo.Grabber
     /// the media server, which the encoder pings and announces itself to (CamIDReport) and which
     /// connects to the camera with a CamConnReq; in server mode (direct broadcast) viewers connect
     /// to the grabber itself with a CamConnReq. Each connected peer is a FrameEncoderClient with
-    /// its own stream quality, packet length and pause flag. Subclasses read the frames on each
-    /// capture timer tick and pass them to DistributeFrame and DistributeAudio.
+    /// its own stream quality, packet length and pause flag. On each capture timer tick it takes a
+    /// frame from the grabber's camera (the stand-in of stubs/Camera) and passes it to
+    /// DistributeFrame; subclasses read their frames on the tick in their own way.
     /// </summary>
-    public abstract class FrameEncoder
+    public class FrameEncoder
     {
         /// <summary>
         /// The capture timer's rate until a subclass sets its own: the highest rate a client takes
@@ -61,6 +63,8 @@ namespace FenviVo.Grabber
         protected ImageCodecInfo _codec = null;
         protected AudioManager _soundRecorder = null;
         protected long _audioTimestamp = 0;
+        protected long _frameTimestamp = 0;
+        protected string _device = "";
 
         public event GrabberStateEventHandler StateEventHandler;
         public event FrameEncoderEventHandler EncoderEventHandler;
@@ -96,6 +100,7 @@ namespace FenviVo.Grabber
             {
                 _serverMode = serverMode;
                 _user = user;
+                _device = device;
                 _lastPingTime = DateTime.MinValue;
                 _lastPingSent = DateTime.MinValue;
                 ushort port = (ushort)(mediaBasePort + Math.Max(0, _owner.Profile.ID));
@@ -245,10 +250,51 @@ namespace FenviVo.Grabber
             }
             return answered && sent;
         }
+
+        /// <summary>
+        /// Client mode pings the proxy at most once every 5 seconds. False when the tick is to be
+        /// skipped: there is no comm handler, or the ping failed, which reports an error with
+        /// restart requested.
+        /// </summary>
+        protected bool KeepProxyPinged(eGrabberMode mode)
+        {
+            if (IsClientMode() && DateTime.Now.Subtract(_lastPingTime).TotalSeconds > 5)
+            {
+                if (_commHandler == null)
+                {
+                    return false;
+                }
+                if (!PingProxy())
+                {
+                    NotifyStateEventListeners(new GrabberStateEventArgs(mode, eGrabberState.error, "Media server inaccessible.", true));
+                    return false;
+                }
+                _lastPingTime = DateTime.Now;
+            }
+            return true;
+        }
         #endregion start and stop
 
         #region frame capturing
-        protected abstract void OnCaptureTimer(object source, ElapsedEventArgs eea);
+        /// <summary>
+        /// Takes the camera's next frame, at the stream frame size of the client settings.
+        /// </summary>
+        protected virtual void OnCaptureTimer(object source, ElapsedEventArgs eea)
+        {
+            // The timer can still fire after it has been cleared.
+            if (_captureTimer == null)
+            {
+                return;
+            }
+
+            lock (_lock)
+            {
+                if (KeepProxyPinged(_owner.Profile.Mode))
+                {
+                    DistributeFrame(CameraStandIn.Capture(_device, _owner.FrameSize), _frameTimestamp++);
+                }
+            }
+        }
 
         /// <summary>
         /// Sends an image to each client (a null image ends the stream: each client is told its

@@ -51,22 +51,19 @@ namespace FenviVo.Grabber
         }
 
         /// <summary>
-        /// A capture file as device (".lsm") plays through a FileFrameEncoder: to the media server
-        /// of the ip document, or, direct, to the viewers that connect on the media base port plus
-        /// the profile's id. Other devices have no frame encoder here: the grabber reports an error.
+        /// A capture file as device (".lsm") plays through a FileFrameEncoder, any other device is a
+        /// camera that a FrameEncoder takes its frames from: to the media server of the ip
+        /// document, or, direct, to the viewers that connect on the media base port plus the
+        /// profile's id.
         /// </summary>
         public bool Start(bool direct, eTransport transport, bool restart)
         {
             string device = _profile.Grabber;
-            if (device == null || !device.EndsWith("." + SystemDefinitions.FENVIVO_MEDIA_FILE_EXT, StringComparison.OrdinalIgnoreCase))
-            {
-                SetState(eGrabberState.error, "No frame encoder for " + device);
-                return false;
-            }
+            bool file = device != null && device.EndsWith("." + SystemDefinitions.FENVIVO_MEDIA_FILE_EXT, StringComparison.OrdinalIgnoreCase);
 
             StopEncoder();
             string user = _app.Settings.User.Login;
-            FileFrameEncoder encoder = new FileFrameEncoder(this);
+            FrameEncoder encoder = file ? new FileFrameEncoder(this) : new FrameEncoder(this);
             encoder.StateEventHandler += new GrabberStateEventHandler(OnEncoderStateEvent);
             encoder.EncoderEventHandler += new FrameEncoderEventHandler(OnEncoderEvent);
             lock (_lock)
@@ -81,7 +78,7 @@ namespace FenviVo.Grabber
             {
                 return false;
             }
-            if (!encoder.SetMedia(device, ePlayerCommand.play, 1))
+            if (file && !((FileFrameEncoder)encoder).SetMedia(device, ePlayerCommand.play, 1))
             {
                 StopEncoder();
                 SetState(eGrabberState.error, "Cannot play " + device);
@@ -196,7 +193,7 @@ namespace FenviVo.Grabber
             }
         }
 
-        #region capture and motion detection (issue 9)
+        #region capture and motion detection
         private CaptureFileWriter _captureWriter = null;
         private MotionDetector _motionDetector = null;
 
@@ -258,7 +255,8 @@ namespace FenviVo.Grabber
         }
 
         /// <summary>
-        /// The capture plays back at the rate of the capture file the grabber plays.
+        /// The capture plays back at the rate of the capture file the grabber plays, or at the
+        /// encoder's rate for a camera.
         /// </summary>
         private void StartCapture(DateTime stopTime)
         {
@@ -300,13 +298,14 @@ namespace FenviVo.Grabber
             FileFrameEncoder player = _encoder as FileFrameEncoder;
             return player != null && player.SetMedia(file, command, position);
         }
-        #endregion capture and motion detection (issue 9)
+        #endregion capture and motion detection
 
         public int ID { get { return _id; } }
         public eGrabberState State { get { return _state; } }
         public GrabberProfile Profile { get { return _profile; } }
         public Guid Guid { get { return _profile.Guid; } }
         public Image LastFrame { get { return _lastFrame; } }
+        public Size FrameSize { get { return _app.ClientSettings.StreamFrameSize; } }
         public string LastErrorDescription { get { return _lastErrorDescription; } }
     }
 }

@@ -157,7 +157,7 @@ namespace FenviVo.Grabber
 		public override void	HandleErrorEvent( object sender, ErrorEventArgs e )
 		{}
 
-		#region archive (issue 9)
+		#region archive
 		/// <summary>
 		/// A viewer's archive requests: MobileCapturedFilesInfoReq gets one response for each
 		/// grabber with the captures in its capture directory, MobileCapturedFilesInfoReq2 the one
@@ -231,7 +231,7 @@ namespace FenviVo.Grabber
 				}
 			}
 		}
-		#endregion archive (issue 9)
+		#endregion archive
 
 		public override string	ToString()
 		{

@@ -10,7 +10,7 @@
 //    address goes back first in a ClientIpReport); GrabberActivationAllowedReq -> GrabberActivation-
 //    AllowedResp (allowed to a signed-in valid account); GrabberStatusResp, GrabberActivationReport
 //    and EndOfSessionReport are logged.
-//  - Viewer's archive requests (issue 9): SendArchiveRequest sends, to the client that pinged
+//  - Viewer's archive requests: SendArchiveRequest sends, to the client that pinged
 //    last, a line typed at the console: "files [guid]", "play <name> [position]",
 //    "position <name> <position>", "stop <name>"; the answers and motion-detection
 //    notifications are logged.
@@ -387,7 +387,7 @@ namespace FenviVo.Stubs
 
         #endregion
 
-        #region Archive requests (issue 9)
+        #region Archive requests
 
         /// <summary>
         /// Sends the request a console line names to the client that pinged last, over the
@@ -405,7 +405,19 @@ namespace FenviVo.Stubs
             else if (words.Length >= 2 && (words[0].Equals("play") || words[0].Equals("position") || words[0].Equals("stop")))
             {
                 ePlayerCommand command = words[0].Equals("play") ? ePlayerCommand.play : words[0].Equals("stop") ? ePlayerCommand.stop : ePlayerCommand.set_position;
-                msg = new MobileArchivePlayerCmdReq(eOriginatorType.mobile, viewer, words[1], command, words.Length > 2 ? long.Parse(words[2]) : 1);
+                // a name may have spaces (a capture is named after its grabber's alias): a number
+                // at the end is the position
+                long position;
+                int count = words.Length - 1;
+                if (count > 1 && long.TryParse(words[words.Length - 1], out position))
+                {
+                    count--;
+                }
+                else
+                {
+                    position = 1;
+                }
+                msg = new MobileArchivePlayerCmdReq(eOriginatorType.mobile, viewer, string.Join(" ", words, 1, count), command, position);
             }
             IPEndPoint client = _lastClient;
             if (msg == null || client == null)

@@ -1,7 +1,7 @@
 // STAND-IN: starts the presence-server stand-in (PresenceStandIn.cs) in the current directory,
 // which holds its users.xml and latest/ folder. Arguments: [http port] [signaling port]
 // [udp|tcp] [ping period ms] [server absence timeout ms]; it runs until it is killed. With -console
-// (anywhere), lines typed at its console go to the grabber as a viewer's archive requests (issue 9).
+// (anywhere), lines typed at its console go to the grabber as a viewer's archive requests.
 using System;
 using System.Threading;
 using FenviVo.Common;

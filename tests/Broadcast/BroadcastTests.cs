@@ -252,31 +252,27 @@ namespace FenviVo.Tests.Broadcast
 			}
 		}
 
-		private sealed class DeviceEncoder : FrameEncoder
-		{
-			public DeviceEncoder(Grabber owner) : base(owner) { }
-			protected override void OnCaptureTimer(object source, System.Timers.ElapsedEventArgs eea) { }
-		}
-
 		[Fact]
-		public void TheProfilesSoundDeviceIsRecordedToTheMediaServerUntilStop()
+		public void ACameraSendsItsMovingSceneAndItsSoundDeviceToTheMediaServerUntilStop()
 		{
 			using (MediaPeer peer = new MediaPeer())
+			using (GrabberHost host = new GrabberHost(peer.Port))
 			{
-				Grabber g = new Grabber(0, new GrabberProfile("", "cam", 100, false, "", 0, "Camera 1", eGrabberMode.web, false, true, "Default", new MotionSettings()), null);
-				DeviceEncoder encoder = new DeviceEncoder(g);
+				Grabber g = new Grabber(0, new GrabberProfile("", "cam", 100, false, "", 0, "Camera 1", eGrabberMode.web, false, true, "Default", new MotionSettings()), host.App);
 				try
 				{
-					Assert.True(encoder.Start("Camera 1", new IPEndPoint(IPAddress.Loopback, peer.Port), Media.FreePort(), eTransport.udp, false, "alice"));
-					Assert.True(Media.Wait(() => { lock (peer) return peer.Frames.Count >= 5; }, 5000));
+					Assert.True(g.Start(false, eTransport.udp, false));
+					Assert.True(Media.Wait(() => { lock (peer) return peer.Images >= 3 && peer.Frames.Count(f => f.Key == eFrameFormat.pcm) >= 5; }, 5000));
 				}
-				finally { encoder.Stop(); }
+				finally { g.Stop(); }
 				int frames;
 				lock (peer)
 				{
-					Assert.All(peer.Frames, f => Assert.Equal(eFrameFormat.pcm, f.Key));
-					Assert.All(peer.Frames, f => Assert.Equal(FrameEncoder.AUDIO_FRAME_LENGTH, f.Value.Length));
-					Assert.Contains(peer.Frames, f => f.Value.Any(b => b != 0));
+					List<byte[]> images = peer.Frames.Where(f => f.Key == eFrameFormat.jpeg).Select(f => f.Value).ToList();
+					Assert.NotEqual(images[0], images[2]);
+					Assert.All(images, i => Assert.NotNull(Util.ByteArray2Image(i)));
+					Assert.All(peer.Frames.Where(f => f.Key == eFrameFormat.pcm), f => Assert.Equal(FrameEncoder.AUDIO_FRAME_LENGTH, f.Value.Length));
+					Assert.Contains(peer.Frames, f => f.Key == eFrameFormat.pcm && f.Value.Any(b => b != 0));
 					frames = peer.Frames.Count;
 				}
 				Assert.True(Media.Wait(() => peer.Ended == 1, 2000));
