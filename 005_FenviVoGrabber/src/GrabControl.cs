@@ -333,6 +333,12 @@ namespace FenviVo.Grabber
             {
                 StartPinger();
             }
+
+            // The user may download a newer version at once.
+            if (_settings.CheckForUpdate && ClientSettings.LatestGrabberVersion > Version)
+            {
+                SetUI(this, new UICallbackEventArgs(UICallbackEventArgs.eType.tShowPopupNotifier, new Notification(String.Format("Version {0} is available. Download it now?", ClientSettings.LatestGrabberVersion), Notification.eType.tQuestion)));
+            }
         }
 
         private void OnEncoderEvent(object sender, FrameEncoderEventArgs e)

@@ -136,7 +136,8 @@ namespace FenviVo.Grabber
 		}
 
 		/// <summary>
-		/// A notification that carries a link shows its text and the link.
+		/// A notification that carries a link shows its text and the link. A question is the offer
+		/// of a newer version: yes downloads it.
 		/// </summary>
 		private void ShowNotification( Notification notification )
 		{
@@ -145,6 +146,13 @@ namespace FenviVo.Grabber
 
 			UrlLink link = notification.Data as UrlLink;
 			string text = link != null ? link.Text + "\n" + link.Url : ( notification.Data != null ? notification.Data.ToString() : "" );
+
+			if( notification.Type == Notification.eType.tQuestion )
+			{
+				if( MessageBox.Show( this, text, "FenviVo", MessageBoxButtons.YesNo, MessageBoxIcon.Question ) == DialogResult.Yes )
+					_grabControl.DownloadLatestVersion();
+				return;
+			}
 
 			MessageBox.Show( this, text, "FenviVo", MessageBoxButtons.OK, notification.Type == Notification.eType.tError ? MessageBoxIcon.Error : MessageBoxIcon.Information );
 		}

@@ -3,7 +3,8 @@
 // 127.0.0.1 only:
 //  - HTTP: /ip.xml (the server document Settings resolves the presence server from),
 //    /client_settings.xml (the ClientSettings document), /latest/<file> (files of its
-//    "latest" folder; the client settings name the first one as the latest grabber).
+//    "latest" folder; the client settings name the first one as the latest grabber, and the
+//    version at the end of its name, after a '-', as the latest grabber version).
 //  - Signaling on one port over UDP and TCP (4-byte length prefix): Ping -> PingReply with the
 //    user's account status; RegistrationReq registers a new login or refuses a taken one;
 //    AuthenticationReq succeeds only for a registered login with its password (the client's
@@ -592,6 +593,7 @@ namespace FenviVo.Stubs
         private string ClientSettingsDocument()
         {
             string latest = "";
+            Version version = null;
             string latestDir = Path.Combine(_dir, LATEST_DIR);
             if (Directory.Exists(latestDir))
             {
@@ -600,6 +602,9 @@ namespace FenviVo.Stubs
                 if (files.Length > 0)
                 {
                     latest = string.Format("http://127.0.0.1:{0}/latest/{1}", _httpPort, Path.GetFileName(files[0]));
+                    // its version is the last part of its name after a '-': FenviVoGrabberSetup-1.2.txt
+                    string name = Path.GetFileNameWithoutExtension(files[0]);
+                    Version.TryParse(name.Substring(name.LastIndexOf('-') + 1), out version);
                 }
             }
 
@@ -611,6 +616,10 @@ namespace FenviVo.Stubs
             doc.AppendFormat("<support_email>support@127.0.0.1</support_email>");
             doc.AppendFormat("<recharge_url>http://127.0.0.1:{0}/recharge</recharge_url>", _httpPort);
             doc.AppendFormat("<latest_grabber>{0}</latest_grabber>", latest);
+            if (version != null)
+            {
+                doc.AppendFormat("<latest_grabber_version>{0}</latest_grabber_version>", version);
+            }
             doc.AppendFormat("<motion_detection><service_level><level>basic</level></service_level></motion_detection>");
             doc.Append("</settings>");
             return doc.ToString();

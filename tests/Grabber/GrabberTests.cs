@@ -33,17 +33,17 @@ namespace FenviVo.Tests.GrabberPart
 			"<user><login>carol</login><psw>carol1</psw><account_status>sDisabled</account_status></user>" +
 			"<user><login>dave</login><psw>dave1</psw><account_status>sAboutToExpire</account_status></user></users>";
 
-		public Session(string login, string password, eTransport transport = eTransport.udp, bool init = true)
+		public Session(string login, string password, eTransport transport = eTransport.udp, bool init = true, string latest = "FenviVoGrabberSetup.txt")
 		{
 			Transport = transport;
 			Directory.CreateDirectory(Path.Combine(Dir, "latest"));
 			File.WriteAllText(Path.Combine(Dir, "users.xml"), USERS);
-			File.WriteAllText(Path.Combine(Dir, "latest", "FenviVoGrabberSetup.txt"), "latest grabber");
+			File.WriteAllText(Path.Combine(Dir, "latest", latest), "latest grabber");
 			StartServer(0, 0);
 
 			string url = "http://127.0.0.1:" + Server.HttpPort + "/";
 			File.WriteAllText(Path.Combine(Dir, "grabber.xml"), "<grab><version>2</version><user_inf><login>" + login + "</login><psw>" +
-				Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(password)) + "</psw></user_inf><check_for_update>False</check_for_update>" +
+				Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(password)) + "</psw></user_inf><check_for_update>True</check_for_update>" +
 				"<client_settings_url>" + url + "client_settings.xml?user=</client_settings_url><ip_settings_url>" + url + "ip.xml?user=</ip_settings_url></grab>");
 			File.WriteAllText(Path.Combine(Dir, "grabprofdb.xml"), "<fenvivo>" +
 				"<grabber_profile><guid>6F1C2A0E-3B5D-4C8E-9A71-2D4F6B8C0E11</guid><alias>Front door</alias><id>0</id><grabber>Camera 1</grabber>" +
@@ -297,6 +297,25 @@ namespace FenviVo.Tests.GrabberPart
 				string file = Path.Combine(s.Dir, "FenviVoGrabberSetup.txt");
 				Assert.True(s.WaitUI(UICallbackEventArgs.eType.tShowPopupNotifier, d => Session.Text(d).Contains(file)));
 				Assert.Equal("latest grabber", File.ReadAllText(file));
+			}
+		}
+
+		/// <summary>
+		/// At start, a latest version (named in the stand-in's latest/ file) newer than the
+		/// grabber's own is offered for download; the same version is not.
+		/// </summary>
+		[Theory]
+		[InlineData(1, true)]
+		[InlineData(0, false)]
+		public void OffersANewerVersionAtStart(int ahead, bool offered)
+		{
+			Version own = typeof(GrabControl).Assembly.GetName().Version;
+			Version latest = new Version(own.Major, own.Minor, own.Build, own.Revision + ahead);
+			using (Session s = new Session("", "", latest: "FenviVoGrabberSetup-" + latest + ".txt"))
+			{
+				Assert.True(s.WaitState(GrabControl.eState.sRegistration));
+				lock (s.UI) Assert.Equal(offered, s.UI.Any(e => e.Type == UICallbackEventArgs.eType.tShowPopupNotifier &&
+					((Notification)e.Data).Type == Notification.eType.tQuestion && Session.Text(e.Data).Contains(latest.ToString())));
 			}
 		}
 
