@@ -264,8 +264,8 @@ namespace FenviVo.Audio
 
 			if (pr != null)
 			{
-				// Returns false when Stop reports true, and true when there is no device.
-				if (pr.Stop())
+				// Returns false when Stop fails, and true when there is no device.
+				if (!pr.Stop())
 				{
 					retVal = false;
 				}				

@@ -70,7 +70,7 @@ namespace FenviVo.Audio
         {
             Frame    result = new Frame();
             _inputLevelPercent = inputLevelPercent;
-            short _dynamicRangeFraction = 0;
+            int _dynamicRangeFraction = 0;
             short _threshold;
             short _staticThreshold;
 
@@ -80,14 +80,14 @@ namespace FenviVo.Audio
             // The threshold is the lower of 1.8 x the recent valley level and the static
             // threshold, with the static one used while no valley is known. For example, a valley
             // of 50 gives 90, which beats 132.
-            _dynamicRangeFraction = (short)(_frameHistory.RecentValleyLevel * 1.8);
+            _dynamicRangeFraction = (int)(_frameHistory.RecentValleyLevel * 1.8);
             if (_frameHistory.RecentValleyLevel == 0 || _dynamicRangeFraction > _staticThreshold)
             {
                 _threshold = _staticThreshold;
             }
             else
             {
-                _threshold = _dynamicRangeFraction;
+                _threshold = (short)_dynamicRangeFraction;
             }
 
             result.maxLevel = VAD.GetBuffMaxLevel(frame);

@@ -159,15 +159,14 @@ namespace FenviVo.Net
 					_dispatcherThreadQueue = new ThreadQueue(_thrdDispatcher);
 					_thrdDispatcher.Start();
 
+					_socket.Start();
 					_thrdListener = new Thread(new ThreadStart(ListenerThreadProc));
 					_listenerThreadQueue = new ThreadQueue(_thrdListener);
 					_thrdListener.Start();
 
 					// wait for our threads to start
-					while(!_thrdDispatcher.IsAlive && !_thrdListener.IsAlive)
+					while(!_thrdDispatcher.IsAlive || !_thrdListener.IsAlive)
 					{
-						// The loop ends as soon as either thread is alive, so it does not
-						// guarantee that both have started.
 						Thread.Sleep(1);
 					}
 
@@ -398,8 +397,6 @@ namespace FenviVo.Net
 		/// </summary>
 		protected void ListenerThreadProc()
 		{
-			_socket.Start();
-						
 			Logger.WriteLog(ToString() + "started", Logger.tracelevel.HIGH);
 
 			while(_socket != null)

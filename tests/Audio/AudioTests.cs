@@ -110,6 +110,13 @@ namespace FenviVo.Tests.Audio
 		}
 
 		[Fact]
+		public void NewVadUsesTheStaticThresholdWhileNoValleyIsKnown()
+		{
+			// No valley is known yet (it starts at short.MaxValue), so the threshold is 132.
+			Assert.Equal(eAudioActivity.aSilent, new VAD(8000).Process(new byte[320], 0.5f));
+		}
+
+		[Fact]
 		public void FrameHistoryPeakExpiresAndAverageForgetsFramesPastItsSpan()
 		{
 			FrameHistory history = new FrameHistory(2.0, 8000);

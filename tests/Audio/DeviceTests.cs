@@ -82,6 +82,15 @@ namespace FenviVo.Tests.Audio
 		}
 
 		[Fact]
+		public void StopRecorderReturnsTrueWhenTheRecorderStops()
+		{
+			AudioManager manager = new AudioManager();
+			Assert.True(manager.Record(320, false));
+			Assert.True(manager.StopRecorder());
+			Assert.False(manager.IsActive(WavePlayerRecorder.eConfig.cRecorder));
+		}
+
+		[Fact]
 		public void AudioManagerPlaysAFileAndQueuedFramesAtTheFormatsPace()
 		{
 			AudioManager manager = new AudioManager();

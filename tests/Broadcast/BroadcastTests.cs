@@ -341,11 +341,9 @@ namespace FenviVo.Tests.Broadcast
 				try
 				{
 					Assert.True(g.Start(true, eTransport.tcp, false));
-					// the server starts listening on its own thread after Init returns
-					TcpClient viewer = null;
-					Assert.True(Media.Wait(() => { try { viewer = new TcpClient(); viewer.Connect(IPAddress.Loopback, host.MediaBasePort); return true; } catch (SocketException) { viewer.Close(); return false; } }, 3000));
-					using (viewer)
+					using (TcpClient viewer = new TcpClient())
 					{
+						viewer.Connect(IPAddress.Loopback, host.MediaBasePort);
 						viewer.ReceiveTimeout = 3000;
 						BinaryReader reader = new BinaryReader(viewer.GetStream());
 						byte[] req = new CamConnReq(eOriginatorType.mobile, 256, g.Guid, "").Serialize(eSerializationVersion.v1);

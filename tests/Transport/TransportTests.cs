@@ -175,6 +175,22 @@ namespace FenviVo.Tests.Transport
 				Assert.True(Loop.Returns(server.UnInit));
 			}
 		}
+
+		[Fact]
+		public void ServerListensOnceInitReturnsAndCanBeUnInitAtOnce()
+		{
+			for(int i = 0; i < 10; i++)
+			{
+				int port = Loop.FreePort(false);
+				TcpServer server = new TcpServer(port);
+				Assert.True(server.Init());
+				using(TcpClient client = new TcpClient())
+				{
+					client.Connect(IPAddress.Loopback, port);
+				}
+				Assert.True(Loop.Returns(server.UnInit));
+			}
+		}
 	}
 
 	public class UdpTransportTests
