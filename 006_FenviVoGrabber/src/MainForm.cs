@@ -32,6 +32,7 @@ namespace FenviVo.Grabber
 		private System.Windows.Forms.Button		_btnProfile;
 		private System.Windows.Forms.Button		_btnStart;
 		private System.Windows.Forms.Button		_btnStop;
+		private System.Windows.Forms.CheckBox	_chkScheduler;
 		private System.Windows.Forms.Button		_btnSignOut;
 		private System.Windows.Forms.Button		_btnDownload;
 		private System.Windows.Forms.Button		_btnExit;
@@ -107,6 +108,7 @@ namespace FenviVo.Grabber
 					_groupAccount.Enabled = state == GrabControl.eState.sRegistration;
 					_btnRegister.Enabled = _btnSignIn.Enabled = true;
 					_btnSignOut.Enabled = state != GrabControl.eState.sRegistration;
+					_chkScheduler.Enabled = state == GrabControl.eState.sReady;
 					RefreshGrabbers();
 					break;
 
@@ -118,6 +120,7 @@ namespace FenviVo.Grabber
 					break;
 
 				case UICallbackEventArgs.eType.tSchedulerStateChanged:
+					_chkScheduler.Checked = (GrabControl.eSchedulerState)(byte)e.Data == GrabControl.eSchedulerState.sAuto;
 					RefreshGrabbers();
 					break;
 
@@ -258,6 +261,18 @@ namespace FenviVo.Grabber
 		}
 
 		/// <summary>
+		/// The user's switch between the scheduler (checked) and Start and Stop by hand. Stopping
+		/// the scheduler stops every grabber; each start makes a new timer, so only one is started.
+		/// </summary>
+		private void OnChkScheduler( object sender, System.EventArgs e )
+		{
+			if( !_chkScheduler.Checked )
+				_grabControl.StopScheduledTasks();
+			else if( !_grabControl.IsSchedulerActive )
+				_grabControl.StartScheduledTasks();
+		}
+
+		/// <summary>
 		/// A list entry: the grabber's alias and state.
 		/// </summary>
 		private class GrabberItem
@@ -301,6 +316,7 @@ namespace FenviVo.Grabber
 			this._btnProfile = new System.Windows.Forms.Button();
 			this._btnStart = new System.Windows.Forms.Button();
 			this._btnStop = new System.Windows.Forms.Button();
+			this._chkScheduler = new System.Windows.Forms.CheckBox();
 			this._btnSignOut = new System.Windows.Forms.Button();
 			this._btnDownload = new System.Windows.Forms.Button();
 			this._btnExit = new System.Windows.Forms.Button();
@@ -384,6 +400,7 @@ namespace FenviVo.Grabber
 			this._groupGrabbers.Controls.Add(this._btnProfile);
 			this._groupGrabbers.Controls.Add(this._btnStart);
 			this._groupGrabbers.Controls.Add(this._btnStop);
+			this._groupGrabbers.Controls.Add(this._chkScheduler);
 			this._groupGrabbers.FlatStyle = System.Windows.Forms.FlatStyle.System;
 			this._groupGrabbers.Location = new System.Drawing.Point(10, 119);
 			this._groupGrabbers.Name = "_groupGrabbers";
@@ -428,6 +445,17 @@ namespace FenviVo.Grabber
 			this._btnStop.TabIndex = 3;
 			this._btnStop.Text = "S&top";
 			this._btnStop.Click += new System.EventHandler(this.OnBtnStop);
+			// 
+			// _chkScheduler
+			// 
+			this._chkScheduler.Enabled = false;
+			this._chkScheduler.FlatStyle = System.Windows.Forms.FlatStyle.System;
+			this._chkScheduler.Location = new System.Drawing.Point(14, 97);
+			this._chkScheduler.Name = "_chkScheduler";
+			this._chkScheduler.Size = new System.Drawing.Size(140, 23);
+			this._chkScheduler.TabIndex = 4;
+			this._chkScheduler.Text = "Sc&heduler";
+			this._chkScheduler.Click += new System.EventHandler(this.OnChkScheduler);
 			// 
 			// _btnSignOut
 			// 

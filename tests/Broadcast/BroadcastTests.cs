@@ -6,7 +6,9 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
+using System.Windows.Forms;
 using FenviVo.Common;
 using FenviVo.Generic;
 using FenviVo.Grabber;
@@ -546,9 +548,10 @@ namespace FenviVo.Tests.Broadcast
 		public readonly FenviVo.Stubs.PresenceStandIn Presence;
 		public readonly MediaPeer Media = new MediaPeer();
 		public readonly GrabControl App;
+		public readonly MainForm Window;
 		private readonly string _cwd = Environment.CurrentDirectory;
 
-		public SignedInHost(string schedule)
+		public SignedInHost(string schedule, bool window = false)
 		{
 			Directory.CreateDirectory(Dir);
 			File.WriteAllText(Path.Combine(Dir, "users.xml"), "<users><user><login>alice</login><psw>alice1</psw><account_status>sValid</account_status></user></users>");
@@ -566,8 +569,14 @@ namespace FenviVo.Tests.Broadcast
 			File.WriteAllText(Path.Combine(Dir, "grabprofdb.xml"), "<fenvivo>" + string.Format(profile, "first", 0, schedule) + string.Format(profile, "second", 1, "<always_on>False</always_on>") + "</fenvivo>");
 			Environment.CurrentDirectory = Dir;
 			App = GrabControl.GetInstance();
+			if (window)
+			{
+				Window = new MainForm(App);
+				App.UIReflectionRequired += Window.OnUIReflectionRequired;
+				Window.Show();
+			}
 			App.Init();
-			Assert.True(FenviVo.Tests.Broadcast.Media.Wait(() => App.State == GrabControl.eState.sReady, 10000));
+			Assert.True(FenviVo.Tests.GrabberPart.Session.Wait(() => App.State == GrabControl.eState.sReady, 10000));
 		}
 
 		public Grabber this[int i] { get { return App.Grabbers.Values.Cast<Grabber>().First(g => g.Profile.ID == i); } }
@@ -576,6 +585,11 @@ namespace FenviVo.Tests.Broadcast
 
 		public void Dispose()
 		{
+			if (Window != null)
+			{
+				App.UIReflectionRequired -= Window.OnUIReflectionRequired;
+				Window.Close();
+			}
 			GrabControl.DestroyInstance();
 			Environment.CurrentDirectory = _cwd;
 			Presence.Dispose();
@@ -642,6 +656,31 @@ namespace FenviVo.Tests.Broadcast
 				first.Stop();
 				Assert.True(Media.Wait(() => host.Reports("mode: off") == 1, 3000));
 				Assert.True(host.App.CanGrabberBeStarted(second));
+			}
+		}
+
+		/// <summary>
+		/// The main window's Scheduler box, unchecked by the user, stops the scheduler: a grabber
+		/// started by hand is still running after the scheduler's next tick.
+		/// </summary>
+		[Fact]
+		public void WithTheSchedulerBoxOffAGrabberStartedByHandKeepsRunning()
+		{
+			using (SignedInHost host = new SignedInHost("<always_on>False</always_on>", true))
+			{
+				Func<string, Control> find = name => host.Window.Controls.Find(name, true)[0];
+				CheckBox box = (CheckBox)find("_chkScheduler");
+				Assert.True(FenviVo.Tests.GrabberPart.Session.Wait(() => box.Enabled && box.Checked));
+				typeof(CheckBox).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(box, new object[] { EventArgs.Empty });
+				Assert.False(host.App.IsSchedulerActive);
+
+				ListBox list = (ListBox)find("_lstGrabbers");
+				list.SelectedIndex = list.Items.Cast<object>().ToList().FindIndex(i => i.ToString().StartsWith("first"));
+				((Button)find("_btnStart")).PerformClick();
+				Assert.True(FenviVo.Tests.GrabberPart.Session.Wait(() => host[0].State == eGrabberState.running));
+				FenviVo.Tests.GrabberPart.Session.Wait(() => false, 1500);
+				Assert.Equal(eGrabberState.running, host[0].State);
+				Assert.False(box.Checked);
 			}
 		}
 	}
