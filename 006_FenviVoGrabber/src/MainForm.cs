@@ -162,18 +162,20 @@ namespace FenviVo.Grabber
 
 		private void RefreshGrabbers()
 		{
-			object selected = _lstGrabbers.SelectedItem;
+			GrabberItem selected = _lstGrabbers.SelectedItem as GrabberItem;
 			_lstGrabbers.Items.Clear();
 
 			if( _grabControl.Grabbers != null )
 			{
 				foreach( Grabber grabber in _grabControl.Grabbers.Values )
 				{
-					_lstGrabbers.Items.Add( new GrabberItem( grabber ) );
+					int index = _lstGrabbers.Items.Add( new GrabberItem( grabber ) );
+					if( selected != null && selected.Grabber == grabber )
+						_lstGrabbers.SelectedIndex = index;
 				}
 			}
 
-			if( _lstGrabbers.Items.Count > 0 )
+			if( _lstGrabbers.SelectedIndex < 0 && _lstGrabbers.Items.Count > 0 )
 				_lstGrabbers.SelectedIndex = 0;
 
 			_btnProfile.Enabled = _lstGrabbers.Items.Count > 0;

@@ -661,7 +661,8 @@ namespace FenviVo.Tests.Broadcast
 
 		/// <summary>
 		/// The main window's Scheduler box, unchecked by the user, stops the scheduler: a grabber
-		/// started by hand is still running after the scheduler's next tick.
+		/// started by hand is still running after the scheduler's next tick, and Stop, with the list
+		/// refreshed since, stops that grabber.
 		/// </summary>
 		[Fact]
 		public void WithTheSchedulerBoxOffAGrabberStartedByHandKeepsRunning()
@@ -675,12 +676,17 @@ namespace FenviVo.Tests.Broadcast
 				Assert.False(host.App.IsSchedulerActive);
 
 				ListBox list = (ListBox)find("_lstGrabbers");
-				list.SelectedIndex = list.Items.Cast<object>().ToList().FindIndex(i => i.ToString().StartsWith("first"));
+				// the grabber that is not the list's first (the list is in the order of the grabbers' guids)
+				list.SelectedIndex = 1;
+				Grabber grabber = host[list.Items[1].ToString().StartsWith("first") ? 0 : 1];
 				((Button)find("_btnStart")).PerformClick();
-				Assert.True(FenviVo.Tests.GrabberPart.Session.Wait(() => host[0].State == eGrabberState.running));
+				Assert.True(FenviVo.Tests.GrabberPart.Session.Wait(() => grabber.State == eGrabberState.running));
 				FenviVo.Tests.GrabberPart.Session.Wait(() => false, 1500);
-				Assert.Equal(eGrabberState.running, host[0].State);
+				Assert.Equal(eGrabberState.running, grabber.State);
 				Assert.False(box.Checked);
+				// the list, refreshed at each state change, keeps the user's choice: Stop acts on it
+				((Button)find("_btnStop")).PerformClick();
+				Assert.True(FenviVo.Tests.GrabberPart.Session.Wait(() => grabber.State == eGrabberState.idle));
 			}
 		}
 	}
