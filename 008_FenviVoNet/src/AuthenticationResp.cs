@@ -90,6 +90,7 @@ namespace FenviVo.Net
 			try
 			{
 				XmlDocument xmldoc = new XmlDocument();
+				xmldoc.XmlResolver = null;
 
 				string data = Encoding.UTF8.GetString(raw, index, count);
 				xmldoc.LoadXml(data);

@@ -175,6 +175,7 @@ namespace FenviVo.Net
 			try
 			{
 				XmlDocument doc = new XmlDocument();
+				doc.XmlResolver = null;
 				string sxml = Encoding.UTF8.GetString(raw, index, count);
 				doc.LoadXml(sxml);
 				

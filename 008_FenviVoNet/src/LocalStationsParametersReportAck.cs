@@ -82,6 +82,7 @@ namespace FenviVo.Net
 			{
 				// instance variables
 				XmlDocument doc = new XmlDocument();
+				doc.XmlResolver = null;
 				string str = Encoding.UTF8.GetString(raw, index, count);
 
 				// create document

@@ -86,6 +86,7 @@ namespace FenviVo.Net
 				// instance variables
 				string str = Encoding.UTF8.GetString(raw, index, count);
 				XmlDocument doc = new XmlDocument();
+				doc.XmlResolver = null;
 
 				// create document
 				doc.LoadXml(str);
