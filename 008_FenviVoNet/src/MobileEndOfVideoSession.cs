@@ -39,9 +39,8 @@ namespace FenviVo.Net
         {
             // No body follows the header.
             int offset = base.DeSerialize(version, msg);
-            // This is marked valid even when the base header parse returns -1, so callers must
-            // check the returned offset too.
-            _isValid = true;
+            // Valid only when the header is read.
+            _isValid = offset > 0;
             return offset;
         }
         /// <summary>

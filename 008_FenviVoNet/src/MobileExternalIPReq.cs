@@ -38,9 +38,8 @@ namespace FenviVo.Net
         {
             // Only the header is parsed.
             int offset = base.DeSerialize(version, msg);
-            // Valid is set whether or not the header parsed, so a negative return value is the
-            // only sign of failure.
-            _isValid = true;
+            // Valid only when the header is read.
+            _isValid = offset > 0;
             return offset;
         }
         /// <summary>

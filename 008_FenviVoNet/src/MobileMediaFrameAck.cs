@@ -30,11 +30,10 @@ namespace FenviVo.Net
 
         protected override int DeSerialize( eSerializationVersion version, byte[] msg )
         {
-            // Validity does not depend on the base parse result; whatever index the base returns
-            // is passed through, including a negative one.
+            // Valid only when the header is read; the base's index is passed through.
             int index = base.DeSerialize( version, msg );
 
-            _isValid = true;
+            _isValid = index > 0;
             return index;
         }
 

@@ -21,13 +21,13 @@ namespace FenviVo.Net
 		}
 
 		/// <summary>
-		/// Always marked valid, even when the base header returns -1; that -1 is still passed back.
+		/// Valid only when the header is read; a -1 from the base is passed back.
 		/// </summary>
 		protected override int DeSerialize( eSerializationVersion version, byte[] msg )
 		{
 			int	next = base.DeSerialize( version, msg );
 
-			_isValid = true;
+			_isValid = next > 0;
 		
 			return next;
 		}

@@ -41,9 +41,8 @@ namespace FenviVo.Net
         {
             int index = base.DeSerialize(version, msg);
 
-            // Set regardless of the header result, so a header parse failure still reads as valid;
-            // callers must check the returned index.
-            _isValid = true;
+            // Valid only when the header is read.
+            _isValid = index > 0;
             return index;
         }
 

@@ -272,6 +272,8 @@ namespace FenviVo.Tests.Messages
 			Assert.Equal(0, NetMessage.ExtractID(new byte[] { 1, 0 }));
 			Assert.Equal((eOriginatorType)0, NetMessage.ExtractClientType(new byte[] { 1, 0 }));
 			Assert.False(new Ping(new byte[] { 1, 0 }).IsValid);
+			Assert.False(new MobileEndOfVideoSession(new byte[] { 1, 0 }).IsValid);
+			Assert.False(new MobileExternalIPReq(new byte[] { 1, 0 }).IsValid);
 		}
 	}
 }
