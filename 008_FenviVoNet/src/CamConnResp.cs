@@ -84,7 +84,7 @@ namespace FenviVo.Net
 			ser = base.Serialize(version);
 			// The size is the header plus the flag byte, the length byte, and the description's
 			// UTF-8 bytes.
-			data = new byte[ser.Length + 1 + 1 + System.Text.Encoding.UTF8.GetByteCount(_description)];
+			data = new byte[ser.Length + 1 + 1 + Math.Min(byte.MaxValue, System.Text.Encoding.UTF8.GetByteCount(_description))];
 
 			Util.CopyArray(ser, 0, data, pos, ser.Length);
 			pos += ser.Length;
@@ -92,9 +92,8 @@ namespace FenviVo.Net
 			data[pos] = (byte)((_success)? 1:0);
 			pos += 1;
 
-			// Only the low byte of the description length fits in this field, so the receiver
-			// reads at most 255 bytes.
-			data[pos] = (byte)System.Text.Encoding.UTF8.GetByteCount(_description);
+			// The length is one byte, so at most the first 255 bytes of the description are sent.
+			data[pos] = (byte)Math.Min(byte.MaxValue, System.Text.Encoding.UTF8.GetByteCount(_description));
 			pos += 1;
 
 			if(System.Text.Encoding.UTF8.GetByteCount(_description) > 0)

@@ -105,7 +105,7 @@ namespace FenviVo.Net
             // The description and its length byte are written only when it is non-empty. For
             // example, "bad" gives the header plus 1 + 1 + 3 bytes, and an empty description gives
             // the header plus 1.
-            byte[] msg = new byte[msg1.Length + 1 + (_errorDescription.Length > 0 ? Encoding.UTF8.GetByteCount(_errorDescription) + 1 : 0)];
+            byte[] msg = new byte[msg1.Length + 1 + (_errorDescription.Length > 0 ? Math.Min(byte.MaxValue, Encoding.UTF8.GetByteCount(_errorDescription)) + 1 : 0)];
             byte[] tempMsg = null;
             int offset = 0;
             Util.CopyArray(msg1, 0, msg, offset, msg1.Length);
@@ -116,11 +116,11 @@ namespace FenviVo.Net
             // and keeps the empty default.
             if (_errorDescription.Length > 0)
             {
-                // Errordescr
-                msg[offset] = (byte)Encoding.UTF8.GetBytes(_errorDescription).Length;
+                // Errordescr; the length is one byte, so at most its first 255 bytes are sent.
+                msg[offset] = (byte)Math.Min(byte.MaxValue, Encoding.UTF8.GetBytes(_errorDescription).Length);
                 offset++;
                 tempMsg = Encoding.UTF8.GetBytes(_errorDescription);
-                Util.CopyArray(tempMsg, 0, msg, offset, tempMsg.Length);
+                Util.CopyArray(tempMsg, 0, msg, offset, Math.Min(byte.MaxValue, tempMsg.Length));
                 offset += tempMsg.Length;
             }
 

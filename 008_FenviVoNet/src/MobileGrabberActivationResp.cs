@@ -110,7 +110,7 @@ namespace FenviVo.Net
             // Unlike MobileAuthenticationResp, the error length byte is always written, even when
             // the description is empty. For example, "x" gives the header plus 19 bytes, and an
             // empty description gives the header plus 18.
-            byte[] msg = new byte[msg1.Length + MIN_DATA_LENGTH + Encoding.UTF8.GetByteCount(_errorDescription)];
+            byte[] msg = new byte[msg1.Length + MIN_DATA_LENGTH + Math.Min(byte.MaxValue, Encoding.UTF8.GetByteCount(_errorDescription))];
             int offset = 0;
             Util.CopyArray(msg1, 0, msg, offset, msg1.Length);
             offset += msg1.Length;
@@ -120,12 +120,12 @@ namespace FenviVo.Net
             // state
             msg[offset] = (byte)_state;
             offset++;
-            // Errordescr
-            msg[offset] = (byte)Encoding.UTF8.GetByteCount(_errorDescription);
+            // Errordescr; the length is one byte, so at most its first 255 bytes are sent.
+            msg[offset] = (byte)Math.Min(byte.MaxValue, Encoding.UTF8.GetByteCount(_errorDescription));
             offset++;
             // A null description throws in GetByteCount, so the two-argument constructor relies on
             // the empty default.
-            Util.CopyArray(Encoding.UTF8.GetBytes(_errorDescription), 0, msg, offset, Encoding.UTF8.GetByteCount(_errorDescription));
+            Util.CopyArray(Encoding.UTF8.GetBytes(_errorDescription), 0, msg, offset, Math.Min(byte.MaxValue, Encoding.UTF8.GetByteCount(_errorDescription)));
             offset += Encoding.UTF8.GetByteCount(_errorDescription);
 
             return msg;

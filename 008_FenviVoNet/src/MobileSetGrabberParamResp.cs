@@ -87,7 +87,7 @@ namespace FenviVo.Net
         {
         	byte[] msg = base.Serialize( version );
             // The length byte is always present, even for an empty description.
-            byte[] ret = new byte[msg.Length + 16 + 1 + 1 + System.Text.Encoding.UTF8.GetByteCount(_errorDescription)];
+            byte[] ret = new byte[msg.Length + 16 + 1 + 1 + Math.Min(byte.MaxValue, System.Text.Encoding.UTF8.GetByteCount(_errorDescription))];
         	int index = 0;
 
             // copy message name and originator
@@ -99,9 +99,9 @@ namespace FenviVo.Net
             // copy response status
             ret[index] = (byte)_state; ++index;
 
-            // and, finally, error description
-            ret[index] = (byte)System.Text.Encoding.UTF8.GetByteCount( _errorDescription ); ++index;
-            Util.CopyArray( System.Text.Encoding.UTF8.GetBytes( _errorDescription ), 0, ret, index, System.Text.Encoding.UTF8.GetByteCount(_errorDescription) );
+            // and, finally, error description: its length is one byte, so at most its first 255 bytes
+            ret[index] = (byte)Math.Min( byte.MaxValue, System.Text.Encoding.UTF8.GetByteCount( _errorDescription ) ); ++index;
+            Util.CopyArray( System.Text.Encoding.UTF8.GetBytes( _errorDescription ), 0, ret, index, Math.Min(byte.MaxValue, System.Text.Encoding.UTF8.GetByteCount(_errorDescription)) );
             index += System.Text.Encoding.UTF8.GetByteCount( _errorDescription );
                                     
             return ret;

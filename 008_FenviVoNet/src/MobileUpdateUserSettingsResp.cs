@@ -90,7 +90,7 @@ namespace FenviVo.Net
 		public override byte[] Serialize( eSerializationVersion version )
 		{
 			byte[]	tmp = base.Serialize( version );
-			byte[]	data = new byte[ tmp.Length + _settings.MinSerializedLength + 1 + 1 + Encoding.UTF8.GetByteCount(_errorDescription) ];
+			byte[]	data = new byte[ tmp.Length + _settings.MinSerializedLength + 1 + 1 + Math.Min(byte.MaxValue, Encoding.UTF8.GetByteCount(_errorDescription)) ];
 
 			int		pos = 0;
 
@@ -103,10 +103,11 @@ namespace FenviVo.Net
 			data[pos] = _success ? (byte)1 : (byte)0;
 			pos++;
 
-			data[pos] = (byte)Encoding.UTF8.GetByteCount( _errorDescription );
+			// The length is one byte, so at most the first 255 bytes of the text are sent.
+			data[pos] = (byte)Math.Min( byte.MaxValue, Encoding.UTF8.GetByteCount( _errorDescription ) );
 			pos++;
 
-			Util.CopyArray( Encoding.UTF8.GetBytes(_errorDescription), 0, data, pos, Encoding.UTF8.GetByteCount(_errorDescription) );
+			Util.CopyArray( Encoding.UTF8.GetBytes(_errorDescription), 0, data, pos, Math.Min(byte.MaxValue, Encoding.UTF8.GetByteCount(_errorDescription)) );
 			pos += Encoding.UTF8.GetByteCount( _errorDescription );
 
 			return data;
