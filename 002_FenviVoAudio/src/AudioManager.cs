@@ -200,12 +200,11 @@ namespace FenviVo.Audio
 			bool retVal = true;
 
 			if (_player == null)
-			{
 				InitPlayer();
-				// The file-finished handler is only attached when the player is created here, so a
-				// player first made by the buffer overload never raises FilePlayFinished.
-				_player.WaveOutPlayFrameFinished += new WaveOutDeviceEventHandler(OnPlayFileFinishedEvent); 
-			}
+			// The file-finished handler is attached (once) for each file played, whichever call
+			// made the player, and detached again when a buffer is played.
+			_player.WaveOutPlayFrameFinished -= new WaveOutDeviceEventHandler(OnPlayFileFinishedEvent);
+			_player.WaveOutPlayFrameFinished += new WaveOutDeviceEventHandler(OnPlayFileFinishedEvent);
 
 			if (!_player.Play(fileName, _loopedPlay, 0))
 				retVal = false;
@@ -219,6 +218,7 @@ namespace FenviVo.Audio
 
 			if (_player == null)
 				InitPlayer();
+			_player.WaveOutPlayFrameFinished -= new WaveOutDeviceEventHandler(OnPlayFileFinishedEvent);
 
 				if (!_player.Play(buff, _loopedPlay, frameId))
 			{
@@ -306,9 +306,14 @@ namespace FenviVo.Audio
 			}
 			else
 			{
-				// Without gain control the raw input is passed on, so in stereo mode the
-				// echo-cancelled frame is dropped and the interleaved stereo frame goes out.
-				resFrame = sourceFrame;
+				// Without gain control the input (in stereo mode the echo-cancelled frame) is
+				// passed on, compressed when a codec is set.
+				resFrame = framePreprocessed;
+				if (_codec != null)
+				{
+					resFrame = new byte[framePreprocessed.Length / _codec.GetCompressionRatio()];
+					_codec.Compress(framePreprocessed, resFrame);
+				}
 			}		
 	
 			if (resFrame != null)

@@ -212,8 +212,8 @@ namespace FenviVo.Audio
                     case eControl.cWave:
                         {
                             //select volume of the wave
-                            type = Mixer.NO_SOURCE;
-                            dst = MIXERLINE_COMPONENTTYPE_SRC_WAVEOUT;
+                            type = MIXERLINE_COMPONENTTYPE_SRC_WAVEOUT;
+                            dst = MIXERLINE_COMPONENTTYPE_DST_SPEAKERS;
                             ctrl = MIXERCONTROL_CONTROLTYPE_VOLUME;
                             break;
                         }
@@ -229,11 +229,11 @@ namespace FenviVo.Audio
                 //If got valid control
                 if (UInt32.MaxValue != ctrl)
                 {
-                    // For the microphone, the mute control on the WaveIn line is driven first. If
-                    // that call fails, the level is not written.
+                    // For the microphone, the mute control on the WaveIn line is switched off first.
+                    // If that call fails, the level is not written.
                     if (Mixer.eControl.cMic == control)
                     {
-                        result = EnableConrol(control, true);
+                        result = EnableConrol(control, false);
                     }
                     else
                     {

@@ -165,11 +165,11 @@ namespace FenviVo.Audio
         //Construct WavePlayerRecorder with a device name
         public WavePlayerRecorder(eConfig config, String name)
         {
-            // Pins the name's characters so native code gets a stable pointer during the create
-            // call.
+            // Pins the name's characters, which a string keeps null-terminated, so native code gets
+            // a stable pointer during the create call (a null name gives a null pointer).
             unsafe
             {
-                fixed (char* pName = &name.ToCharArray()[0])
+                fixed (char* pName = name)
                 {
                     Int64 id = AudioApi.CreatePlayerRecorder(config, pName);
                     _id = id;
@@ -571,7 +571,8 @@ namespace FenviVo.Audio
 
         /// <summary>
         /// Converts a tone's samples to little-endian 16-bit bytes. For example, 800 samples become
-        /// 1600 bytes. Returns null for any character outside 0-9, * and #.
+        /// 1600 bytes. Returns null for any character outside 0-9, * and #, and when the device was
+        /// not created (Init never built the tables).
         /// </summary>
         public byte[] GetDtmfBuffer(char digit, bool isLong)
         {
@@ -580,6 +581,8 @@ namespace FenviVo.Audio
             // Index order is 1-9, then 0, *, #, matching the layout InitDTMF is expected to
             // produce.
             short[][] dtmf = isLong ? _longDTMF : _standardDTMF;
+            if (dtmf == null)
+                return null;
 
             switch (digit)
             {

@@ -17,7 +17,8 @@
  *   finished, without their callbacks. No callback runs after Stop, Close or Destroy returns.
  * - Mixer: device 0 has the four controls the callers name (speaker and wave-out volume,
  *   microphone volume on the wave-in line: 0..65535; microphone mute: 0..1); each keeps the value
- *   last set, held within its min/max. EnableMixerControl on the mute switch clears it to enable.
+ *   last set, held within its min/max. EnableMixerControl sets the mute switch to its flag
+ *   (nonzero: muted), as for a boolean control.
  * - G.711 (A-law) compress/decompress and GetDTMF (Goertzel) do the work for real.
  * - AEC, NR, G.723 and G.729 are plain stand-ins that pass the samples through unchanged: AEC
  *   output is the reference input, NR has no latency, G.723 and G.729 have a ratio of 1.
@@ -673,7 +674,7 @@ typedef struct
 static control_t g_controls[] =
 {
 	{ 4, MIXER_NO_SOURCE, MIXER_VOLUME, 0, 65535, 32768 },		/* speakers volume */
-	{ 0x1008, MIXER_NO_SOURCE, MIXER_VOLUME, 0, 65535, 32768 },	/* wave-out volume */
+	{ 4, 0x1008, MIXER_VOLUME, 0, 65535, 32768 },			/* wave-out volume on speakers */
 	{ 7, 0x1003, MIXER_VOLUME, 0, 65535, 32768 },			/* microphone volume on wave-in */
 	{ 7, 0x1003, MIXER_MUTE, 0, 1, 0 },				/* microphone mute on wave-in */
 };
@@ -706,7 +707,7 @@ API int EnableMixerControl(int devID, uint32_t dstType, uint32_t srcType, uint32
 	pthread_mutex_lock(&g_lock);
 	control_t *c = find_control(devID, dstType, srcType, controlType);
 	if (c && controlType == MIXER_MUTE)
-		c->value = enable ? 0 : 1;
+		c->value = enable ? 1 : 0;
 	pthread_mutex_unlock(&g_lock);
 	return c != NULL && controlType == MIXER_MUTE;
 }

@@ -41,14 +41,19 @@ namespace FenviVo.Tests.Audio
 			Assert.Equal((int)count, devices.Length);
 			WavePlayerRecorder recorder = new WavePlayerRecorder(WavePlayerRecorder.eConfig.cRecorder, devices[0]);
 			Assert.Equal(devices[0], recorder.Name);
+			// The stand-in opens its one device for any name, an empty one too.
+			Assert.Equal(devices[0], new WavePlayerRecorder(WavePlayerRecorder.eConfig.cRecorder, "").Name);
 		}
 
 		[Theory]
-		[InlineData(320, false, false, 320)]
-		[InlineData(640, true, true, 320)]
-		public void AudioManagerRecordsFramesAndRaisesItsFrameEvent(int frameLength, bool stereo, bool agc, int expected)
+		[InlineData(320, false, false, false, 320)]
+		[InlineData(640, true, true, false, 320)]
+		[InlineData(640, true, false, true, 160)]
+		public void AudioManagerRecordsFramesAndRaisesItsFrameEvent(int frameLength, bool stereo, bool agc, bool g711, int expected)
 		{
 			AudioManager manager = new AudioManager();
+			if (g711)
+				manager.Codec = new G711();
 			List<byte[]> frames = new List<byte[]>();
 			ManualResetEvent started = new ManualResetEvent(false), gotFrames = new ManualResetEvent(false);
 			manager.RecordingStarted += delegate { started.Set(); };
@@ -131,6 +136,33 @@ namespace FenviVo.Tests.Audio
 		}
 
 		[Fact]
+		public void FilePlayFinishedIsRaisedForFilesOnlyWhicheverPlayMadeThePlayer()
+		{
+			AudioManager manager = new AudioManager();
+			string wav = Pcm.Wav(new byte[800]);
+			int files = 0;
+			AutoResetEvent played = new AutoResetEvent(false);
+			manager.FilePlayFinished += delegate { Interlocked.Increment(ref files); };
+			manager.FramePlayFinished += delegate { played.Set(); };
+			try
+			{
+				Assert.True(manager.Play(new byte[800], 1));
+				Assert.True(played.WaitOne(5000));
+				Assert.True(manager.Play(wav));
+				Assert.True(played.WaitOne(5000));
+				Assert.True(manager.Play(new byte[800], 2));
+				Assert.True(played.WaitOne(5000));
+			}
+			finally
+			{
+				// No callback runs after StopPlayer returns.
+				manager.StopPlayer();
+				File.Delete(wav);
+			}
+			Assert.Equal(1, files);
+		}
+
+		[Fact]
 		public void PlayMessageSendsTheFileAsCompressedSlicesInsteadOfRecordedFrames()
 		{
 			AudioManager manager = new AudioManager();
@@ -160,13 +192,16 @@ namespace FenviVo.Tests.Audio
 		{
 			const uint WAVEIN = 7, MICROPHONE = 0x1003, VOLUME = 0x50030001, MUTE = 0x20010002;
 			Mixer mixer = new Mixer();
-			Mixer.EnableMixerControl(0, WAVEIN, MICROPHONE, MUTE, false);
+			// The microphone starts muted; setting its level switches the mute off.
+			Mixer.EnableMixerControl(0, WAVEIN, MICROPHONE, MUTE, true);
 
 			Assert.True(mixer.SetConrolValue(Mixer.eControl.cMic, 0.5));
 			Assert.Equal(32767u, Mixer.GetMixerControlValue(0, WAVEIN, MICROPHONE, VOLUME));
 			Assert.Equal(0u, Mixer.GetMixerControlValue(0, WAVEIN, MICROPHONE, MUTE));
 			Assert.True(mixer.SetConrolValue(Mixer.eControl.cVolume, 1.0));
 			Assert.Equal(65535u, Mixer.GetMixerControlValue(0, Mixer.MIXERLINE_COMPONENTTYPE_DST_SPEAKERS, Mixer.NO_SOURCE, VOLUME));
+			Assert.True(mixer.SetConrolValue(Mixer.eControl.cWave, 0.25));
+			Assert.Equal(16383u, Mixer.GetMixerControlValue(0, Mixer.MIXERLINE_COMPONENTTYPE_DST_SPEAKERS, Mixer.MIXERLINE_COMPONENTTYPE_SRC_WAVEOUT, VOLUME));
 			Assert.False(mixer.EnableConrol(Mixer.eControl.cWave, true));
 			Assert.False(new Mixer(Int32.MaxValue).SetConrolValue(Mixer.eControl.cMic, 0.5));
 		}
