@@ -171,14 +171,17 @@ namespace FenviVo.Net
 					}
 
 					// Set only after both threads were started; any exception leaves the server
-					// inactive and reports an INIT error through the dispatcher queue.
+					// inactive and reports an INIT error through the dispatcher queue, once that exists.
 					_isActive = true;
 				}
 				catch(Exception e)
 				{
 					Logger.WriteLog(e.Message, Logger.tracelevel.ALL);
 					Logger.WriteLog(e.StackTrace, Logger.tracelevel.ALL);
-					DispatchEvent(new ErrorEventArgs(ErrorEventArgs.eType.tcp_socket_error, e.Message));
+					if(_dispatcherThreadQueue != null)
+					{
+						DispatchEvent(new ErrorEventArgs(ErrorEventArgs.eType.tcp_socket_error, e.Message));
+					}
 				}
 			}
 

@@ -191,6 +191,30 @@ namespace FenviVo.Tests.Transport
 				Assert.True(Loop.Returns(server.UnInit));
 			}
 		}
+
+		[Fact]
+		public void InitReturnsFalseWhenTheServerCannotStart()
+		{
+			// a time to live the idle timer cannot take fails before the dispatcher exists
+			TcpServer early = new TcpServer(0);
+			early.CommHandlerTimeToLive = TimeSpan.Zero;
+			Assert.False(early.Init());
+			Assert.True(Loop.Returns(early.UnInit));
+
+			// a port already in use fails in Init, not later on the listener thread
+			TcpListener taken = new TcpListener(IPAddress.Any, 0);
+			taken.Start();
+			try
+			{
+				TcpServer busy = new TcpServer(((IPEndPoint)taken.LocalEndpoint).Port);
+				Assert.False(busy.Init());
+				Assert.True(Loop.Returns(busy.UnInit));
+			}
+			finally
+			{
+				taken.Stop();
+			}
+		}
 	}
 
 	public class UdpTransportTests
