@@ -123,26 +123,31 @@ namespace FenviVo.Net
 					Logger.WriteLog(ToString() + "active: " + _isActive, 4ul);
 
 					// wee...a must if we continue to use connected udp sockets otherwise we don't receive anymore...
-					if(_isActive == true)
+					// UnInit closes and nulls the socket under the same lock, so a socket it has
+					// already let go of is not recreated.
+					lock(this)
 					{
-						Logger.WriteLog(ToString() + "recreating socket...", 4ul);
-				
-						try
+						if(_isActive == true && _socket != null)
 						{
-							if(_socket != null)
+							Logger.WriteLog(ToString() + "recreating socket...", 4ul);
+					
+							try
 							{
-								_socket.Close();
+								if(_socket != null)
+								{
+									_socket.Close();
+								}
 							}
+							catch(Exception)
+							{
+							}
+					
+							// Port 0 asks for an OS-assigned port, so the recreated socket may be
+							// bound to a different port than before.
+							_socket = (_localPort == 0) ? new UdpClientEx() : new UdpClientEx(_localPort);
+							
+							Logger.WriteLog(ToString() + "socket recreated", 4ul);
 						}
-						catch(Exception)
-						{
-						}
-				
-						// Port 0 asks for an OS-assigned port, so the recreated socket may be
-						// bound to a different port than before.
-						_socket = (_localPort == 0) ? new UdpClientEx() : new UdpClientEx(_localPort);
-						
-						Logger.WriteLog(ToString() + "socket recreated", 4ul);
 					}
 				}
 			}
@@ -210,10 +215,13 @@ namespace FenviVo.Net
 
 			try
 			{	
-				if(_socket != null)
+				lock(this)
 				{
-					_socket.Close();
-					_socket = null;
+					if(_socket != null)
+					{
+						_socket.Close();
+						_socket = null;
+					}
 				}
 
 				// The socket is closed first so the blocked receiver wakes up before the base

@@ -154,10 +154,11 @@ namespace FenviVo.Net
         /// <param name="e">Event</param>
         protected void NotifyNetEventListeners( NetEventArgs e )
         {
-            // The field is read twice without a lock, so a concurrent unsubscribe between the test
-            // and the call can leave it null; listeners run on the caller's thread, here the
+            // The field is read once, so a concurrent unsubscribe or StopThreads cannot null it
+            // between the test and the call; listeners run on the caller's thread, here the
             // receiver thread.
-            if( _netEventHandler != null ) _netEventHandler( this, e );
+            NetEventHandler handler = _netEventHandler;
+            if( handler != null ) handler( this, e );
         }
 
         /// <summary>
@@ -166,7 +167,8 @@ namespace FenviVo.Net
         /// <param name="e">Event</param>
         protected void NotifyErrorEventListeners( ErrorEventArgs e )
         {
-            if( _errorEventHandler != null ) _errorEventHandler( this, e );
+            ErrorEventHandler handler = _errorEventHandler;
+            if( handler != null ) handler( this, e );
         }
 
         /// <summary>
@@ -175,7 +177,8 @@ namespace FenviVo.Net
         /// <param name="e">Event</param>
         protected void NotifyInternalEventListeners( InternalEventArgs e )
         {
-            if( _internalEventHandler != null ) _internalEventHandler( this, e );
+            InternalEventHandler handler = _internalEventHandler;
+            if( handler != null ) handler( this, e );
         }
 
         /// <summary>
