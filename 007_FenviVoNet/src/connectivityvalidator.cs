@@ -81,6 +81,7 @@ namespace FenviVo.Net
                     // which then counts as not connected.
                     connected = socket.Receive( buffer ) == buffer.Length && "OK".Equals( System.Text.Encoding.ASCII.GetString( buffer ) );
                     _connectedEvent.Set();
+                    socket.Close();
                 }
             }
             catch( Exception e )
