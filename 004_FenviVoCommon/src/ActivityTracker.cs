@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Globalization;
 using System.Net;
 using System.Text;
 using FenviVo.Threading;
@@ -48,12 +49,14 @@ namespace FenviVo.Common
 							{
 								if (postData.Length > 0)
 									postData += "&";
-								postData += String.Format("{0}={1}", key, data[key]);
+								postData += String.Format("{0}={1}", key, WebUtility.UrlEncode(Convert.ToString(data[key], CultureInfo.InvariantCulture)));
 							}
 
-							WebClient request = new WebClient();
-							request.Headers.Add("Content-Type","application/x-www-form-urlencoded; charset=UTF-8");
-							request.UploadData(url, "POST", Encoding.UTF8.GetBytes(postData));
+							using (WebClient request = new WebClient())
+							{
+								request.Headers.Add("Content-Type","application/x-www-form-urlencoded; charset=UTF-8");
+								request.UploadData(url, "POST", Encoding.UTF8.GetBytes(postData));
+							}
 						}
 					}
 					catch (Exception x) { Logger.WriteLog(x.Message, 1ul); Logger.WriteLog(x.StackTrace, 1ul); }

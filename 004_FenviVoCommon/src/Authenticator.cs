@@ -44,7 +44,7 @@ namespace FenviVo.Common
 			{
 				Logger.WriteLog("challenge response received", 8ul);
 
-				byte[] myChallengeResponse = CreateChallengeResponse(_user.Password, _user.Challenge);
+				byte[] myChallengeResponse = CreateChallengeResponse(((User)_users[login]).Password, _user.Challenge);
 				return Util.CompareByteArrays(myChallengeResponse, challengeResponse);
 			}
 			else

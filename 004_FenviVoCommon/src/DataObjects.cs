@@ -156,16 +156,8 @@ namespace FenviVo.Common
         public const string NODE_SYSTEM_INFO = "system_info";
         public const string NODE_IN_QUEUE_SIZE = "in_queue_size";
         public const string NODE_IN_QUEUE_PROC_RATE = "in_queue_proc_rate";
-        /// <summary>
-        /// The value is the same literal as NODE_IN_QUEUE_SIZE. An element written under either
-        /// name is indistinguishable from the other when read back.
-        /// </summary>
-        public const string NODE_OUT_QUEUE_SIZE = "in_queue_size";
-        /// <summary>
-        /// The value is the same literal as NODE_IN_QUEUE_PROC_RATE, so the in and out rates share
-        /// one element name on the wire.
-        /// </summary>
-        public const string NODE_OUT_QUEUE_PROC_RATE = "in_queue_proc_rate";
+        public const string NODE_OUT_QUEUE_SIZE = "out_queue_size";
+        public const string NODE_OUT_QUEUE_PROC_RATE = "out_queue_proc_rate";
         public const string NODE_TOTAL_CLIENT_HANDLER_COUNT = "total_client_handler_count";
         public const string NODE_ACTIVE_CLIENT_HANDLER_COUNT = "active_client_handler_count";
         public const string NODE_UPLOAD_RATE = "upload_rate";

@@ -93,9 +93,7 @@ namespace FenviVo.Common
                     _allowCaptureActivation = (flags & CAPTURE_ACTIVATION_MASK) != 0;
                     _allowStreamQualityAdjustment = (flags & STREAM_QUALITY_ADJ_MASK) != 0;
                     _allowAudioActivation = (flags & AUDIO_ACTIVATION_MASK) != 0;
-                    // MOTION_DETECT_ACTIVATION_MASK covers the four bits above, so it reads as set
-                    // only when all four are.
-                    _allowMotionDetectionActivation = (flags & MOTION_DETECT_ACTIVATION_MASK) == MOTION_DETECT_ACTIVATION_MASK;
+                    _allowMotionDetectionActivation = (flags & MOTION_DETECT_ACTIVATION_MASK) != 0;
 
                     _motionSettings.ActivateCaptureOnMotionDetection = (flags & CAPTURE_ON_MOTION_MASK) != 0;
                     _motionSettings.CaptureLength = (int)((flags & CAPTURE_LENNGTH_MASK) >> 8);

@@ -363,7 +363,7 @@ namespace FenviVo.Common
                 result[offset] = (byte)(_audio ? 1 : 0);
                 offset += 1;
 
-                // Flags layout: bits 0-4 hold the permission and capture-on-motion masks, and bits
+                // Flags layout: bits 0-5 hold the permission and capture-on-motion masks, and bits
                 // 8 and up hold CaptureLength.
                 uint flags = 0;
 
@@ -1015,7 +1015,7 @@ namespace FenviVo.Common
         /// <summary>
         /// Used as a bit mask in Serialize, ORed together with the other permission masks.
         /// </summary>
-        private const uint MOTION_DETECT_ACTIVATION_MASK = 0x0000000F;
+        private const uint MOTION_DETECT_ACTIVATION_MASK = 0x00000020;
         private bool _allowMotionDetectionActivation = true;
 
         private string _on = "";

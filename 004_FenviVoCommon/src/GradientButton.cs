@@ -169,24 +169,25 @@ namespace FenviVo.Common {
             }
 
 			// Vertical gradient from the top edge to the bottom edge.
-			e.Graphics.FillRectangle(new LinearGradientBrush(new Point(Width / 2, 0), new Point(Width / 2, Height), ca, cb), 0, 0, Width, Height);
+			using (LinearGradientBrush brush = new LinearGradientBrush(new Point(Width / 2, 0), new Point(Width / 2, Height), ca, cb))
+				e.Graphics.FillRectangle(brush, 0, 0, Width, Height);
 
 			if (Color.Empty == _bgColor)
 			{
-                e.Graphics.DrawRectangle(new Pen(Color.FromKnownColor(KnownColor.ControlDarkDark), 1.0F), 0, 0, Width - 1, Height - 1);
+                e.Graphics.DrawRectangle(SystemPens.ControlDarkDark, 0, 0, Width - 1, Height - 1);
 			}
 
             if (_isActive)
             {
                 // Hover frame, inset 2 pixels from each edge.
-                e.Graphics.DrawRectangle(new Pen(Color.FromKnownColor(KnownColor.InactiveCaption), 1.0F), 2, 2, Width - 5, Height - 5);
+                e.Graphics.DrawRectangle(SystemPens.InactiveCaption, 2, 2, Width - 5, Height - 5);
             }
 
             if (null != Text && Text.Length > 0)
             {
                 // The caption starts 10 pixels right of the image holder and is centred vertically
                 // by the label font height.
-                e.Graphics.DrawString(Text, this._lblText.Font, new SolidBrush(this.Enabled ? Color.FromKnownColor(KnownColor.ControlText) : Color.FromKnownColor(KnownColor.ControlDark)), this._imageHolder.Location.X + this._imageHolder.Width + 10, (this.Height - this._lblText.Font.Height) / 2);
+                e.Graphics.DrawString(Text, this._lblText.Font, this.Enabled ? SystemBrushes.ControlText : SystemBrushes.ControlDark, this._imageHolder.Location.X + this._imageHolder.Width + 10, (this.Height - this._lblText.Font.Height) / 2);
             }
         }
 

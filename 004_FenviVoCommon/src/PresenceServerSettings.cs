@@ -92,12 +92,12 @@ namespace FenviVo.Common
 			if (!File.Exists(_fileName)) { ret = Init(); }
 			else {
 				try {
-					XmlTextReader xmlReader = new XmlTextReader(_fileName);
-					// With the resolver cleared, external entities and DTD references in the file
-					// are not fetched.
-					xmlReader.XmlResolver = null;
-					doc.Load(xmlReader);
-					xmlReader.Close();
+					using (XmlTextReader xmlReader = new XmlTextReader(_fileName)) {
+						// With the resolver cleared, external entities and DTD references in the file
+						// are not fetched.
+						xmlReader.XmlResolver = null;
+						doc.Load(xmlReader);
+					}
 					// The document is re-parsed from its text so the same parser serves both the
 					// file and LoadFromXml.
 					ret = FromXmlNode(doc.InnerXml);
@@ -122,9 +122,8 @@ namespace FenviVo.Common
 				// The file is written only when every node was built; on failure the old file is
 				// left untouched and the modified flag stays set.
 				if (ret) {
-					XmlTextWriter wr = new XmlTextWriter(_fileName, Encoding.UTF8);
-					doc.Save(wr);
-					wr.Close();
+					using (XmlTextWriter wr = new XmlTextWriter(_fileName, Encoding.UTF8))
+						doc.Save(wr);
 					_isModified = false;
 				}
 				else {ret = false;}

@@ -63,15 +63,18 @@ namespace FenviVo.Common
 		#endregion
 
 		protected override void OnPaint(PaintEventArgs e) {
-			// The back buffer is created once at the size the control has at its first paint and
-			// is not recreated when the control is resized.
-			if (_backBuffer == null)
+			// The back buffer is recreated whenever the control's size has changed since the last
+			// paint.
+			if (_backBuffer == null || _backBuffer.Size != Size) {
+				if (_backBuffer != null)
+					_backBuffer.Dispose();
 				_backBuffer = new Bitmap(Width, Height);
+			}
 
 			Graphics g = Graphics.FromImage(_backBuffer);
 
 			// erase background
-			g.FillRectangle(new SolidBrush(Color.Black), 0, 0, Width, Height);
+			g.FillRectangle(Brushes.Black, 0, 0, Width, Height);
 
 			// draw image
 			if (_img != null) {
@@ -80,7 +83,7 @@ namespace FenviVo.Common
 				g.DrawImage(_img, (Width - _img.Width) / 2, (Height - _img.Height) / 2);
 				// Width and height are reduced by one so the frame lies on the image's last row
 				// and column.
-				g.DrawRectangle(new Pen(Color.FromKnownColor(KnownColor.ControlDarkDark), 1), (Width - _img.Width) / 2, (Height - _img.Height) / 2, _img.Width - 1, _img.Height - 1);
+				g.DrawRectangle(SystemPens.ControlDarkDark, (Width - _img.Width) / 2, (Height - _img.Height) / 2, _img.Width - 1, _img.Height - 1);
 			}
 
 			g.Dispose();

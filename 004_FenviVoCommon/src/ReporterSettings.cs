@@ -36,10 +36,10 @@ namespace FenviVo.Common
 			if (!File.Exists(_fileName)) { ret = Init(); }
 			else {
 				try {
-					XmlTextReader xmlReader = new XmlTextReader(_fileName);
-					xmlReader.XmlResolver = null;
-					doc.Load(xmlReader);
-					xmlReader.Close();
+					using (XmlTextReader xmlReader = new XmlTextReader(_fileName)) {
+						xmlReader.XmlResolver = null;
+						doc.Load(xmlReader);
+					}
 					ret = FromXmlNode(doc.InnerXml);
 				}
 				catch (Exception ex) {
@@ -59,9 +59,8 @@ namespace FenviVo.Common
 				doc.LoadXml("<reporter></reporter>");
 				ret = ToXmlNode(doc, doc.DocumentElement);
 				if (ret) {
-					XmlTextWriter wr = new XmlTextWriter(_fileName, Encoding.UTF8);
-					doc.Save(wr);
-					wr.Close();
+					using (XmlTextWriter wr = new XmlTextWriter(_fileName, Encoding.UTF8))
+						doc.Save(wr);
 					_isModified = false;
 				}
 				else {ret = false;}

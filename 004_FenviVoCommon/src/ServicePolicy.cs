@@ -82,9 +82,8 @@ namespace FenviVo.Common
 					((Yield)this._serviceTypes[serviceType]).ToXmlNode(doc, doc.DocumentElement, (UserInfo.eServiceType)serviceType);
 
 				// save config
-				XmlTextWriter writer = new XmlTextWriter(file, System.Text.Encoding.UTF8);
-				doc.Save(writer);
-				writer.Close();
+				using (XmlTextWriter writer = new XmlTextWriter(file, System.Text.Encoding.UTF8))
+					doc.Save(writer);
 
 				ret = true;
 			}

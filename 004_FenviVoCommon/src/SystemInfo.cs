@@ -107,12 +107,12 @@ namespace FenviVo.Common {
                 rootNode.AppendChild(datanode);
 
                 // out_queuse_size node
-                datanode = doc.CreateElement("in_queue_size");
+                datanode = doc.CreateElement("out_queue_size");
                 datanode.InnerText = _outQueueSize.ToString();
                 rootNode.AppendChild(datanode);
 
                 // out_queuse_processing_rate node
-                datanode = doc.CreateElement("in_queue_proc_rate");
+                datanode = doc.CreateElement("out_queue_proc_rate");
                 datanode.InnerText = _outQueueProcRate.ToString();
                 rootNode.AppendChild(datanode);
 
@@ -225,9 +225,8 @@ namespace FenviVo.Common {
         }
 
         /// <summary>
-        /// Reads the system_info element ToXmlNode writes. The in and out queue figures share
-        /// their element names, so they are told apart by order (in first, then out). A missing
-        /// element keeps the current value.
+        /// Reads the system_info element ToXmlNode writes. A missing element keeps the current
+        /// value.
         /// </summary>
         private void FromXmlNode(string xml) {
             try {
@@ -237,12 +236,10 @@ namespace FenviVo.Common {
 
                 XmlNode root = doc.DocumentElement;
 
-                XmlNodeList sizes = root.SelectNodes("in_queue_size");
-                XmlNodeList rates = root.SelectNodes("in_queue_proc_rate");
-                _inQueueSize = ReadInt(sizes, 0, _inQueueSize);
-                _inQueueProcRate = ReadInt(rates, 0, _inQueueProcRate);
-                _outQueueSize = ReadInt(sizes, 1, _outQueueSize);
-                _outQueueProcRate = ReadInt(rates, 1, _outQueueProcRate);
+                _inQueueSize = Util.GetXmlNodeData(root, "in_queue_size", _inQueueSize);
+                _inQueueProcRate = Util.GetXmlNodeData(root, "in_queue_proc_rate", _inQueueProcRate);
+                _outQueueSize = Util.GetXmlNodeData(root, "out_queue_size", _outQueueSize);
+                _outQueueProcRate = Util.GetXmlNodeData(root, "out_queue_proc_rate", _outQueueProcRate);
 
                 _totalClientHandlerCount = Util.GetXmlNodeData(root, "total_client_handler_count", _totalClientHandlerCount);
                 _activeClientHandlerCount = Util.GetXmlNodeData(root, "active_client_handler_count", _activeClientHandlerCount);
@@ -276,11 +273,6 @@ namespace FenviVo.Common {
                 Logger.WriteLog(e.Message, Logger.eLogLevel.lError);
                 Logger.WriteLog(e.StackTrace, Logger.eLogLevel.lError);
             }
-        }
-
-        private static int ReadInt(XmlNodeList nodes, int index, int def) {
-            int value;
-            return (nodes.Count > index && int.TryParse(nodes[index].InnerText, out value)) ? value : def;
         }
 
         #region Properties

@@ -555,10 +555,12 @@ namespace FenviVo.Common {
 
         public UserSettings Settings {
             set {
-                // Null is ignored. The Modified subscription made in the constructors stays on the
-                // previous settings object.
+                // Null is ignored. The Modified subscription moves from the previous settings
+                // object to the new one.
                 if(value != null) {
+                    _settings.Modified -= new EventHandler(NotifyModifiedEventListeners);
                     _settings = value;
+                    _settings.Modified += new EventHandler(NotifyModifiedEventListeners);
                     NotifyModifiedEventListeners();
                 }
             }
@@ -573,8 +575,8 @@ namespace FenviVo.Common {
         /// </summary>
         public bool Update(UserInfo user) {
             // The login and session count are kept, and the settings object is shared by
-            // reference. One event is raised for the whole update. Returns false and changes
-            // nothing when Equals(user) holds.
+            // reference, its Modified forwarded as this user's. One event is raised for the whole
+            // update. Returns false and changes nothing when Equals(user) holds.
             if(!Equals(user)) {
                 _password = user.Password;
                 _level = user.Level;
@@ -593,7 +595,9 @@ namespace FenviVo.Common {
                 _country = user.Country;
                 _phone = user.Phone;
                 _online = user.Online;
+                _settings.Modified -= new EventHandler(NotifyModifiedEventListeners);
                 _settings = user.Settings;
+                _settings.Modified += new EventHandler(NotifyModifiedEventListeners);
 
                 NotifyModifiedEventListeners();
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -225,8 +226,10 @@ namespace FenviVo.Tests.CommonPart
 
 	public class ActivityTrackerTests
 	{
-		[Fact]
-		public void PostsTheEventToTheTrackerUrl()
+		/// <summary>
+		/// The body ActivityTracker posts for ev, its worker thread on a culture with a decimal comma.
+		/// </summary>
+		private static string Post(ActivityEvent ev, out string method)
 		{
 			TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
 			probe.Start();
@@ -236,25 +239,47 @@ namespace FenviVo.Tests.CommonPart
 			HttpListener listener = new HttpListener();
 			listener.Prefixes.Add(string.Format("http://127.0.0.1:{0}/", port));
 			listener.Start();
+			CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("de-DE");
 			try
 			{
 				IAsyncResult pending = listener.BeginGetContext(null, null);
-				ActivityTracker.Log(string.Format("http://127.0.0.1:{0}/track", port), new LoginEvent(eOriginatorType.broadcaster, new IPEndPoint(IPAddress.Loopback, 1), "Bob"));
+				ActivityTracker.Log(string.Format("http://127.0.0.1:{0}/track", port), ev);
 
 				Assert.True(pending.AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(20)));
 				HttpListenerContext context = listener.EndGetContext(pending);
 				string body = new StreamReader(context.Request.InputStream, Encoding.UTF8).ReadToEnd();
 				context.Response.Close();
-
-				Assert.Equal("POST", context.Request.HttpMethod);
-				Assert.Contains("type=" + (int)ActivityEvent.eType.login, body.Split('&'));
-				Assert.Contains("user=bob", body.Split('&'));
+				method = context.Request.HttpMethod;
+				return body;
 			}
 			finally
 			{
 				ActivityTracker.Cleanup();
+				CultureInfo.DefaultThreadCurrentCulture = null;
 				listener.Close();
 			}
+		}
+
+		[Fact]
+		public void PostsTheEventToTheTrackerUrl()
+		{
+			string method;
+			string body = Post(new LoginEvent(eOriginatorType.broadcaster, new IPEndPoint(IPAddress.Loopback, 1), "Bob"), out method);
+
+			Assert.Equal("POST", method);
+			Assert.Contains("type=" + (int)ActivityEvent.eType.login, body.Split('&'));
+			Assert.Contains("user=bob", body.Split('&'));
+		}
+
+		[Fact]
+		public void PostsEachValueWholeAndItsNumbersInvariant()
+		{
+			string method;
+			string body = Post(new TransactionCommittedEvent(eOriginatorType.broadcaster, null, "a&b=c+d%", UserInfo.eServiceType.premium, 30, 1.5), out method);
+			Dictionary<string, string> fields = body.Split('&').Select(f => f.Split('=')).ToDictionary(f => f[0], f => WebUtility.UrlDecode(f[1]));
+
+			Assert.Equal("a&b=c+d%", fields["user"]);
+			Assert.Equal("1.5", fields["fee"]);
 		}
 	}
 
@@ -273,6 +298,43 @@ namespace FenviVo.Tests.CommonPart
 
 			Assert.Equal(login == "bob", auth.SetChallenge(login, challenge));
 			Assert.Equal(expected, auth.Authenticate(login, Authenticator.CreateChallengeResponse(password, challenge)));
+		}
+
+		[Fact]
+		public void AResponseWithTheChallengedUsersPasswordDoesNotAuthenticateAnotherLogin()
+		{
+			Hashtable users = new Hashtable();
+			users["bob"] = new User("bob", "pw");
+			users["ann"] = new User("ann", "ann1");
+			Authenticator auth = new Authenticator(users);
+			byte[] challenge = { 1, 2, 3, 4, 5, 6, 7, 8 };
+
+			Assert.True(auth.SetChallenge("bob", challenge));
+			Assert.False(auth.Authenticate("ann", Authenticator.CreateChallengeResponse("pw", challenge)));
+		}
+	}
+
+	public class UserInfoTests
+	{
+		[Theory]
+		[InlineData(false)]
+		[InlineData(true)]
+		public void ModifiedFollowsTheSettingsSetOrTakenByUpdate(bool update)
+		{
+			UserInfo u = new UserInfo();
+			UserInfo other = new UserInfo();
+			UserSettings old = u.Settings;
+			if (update)
+				u.Update(other);
+			else
+				u.Settings = other.Settings;
+			int raised = 0;
+			u.Modified += (sender, e) => raised++;
+
+			other.Settings.ShowForeignCams = false;
+			Assert.Equal(1, raised);
+			old.ShowForeignCams = false;
+			Assert.Equal(1, raised);
 		}
 	}
 
@@ -408,6 +470,8 @@ namespace FenviVo.Tests.CommonPart
 			yield return Case("GrabberStatus xml hex", Status, g => new GrabberStatus(Xml((d, p) => g.ToXmlNode(d, p, true))), StatusXml);
 			yield return Case("GrabberStatus v1", Status, g => Binary(g, () => new GrabberStatus(), eSerializationVersion.v1), StatusV1);
 			yield return Case("GrabberStatus v2", Status, g => Binary(g, () => new GrabberStatus(), eSerializationVersion.v2), StatusV2);
+			yield return Case("GrabberStatus v2 motion detection allowed", () => { GrabberStatus g = Status(); g.AllowMotionDetectionActivation = true; return g; },
+				g => Binary(g, () => new GrabberStatus(), eSerializationVersion.v2), StatusV2);
 			yield return Case("MotionSettings xml", () => new MotionSettings(true, 33, 4, false, 17), m => new MotionSettings(Xml(m.ToXmlNode)), Motion);
 			yield return Case("MotionSettings binary", () => new MotionSettings(false, 33, 4, true, 17), m => Binary(m, () => new MotionSettings(), eSerializationVersion.v1), Motion);
 			yield return Case("UserSettings xml", () => new UserSettings(false, true, false, 8), s => new UserSettings(Xml(s.ToXmlNode)), s => s.ToString());
@@ -430,6 +494,16 @@ namespace FenviVo.Tests.CommonPart
 		{
 			string[] result = run();
 			Assert.True(result[0] == result[1], name + ": " + result[0] + " != " + result[1]);
+		}
+
+		[Fact]
+		public void SystemInfoWritesEachQueueFigureUnderItsOwnName()
+		{
+			XmlDocument doc = new XmlDocument();
+			doc.LoadXml(Xml(Info().ToXmlNode));
+			string[] names = { FenviVo.Common.Xml.NODE_IN_QUEUE_SIZE, FenviVo.Common.Xml.NODE_IN_QUEUE_PROC_RATE, FenviVo.Common.Xml.NODE_OUT_QUEUE_SIZE, FenviVo.Common.Xml.NODE_OUT_QUEUE_PROC_RATE };
+
+			Assert.Equal("1|2|3|4", string.Join("|", names.Select(n => doc.DocumentElement.SelectNodes(n).Count == 1 ? doc.DocumentElement.SelectSingleNode(n).InnerText : "?")));
 		}
 
 		[Fact]
@@ -487,6 +561,26 @@ namespace FenviVo.Tests.CommonPart
 
 				Assert.Equal(Color.Black.ToArgb(), target.GetPixel(2, 2).ToArgb());
 				Assert.Equal(Color.Red.ToArgb(), target.GetPixel(20, 20).ToArgb());
+			}
+		}
+
+		[Fact]
+		public void RendererPaintsTheImageCentredAfterAResize()
+		{
+			using (Renderer r = new Renderer())
+			using (Bitmap red = new Bitmap(10, 10))
+			using (Bitmap target = new Bitmap(80, 80))
+			{
+				using (Graphics g = Graphics.FromImage(red))
+					g.Clear(Color.Red);
+				r.Size = new Size(40, 40);
+				r.SetImage(red);
+				r.DrawToBitmap(target, new Rectangle(0, 0, 40, 40));
+				r.Size = new Size(80, 80);
+				r.DrawToBitmap(target, new Rectangle(0, 0, 80, 80));
+
+				Assert.Equal(Color.Black.ToArgb(), target.GetPixel(70, 70).ToArgb());
+				Assert.Equal(Color.Red.ToArgb(), target.GetPixel(40, 40).ToArgb());
 			}
 		}
 
