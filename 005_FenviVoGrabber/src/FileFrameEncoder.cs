@@ -144,10 +144,14 @@ namespace FenviVo.Grabber
 
         protected void StopReader()
         {
-            if (_reader != null)
+            // Under the tick's lock, so a tick never finds the reader gone halfway.
+            lock (_lock)
             {
-                _reader.Stop();
-                _reader = null;
+                if (_reader != null)
+                {
+                    _reader.Stop();
+                    _reader = null;
+                }
             }
         }
 

@@ -134,6 +134,7 @@ namespace FenviVo.Grabber
                 resized = frame.Scale(_frameSize.Width, _frameSize.Height);
                 AdjustQuality();
                 resized.Save(ms, _codec, _codecParameters);
+                resized.Dispose();
             }
             return ms;
         }
@@ -203,15 +204,17 @@ namespace FenviVo.Grabber
                     {
                         // calculate total number of packets
                         int counter = 0;
-                        // Rounds up, e.g. 1000 B at 256 B gives 4 packets (256, 256, 256, 232).
                         // Counter and total are sent as bytes, so one frame must fit in 255
-                        // packets.
-                        int total = frame.Length / _packetLength + ((frame.Length % _packetLength) > 0 ? 1 : 0);
+                        // packets: a larger frame goes out in longer packets, e.g. 100000 B at
+                        // 256 B in 255 packets of 393 B (the last 178 B).
+                        int packetLength = Math.Max(_packetLength, (frame.Length + 254) / 255);
+                        // Rounds up, e.g. 1000 B at 256 B gives 4 packets (256, 256, 256, 232).
+                        int total = frame.Length / packetLength + ((frame.Length % packetLength) > 0 ? 1 : 0);
                         int index = 0;
                         while (frame.Length > index)
                         {
                             counter++;
-                            int length = Math.Min(_packetLength, frame.Length - index);
+                            int length = Math.Min(packetLength, frame.Length - index);
                             // Each packet advances the timestamp by one, e.g. timestamp 100 in 4
                             // packets gives 100 to 103.
                             sent = commHandler.SendTo(new MobileMediaFrame(eOriginatorType.broadcaster, timestamp + (counter - 1), (byte)counter, (byte)total, format, frame, index, length).Serialize(eSerializationVersion.v1), _endpoint);

@@ -489,9 +489,9 @@ namespace FenviVo.Grabber
         {
             if (IsSchedulerActive)
             {
-                if (_tmrScheduler.Interval != 1000)
+                if (((System.Timers.Timer)source).Interval != 1000)
                 {
-                    _tmrScheduler.Interval = 1000;
+                    ((System.Timers.Timer)source).Interval = 1000;
                 }
                 Schedule();
             }

@@ -224,11 +224,10 @@ namespace FenviVo.Grabber
                 }
 
                 // The file is written as UTF-8 and replaces any existing content.
-                XmlTextWriter xtw = new XmlTextWriter(_file, Encoding.UTF8);
-
-                doc.Save(xtw);
-
-                xtw.Close();
+                using (XmlTextWriter xtw = new XmlTextWriter(_file, Encoding.UTF8))
+                {
+                    doc.Save(xtw);
+                }
 
                 return true;
 

@@ -93,10 +93,11 @@ namespace FenviVo.Grabber
 			else
 			try 
 			{
-				XmlTextReader reader = new XmlTextReader( _fileName );
-				reader.XmlResolver = null;
-				doc.Load( reader );
-				reader.Close();
+				using ( XmlTextReader reader = new XmlTextReader( _fileName ) )
+				{
+					reader.XmlResolver = null;
+					doc.Load( reader );
+				}
 				
 				int version = Util.GetXmlNodeData( doc, VERSION_NODE_XPATH, (int)1 );
 				_user = new UserInfo( Util.GetXmlNodeData( doc, LOGIN_NODE_XPATH ), Util.GetXmlNodeData( doc, PASSWORD_NODE_XPATH ), Guid );

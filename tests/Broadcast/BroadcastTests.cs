@@ -439,6 +439,19 @@ namespace FenviVo.Tests.Broadcast
 		}
 
 		[Fact]
+		public void AFrameTooLargeFor255PacketsGoesOutIn255LongerOnes()
+		{
+			FrameEncoderClient client = Client(50);
+			_rx.Client.ReceiveBufferSize = 1 << 20; // room for all the packets until Received reads them
+			byte[] frame = Enumerable.Range(0, 100000).Select(i => (byte)i).ToArray();
+			Assert.True(client.SendFrame(frame, 0, _tx, eFrameFormat.jpeg));
+			List<MobileMediaFrame> packets = Received();
+			Assert.Equal(Enumerable.Range(1, 255).Select(i => (byte)i), packets.Select(p => p.Serial));
+			Assert.All(packets, p => Assert.Equal(255, p.Total));
+			Assert.Equal(frame, packets.SelectMany(p => p.Data));
+		}
+
+		[Fact]
 		public void ImagesAreThrottledByTheFrameRateAudioIsNot()
 		{
 			FrameEncoderClient client = Client(10);
