@@ -81,6 +81,7 @@ namespace FenviVo.Grabber
 			else if( _cmbAudioDevices.Items.Count > 0 )
 				_cmbAudioDevices.SelectedIndex = 0;
 			_chkAudioOn.Checked = _grabber.Profile.AudioOn;
+			_cmbAudioDevices.Enabled = _grabber.Profile.AudioOn;
 
 			// Capture	
 			_chkCapture.Checked = _grabber.Profile.SaveCapture;
@@ -232,9 +233,11 @@ namespace FenviVo.Grabber
 				_grabber.Profile.MotionSettings.ActivateCaptureOnMotionDetection = _chkCaptureOnMotion.Checked;
 				_grabber.Profile.MotionSettings.CaptureLength = _sliderCaptureDuration.Value;
 
-				// Ok stays enabled when saving fails, so the user can retry.
+				// Ok stays enabled, and the dialog open, when saving fails, so the user can retry.
 				if( _grabControl.SaveConfiguration() )
 					SetModified( false );
+				else
+					return;
 
 				this.Text = _grabber.Profile.Alias;
 
@@ -346,7 +349,7 @@ namespace FenviVo.Grabber
 			// _btnOk
 			// 
 			this._btnOk.Anchor = ((AnchorStyles)((AnchorStyles.Bottom | AnchorStyles.Right)));
-			this._btnOk.DialogResult = System.Windows.Forms.DialogResult.OK;
+			this._btnOk.DialogResult = System.Windows.Forms.DialogResult.None;
 			this._btnOk.FlatStyle = System.Windows.Forms.FlatStyle.System;
 			this._btnOk.Location = new System.Drawing.Point(270, 662);
 			this._btnOk.Name = "_btnOk";
@@ -641,6 +644,8 @@ namespace FenviVo.Grabber
 		private void OnChkCapture(object sender, System.EventArgs e)
 		{
 			_btnCaptureDir.Enabled = _txtCaptureDir.Enabled = _chkCapture.Checked;
+			// The grabber's state may still lock the directory button.
+			OnGrabberStateEvent( this, new GrabberStateEventArgs( _grabber.Profile.Mode, _grabber.State ) );
 			SetModified( true );
 		}
 

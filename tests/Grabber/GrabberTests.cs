@@ -288,6 +288,38 @@ namespace FenviVo.Tests.GrabberPart
 		}
 
 		[Fact]
+		public void OkWhenTheSaveFailsKeepsTheDialogOpenForARetry()
+		{
+			using (Session s = new Session("alice", "alice1"))
+			{
+				FenviVo.Grabber.Grabber grabber = (FenviVo.Grabber.Grabber)s.App.Grabbers["6F1C2A0E-3B5D-4C8E-9A71-2D4F6B8C0E11"];
+				string db = Path.Combine(s.Dir, "grabprofdb.xml");
+				File.Delete(db);
+				Directory.CreateDirectory(db);
+
+				GrabberProfileDlg dlg = new GrabberProfileDlg(s.App, grabber);
+				Button ok = (Button)dlg.Controls.Find("_btnOk", true)[0];
+				bool open = false;
+				dlg.Shown += (o, e) =>
+				{
+					((TextBox)dlg.Controls.Find("_txtAlias", true)[0]).Text = "Back door";
+					ok.PerformClick();
+					dlg.BeginInvoke((Action)(() =>
+					{
+						open = dlg.Visible && ok.Enabled;
+						Directory.Delete(db);
+						ok.PerformClick();
+					}));
+				};
+				dlg.ShowDialog(); // modal, as the main window opens it
+
+				Assert.True(open);
+				Assert.True(dlg.IsDisposed);
+				Assert.Contains("<alias>Back door</alias>", File.ReadAllText(db));
+			}
+		}
+
+		[Fact]
 		public void DownloadsTheLatestVersionIntoTheWorkingDirectory()
 		{
 			using (Session s = new Session("alice", "alice1"))
