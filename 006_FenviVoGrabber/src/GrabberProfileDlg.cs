@@ -243,6 +243,7 @@ namespace FenviVo.Grabber
 
 				// The dialog closes only after the profile is written; if an exception is thrown
 				// it stays open and the error goes to the host through SetUI.
+				this.DialogResult = DialogResult.OK;
 				base.Dispose();
 			}
 			catch( Exception exc )

@@ -311,10 +311,15 @@ namespace FenviVo.Tests.GrabberPart
 						ok.PerformClick();
 					}));
 				};
-				dlg.ShowDialog(); // modal, as the main window opens it
+				using (Form owner = new Form())
+				{
+					owner.Show();
+					dlg.ShowDialog(owner); // modal, as the main window opens it
 
-				Assert.True(open);
-				Assert.True(dlg.IsDisposed);
+					Assert.True(open);
+					Assert.True(dlg.IsDisposed);
+					Assert.True(owner.Enabled);
+				}
 				Assert.Contains("<alias>Back door</alias>", File.ReadAllText(db));
 			}
 		}
