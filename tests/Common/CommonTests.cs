@@ -547,25 +547,7 @@ namespace FenviVo.Tests.CommonPart
 	public class ControlPaintTests
 	{
 		[Fact]
-		public void RendererPaintsTheImageCentredOnBlack()
-		{
-			using (Renderer r = new Renderer())
-			using (Bitmap red = new Bitmap(10, 10))
-			using (Bitmap target = new Bitmap(40, 40))
-			{
-				using (Graphics g = Graphics.FromImage(red))
-					g.Clear(Color.Red);
-				r.Size = new Size(40, 40);
-				r.SetImage(red);
-				r.DrawToBitmap(target, new Rectangle(0, 0, 40, 40));
-
-				Assert.Equal(Color.Black.ToArgb(), target.GetPixel(2, 2).ToArgb());
-				Assert.Equal(Color.Red.ToArgb(), target.GetPixel(20, 20).ToArgb());
-			}
-		}
-
-		[Fact]
-		public void RendererPaintsTheImageCentredAfterAResize()
+		public void RendererPaintsTheImageCentredOnBlackAlsoAfterAResize()
 		{
 			using (Renderer r = new Renderer())
 			using (Bitmap red = new Bitmap(10, 10))
@@ -576,6 +558,10 @@ namespace FenviVo.Tests.CommonPart
 				r.Size = new Size(40, 40);
 				r.SetImage(red);
 				r.DrawToBitmap(target, new Rectangle(0, 0, 40, 40));
+
+				Assert.Equal(Color.Black.ToArgb(), target.GetPixel(2, 2).ToArgb());
+				Assert.Equal(Color.Red.ToArgb(), target.GetPixel(20, 20).ToArgb());
+
 				r.Size = new Size(80, 80);
 				r.DrawToBitmap(target, new Rectangle(0, 0, 80, 80));
 
