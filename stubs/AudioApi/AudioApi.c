@@ -1,6 +1,6 @@
 /*
  * AudioApi stand-in: a plain stand-in for the native AudioApi.dll (sound device and DSP library)
- * that FenviVo.Audio calls, written from the 39 DllImports of 002_FenviVoAudio. It is not that
+ * that FenviVo.Audio calls, written from the 39 DllImports of FenviVo.Audio. It is not that
  * library. Built with gcc into bin/libAudioApi.so (FenviVoAudio.csproj, target AudioApiStandIn);
  * Mono loads it for "AudioApi.dll" through the dllmap in FenviVo.Audio.dll.config.
  *
