@@ -1,6 +1,6 @@
 #!/usr/bin/env python3
 """Makes a FenviVo capture file (.lsm) from images, in the format written at the top of
-005_FenviVoGrabber/src/CaptureFileReader.cs: int32 frame rate, int32 frames count, then per frame
+FenviVo.Grabber/src/CaptureFileReader.cs: int32 frame rate, int32 frames count, then per frame
 a codec byte (eFrameFormat: jpeg 0, png 1, bmp 2, pcm 4), an int32 length and the data
 (little-endian).
 
