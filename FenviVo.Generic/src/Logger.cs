@@ -6,7 +6,7 @@ using System.Text;
 namespace FenviVo.Generic
 {
 	/// <summary>
-	/// Level named by the diagnostics callers of 004 (socket diagnostics bit of the mask).
+	/// Level of the socket diagnostics (the bit of value 4 in the mask).
 	/// </summary>
 	public enum errorlevel : ulong
 	{
