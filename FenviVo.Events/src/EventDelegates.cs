@@ -1,7 +1,7 @@
 namespace FenviVo.Events
 {
     /// <summary>
-    /// Each handler pairs a sender with the matching argument type above.
+    /// Each handler pairs a sender with its event's argument type.
     /// </summary>
     public delegate void ErrorEventHandler(object sender, ErrorEventArgs e);
 
