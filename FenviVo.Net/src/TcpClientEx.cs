@@ -11,12 +11,12 @@ namespace FenviVo.Net
 		/// <summary>
 		/// Constructor
         /// </summary>
-		/// <param name="s">Socket already in connected mode.</param>
-		public TcpClientEx( Socket s ) : base()
+		/// <param name="socket">Socket already in connected mode.</param>
+		public TcpClientEx( Socket socket ) : base()
 		{
 			// Client is the protected TcpClient socket; assigning a connected socket lets the
 			// wrapper be used for an already accepted connection.
-			Client = s;
+			Client = socket;
 		}
 
 		/// <summary>

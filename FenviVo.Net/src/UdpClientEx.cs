@@ -10,7 +10,7 @@ namespace FenviVo.Net
 	{
 		public UdpClientEx(IPEndPoint remoteEP) : base(remoteEP)
 		{}
-		public UdpClientEx(ushort locaPort) : base(locaPort)
+		public UdpClientEx(ushort localPort) : base(localPort)
 		{}
 		public UdpClientEx() : base()
 		{}
