@@ -70,7 +70,7 @@ namespace FenviVo.Net
 		/// </summary>
 		protected override void ReceiverThreadProc()
 		{
-			Logger.WriteLog( this.ToString() + "started", 128 );
+			Logger.WriteLog( this.ToString() + "started", Logger.tracelevel.HIGH );
 
 			// Drop any half message left over from a previous connection before reading again.
 			_messageAccumulator.Reset();
@@ -154,7 +154,7 @@ namespace FenviVo.Net
 
 			_socket = null;
 
-			Logger.WriteLog( this.ToString() + "terminated", 128 );
+			Logger.WriteLog( this.ToString() + "terminated", Logger.tracelevel.HIGH );
 
 			// Forces a collection so the closed socket's resources are released promptly.
 			GC.Collect();			
@@ -235,7 +235,7 @@ namespace FenviVo.Net
 
             try
             {
-                Logger.WriteLog( this.ToString() + "uninitializing...", 128 );
+                Logger.WriteLog( this.ToString() + "uninitializing...", Logger.tracelevel.HIGH );
 
 				// Disable socket asynchronous operations.
 				if( _socket != null )
@@ -277,7 +277,7 @@ namespace FenviVo.Net
                 Logger.WriteLog( this.ToString() + e.Message, 1 );
                 Logger.WriteLog( this.ToString() + e.StackTrace, 1 );
             }
-			Logger.WriteLog( this.ToString() + "uninitialized", 128 );
+			Logger.WriteLog( this.ToString() + "uninitialized", Logger.tracelevel.HIGH );
 
             return success;
         }

@@ -120,7 +120,7 @@ namespace FenviVo.Net
 						DispatchEvent(new ErrorEventArgs(ErrorEventArgs.eType.udp_socket_error, e.Message));
 					}
 							
-					Logger.WriteLog(ToString() + "active: " + _isActive, 4ul);
+					Logger.WriteLog(ToString() + "active: " + _isActive, Logger.tracelevel.LOW);
 
 					// wee...a must if we continue to use connected udp sockets otherwise we don't receive anymore...
 					// UnInit closes and nulls the socket under the same lock, so a socket it has
@@ -129,7 +129,7 @@ namespace FenviVo.Net
 					{
 						if(_isActive == true && _socket != null)
 						{
-							Logger.WriteLog(ToString() + "recreating socket...", 4ul);
+							Logger.WriteLog(ToString() + "recreating socket...", Logger.tracelevel.LOW);
 					
 							try
 							{
@@ -146,7 +146,7 @@ namespace FenviVo.Net
 							// bound to a different port than before.
 							_socket = (_localPort == 0) ? new UdpClientEx() : new UdpClientEx(_localPort);
 							
-							Logger.WriteLog(ToString() + "socket recreated", 4ul);
+							Logger.WriteLog(ToString() + "socket recreated", Logger.tracelevel.LOW);
 						}
 					}
 				}
