@@ -338,7 +338,7 @@ namespace FenviVo.Net
 		// helpers
 
 		/// <summary>
-		/// Removes a control handler from the internal list.
+		/// Removes a comm handler from the internal list.
 		/// </summary>
 		/// <param name="commHandler"></param>
 		public void RemoveFromList(CommHandler commHandler)
@@ -633,7 +633,7 @@ namespace FenviVo.Net
 		// misc
 
 		/// <summary>
-		/// Gets a string representation of the control handler instance.
+		/// Gets a string representation of the TCP server instance.
 		/// </summary>
 		/// <returns></returns>
 		public override string ToString()

@@ -17,7 +17,7 @@ namespace FenviVo.Net
 		// member data
 
 		/// <summary>
-		/// The UDP client handle associated with this UdpControlHandler instance.
+		/// The UDP client handle associated with this UdpCommHandler instance.
 		/// </summary>
 		private UdpClientEx _socket = null;
 		/// <summary>
