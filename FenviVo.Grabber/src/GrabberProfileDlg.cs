@@ -39,7 +39,7 @@ namespace FenviVo.Grabber
 		private System.Windows.Forms.CheckBox _chkMotionDetection;
 		private System.Windows.Forms.TrackBar _sliderMotionDetectionSensitivity;
 		private System.Windows.Forms.TrackBar _sliderMinAlertInterval;
-		private System.Windows.Forms.Label _lblSenssitivity;
+		private System.Windows.Forms.Label _lblSensitivity;
 		private System.Windows.Forms.Label _lblMinAlertInterval;
 		private System.Windows.Forms.CheckBox _chkCaptureOnMotion;
 		private System.Windows.Forms.TrackBar _sliderCaptureDuration;
@@ -196,7 +196,7 @@ namespace FenviVo.Grabber
 			if( !_isAdjusting )
 				_btnOk.Enabled = state;
 
-			_lblSenssitivity.Text = string.Format( "Sensitivity ({0}%)", _sliderMotionDetectionSensitivity.Value );
+			_lblSensitivity.Text = string.Format( "Sensitivity ({0}%)", _sliderMotionDetectionSensitivity.Value );
 			_lblMinAlertInterval.Text = string.Format("Min interval between notifications ({0} min)",  _sliderMinAlertInterval.Value);
 			_lblCaptureLength.Text = string.Format("Capture duration ({0} min)", _sliderCaptureDuration.Value);
 		}
@@ -292,7 +292,7 @@ namespace FenviVo.Grabber
 			this._lblMinAlertInterval = new System.Windows.Forms.Label();
 			this._sliderMotionDetectionSensitivity = new System.Windows.Forms.TrackBar();
 			this._chkMotionDetection = new System.Windows.Forms.CheckBox();
-			this._lblSenssitivity = new System.Windows.Forms.Label();
+			this._lblSensitivity = new System.Windows.Forms.Label();
 			this.textBox1 = new System.Windows.Forms.TextBox();
 			this.pictureBox1 = new System.Windows.Forms.PictureBox();
 			this._groupGeneral.SuspendLayout();
@@ -478,7 +478,7 @@ namespace FenviVo.Grabber
 			this._groupMotionDetection.Controls.Add(this._lblMinAlertInterval);
 			this._groupMotionDetection.Controls.Add(this._sliderMotionDetectionSensitivity);
 			this._groupMotionDetection.Controls.Add(this._chkMotionDetection);
-			this._groupMotionDetection.Controls.Add(this._lblSenssitivity);
+			this._groupMotionDetection.Controls.Add(this._lblSensitivity);
 			this._groupMotionDetection.FlatStyle = System.Windows.Forms.FlatStyle.System;
 			this._groupMotionDetection.Location = new System.Drawing.Point(10, 284);
 			this._groupMotionDetection.Name = "_groupMotionDetection";
@@ -559,15 +559,15 @@ namespace FenviVo.Grabber
 			this._chkMotionDetection.Text = "&On";
 			this._chkMotionDetection.Click += new System.EventHandler(this.OnChkMotionDetection);
 			// 
-			// _lblSenssitivity
+			// _lblSensitivity
 			// 
-			this._lblSenssitivity.Font = new System.Drawing.Font("Microsoft Sans Serif", 8.25F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((System.Byte)(204)));
-			this._lblSenssitivity.Location = new System.Drawing.Point(14, 97);
-			this._lblSenssitivity.Name = "_lblSenssitivity";
-			this._lblSenssitivity.Size = new System.Drawing.Size(389, 23);
-			this._lblSenssitivity.TabIndex = 14;
-			this._lblSenssitivity.Text = "Sensitivity";
-			this._lblSenssitivity.TextAlign = System.Drawing.ContentAlignment.MiddleLeft;
+			this._lblSensitivity.Font = new System.Drawing.Font("Microsoft Sans Serif", 8.25F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((System.Byte)(204)));
+			this._lblSensitivity.Location = new System.Drawing.Point(14, 97);
+			this._lblSensitivity.Name = "_lblSensitivity";
+			this._lblSensitivity.Size = new System.Drawing.Size(389, 23);
+			this._lblSensitivity.TabIndex = 14;
+			this._lblSensitivity.Text = "Sensitivity";
+			this._lblSensitivity.TextAlign = System.Drawing.ContentAlignment.MiddleLeft;
 			// 
 			// textBox1
 			// 
