@@ -156,8 +156,8 @@ namespace FenviVo.Grabber
 		#region Event Handling
 
 		/// <summary>
-		/// Start and get-ready states allow directory changes; every connection-related state locks
-		/// them, and any other state leaves them as they are.
+		/// The idle and error states allow directory changes; a grabber preparing, starting, running,
+		/// pausing, paused or stopping locks them, and any other state leaves them as they are.
 		/// </summary>
 		public void OnGrabberStateEvent(object sender, GrabberStateEventArgs e)
 		{
@@ -583,7 +583,7 @@ namespace FenviVo.Grabber
 			// 
 			// pictureBox1
 			// 
-			// The icon resource is not in the repository: a blank placeholder of the box's size.
+			// A blank image of the box's size.
 			this.pictureBox1.Image = new System.Drawing.Bitmap(18, 18);
 			this.pictureBox1.Location = new System.Drawing.Point(14, 29);
 			this.pictureBox1.Name = "pictureBox1";
