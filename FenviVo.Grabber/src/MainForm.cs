@@ -189,7 +189,7 @@ namespace FenviVo.Grabber
 		}
 
 		/// <summary>
-		/// The user typed in the boxes goes to the settings before the event is raised; the buttons
+		/// What the user typed in the boxes goes to the settings before the event is raised; the buttons
 		/// stay disabled until the callback that enables them.
 		/// </summary>
 		private void OnBtnRegister( object sender, System.EventArgs e )
