@@ -268,7 +268,6 @@ namespace FenviVo.Grabber
 
 		private void InitializeComponent()
 		{
-			System.Resources.ResourceManager resources = new System.Resources.ResourceManager(typeof(GrabberProfileDlg));
 			this._txtAlias = new System.Windows.Forms.TextBox();
 			this._groupGeneral = new System.Windows.Forms.GroupBox();
 			this.label6 = new System.Windows.Forms.Label();
