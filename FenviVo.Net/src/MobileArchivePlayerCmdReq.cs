@@ -19,7 +19,7 @@ namespace FenviVo.Net
 		private long _position;
 
 		public MobileArchivePlayerCmdReq(eOriginatorType originatorType, IPEndPoint originatorIP, string name, ePlayerCommand command, long position) :
-			base(234, originatorType)
+			base(NetMessage.ID_MOBILE_ARCHIVE_PLAYER_CMD_REQ, originatorType)
 		{
             _originatorIP = originatorIP;
             _name = name;

@@ -16,7 +16,7 @@ namespace FenviVo.Net
 		private string _errorDescription = "";
 
 		public MobileArchivePlayerCmdResp(eOriginatorType originatorType, string name, ePlayerCommand command, string errorDescription) :
-			 base(235, originatorType)
+			 base(NetMessage.ID_MOBILE_ARCHIVE_PLAYER_CMD_RESP, originatorType)
 		{
 			_name = name;
 			_command = command;

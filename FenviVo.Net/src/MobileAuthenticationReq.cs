@@ -26,7 +26,7 @@ namespace FenviVo.Net
         /// <param name="password">The password.</param>
         /// <param name="imei">The imei of the mobile phone. May be an empty string, as it isn't taken into account from the server side.</param>
         public MobileAuthenticationReq(eOriginatorType originatorType, string login, string password, string imei)
-            : base((ushort)NetMessage.ID_MOBILE_AUTHENTICATION_REQ, originatorType)
+            : base(NetMessage.ID_MOBILE_AUTHENTICATION_REQ, originatorType)
         {
             _login = login;
             _password = password;

@@ -27,7 +27,7 @@ namespace FenviVo.Net
         /// <param name="authResult">Result of client request for user's credentials on server side.</param>
         /// <param name="errorDescription">If error, have to specify error's description.</param>
         public MobileAuthenticationResp(eOriginatorType originatorType, eAuthenticationResult authResult, string errorDescription)
-            : base((ushort)NetMessage.ID_MOBILE_AUTHENTICATION_RESP, originatorType)
+            : base(NetMessage.ID_MOBILE_AUTHENTICATION_RESP, originatorType)
         {
             _authResult = authResult;
             _errorDescription = errorDescription;
@@ -38,7 +38,7 @@ namespace FenviVo.Net
         /// <param name="authResult">Result of client request for user's credentials on server side.</param>
         /// <param name="originatorType">Identifies originator's type.</param>
         public MobileAuthenticationResp(eOriginatorType originatorType, eAuthenticationResult authResult)
-            : base((ushort)NetMessage.ID_MOBILE_AUTHENTICATION_RESP, originatorType)
+            : base(NetMessage.ID_MOBILE_AUTHENTICATION_RESP, originatorType)
         {
             _authResult = authResult;
         }

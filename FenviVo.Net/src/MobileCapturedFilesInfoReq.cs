@@ -26,7 +26,7 @@ namespace FenviVo.Net
         /// <param name="originatorType">The type of the originator.</param>
         /// <param name="originatorIP">The originator IP.</param>
         public MobileCapturedFilesInfoReq(eOriginatorType originatorType, IPEndPoint originatorIP)
-            : base((ushort)NetMessage.ID_MOBILE_CAPTURED_FILES_INFO_REQ, originatorType)
+            : base(NetMessage.ID_MOBILE_CAPTURED_FILES_INFO_REQ, originatorType)
         {
             _originatorIP = originatorIP;
         }

@@ -28,7 +28,7 @@ namespace FenviVo.Net
         /// <param name="originatorIP">The originator IP.</param>
         /// <param name="guid">The guid.</param>
         public MobileCapturedFilesInfoReq2(eOriginatorType originatorType, IPEndPoint originatorIP, Guid guid)
-            : base((ushort)NetMessage.ID_MOBILE_CAPTURED_FILES_INFO_REQ2, originatorType)
+            : base(NetMessage.ID_MOBILE_CAPTURED_FILES_INFO_REQ2, originatorType)
         {
             _originatorIP = originatorIP;
             _guid = guid;

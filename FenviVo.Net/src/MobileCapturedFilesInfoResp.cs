@@ -30,7 +30,7 @@ namespace FenviVo.Net
         /// <param name="device">The device GrabberStatus</param>
         /// <param name="info">The info.</param>
         public MobileCapturedFilesInfoResp(eOriginatorType originatorType, GrabberStatus device, ArrayList info)
-            : base((ushort)NetMessage.ID_MOBILE_CAPTURED_FILES_INFO_RESP, originatorType)
+            : base(NetMessage.ID_MOBILE_CAPTURED_FILES_INFO_RESP, originatorType)
         {
             _device = device;
             _info = info;

@@ -26,7 +26,7 @@ namespace FenviVo.Net
         /// <param name="originatorType">Identifies originator's type.</param>
         /// <param name="ip">IP address of the remote mobile client.</param>
         public MobileClientIpReport(eOriginatorType originatorType, IPEndPoint ip)
-            : base((ushort)NetMessage.ID_MOBILE_CLIENT_IP_REPORT, originatorType)
+            : base(NetMessage.ID_MOBILE_CLIENT_IP_REPORT, originatorType)
         {
             _ip = ip;
         }

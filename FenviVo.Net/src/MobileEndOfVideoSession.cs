@@ -14,7 +14,7 @@ namespace FenviVo.Net
         /// </summary>    
         /// <param name="originatorType">Identifies originator's type.</param>
         public MobileEndOfVideoSession(eOriginatorType originatorType)
-            : base((ushort)NetMessage.ID_MOBILE_END_OF_VIDEO_SESSION, originatorType)
+            : base(NetMessage.ID_MOBILE_END_OF_VIDEO_SESSION, originatorType)
         {
         }
         /// <summary>

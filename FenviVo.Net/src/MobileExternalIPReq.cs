@@ -14,7 +14,7 @@ namespace FenviVo.Net
         /// </summary>    
         /// <param name="originatorType">Identifies originator's type.</param>
         public MobileExternalIPReq(eOriginatorType originatorType)
-            : base((ushort)NetMessage.ID_MOBILE_EXTERNAL_IP_REQ, originatorType)
+            : base(NetMessage.ID_MOBILE_EXTERNAL_IP_REQ, originatorType)
         {
         }
         /// <summary>

@@ -26,7 +26,7 @@ namespace FenviVo.Net
         /// <param name="originatorType">Identifies originator's type.</param>
         /// <param name="ip">External ip address of the mobile client.</param>
         public MobileExternalIPResp(eOriginatorType originatorType, IPEndPoint ip)
-            : base((ushort)NetMessage.ID_MOBILE_EXTERNAL_IP_RESP, originatorType)
+            : base(NetMessage.ID_MOBILE_EXTERNAL_IP_RESP, originatorType)
         {
             _ip = ip;
         }

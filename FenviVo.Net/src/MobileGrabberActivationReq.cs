@@ -33,7 +33,7 @@ namespace FenviVo.Net
         /// <param name="originatorIP">IP:Port address of the grabber to be activated.</param>
         /// <param name="grabber">Grabber's guid.</param>
         public MobileGrabberActivationReq(eOriginatorType originatorType, IPEndPoint originatorIP, Guid grabber)
-            : base((ushort)NetMessage.ID_MOBILE_GRABBER_ACTIVATION_REQ, originatorType)
+            : base(NetMessage.ID_MOBILE_GRABBER_ACTIVATION_REQ, originatorType)
         {
             _originatorIP = originatorIP;
             _grabber = grabber;
@@ -50,7 +50,7 @@ namespace FenviVo.Net
         /// <param name="capture">Whether client wants to capture the stream.</param>
         /// <param name="publik">Whether the stream is public.</param>
         public MobileGrabberActivationReq(eOriginatorType originatorType, IPEndPoint originatorIP, Guid grabber, bool capture, bool publik)
-            : base((ushort)NetMessage.ID_MOBILE_GRABBER_ACTIVATION_REQ, originatorType)
+            : base(NetMessage.ID_MOBILE_GRABBER_ACTIVATION_REQ, originatorType)
         {
             _originatorIP = originatorIP;
             _grabber = grabber;

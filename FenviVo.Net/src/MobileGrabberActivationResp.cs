@@ -34,7 +34,7 @@ namespace FenviVo.Net
         /// <param name="state">The state.</param>
         /// <param name="errorDescription">The error description.</param>
         public MobileGrabberActivationResp(eOriginatorType originatorType, Guid grabber, eGrabberState state, string errorDescription)
-            : base((ushort)NetMessage.ID_MOBILE_GRABBER_ACTIVATION_RESP, originatorType)
+            : base(NetMessage.ID_MOBILE_GRABBER_ACTIVATION_RESP, originatorType)
         {
             _grabber = grabber;
             _state = state;
@@ -47,7 +47,7 @@ namespace FenviVo.Net
         /// <param name="grabber">The grabber.</param>
         /// <param name="state">The state.</param>
         public MobileGrabberActivationResp(eOriginatorType originatorType, Guid grabber, eGrabberState state)
-            : base((ushort)NetMessage.ID_MOBILE_GRABBER_ACTIVATION_RESP, originatorType)
+            : base(NetMessage.ID_MOBILE_GRABBER_ACTIVATION_RESP, originatorType)
         {
             _grabber = grabber;
             _state = state;

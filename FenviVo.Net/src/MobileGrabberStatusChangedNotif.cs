@@ -25,7 +25,7 @@ namespace FenviVo.Net
         /// <param name="originatorType">The type of the originator.</param>
         /// <param name="status">The status.</param>
         public MobileGrabberStatusChangedNotif(eOriginatorType originatorType, GrabberStatus status)
-            : base((ushort)NetMessage.ID_MOBILE_GRABBER_STATUS_CHANGED_NOTIF, originatorType)
+            : base(NetMessage.ID_MOBILE_GRABBER_STATUS_CHANGED_NOTIF, originatorType)
         {
             _status = status;
         }
@@ -36,7 +36,7 @@ namespace FenviVo.Net
         /// <param name="status">The status.</param>
         /// <param name="removed">set to true if the grabber was removed from the server</param>
         public MobileGrabberStatusChangedNotif(eOriginatorType originatorType, GrabberStatus status, bool removed)
-            : base((ushort)NetMessage.ID_MOBILE_GRABBER_STATUS_CHANGED_NOTIF, originatorType)
+            : base(NetMessage.ID_MOBILE_GRABBER_STATUS_CHANGED_NOTIF, originatorType)
         {
             _status = status;
             _removed = removed;

@@ -26,7 +26,7 @@ namespace FenviVo.Net
         /// <param name="originatorType">The type of the originator.</param>
         /// <param name="originatorIP">The originator IP.</param>
         public MobileGrabberStatusReq(eOriginatorType originatorType, IPEndPoint originatorIP)
-            : base((ushort)NetMessage.ID_MOBILE_GRABBER_STATUS_REQ, originatorType)
+            : base(NetMessage.ID_MOBILE_GRABBER_STATUS_REQ, originatorType)
         {
             _originatorIP = originatorIP;
         }

@@ -26,7 +26,7 @@ namespace FenviVo.Net
         /// <param name="originatorType">The type of the originator.</param>
         /// <param name="status">The status.</param>
         public MobileGrabberStatusResp(eOriginatorType originatorType, ArrayList status)
-            : base((ushort)NetMessage.ID_MOBILE_GRABBER_STATUS_RESP, originatorType)
+            : base(NetMessage.ID_MOBILE_GRABBER_STATUS_RESP, originatorType)
         {
             _status = status;
         }

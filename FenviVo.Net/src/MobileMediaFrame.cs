@@ -36,7 +36,7 @@ namespace FenviVo.Net
         /// <param name="length">length of portion of data array</param>
         public MobileMediaFrame( eOriginatorType originatorType,
             long timestamp, byte serial, byte total, eFrameFormat format, byte[] data, int offset, int length )
-            : base( (UInt16)NetMessage.ID_MOBILE_MEDIA_FRAME, originatorType )
+            : base( NetMessage.ID_MOBILE_MEDIA_FRAME, originatorType )
         {
             _timestamp = timestamp;
             _serial = serial;

@@ -15,7 +15,7 @@ namespace FenviVo.Net
         /// </summary>
         /// <param name="originatorType">Who is sender of this message: Server, Client or Grabber</param>
         public MobileMediaFrameAck( eOriginatorType originatorType )
-            : base( (UInt16)NetMessage.ID_MOBILE_MEDIA_FRAME_ACK, originatorType )
+            : base( NetMessage.ID_MOBILE_MEDIA_FRAME_ACK, originatorType )
         {
         }
 

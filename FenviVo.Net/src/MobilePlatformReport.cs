@@ -26,7 +26,7 @@ namespace FenviVo.Net
         /// </summary>
         /// <param name="originatorType">Who is sender of this message: Server, Client or Grabber</param>
         public MobilePlatformReport( eOriginatorType originatorType, String platform, String imei, eTransport transport )
-            : base( (UInt16)NetMessage.ID_MOBILE_PLATFORM_REPORT, originatorType )
+            : base( NetMessage.ID_MOBILE_PLATFORM_REPORT, originatorType )
         {
             _platform = platform;
             _imei = imei;

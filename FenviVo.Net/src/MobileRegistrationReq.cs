@@ -23,7 +23,7 @@ namespace FenviVo.Net
         /// <param name="password">password</param>
         /// <param name="imei">IMEI of mobile device</param>
         public MobileRegistrationReq( eOriginatorType originatorType, String login, String password, String imei )
-            : base( (UInt16)NetMessage.ID_MOBILE_REGISTRATION_REQ, originatorType )
+            : base( NetMessage.ID_MOBILE_REGISTRATION_REQ, originatorType )
         {
             _login = login;
             _password = password;

@@ -20,7 +20,7 @@ namespace FenviVo.Net
         /// </summary>
         /// <param name="originatorType">Who is sender of this message: Server, Client or Grabber</param>
         public MobileRegistrationResp(eOriginatorType originatorType, eUserAccountStatus userAccountStatus, String errorDescription )
-            : base( (UInt16)NetMessage.ID_MOBILE_REGISTRATION_RESP, originatorType )
+            : base( NetMessage.ID_MOBILE_REGISTRATION_RESP, originatorType )
         {            
             _userAccountStatus = userAccountStatus;
             _errorDescription = errorDescription;
@@ -30,7 +30,7 @@ namespace FenviVo.Net
         /// This constructor leaves the error description empty, so no description field is written.
         /// </summary>
         public MobileRegistrationResp( eOriginatorType originatorType, eUserAccountStatus userAccountStatus )
-            : base( (UInt16)NetMessage.ID_MOBILE_REGISTRATION_RESP, originatorType )
+            : base( NetMessage.ID_MOBILE_REGISTRATION_RESP, originatorType )
         {            
             _userAccountStatus = userAccountStatus;
         }

@@ -28,7 +28,7 @@ namespace FenviVo.Net
         /// <param name="originatorType">Who is sender of this message: Server, Client or Grabber</param>
         /// <param name="originatorIP">Originator IP & Port</param>
         public MobileSetGrabberParamReq( eOriginatorType originatorType, IPEndPoint originatorIP, Guid grabber )
-            : base( (UInt16)NetMessage.ID_MOBILE_SET_GRABBER_PARAM_REQ, originatorType )
+            : base( NetMessage.ID_MOBILE_SET_GRABBER_PARAM_REQ, originatorType )
         {            
             _originatorIP = originatorIP;
             _grabber = grabber;
@@ -45,7 +45,7 @@ namespace FenviVo.Net
         /// <param name="capture">On/Off capture of media flow from this grabber</param>
         /// <param name="publik">Do we make grabber public if it was private</param>
         public MobileSetGrabberParamReq( eOriginatorType originatorType, IPEndPoint originatorIP, Guid grabber, bool capture, bool publik )
-            : base( (UInt16)NetMessage.ID_MOBILE_SET_GRABBER_PARAM_REQ, originatorType )
+            : base( NetMessage.ID_MOBILE_SET_GRABBER_PARAM_REQ, originatorType )
         {
             _originatorIP = originatorIP;
             _grabber = grabber;

@@ -30,7 +30,7 @@ namespace FenviVo.Net
         /// <param name="originatorType">Who is sender of this message: Server, Client or Grabber</param>
         /// <param name="originatorIP">Originator IP & Port</param>
         public MobileSetGrabberParamReq2( eOriginatorType originatorType, IPEndPoint originatorIP, Guid grabber )
-            : base( (UInt16)NetMessage.ID_MOBILE_SET_GRABBER_PARAM_REQ2, originatorType )
+            : base( NetMessage.ID_MOBILE_SET_GRABBER_PARAM_REQ2, originatorType )
         {            
             // The Command form leaves capture, public and audio all false.
             _originatorIP = originatorIP;
@@ -47,7 +47,7 @@ namespace FenviVo.Net
         /// <param name="capture">On/Off capture of media flow from this grabber</param>
         /// <param name="publik">Do we make grabber public if it was private</param>
         public MobileSetGrabberParamReq2( eOriginatorType originatorType, IPEndPoint originatorIP, Guid grabber, bool capture, bool publik, bool audio )
-            : base( (UInt16)NetMessage.ID_MOBILE_SET_GRABBER_PARAM_REQ2, originatorType )
+            : base( NetMessage.ID_MOBILE_SET_GRABBER_PARAM_REQ2, originatorType )
         {
             _originatorIP = originatorIP;
             _grabber = grabber;

@@ -25,7 +25,7 @@ namespace FenviVo.Net
         /// <param name="grabber">GUID of grabber which send request</param>
         /// <param name="errorDescription">Description of error. Can be empty.</param>
         public MobileSetGrabberParamResp( eOriginatorType originatorType, Guid grabber, eGrabberState state, String errorDescription )
-            : base( (UInt16)NetMessage.ID_MOBILE_SET_GRABBER_PARAM_RESP, originatorType )
+            : base( NetMessage.ID_MOBILE_SET_GRABBER_PARAM_RESP, originatorType )
         {
             _grabber = grabber;
             _state = state;
@@ -38,7 +38,7 @@ namespace FenviVo.Net
         /// <param name="originatorType">Who is sender of this message: Server, Client or Grabber</param>
         /// <param name="grabber">GUID of grabber which send request</param>
         public MobileSetGrabberParamResp( eOriginatorType originatorType, Guid grabber, eGrabberState state )
-            : base( (UInt16)NetMessage.ID_MOBILE_SET_GRABBER_PARAM_RESP, originatorType )
+            : base( NetMessage.ID_MOBILE_SET_GRABBER_PARAM_RESP, originatorType )
         {
             // Without a description the field is still written, as a zero length byte.
             _grabber = grabber;

@@ -21,7 +21,7 @@ namespace FenviVo.Net
         private IPEndPoint _originatorIP = null;
 
         public MobileSetMediaStreamQualityReq( eOriginatorType originatorType, FrameStreamQuality quality, IPEndPoint originatorIP )
-            : base( (UInt16)NetMessage.ID_MOBILE_SET_MEDIA_STREAM_QUALITY_REQ, originatorType )
+            : base( NetMessage.ID_MOBILE_SET_MEDIA_STREAM_QUALITY_REQ, originatorType )
         {
             _quality = quality;
             _originatorIP = originatorIP;

@@ -22,14 +22,14 @@ namespace FenviVo.Net
         private String _errorDescription = "";
 
         public MobileSetMediaStreamQualityResp( eOriginatorType originatorType, FrameStreamQuality quality )
-            : base( (UInt16)NetMessage.ID_MOBILE_SET_MEDIA_STREAM_QUALITY_RESP, originatorType )
+            : base( NetMessage.ID_MOBILE_SET_MEDIA_STREAM_QUALITY_RESP, originatorType )
         {
             _quality = quality;
             _success = true;
         }
 
         public MobileSetMediaStreamQualityResp( eOriginatorType originatorType, FrameStreamQuality quality, String errorDescription )
-            : base( (UInt16)NetMessage.ID_MOBILE_SET_MEDIA_STREAM_QUALITY_RESP, originatorType )
+            : base( NetMessage.ID_MOBILE_SET_MEDIA_STREAM_QUALITY_RESP, originatorType )
         {
             _quality = quality;
             _success = false;

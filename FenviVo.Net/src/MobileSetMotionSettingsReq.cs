@@ -29,7 +29,7 @@ namespace FenviVo.Net
         /// <param name="originatorIP">Originator IP & Port</param>
         /// <param name="setting">MotionSettings object</param>
         public MobileSetMotionSettingsReq( eOriginatorType originatorType, IPEndPoint originatorIP, Guid grabber, MotionSettings setting )
-            : base( (UInt16)NetMessage.ID_MOBILE_SET_MOTION_SETTINGS_REQ, originatorType )
+            : base( NetMessage.ID_MOBILE_SET_MOTION_SETTINGS_REQ, originatorType )
         {            
             _originatorIP = originatorIP;
             _grabber = grabber;

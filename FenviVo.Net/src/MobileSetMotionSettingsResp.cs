@@ -24,7 +24,7 @@ namespace FenviVo.Net
 		/// Success response: the error description stays empty, so it packs as a zero length byte
 		/// and no text.
 		/// </summary>
-		public MobileSetMotionSettingsResp( eOriginatorType originatorType, Guid grabber, MotionSettings settings ) : base( (ushort)NetMessage.ID_MOBILE_SET_MOTION_SETTINGS_RESP, originatorType )
+		public MobileSetMotionSettingsResp( eOriginatorType originatorType, Guid grabber, MotionSettings settings ) : base( NetMessage.ID_MOBILE_SET_MOTION_SETTINGS_RESP, originatorType )
 		{
 			_grabber	= grabber;
 			_settings	= settings;
@@ -35,7 +35,7 @@ namespace FenviVo.Net
 		/// Failure response: marks the result unsuccessful and carries the reason text to the
 		/// client.
 		/// </summary>
-		public MobileSetMotionSettingsResp( eOriginatorType originatorType, Guid grabber, MotionSettings settings, string errorDescription ) : base( (ushort)NetMessage.ID_MOBILE_SET_MOTION_SETTINGS_RESP, originatorType )
+		public MobileSetMotionSettingsResp( eOriginatorType originatorType, Guid grabber, MotionSettings settings, string errorDescription ) : base( NetMessage.ID_MOBILE_SET_MOTION_SETTINGS_RESP, originatorType )
 		{
 			_grabber			= grabber;
 			_settings			= settings;

@@ -14,7 +14,7 @@ namespace FenviVo.Net
 		/// </summary>
 		private UserSettings	_settings = new UserSettings();
 	
-		public MobileUpdateUserSettingsReq( eOriginatorType originatorType, UserSettings settings ) : base( (ushort)NetMessage.ID_MOBILE_UPDATE_USER_SETTINGS_REQ, originatorType )
+		public MobileUpdateUserSettingsReq( eOriginatorType originatorType, UserSettings settings ) : base( NetMessage.ID_MOBILE_UPDATE_USER_SETTINGS_REQ, originatorType )
 		{
 			_settings = settings;
 		}

@@ -18,7 +18,7 @@ namespace FenviVo.Net
 		private bool			_success			= true;
 		private string			_errorDescription	= "";
 
-		public MobileUpdateUserSettingsResp( eOriginatorType originatorType, UserSettings settings ) : base( (ushort)NetMessage.ID_MOBILE_UPDATE_USER_SETTINGS_RESP, originatorType )
+		public MobileUpdateUserSettingsResp( eOriginatorType originatorType, UserSettings settings ) : base( NetMessage.ID_MOBILE_UPDATE_USER_SETTINGS_RESP, originatorType )
 		{
 			_settings	= settings;
 			_success	= true;
@@ -27,7 +27,7 @@ namespace FenviVo.Net
 		/// <summary>
 		/// Failure response: sets success to false and carries the reason text.
 		/// </summary>
-		public MobileUpdateUserSettingsResp( eOriginatorType originatorType, UserSettings settings, string errorDescription ) : base( (ushort)NetMessage.ID_MOBILE_UPDATE_USER_SETTINGS_RESP, originatorType )
+		public MobileUpdateUserSettingsResp( eOriginatorType originatorType, UserSettings settings, string errorDescription ) : base( NetMessage.ID_MOBILE_UPDATE_USER_SETTINGS_RESP, originatorType )
 		{
 			_settings			= settings;
 			_success			= false;
