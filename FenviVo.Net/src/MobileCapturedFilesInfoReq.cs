@@ -62,7 +62,7 @@ namespace FenviVo.Net
                     offset += 4;
                     // The port is read as unsigned, so ports above 32767 come back correctly even
                     // though they are written through a signed cast.
-                    _originatorIP = new IPEndPoint(new IPAddress(ip), (int)BitConverter.ToUInt16(msg, offset));
+                    _originatorIP = new IPEndPoint(new IPAddress(ip), BitConverter.ToUInt16(msg, offset));
                     offset += 2;
                     _isValid = true;
                     return offset;

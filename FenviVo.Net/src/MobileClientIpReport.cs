@@ -62,7 +62,7 @@ namespace FenviVo.Net
                     offset += 4;
                     // Reading the port as unsigned recovers ports above 32767 that were written
                     // through the Int16 cast.
-                    _ip = new IPEndPoint(new IPAddress(ip), (int)BitConverter.ToUInt16(msg, offset));
+                    _ip = new IPEndPoint(new IPAddress(ip), BitConverter.ToUInt16(msg, offset));
                     offset += 2;
                     _isValid = true;
                     return offset;

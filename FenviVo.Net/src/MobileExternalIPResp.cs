@@ -62,7 +62,7 @@ namespace FenviVo.Net
                     offset += 4;
                     // The port is read as unsigned sixteen bits, which covers the whole port
                     // range.
-                    _ip = new IPEndPoint(new IPAddress(ip), (int)BitConverter.ToUInt16(msg, offset));
+                    _ip = new IPEndPoint(new IPAddress(ip), BitConverter.ToUInt16(msg, offset));
                     offset += 2;
                     _isValid = true;
                     return offset;

@@ -86,7 +86,7 @@ namespace FenviVo.Net
                 {
                     UInt32 ip = BitConverter.ToUInt32(msg, offset);
                     offset += 4;
-                    _originatorIP = new IPEndPoint(new IPAddress(ip), (int)BitConverter.ToUInt16(msg, offset));
+                    _originatorIP = new IPEndPoint(new IPAddress(ip), BitConverter.ToUInt16(msg, offset));
                     offset += 2;
                     _mode = (eMode)msg[offset];
                     offset++;

@@ -61,7 +61,7 @@ namespace FenviVo.Net
                     UInt32 ip = BitConverter.ToUInt32(msg, offset);
                     offset += 4;
                     // The port is read as unsigned, so values up to 65535 come back correctly.
-                    _originatorIP = new IPEndPoint(new IPAddress(ip), (int)BitConverter.ToUInt16(msg, offset));
+                    _originatorIP = new IPEndPoint(new IPAddress(ip), BitConverter.ToUInt16(msg, offset));
                     offset += 2;
                     _isValid = true;
                     return offset;

@@ -106,9 +106,9 @@ namespace FenviVo.Net
             int index = 0;
             Util.CopyArray( msg, 0, ret, index, msg.Length ); index += msg.Length;
             Util.CopyArray( BitConverter.GetBytes( _timestamp ), 0, ret, index, 8 ); index += 8;
-            ret[index] = (byte)_serial;
+            ret[index] = _serial;
             ++index;
-            ret[index] = (byte)_total;
+            ret[index] = _total;
             ++index;
             ret[index] = (byte)_format;
             ++index;

@@ -39,9 +39,7 @@ namespace FenviVo.Net
 
         public override byte[] Serialize( eSerializationVersion version )
         {
-            byte[] msg = base.Serialize( version );
-
-            return msg;
+            return base.Serialize( version );
         }
         
         public override string ToString()

@@ -56,7 +56,7 @@ namespace FenviVo.Net
                     ++index;
                     if ( platformLen > 0 )
                     {
-                        _platform = System.Text.Encoding.UTF8.GetString( msg, index, (int)platformLen );
+                        _platform = System.Text.Encoding.UTF8.GetString( msg, index, platformLen );
                         index += platformLen;
                     }
 
@@ -68,7 +68,7 @@ namespace FenviVo.Net
                         ++index;
                         if ( imeiLen > 0 )
                         {
-                            _imei = System.Text.Encoding.UTF8.GetString( msg, index, (int)imeiLen );
+                            _imei = System.Text.Encoding.UTF8.GetString( msg, index, imeiLen );
                             index += imeiLen;
                         }
 

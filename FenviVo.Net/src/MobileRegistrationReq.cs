@@ -53,12 +53,12 @@ namespace FenviVo.Net
                     ++index;
                     // Each length byte is trusted as it stands; a length running past the buffer
                     // throws, and the message stays invalid.
-                    _login = System.Text.Encoding.UTF8.GetString( msg, index, (int)len );
+                    _login = System.Text.Encoding.UTF8.GetString( msg, index, len );
                     index += len;
 
                     int plen = msg[index];
                     ++index;
-                    _password = System.Text.Encoding.UTF8.GetString( msg, index, (int)plen );
+                    _password = System.Text.Encoding.UTF8.GetString( msg, index, plen );
                     index += plen;
 
                     // The IMEI is optional when reading, so a message that ends after the password
@@ -67,7 +67,7 @@ namespace FenviVo.Net
                     {
                         int ilen = msg[index];
                         ++index;
-                        _imei = System.Text.Encoding.UTF8.GetString( msg, index, (int)ilen );
+                        _imei = System.Text.Encoding.UTF8.GetString( msg, index, ilen );
                         index += ilen;
                     }                    
 

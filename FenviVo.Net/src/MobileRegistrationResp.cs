@@ -61,7 +61,7 @@ namespace FenviVo.Net
                     {
                         int len = msg[index];
                         ++index;
-                        _errorDescription = System.Text.Encoding.UTF8.GetString( msg, index, (int)len );
+                        _errorDescription = System.Text.Encoding.UTF8.GetString( msg, index, len );
                         index += len;
                     }
 

@@ -72,7 +72,7 @@ namespace FenviVo.Net
                 {
                     // originator IP & port
                     UInt32 ip = BitConverter.ToUInt32( msg, index ); index += 4;
-                    _originatorIP = new IPEndPoint( new IPAddress( ip ), (int)BitConverter.ToUInt16( msg, index ) ); index += 2;
+                    _originatorIP = new IPEndPoint( new IPAddress( ip ), BitConverter.ToUInt16( msg, index ) ); index += 2;
                     // mode, capture, public
                     _mode = (eMode)msg[index]; ++index;
                     _capture = ( msg[index] != 0 ); ++index;

@@ -62,7 +62,7 @@ namespace FenviVo.Net
                             _success = msg[index] > 0; ++index;
                             // Index already points at the length byte here, so the text starts one
                             // byte further on.
-                            _errorDescription = System.Text.Encoding.UTF8.GetString( msg, index + 1, (int)msg[index] );
+                            _errorDescription = System.Text.Encoding.UTF8.GetString( msg, index + 1, msg[index] );
                             index += 1 + msg[index];
                         }
 

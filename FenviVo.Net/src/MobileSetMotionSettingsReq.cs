@@ -54,7 +54,7 @@ namespace FenviVo.Net
                 {
                     // originator IP & port
                     UInt32 ip = BitConverter.ToUInt32( msg, index ); index += 4;
-                    _originatorIP = new IPEndPoint( new IPAddress( ip ), (int)BitConverter.ToUInt16( msg, index ) ); index += 2;
+                    _originatorIP = new IPEndPoint( new IPAddress( ip ), BitConverter.ToUInt16( msg, index ) ); index += 2;
                     // grabber id
                     byte[] guid = new byte[16];
                     Util.CopyArray( msg, index, guid, 0, 16 ); index += 16;
