@@ -439,10 +439,10 @@ namespace FenviVo.Grabber
                             FrameStreamQuality quality = client != null ? (FrameStreamQuality)_qualities[client.Hash] : null;
                             if (quality == null)
                             {
-                                commHandler.SendTo(new MobileSetMediaStreamQualityResp(eOriginatorType.broadcaster, req.Qality, "Not connected").Serialize(eSerializationVersion.v1), ep);
+                                commHandler.SendTo(new MobileSetMediaStreamQualityResp(eOriginatorType.broadcaster, req.Quality, "Not connected").Serialize(eSerializationVersion.v1), ep);
                                 break;
                             }
-                            quality.Update(req.Qality);
+                            quality.Update(req.Quality);
                             commHandler.SendTo(new MobileSetMediaStreamQualityResp(eOriginatorType.broadcaster, quality).Serialize(eSerializationVersion.v1), ep);
                             break;
                         }

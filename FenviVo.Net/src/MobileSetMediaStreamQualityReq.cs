@@ -89,7 +89,7 @@ namespace FenviVo.Net
             return ret;
         }
 
-        public FrameStreamQuality Qality { get { return _quality; } }
+        public FrameStreamQuality Quality { get { return _quality; } }
         public IPEndPoint OriginatorIP { get { return _originatorIP; } }
 
         public override string ToString()

@@ -97,7 +97,7 @@ namespace FenviVo.Net
             return ret;
         }
 
-        public FrameStreamQuality Qality { get { return _quality; } }
+        public FrameStreamQuality Quality { get { return _quality; } }
         public bool Successful { get { return _success; } }
         public String ErrorDescription { get { return _errorDescription; } }
 

@@ -239,7 +239,7 @@ namespace FenviVo.Stubs
                     case NetMessage.ID_MOBILE_SET_MEDIA_STREAM_QUALITY_RESP:
                         {
                             MobileSetMediaStreamQualityResp resp = new MobileSetMediaStreamQualityResp(data);
-                            Log("camera {0}: quality {1} {2} {3}", cam != null ? cam.Alias : from.ToString(), resp.Successful ? "set to" : "refused,", resp.Qality, resp.ErrorDescription);
+                            Log("camera {0}: quality {1} {2} {3}", cam != null ? cam.Alias : from.ToString(), resp.Successful ? "set to" : "refused,", resp.Quality, resp.ErrorDescription);
                             break;
                         }
                     default:

@@ -308,7 +308,7 @@ namespace FenviVo.Tests.Broadcast
 					int slow = viewer.Images;
 					viewer.Send(new MobileSetMediaStreamQualityReq(eOriginatorType.mobile, new FrameStreamQuality(FrameStreamQuality.MAX_FRAME_RATE, 50, g.Guid), new IPEndPoint(IPAddress.Loopback, viewer.Port)));
 					Assert.True(Media.Wait(() => viewer.Replies.Count == 3, 3000));
-					Assert.Equal(FrameStreamQuality.MAX_FRAME_RATE, ((MobileSetMediaStreamQualityResp)viewer.Replies[2]).Qality.FrameRate);
+					Assert.Equal(FrameStreamQuality.MAX_FRAME_RATE, ((MobileSetMediaStreamQualityResp)viewer.Replies[2]).Quality.FrameRate);
 					int before = viewer.Images;
 					Thread.Sleep(1500);
 					Assert.InRange(slow, 2, 3);
