@@ -99,15 +99,15 @@ namespace FenviVo.Net
         /// <returns>Returns null if serialization failed.</returns>
         public override byte[] Serialize(eSerializationVersion version)
         {
-            byte[] msg1 = base.Serialize(version);
+            byte[] header = base.Serialize(version);
 
             // Three length bytes plus the UTF-8 bytes of all three strings. For example, login
             // "ab", password "xyz" and an empty imei give the header plus 3 + 5 = 8 bytes.
-            byte[] msg = new byte[msg1.Length + 3 + Encoding.UTF8.GetByteCount(_login + _password + _imei)];
+            byte[] msg = new byte[header.Length + 3 + Encoding.UTF8.GetByteCount(_login + _password + _imei)];
             byte[] tempMsg = null;
             int offset = 0;
-            Util.CopyArray(msg1, 0, msg, offset, msg1.Length);
-            offset += msg1.Length;
+            Util.CopyArray(header, 0, msg, offset, header.Length);
+            offset += header.Length;
             // login
             msg[offset] = (byte)Encoding.UTF8.GetBytes(_login).Length;
             offset++;

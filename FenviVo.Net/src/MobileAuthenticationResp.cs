@@ -100,16 +100,16 @@ namespace FenviVo.Net
         /// <returns>Returns null if serialization failed.</returns>
         public override byte[] Serialize(eSerializationVersion version)
         {
-            byte[] msg1 = base.Serialize(version);
+            byte[] header = base.Serialize(version);
 
             // The description and its length byte are written only when it is non-empty. For
             // example, "bad" gives the header plus 1 + 1 + 3 bytes, and an empty description gives
             // the header plus 1.
-            byte[] msg = new byte[msg1.Length + 1 + (_errorDescription.Length > 0 ? Math.Min(byte.MaxValue, Encoding.UTF8.GetByteCount(_errorDescription)) + 1 : 0)];
+            byte[] msg = new byte[header.Length + 1 + (_errorDescription.Length > 0 ? Math.Min(byte.MaxValue, Encoding.UTF8.GetByteCount(_errorDescription)) + 1 : 0)];
             byte[] tempMsg = null;
             int offset = 0;
-            Util.CopyArray(msg1, 0, msg, offset, msg1.Length);
-            offset += msg1.Length;
+            Util.CopyArray(header, 0, msg, offset, header.Length);
+            offset += header.Length;
             msg[offset] = (byte)_authResult;
             offset++;
             // Because an empty description is left out entirely, the reader sees no trailing byte

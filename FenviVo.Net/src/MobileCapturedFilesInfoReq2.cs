@@ -82,14 +82,14 @@ namespace FenviVo.Net
         /// <returns>Returns null if serialization failed.</returns>
         public override byte[] Serialize(eSerializationVersion version)
         {
-            byte[] msg1 = base.Serialize(version);
+            byte[] header = base.Serialize(version);
 
             // The buffer is sized for the whole Guid, so all sixteen bytes fit even though the
             // offset moves forward by only two below.
-            byte[] msg = new byte[msg1.Length + MIN_DATA_LENGTH];
+            byte[] msg = new byte[header.Length + MIN_DATA_LENGTH];
             int offset = 0;
-            Util.CopyArray(msg1, 0, msg, offset, msg1.Length);
-            offset += msg1.Length;
+            Util.CopyArray(header, 0, msg, offset, header.Length);
+            offset += header.Length;
             // This copies four address bytes, so the endpoint has to be IPv4.
             Util.CopyArray(_originatorIP.Address.GetAddressBytes(), 0, msg, offset, 4);
             offset += 4;
@@ -99,8 +99,8 @@ namespace FenviVo.Net
             offset += 2;
             // The Guid uses ToByteArray ordering, so the reader must rebuild it with the
             // Guid(byte[]) constructor.
-            byte[] Gu = _guid.ToByteArray();
-            Util.CopyArray(Gu, 0, msg, offset, Gu.Length);
+            byte[] guidBytes = _guid.ToByteArray();
+            Util.CopyArray(guidBytes, 0, msg, offset, guidBytes.Length);
             offset += 2;
             return msg;
         }

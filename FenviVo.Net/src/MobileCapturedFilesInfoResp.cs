@@ -102,7 +102,7 @@ namespace FenviVo.Net
         /// <returns>Returns null if serialization failed.</returns>
         public override byte[] Serialize(eSerializationVersion version)
         {
-            byte[] msg1 = base.Serialize(version);
+            byte[] header = base.Serialize(version);
             byte[] deviceMsg = _device.Serialize(version);
             int sumLength = 0;
             ArrayList infoMsgs = new ArrayList();
@@ -117,11 +117,11 @@ namespace FenviVo.Net
             // The total size is the header, a two-byte count, each item's own serialized length,
             // and the device block. For example, two items of 10 and 12 bytes and a 30-byte device
             // give the header plus 54 bytes.
-            byte[] msg = new byte[msg1.Length + deviceMsg.Length + 2 + sumLength];
+            byte[] msg = new byte[header.Length + deviceMsg.Length + 2 + sumLength];
             int offset = 0;
             // Base part
-            Util.CopyArray(msg1, 0, msg, offset, msg1.Length);
-            offset += msg1.Length;
+            Util.CopyArray(header, 0, msg, offset, header.Length);
+            offset += header.Length;
             // Amount of infos
             Util.CopyArray(BitConverter.GetBytes((UInt16)infoMsgs.Count), 0, msg, offset, 2);
             offset += 2;

@@ -82,12 +82,12 @@ namespace FenviVo.Net
         /// <returns>Returns null if serialization failed.</returns>
         public override byte[] Serialize(eSerializationVersion version)
         {
-            byte[] msg1 = base.Serialize(version);
+            byte[] header = base.Serialize(version);
 
-            byte[] msg = new byte[msg1.Length + MIN_DATA_LENGTH];
+            byte[] msg = new byte[header.Length + MIN_DATA_LENGTH];
             int offset = 0;
-            Util.CopyArray(msg1, 0, msg, offset, msg1.Length);
-            offset += msg1.Length;
+            Util.CopyArray(header, 0, msg, offset, header.Length);
+            offset += header.Length;
             // Exactly four address bytes are copied, so an IPv6 endpoint would be cut short. A
             // null _ip throws.
             Util.CopyArray(_ip.Address.GetAddressBytes(), 0, msg, offset, 4);

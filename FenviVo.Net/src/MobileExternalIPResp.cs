@@ -82,12 +82,12 @@ namespace FenviVo.Net
         /// <returns>Returns null if serialization failed.</returns>
         public override byte[] Serialize(eSerializationVersion version)
         {
-            byte[] msg1 = base.Serialize(version);
+            byte[] header = base.Serialize(version);
 
-            byte[] msg = new byte[msg1.Length + MIN_DATA_LENGTH];
+            byte[] msg = new byte[header.Length + MIN_DATA_LENGTH];
             int offset = 0;
-            Util.CopyArray(msg1, 0, msg, offset, msg1.Length);
-            offset += msg1.Length;
+            Util.CopyArray(header, 0, msg, offset, header.Length);
+            offset += header.Length;
             // The endpoint must be IPv4 and not null, since exactly four address bytes are copied.
             Util.CopyArray(_ip.Address.GetAddressBytes(), 0, msg, offset, 4);
             offset += 4;

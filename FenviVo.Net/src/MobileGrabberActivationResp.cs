@@ -105,15 +105,15 @@ namespace FenviVo.Net
         /// <returns>Returns null if serialization failed.</returns>
         public override byte[] Serialize(eSerializationVersion version)
         {
-            byte[] msg1 = base.Serialize(version);
+            byte[] header = base.Serialize(version);
 
             // Unlike MobileAuthenticationResp, the error length byte is always written, even when
             // the description is empty. For example, "x" gives the header plus 19 bytes, and an
             // empty description gives the header plus 18.
-            byte[] msg = new byte[msg1.Length + MIN_DATA_LENGTH + Math.Min(byte.MaxValue, Encoding.UTF8.GetByteCount(_errorDescription))];
+            byte[] msg = new byte[header.Length + MIN_DATA_LENGTH + Math.Min(byte.MaxValue, Encoding.UTF8.GetByteCount(_errorDescription))];
             int offset = 0;
-            Util.CopyArray(msg1, 0, msg, offset, msg1.Length);
-            offset += msg1.Length;
+            Util.CopyArray(header, 0, msg, offset, header.Length);
+            offset += header.Length;
             // Guid
             Util.CopyArray(_grabber.ToByteArray(), 0, msg, offset, 16);
             offset += 16;

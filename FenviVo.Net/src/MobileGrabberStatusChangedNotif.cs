@@ -91,15 +91,15 @@ namespace FenviVo.Net
         /// <returns>Returns null if serialization failed.</returns>
         public override byte[] Serialize(eSerializationVersion version)
         {
-            byte[] msg1 = base.Serialize(version);
+            byte[] header = base.Serialize(version);
             // Serialize throws if the status is null.
             byte[] status = _status.Serialize(version);
 
             // The layout is one removed-flag byte followed by the serialized status.
-            byte[] msg = new byte[msg1.Length + 1 + status.Length];
+            byte[] msg = new byte[header.Length + 1 + status.Length];
             int offset = 0;
-            Util.CopyArray(msg1, 0, msg, offset, msg1.Length);
-            offset += msg1.Length;
+            Util.CopyArray(header, 0, msg, offset, header.Length);
+            offset += header.Length;
             // The flag comes before the status, which matches the order DeSerialize reads them in.
             msg[offset] = _removed ? (byte)1 : (byte)0;
             offset += 1;

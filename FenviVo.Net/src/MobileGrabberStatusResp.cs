@@ -89,7 +89,7 @@ namespace FenviVo.Net
         /// <returns>Returns null if serialization failed.</returns>
         public override byte[] Serialize(eSerializationVersion version)
         {
-            byte[] msg1 = base.Serialize(version);
+            byte[] header = base.Serialize(version);
 
             int sumLength = 0;
             ArrayList msgs = new ArrayList();
@@ -103,10 +103,10 @@ namespace FenviVo.Net
 
             // The total size is the header, a two-byte count and each status's own length. For
             // example, three statuses of 40 bytes give the header plus 122 bytes.
-            byte[] msg = new byte[msg1.Length + 2 + sumLength];
+            byte[] msg = new byte[header.Length + 2 + sumLength];
             int offset = 0;
-            Util.CopyArray(msg1, 0, msg, offset, msg1.Length);
-            offset += msg1.Length;
+            Util.CopyArray(header, 0, msg, offset, header.Length);
+            offset += header.Length;
             // Amount of status
             Util.CopyArray(BitConverter.GetBytes((UInt16)msgs.Count), 0, msg, offset, 2);
             offset += 2;

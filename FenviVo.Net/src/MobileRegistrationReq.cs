@@ -49,26 +49,26 @@ namespace FenviVo.Net
                 // the IMEI is optional below.
                 if ( index > 0 && msg.Length - index > 3 )
                 {
-                    int len = msg[index];
+                    int loginLen = msg[index];
                     ++index;
                     // Each length byte is trusted as it stands; a length running past the buffer
                     // throws, and the message stays invalid.
-                    _login = System.Text.Encoding.UTF8.GetString( msg, index, len );
-                    index += len;
+                    _login = System.Text.Encoding.UTF8.GetString( msg, index, loginLen );
+                    index += loginLen;
 
-                    int plen = msg[index];
+                    int passwordLen = msg[index];
                     ++index;
-                    _password = System.Text.Encoding.UTF8.GetString( msg, index, plen );
-                    index += plen;
+                    _password = System.Text.Encoding.UTF8.GetString( msg, index, passwordLen );
+                    index += passwordLen;
 
                     // The IMEI is optional when reading, so a message that ends after the password
                     // is still valid with an empty IMEI.
                     if ( index < msg.Length )
                     {
-                        int ilen = msg[index];
+                        int imeiLen = msg[index];
                         ++index;
-                        _imei = System.Text.Encoding.UTF8.GetString( msg, index, ilen );
-                        index += ilen;
+                        _imei = System.Text.Encoding.UTF8.GetString( msg, index, imeiLen );
+                        index += imeiLen;
                     }                    
 
                     _isValid = true;

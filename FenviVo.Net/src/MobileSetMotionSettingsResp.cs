@@ -101,15 +101,15 @@ namespace FenviVo.Net
 		/// </summary>
 		public override byte[] Serialize( eSerializationVersion version )
 		{
-			byte[]	tmp = base.Serialize( version );
+			byte[]	header = base.Serialize( version );
 			// The buffer size must match the field writes below exactly, or a copy runs past the
 			// end.
-			byte[]	data = new byte[ tmp.Length + _grabber.ToByteArray().Length + _settings.MinSerializedLength + 1 + 1 + Encoding.UTF8.GetByteCount(_errorDescription) ];
+			byte[]	data = new byte[ header.Length + _grabber.ToByteArray().Length + _settings.MinSerializedLength + 1 + 1 + Encoding.UTF8.GetByteCount(_errorDescription) ];
 
 			int		pos = 0;
 
-			Util.CopyArray( tmp, 0, data, pos, tmp.Length );
-			pos += tmp.Length;
+			Util.CopyArray( header, 0, data, pos, header.Length );
+			pos += header.Length;
 
 			// Guid.ToByteArray always yields 16 bytes, so a fixed width is used here.
 			Util.CopyArray( _grabber.ToByteArray(), 0, data, pos, 16 );

@@ -61,17 +61,17 @@ namespace FenviVo.Net
 		/// </summary>
 		public override byte[] Serialize( eSerializationVersion version )
 		{
-			byte[]	tmp = base.Serialize( version );
-			byte[]	tmp2 = _settings.Serialize( version );
-			byte[]	data = new byte[ tmp.Length + tmp2.Length ];
+			byte[]	header = base.Serialize( version );
+			byte[]	settings = _settings.Serialize( version );
+			byte[]	data = new byte[ header.Length + settings.Length ];
 
 			int		pos = 0;
 		
-			Util.CopyArray( tmp, 0, data, pos, tmp.Length );
-			pos += tmp.Length;
+			Util.CopyArray( header, 0, data, pos, header.Length );
+			pos += header.Length;
 
-			Util.CopyArray( tmp2, 0, data, pos, tmp2.Length );
-			pos += tmp2.Length;
+			Util.CopyArray( settings, 0, data, pos, settings.Length );
+			pos += settings.Length;
 		
 			return data;
 		}

@@ -89,13 +89,13 @@ namespace FenviVo.Net
 		/// </summary>
 		public override byte[] Serialize( eSerializationVersion version )
 		{
-			byte[]	tmp = base.Serialize( version );
-			byte[]	data = new byte[ tmp.Length + _settings.MinSerializedLength + 1 + 1 + Math.Min(byte.MaxValue, Encoding.UTF8.GetByteCount(_errorDescription)) ];
+			byte[]	header = base.Serialize( version );
+			byte[]	data = new byte[ header.Length + _settings.MinSerializedLength + 1 + 1 + Math.Min(byte.MaxValue, Encoding.UTF8.GetByteCount(_errorDescription)) ];
 
 			int		pos = 0;
 
-			Util.CopyArray( tmp, 0, data, pos, tmp.Length );
-			pos += tmp.Length;
+			Util.CopyArray( header, 0, data, pos, header.Length );
+			pos += header.Length;
 
 			Util.CopyArray( _settings.Serialize(version), 0, data, pos, _settings.MinSerializedLength );
 			pos += _settings.MinSerializedLength;
