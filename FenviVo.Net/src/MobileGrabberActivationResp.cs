@@ -19,7 +19,7 @@ namespace FenviVo.Net
         private const int MIN_DATA_LENGTH = 16 + 2; //Guid + State + Error length
         private Guid _grabber = Guid.Empty;
         /// <summary>
-        /// Before a state is set, the default is Inactive.
+        /// Before a state is set, the default is idle.
         /// </summary>
         private eGrabberState _state = eGrabberState.idle;
         private string _errorDescription = "";

@@ -100,7 +100,7 @@ namespace FenviVo.Net
         {
             byte[] msg = base.Serialize( version );
 
-            // For example, a 20-byte header and a 1000-byte chunk give 20 + 13 + 1000 = 1033
+            // For example, the 3-byte header and a 1000-byte chunk give 3 + 13 + 1000 = 1016
             // bytes.
             byte[] ret = new byte[msg.Length + MIN_DATA_LENGTH + _data.Length];
             int index = 0;

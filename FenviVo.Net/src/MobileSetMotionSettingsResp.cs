@@ -44,7 +44,7 @@ namespace FenviVo.Net
 		}
 
 		/// <summary>
-		/// Reads the message back from received bytes using the string serialization version.
+		/// Reads the message back from received bytes using serialization version v1.
 		/// </summary>
 		public MobileSetMotionSettingsResp( byte[] msg )
 		{
