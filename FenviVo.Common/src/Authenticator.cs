@@ -20,7 +20,7 @@ namespace FenviVo.Common
 		}
 
 		///////////////////////////////////////////////////////////////////
-		public bool Indentify(string login)
+		public bool Identify(string login)
 		{
 			return _users.Contains(login);
 		}
@@ -28,7 +28,7 @@ namespace FenviVo.Common
 		///////////////////////////////////////////////////////////////////
 		public bool SetChallenge(string login, byte[] challenge)
 		{
-			if (Indentify(login))
+			if (Identify(login))
 			{
 				_user = new User((User)_users[login], challenge);
 				return true;
@@ -40,7 +40,7 @@ namespace FenviVo.Common
 		///////////////////////////////////////////////////////////////////
 		public bool Authenticate(string login, byte[] challengeResponse)
 		{
-			if (_user != null && Indentify(login))
+			if (_user != null && Identify(login))
 			{
 				Logger.WriteLog("challenge response received", 8ul);
 

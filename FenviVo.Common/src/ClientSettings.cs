@@ -41,7 +41,7 @@ namespace FenviVo.Common
 		protected const string NODE_MEDIA_BASE_PORT			        = "media_base_port";
 		protected const string NODE_STREAM_FRAME 			        = "stream_frame";
 		protected const string NODE_PREVIEW_FRAME 			        = "preview_frame";		
-		protected const string NODE_AUIDIO_FRAME			        = "audio_frame";		
+		protected const string NODE_AUDIO_FRAME			        = "audio_frame";		
 		protected const string NODE_UPDATE_INTERVAL 		        = "update_interval";
 		/// <summary>
 		/// The size, width, height, duration and codec names are child elements shared by several
@@ -185,8 +185,8 @@ namespace FenviVo.Common
 				_previewFrameSize = ReadSize(settings, NODE_PREVIEW_FRAME, _previewFrameSize);
 				_previewUpdateInterval = Util.GetXmlNodeData(settings, NODE_PREVIEW_FRAME + "/" + NODE_UPDATE_INTERVAL, _previewUpdateInterval);
 				
-				_audioFrameDuration = Util.GetXmlNodeData(settings, NODE_AUIDIO_FRAME + "/" + NODE_DURATION, _audioFrameDuration);
-				_audioFrameCodec = (eFrameFormat)ParseEnum(typeof(eFrameFormat), Util.GetXmlNodeData(settings, NODE_AUIDIO_FRAME + "/" + NODE_CODEC), _audioFrameCodec);
+				_audioFrameDuration = Util.GetXmlNodeData(settings, NODE_AUDIO_FRAME + "/" + NODE_DURATION, _audioFrameDuration);
+				_audioFrameCodec = (eFrameFormat)ParseEnum(typeof(eFrameFormat), Util.GetXmlNodeData(settings, NODE_AUDIO_FRAME + "/" + NODE_CODEC), _audioFrameCodec);
 				
 				foreach (XmlNode n in settings.SelectNodes(NODE_MOTION_DETECTION + "/" + NODE_SERVICE_LEVEL + "/" + NODE_LEVEL))
 				{

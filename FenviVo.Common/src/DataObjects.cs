@@ -228,8 +228,8 @@ namespace FenviVo.Common
         /// <summary>
         /// Hyphenated, unlike the underscore style of the other names. It is matched as written.
         /// </summary>
-        public const string NODE_PERSMISSION_REQUEST = "permission-request";
-        public const string NODE_PERSMISSION_RESPONSE = "permission-response";
+        public const string NODE_PERMISSION_REQUEST = "permission-request";
+        public const string NODE_PERMISSION_RESPONSE = "permission-response";
         public const string NODE_AUTHORISER = "authoriser";
         public const string NODE_CAM = "cam";
         public const string NODE_ACTION = "action";

@@ -96,7 +96,7 @@ namespace FenviVo.Common
                     _allowMotionDetectionActivation = (flags & MOTION_DETECT_ACTIVATION_MASK) != 0;
 
                     _motionSettings.ActivateCaptureOnMotionDetection = (flags & CAPTURE_ON_MOTION_MASK) != 0;
-                    _motionSettings.CaptureLength = (int)((flags & CAPTURE_LENNGTH_MASK) >> 8);
+                    _motionSettings.CaptureLength = (int)((flags & CAPTURE_LENGTH_MASK) >> 8);
                 }
 
                 return index;

@@ -1023,7 +1023,7 @@ namespace FenviVo.Common
         private bool _alwaysOn = true;
         
         private const uint CAPTURE_ON_MOTION_MASK = 0x00000010;
-        private const uint CAPTURE_LENNGTH_MASK = 0x0000FF00;
+        private const uint CAPTURE_LENGTH_MASK = 0x0000FF00;
         /// <summary>
         /// Starts one day before construction, so the first motion notification is not measured
         /// against the moment of construction.

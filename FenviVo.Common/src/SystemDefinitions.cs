@@ -53,7 +53,7 @@ namespace FenviVo.Common {
         }
 
         // register file association for FenviVo media files
-        public static void CreateMediaFileAssosiation() {
+        public static void CreateMediaFileAssociation() {
             // Writes under HKEY_CLASSES_ROOT, which usually needs administrative rights. Every
             // registry failure is swallowed, so the caller carries on with no association and no
             // error.

@@ -60,7 +60,7 @@ namespace FenviVo.Grabber
 			_ipSettingsUrl		= "";
 			_checkForUpdateOnStartup = true;
 
-			SystemDefinitions.CreateMediaFileAssosiation();
+			SystemDefinitions.CreateMediaFileAssociation();
 			_clientSettings = new ClientSettings( "", "" );
 			_servicePolicy = new ServicePolicy();
 			_user = new UserInfo();
