@@ -134,8 +134,8 @@ namespace FenviVo.Common
 			get {
 				// A country stored as "code:name" yields the part after the first colon; a value
 				// without a colon is returned whole. A null country throws.
-				string[] s = _country.Split(':');
-				if(s.Length > 1) return s[1];
+				string[] parts = _country.Split(':');
+				if(parts.Length > 1) return parts[1];
 				else return _country;
 			}
 		}
@@ -331,22 +331,22 @@ namespace FenviVo.Common
 		/// </summary>
 		public event EventHandler Modified {
 			add {
-				evt += value;
+				_modified += value;
 			}
 			remove {
-				evt -= value;
+				_modified -= value;
 			}
 		}
 		
-		private EventHandler evt = null;
+		private EventHandler _modified = null;
 		
 		/// <summary>
 		/// Raised by every public setter except the byte counters, so traffic updates do not notify
 		/// listeners.
 		/// </summary>
 		private void NotifyModifiedEventListeners() {
-			if(evt != null) {
-				evt(this, new EventArgs());
+			if(_modified != null) {
+				_modified(this, new EventArgs());
 			}
 		}
 	};

@@ -44,9 +44,9 @@ namespace FenviVo.Common
 				
 				// Every child of the list element is added as plain text, in document order,
 				// without filtering.
-				XmlNode settings = Util.GetXmlNode(doc, NODE_COUNTRY_LIST);
+				XmlNode list = Util.GetXmlNode(doc, NODE_COUNTRY_LIST);
 
-				foreach (XmlNode n in settings.ChildNodes)
+				foreach (XmlNode n in list.ChildNodes)
 				{
 					_countryList.Add(n.InnerText);
 				}

@@ -142,34 +142,34 @@ namespace FenviVo.Common {
 		private void OnPaint(object sender, System.Windows.Forms.PaintEventArgs e) {
 			// With a background colour all four colours are equal, so the gradient becomes a solid
 			// fill. Otherwise it runs from ControlLightLight to Control.
-			Color Colora = Color.Empty != _bgColor ? _bgColor : Color.FromKnownColor(KnownColor.ControlLightLight);
-			Color Colorb = Color.Empty != _bgColor ? _bgColor : Color.FromKnownColor(KnownColor.Control);
-			Color Colorc = Color.Empty != _bgColor ? _bgColor : Color.FromKnownColor(KnownColor.Control);
-			Color Colord = Color.Empty != _bgColor ? _bgColor : Color.FromKnownColor(KnownColor.Control);
+			Color enabledTop = Color.Empty != _bgColor ? _bgColor : Color.FromKnownColor(KnownColor.ControlLightLight);
+			Color enabledBottom = Color.Empty != _bgColor ? _bgColor : Color.FromKnownColor(KnownColor.Control);
+			Color disabledTop = Color.Empty != _bgColor ? _bgColor : Color.FromKnownColor(KnownColor.Control);
+			Color disabledBottom = Color.Empty != _bgColor ? _bgColor : Color.FromKnownColor(KnownColor.Control);
 
-            Color ca;
-            Color cb;
+            Color top;
+            Color bottom;
 
             if (this.Enabled)
             {
-                ca = Colora;
-                cb = Colorb;
+                top = enabledTop;
+                bottom = enabledBottom;
             }
             else
             {
-                ca = Colorc;
-                cb = Colord;
+                top = disabledTop;
+                bottom = disabledBottom;
             }
 
             // Pressed takes precedence over the enabled colours.
             if (_isPressed)
             {
-                ca = Colorc;
-                cb = Colord;
+                top = disabledTop;
+                bottom = disabledBottom;
             }
 
 			// Vertical gradient from the top edge to the bottom edge.
-			using (LinearGradientBrush brush = new LinearGradientBrush(new Point(Width / 2, 0), new Point(Width / 2, Height), ca, cb))
+			using (LinearGradientBrush brush = new LinearGradientBrush(new Point(Width / 2, 0), new Point(Width / 2, Height), top, bottom))
 				e.Graphics.FillRectangle(brush, 0, 0, Width, Height);
 
 			if (Color.Empty == _bgColor)

@@ -134,25 +134,25 @@ namespace FenviVo.Common
 		{
 			if(MinSerializedLength <= ( arr.Length - offset ))
 			{
-				int bytesread = offset;
+				int index = offset;
 				try
 				{
-					_notifyOnMotion = ((arr[bytesread]&0x01) != 0 );
-					_activateCaptureOnMotionDetection = ((arr[bytesread]&0x02) != 0 );
-					bytesread++;
+					_notifyOnMotion = ((arr[index]&0x01) != 0 );
+					_activateCaptureOnMotionDetection = ((arr[index]&0x02) != 0 );
+					index++;
 					// Single bytes cover 0..255, so values from a buffer can lie outside the
 					// 0..100 and 1..240 ranges the setters enforce.
-					_motionDetectionSensitivity = arr[bytesread];
-					bytesread++;
-					_minMotionDetectionInterval = arr[bytesread];
-					bytesread++;
-					_captureLength = arr[bytesread];
-					bytesread++;
+					_motionDetectionSensitivity = arr[index];
+					index++;
+					_minMotionDetectionInterval = arr[index];
+					index++;
+					_captureLength = arr[index];
+					index++;
 					// Skips the four reserved bytes so the record always takes 8 bytes and the
 					// next one starts at offset + 8.
-					bytesread+=4; //for future alignment
+					index+=4; //for future alignment
 				
-					return bytesread;
+					return index;
 				}
 				catch( Exception exc )
 				{

@@ -333,51 +333,51 @@ namespace FenviVo.Common
 				node.InnerText = _webClientInactivityTimeout.ToString();
 				parent.AppendChild(node);
 				//
-				XmlNode node1 = doc.CreateElement("min_grabber_version");
-				parent.AppendChild(node1);
+				XmlNode section = doc.CreateElement("min_grabber_version");
+				parent.AppendChild(section);
 
 				node = doc.CreateElement("major");
 				node.InnerText = _minGrabberVersion.Major.ToString();
-				node1.AppendChild(node);
+				section.AppendChild(node);
 
 				node = doc.CreateElement("minor");
 				node.InnerText = _minGrabberVersion.Minor.ToString();
-				node1.AppendChild(node);
+				section.AppendChild(node);
 				//
-				node1 = doc.CreateElement("min_remote_access_version");
-				parent.AppendChild(node1);
+				section = doc.CreateElement("min_remote_access_version");
+				parent.AppendChild(section);
 
 				node = doc.CreateElement("major");
 				node.InnerText = _minRecordEnabledGrabberVersion.Major.ToString();
-				node1.AppendChild(node);
+				section.AppendChild(node);
 
 				node = doc.CreateElement("minor");
 				node.InnerText = _minRecordEnabledGrabberVersion.Minor.ToString();
-				node1.AppendChild(node);
+				section.AppendChild(node);
 				//
-				node1 = doc.CreateElement("min_mobile_client_version");
-				parent.AppendChild(node1);
+				section = doc.CreateElement("min_mobile_client_version");
+				parent.AppendChild(section);
 
 				node = doc.CreateElement("major");
 				node.InnerText = _minMobileClientVersion.Major.ToString();
-				node1.AppendChild(node);
+				section.AppendChild(node);
 
 				node = doc.CreateElement("minor");
 				node.InnerText = _minMobileClientVersion.Minor.ToString();
-				node1.AppendChild(node);
+				section.AppendChild(node);
 				//
-				node1 = doc.CreateElement("ip_update");
-				parent.AppendChild(node1);
+				section = doc.CreateElement("ip_update");
+				parent.AppendChild(section);
 
 				node = doc.CreateElement("url");
 					node.InnerText = _ipUpdateUrl;
-					node1.AppendChild(node);
+					section.AppendChild(node);
 
 				node = doc.CreateElement("interval");
 					// The interval is stored as whole seconds; fractions are cut, so 90.7 seconds
 					// is saved as 90.
 					node.InnerText = ((int)_ipUpdateInterval.TotalSeconds).ToString();
-					node1.AppendChild(node);
+					section.AppendChild(node);
 				//
 				node = doc.CreateElement("free_service_days");
 					node.InnerText = _freeServiceDays.ToString();

@@ -119,16 +119,16 @@ namespace FenviVo.Common
 				node.InnerText = _dbConnString;
 				parent.AppendChild(node);
 				//
-				XmlNode node1 = doc.CreateElement("smtp");
-				parent.AppendChild(node1);
+				XmlNode section = doc.CreateElement("smtp");
+				parent.AppendChild(section);
 
 				node = doc.CreateElement("host");
 				node.InnerText = _smtpHost;
-				node1.AppendChild(node);
+				section.AppendChild(node);
 
 				// The credentials write their own child node inside smtp; FromXmlNode reads it
 				// back from /reporter/smtp/credentials.
-				_smtpCredentials.ToXmlNode(doc, node1);
+				_smtpCredentials.ToXmlNode(doc, section);
 				//
 				node = doc.CreateElement("mail_recipients");
 				node.InnerText = _recipients;

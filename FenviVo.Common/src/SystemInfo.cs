@@ -210,9 +210,9 @@ namespace FenviVo.Common {
                 // rejects that as a name.
                 foreach(eOriginatorType type in _clientsCount.Keys) {
                     // client type node
-                    XmlNode type_node = doc.CreateElement(((Enum)type).ToString());
-                    type_node.InnerText = _clientsCount[type].ToString();
-                    datanode.AppendChild(type_node);
+                    XmlNode typeNode = doc.CreateElement(((Enum)type).ToString());
+                    typeNode.InnerText = _clientsCount[type].ToString();
+                    datanode.AppendChild(typeNode);
                 }
 
                 return true;

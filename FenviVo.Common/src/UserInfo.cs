@@ -214,109 +214,109 @@ namespace FenviVo.Common {
         public override bool ToXmlNode(XmlDocument doc, XmlNode parent) {
             try {
                 // create the parent
-                XmlNode UserInfoNode = doc.CreateElement("user_inf");
-                parent.AppendChild(UserInfoNode);
+                XmlNode userInfoNode = doc.CreateElement("user_inf");
+                parent.AppendChild(userInfoNode);
 
                 // login node
-                XmlNode loginNode = null;
-                loginNode = doc.CreateElement("login");
+                XmlNode node = null;
+                node = doc.CreateElement("login");
                 // Lowercased to match the Login getter.
-                loginNode.InnerText = _login.ToLower();
-                UserInfoNode.AppendChild(loginNode);
+                node.InnerText = _login.ToLower();
+                userInfoNode.AppendChild(node);
 
                 // psw node
-                loginNode = doc.CreateElement("psw");
-                loginNode.InnerText = _password;
-                UserInfoNode.AppendChild(loginNode);
+                node = doc.CreateElement("psw");
+                node.InnerText = _password;
+                userInfoNode.AppendChild(node);
 
                 // level node
-                loginNode = doc.CreateElement("level");
+                node = doc.CreateElement("level");
                 // The byte cast wraps any value above 255.
-                loginNode.InnerText = ((byte)_level).ToString();
-                UserInfoNode.AppendChild(loginNode);
+                node.InnerText = ((byte)_level).ToString();
+                userInfoNode.AppendChild(node);
 
                 // access type node
-                loginNode = doc.CreateElement("access_type");
-                loginNode.InnerText = ((byte)_accessType).ToString();
-                UserInfoNode.AppendChild(loginNode);
+                node = doc.CreateElement("access_type");
+                node.InnerText = ((byte)_accessType).ToString();
+                userInfoNode.AppendChild(node);
 
                 // service type node
-                loginNode = doc.CreateElement("service_type");
-                loginNode.InnerText = ((byte)_serviceType).ToString();
-                UserInfoNode.AppendChild(loginNode);
+                node = doc.CreateElement("service_type");
+                node.InnerText = ((byte)_serviceType).ToString();
+                userInfoNode.AppendChild(node);
 
                 // number of times user has been logged on
-                loginNode = doc.CreateElement("sessions_count");
-                loginNode.InnerText = _sessionCount.ToString();
-                UserInfoNode.AppendChild(loginNode);
+                node = doc.CreateElement("sessions_count");
+                node.InnerText = _sessionCount.ToString();
+                userInfoNode.AppendChild(node);
 
                 // guid node
-                loginNode = doc.CreateElement("guid");
-                loginNode.InnerText = _guid.ToString();
-                UserInfoNode.AppendChild(loginNode);
+                node = doc.CreateElement("guid");
+                node.InnerText = _guid.ToString();
+                userInfoNode.AppendChild(node);
 
                 // imei node
-                loginNode = doc.CreateElement("imei");
-                loginNode.InnerText = _imei.ToString();
-                UserInfoNode.AppendChild(loginNode);
+                node = doc.CreateElement("imei");
+                node.InnerText = _imei.ToString();
+                userInfoNode.AppendChild(node);
 
                 // registration date node
-                loginNode = doc.CreateElement("reg_date");
-                loginNode.InnerText = Util.DateTimeToUnixMilliseconds(_registrationDate).ToString();
-                UserInfoNode.AppendChild(loginNode);
+                node = doc.CreateElement("reg_date");
+                node.InnerText = Util.DateTimeToUnixMilliseconds(_registrationDate).ToString();
+                userInfoNode.AppendChild(node);
 
                 // activation date node
-                loginNode = doc.CreateElement("act_date");
-                loginNode.InnerText = Util.DateTimeToUnixMilliseconds(_activationDate).ToString();
-                UserInfoNode.AppendChild(loginNode);
+                node = doc.CreateElement("act_date");
+                node.InnerText = Util.DateTimeToUnixMilliseconds(_activationDate).ToString();
+                userInfoNode.AppendChild(node);
 
                 // service period node
-                loginNode = doc.CreateElement("serv_per");
+                node = doc.CreateElement("serv_per");
                 // Fractional milliseconds are truncated; for example, 1.9 ms is written as "1".
-                loginNode.InnerText = ((long)_servicePeriod.TotalMilliseconds).ToString();
-                UserInfoNode.AppendChild(loginNode);
+                node.InnerText = ((long)_servicePeriod.TotalMilliseconds).ToString();
+                userInfoNode.AppendChild(node);
 
                 // account status
-                loginNode = doc.CreateElement("account_status");
-                loginNode.InnerText = ((byte)_accountStatus).ToString();
-                UserInfoNode.AppendChild(loginNode);
+                node = doc.CreateElement("account_status");
+                node.InnerText = ((byte)_accountStatus).ToString();
+                userInfoNode.AppendChild(node);
 
                 // first & last name node
-                loginNode = doc.CreateElement("f_name");
-                loginNode.InnerText = _firstName;
-                UserInfoNode.AppendChild(loginNode);
-                loginNode = doc.CreateElement("l_name");
-                loginNode.InnerText = _lastName;
-                UserInfoNode.AppendChild(loginNode);
+                node = doc.CreateElement("f_name");
+                node.InnerText = _firstName;
+                userInfoNode.AppendChild(node);
+                node = doc.CreateElement("l_name");
+                node.InnerText = _lastName;
+                userInfoNode.AppendChild(node);
 
                 // gender node
-                loginNode = doc.CreateElement("gender");
-                loginNode.InnerText = ((byte)_gender).ToString();
-                UserInfoNode.AppendChild(loginNode);
+                node = doc.CreateElement("gender");
+                node.InnerText = ((byte)_gender).ToString();
+                userInfoNode.AppendChild(node);
 
                 // email node
-                loginNode = doc.CreateElement("email");
-                loginNode.InnerText = _email;
-                UserInfoNode.AppendChild(loginNode);
+                node = doc.CreateElement("email");
+                node.InnerText = _email;
+                userInfoNode.AppendChild(node);
 
                 // country node
-                loginNode = doc.CreateElement("country");
-                loginNode.InnerText = _country;
-                UserInfoNode.AppendChild(loginNode);
+                node = doc.CreateElement("country");
+                node.InnerText = _country;
+                userInfoNode.AppendChild(node);
 
                 // phone node
-                loginNode = doc.CreateElement("phone");
-                loginNode.InnerText = _phone;
-                UserInfoNode.AppendChild(loginNode);
+                node = doc.CreateElement("phone");
+                node.InnerText = _phone;
+                userInfoNode.AppendChild(node);
 
                 // current state node
-                loginNode = doc.CreateElement("online");
+                node = doc.CreateElement("online");
                 // bool.ToString writes "True" or "False".
-                loginNode.InnerText = _online.ToString();
-                UserInfoNode.AppendChild(loginNode);
+                node.InnerText = _online.ToString();
+                userInfoNode.AppendChild(node);
 
                 // user setting node(s)
-                _settings.ToXmlNode(doc, UserInfoNode);
+                _settings.ToXmlNode(doc, userInfoNode);
 
                 return true;
             } catch(Exception e) {
