@@ -79,7 +79,7 @@ namespace FenviVo.Common
 		{
 			if (_this != null)
 			{
-				_this._queue.Enqueue(new LoggerThreadMessage(1u));
+				_this._queue.Enqueue(new LoggerThreadMessage(ThreadMessage.TM_QUIT));
 				_this._worker.Join();
 				_this = null;
 			}

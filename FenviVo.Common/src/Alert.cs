@@ -145,7 +145,7 @@ namespace FenviVo.Common
 				_msg = Util.GetXmlNodeData(doc.FirstChild, "msg");
 				_command = Util.GetXmlNodeData(doc.FirstChild, "cmd");
 				_url = Util.GetXmlNodeData(doc.FirstChild, "url");
-				_icon = Util.HexString2ByteArray(Util.GetXmlNodeData((XmlNode)doc, "/alert/icon"));
+				_icon = Util.HexString2ByteArray(Util.GetXmlNodeData(doc, "/alert/icon"));
 				_duration = Util.GetXmlNodeData(doc.FirstChild, "duration", 10000);
 
 				XmlNodeList recipients = doc.SelectNodes("/alert/recipients/recipient");

@@ -367,13 +367,13 @@ namespace FenviVo.Common
                 // 8 and up hold CaptureLength.
                 uint flags = 0;
 
-                flags |= (uint)(_allowPublicityModification ? PUBLICITY_MOD_MASK : 0);
-                flags |= (uint)(_allowCaptureActivation ? CAPTURE_ACTIVATION_MASK : 0);
-                flags |= (uint)(_allowStreamQualityAdjustment ? STREAM_QUALITY_ADJ_MASK : 0);
-                flags |= (uint)(_allowAudioActivation ? AUDIO_ACTIVATION_MASK : 0);
-                flags |= (uint)(_allowMotionDetectionActivation ? MOTION_DETECT_ACTIVATION_MASK : 0);
+                flags |= _allowPublicityModification ? PUBLICITY_MOD_MASK : 0;
+                flags |= _allowCaptureActivation ? CAPTURE_ACTIVATION_MASK : 0;
+                flags |= _allowStreamQualityAdjustment ? STREAM_QUALITY_ADJ_MASK : 0;
+                flags |= _allowAudioActivation ? AUDIO_ACTIVATION_MASK : 0;
+                flags |= _allowMotionDetectionActivation ? MOTION_DETECT_ACTIVATION_MASK : 0;
 
-                flags |= (uint)(_motionSettings.ActivateCaptureOnMotionDetection ? CAPTURE_ON_MOTION_MASK : 0);
+                flags |= _motionSettings.ActivateCaptureOnMotionDetection ? CAPTURE_ON_MOTION_MASK : 0;
                 // CaptureLength goes into the second byte. Example: CaptureLength 30 gives 30 << 8
                 // = 0x1E00.
                 flags |= (uint)(_motionSettings.CaptureLength << 8);

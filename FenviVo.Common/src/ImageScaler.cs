@@ -11,8 +11,6 @@ namespace FenviVo.Common {
 		/// <param name="maxDim">maximum dimension, it might be height or width</param>
 		/// <returns>scaled image</returns>
 		public static System.Drawing.Image ScaleImage( System.Drawing.Image img, int maxDim ) {
-			System.Drawing.Image image = null;
-            
             double newWidth = img.Width,
                 newHeight = img.Height,
                 maxImageWidth = maxDim,
@@ -68,7 +66,7 @@ namespace FenviVo.Common {
             }
             else if (newWidth <= maxImageWidth && newHeight > maxImageHeight)
             {
-                newWidth = (newWidth * 1.0) * maxImageHeight / newHeight;
+                newWidth = newWidth * maxImageHeight / newHeight;
 
                 newHeight = maxImageHeight;
             }
@@ -78,9 +76,7 @@ namespace FenviVo.Common {
             int height = (int)newHeight;
 
             // GetThumbnailImage requires an abort callback; this one never aborts.
-            image = img.GetThumbnailImage (width, height, new Image.GetThumbnailImageAbort (ThumbnailCallback), IntPtr.Zero);
-
-			return image;
+            return img.GetThumbnailImage (width, height, new Image.GetThumbnailImageAbort (ThumbnailCallback), IntPtr.Zero);
         }
 
         /// <summary>

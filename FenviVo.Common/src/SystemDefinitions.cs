@@ -12,21 +12,21 @@ namespace FenviVo.Common {
             // values added later show as blank text.
             switch (state) {
                 case eGrabberState.stopping:
-                    return "Stopping"; ;
+                    return "Stopping";
                 case eGrabberState.idle:
-                    return "Idle"; ;
+                    return "Idle";
                 case eGrabberState.preprocess:
-                    return "Preprocessing"; ;
+                    return "Preprocessing";
                 case eGrabberState.starting:
-                    return "Starting"; ;
+                    return "Starting";
                 case eGrabberState.running:
-                    return "Running"; ;
+                    return "Running";
                 case eGrabberState.paused:
-                    return "Paused"; ;
+                    return "Paused";
                 case eGrabberState.pausing:
-                    return "Pausing"; ;
+                    return "Pausing";
                 case eGrabberState.error:
-                    return "Error"; ;
+                    return "Error";
             }
             return "";
         }

@@ -210,7 +210,7 @@ namespace FenviVo.Common {
                 // rejects that as a name.
                 foreach(eOriginatorType type in _clientsCount.Keys) {
                     // client type node
-                    XmlNode typeNode = doc.CreateElement(((Enum)type).ToString());
+                    XmlNode typeNode = doc.CreateElement(type.ToString());
                     typeNode.InnerText = _clientsCount[type].ToString();
                     datanode.AppendChild(typeNode);
                 }
