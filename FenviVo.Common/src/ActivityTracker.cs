@@ -59,7 +59,7 @@ namespace FenviVo.Common
 							}
 						}
 					}
-					catch (Exception x) { Logger.WriteLog(x.Message, 1ul); Logger.WriteLog(x.StackTrace, 1ul); }
+					catch (Exception x) { Logger.WriteLog(x.Message, Logger.eLogLevel.lError); Logger.WriteLog(x.StackTrace, Logger.eLogLevel.lError); }
 					break;
 				}
 			}

@@ -42,7 +42,7 @@ namespace FenviVo.Common
 		{
 			if (_user != null && Identify(login))
 			{
-				Logger.WriteLog("challenge response received", 8ul);
+				Logger.WriteLog("challenge response received", Logger.LogLevel.INFO);
 
 				byte[] myChallengeResponse = CreateChallengeResponse(((User)_users[login]).Password, _user.Challenge);
 				return Util.CompareByteArrays(myChallengeResponse, challengeResponse);
@@ -56,7 +56,7 @@ namespace FenviVo.Common
 		{
 			try
 			{
-				Logger.WriteLog("challenge: " + Util.ByteArray2HexString(challenge, ""), 8ul);
+				Logger.WriteLog("challenge: " + Util.ByteArray2HexString(challenge, ""), Logger.LogLevel.INFO);
 
 				HashAlgorithm hash = new SHA1CryptoServiceProvider();
 				CryptoStream stream = new CryptoStream(Stream.Null, hash, CryptoStreamMode.Write);
@@ -64,11 +64,11 @@ namespace FenviVo.Common
 				stream.Write(challenge, 0, challenge.Length);
 				stream.Close();
 
-				Logger.WriteLog("hash computed", 8ul);
+				Logger.WriteLog("hash computed", Logger.LogLevel.INFO);
 
 				return hash.Hash;
 			}
-			catch (System.Exception x) { Logger.WriteLog(x.Message, 1ul); Logger.WriteLog(x.StackTrace, 1ul); }
+			catch (System.Exception x) { Logger.WriteLog(x.Message, Logger.eLogLevel.lError); Logger.WriteLog(x.StackTrace, Logger.eLogLevel.lError); }
 
 			return null;
 		}

@@ -198,7 +198,7 @@ namespace FenviVo.Common
 					_logUrl = logUrl;
 				_webLogOn = Util.GetXmlNodeData(settings, NODE_LOG + "/" + NODE_CLIENT, _webLogOn);
 				
-				Logger.WriteLog(string.Format("Client settings loaded from {0}", _url), 8ul);
+				Logger.WriteLog(string.Format("Client settings loaded from {0}", _url), Logger.LogLevel.INFO);
 				
 				return true;
 			}
@@ -206,8 +206,8 @@ namespace FenviVo.Common
 			{
 				// A bad document leaves every default, not a mix.
 				SetDefaults();
-				Logger.WriteLog(e.Message, 1ul);
-				Logger.WriteLog(e.StackTrace, 1ul);
+				Logger.WriteLog(e.Message, Logger.eLogLevel.lError);
+				Logger.WriteLog(e.StackTrace, Logger.eLogLevel.lError);
 			}
 			
 			return false;

@@ -51,14 +51,14 @@ namespace FenviVo.Common
 					_countryList.Add(n.InnerText);
 				}
 				
-				Logger.WriteLog(string.Format("CountryList resolver found {0} countries", _countryList.Count), 8ul);
+				Logger.WriteLog(string.Format("CountryList resolver found {0} countries", _countryList.Count), Logger.LogLevel.INFO);
 
 				result = true;
 			}
 			catch(Exception e)
 			{
-				Logger.WriteLog(e.Message, 1ul);
-				Logger.WriteLog(e.StackTrace, 1ul);
+				Logger.WriteLog(e.Message, Logger.eLogLevel.lError);
+				Logger.WriteLog(e.StackTrace, Logger.eLogLevel.lError);
 			}
 			
 			return result;

@@ -81,8 +81,8 @@ namespace FenviVo.Common
 			}
 			catch(Exception e)
 			{
-				Logger.WriteLog(e.Message, 1ul);
-				Logger.WriteLog(e.StackTrace, 1ul);
+				Logger.WriteLog(e.Message, Logger.eLogLevel.lError);
+				Logger.WriteLog(e.StackTrace, Logger.eLogLevel.lError);
 				
 				return false;
 			}			
@@ -105,8 +105,8 @@ namespace FenviVo.Common
 			}
 			catch(Exception e)
 			{
-				Logger.WriteLog(e.Message, 1ul);
-				Logger.WriteLog(e.StackTrace, 1ul);
+				Logger.WriteLog(e.Message, Logger.eLogLevel.lError);
+				Logger.WriteLog(e.StackTrace, Logger.eLogLevel.lError);
 			}		
 		}
 		

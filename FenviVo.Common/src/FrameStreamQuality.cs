@@ -98,8 +98,8 @@ namespace FenviVo.Common
             }
             catch (Exception e)
             {
-                Logger.WriteLog(e.Message, 1ul);
-                Logger.WriteLog(e.StackTrace, 1ul);
+                Logger.WriteLog(e.Message, Logger.eLogLevel.lError);
+                Logger.WriteLog(e.StackTrace, Logger.eLogLevel.lError);
 
                 return false;
             }

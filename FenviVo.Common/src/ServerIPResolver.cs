@@ -61,13 +61,13 @@ namespace FenviVo.Common
 					// Each endpoint gets the same port read from the list; a non-numeric port
 					// throws into the catch below.
 					_ip[i] = new IPEndPoint(ips[i], int.Parse(Util.GetXmlNodeData(node, _server + "/ip/port")));
-					Logger.WriteLog(string.Format("IP resolver {0}: resolved - {1}", _server, _ip[i] ), 8ul);
+					Logger.WriteLog(string.Format("IP resolver {0}: resolved - {1}", _server, _ip[i] ), Logger.LogLevel.INFO);
 				}
 				ret = true;
 			}
 			catch (Exception ex) {
-				Logger.WriteLog(ex.Message,			1ul);
-				Logger.WriteLog(ex.StackTrace,		1ul);
+				Logger.WriteLog(ex.Message,			Logger.eLogLevel.lError);
+				Logger.WriteLog(ex.StackTrace,		Logger.eLogLevel.lError);
 				// On any failure the list becomes a single loopback endpoint on port 1234 and the
 				// method still returns true.
 				try { _ip = new IPEndPoint[] { new IPEndPoint(Dns.GetHostByName("127.0.0.1").AddressList[0], 1234) }; }
