@@ -38,7 +38,7 @@ namespace FenviVo.Net
 			DeSerialize(eSerializationVersion.v1, msg);
 		}
 
-        public AuthResult(eOriginatorType originatorType, string login, eType type, string error) : base((ushort)NetMessage.ID_AUTH_RESULT, originatorType)
+        public AuthResult(eOriginatorType originatorType, string login, eType type, string error) : base(NetMessage.ID_AUTH_RESULT, originatorType)
 		{
 			_login = login;
 			_type = type;

@@ -25,7 +25,7 @@ namespace FenviVo.Net
         #endregion 
 
         #region Constructors
-        public CamConnReq(eOriginatorType originatorType, int packetLength, Guid guid, string owner) : base((ushort)NetMessage.ID_CAM_CONNECTION_REQUEST, originatorType)
+        public CamConnReq(eOriginatorType originatorType, int packetLength, Guid guid, string owner) : base(NetMessage.ID_CAM_CONNECTION_REQUEST, originatorType)
 		{
 			_packetLength = packetLength;
 			_guid = guid;

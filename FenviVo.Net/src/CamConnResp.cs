@@ -26,12 +26,12 @@ namespace FenviVo.Net
 		/// <summary>
 		/// A response with no description means success; passing a description means failure.
 		/// </summary>
-		public CamConnResp(eOriginatorType originatorType) : base((ushort)NetMessage.ID_CAM_CONNECTION_RESPONSE, originatorType)
+		public CamConnResp(eOriginatorType originatorType) : base(NetMessage.ID_CAM_CONNECTION_RESPONSE, originatorType)
 		{
 			_success = true;
 		}
 
-		public CamConnResp(eOriginatorType originatorType, string description) : base((ushort)NetMessage.ID_CAM_CONNECTION_RESPONSE, originatorType)
+		public CamConnResp(eOriginatorType originatorType, string description) : base(NetMessage.ID_CAM_CONNECTION_RESPONSE, originatorType)
 		{
 			_success = false;
 			_description = description;

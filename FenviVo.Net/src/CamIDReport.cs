@@ -23,7 +23,7 @@ namespace FenviVo.Net
 
         #region Constructors
         public CamIDReport(eOriginatorType originatorType, Guid guid, string owner, string alias, int id)
-            : base((ushort)NetMessage.ID_CAM_ID_REPORT, originatorType)
+            : base(NetMessage.ID_CAM_ID_REPORT, originatorType)
         {
             _guid = guid;
             _owner = owner;

@@ -19,7 +19,7 @@ namespace FenviVo.Net
 		#endregion 
 
 		#region Constructors
-		public ClientAddedReport(eOriginatorType originatorType, ClientInfo client) : base((ushort)NetMessage.ID_CLIENT_ADDED, originatorType)
+		public ClientAddedReport(eOriginatorType originatorType, ClientInfo client) : base(NetMessage.ID_CLIENT_ADDED, originatorType)
 		{
 			_client = client;
 		}

@@ -20,7 +20,7 @@ namespace FenviVo.Net
         #endregion
 
         #region Constructors
-        public ClientHandlerCountReport(eOriginatorType originatorType, int active, int total) : base((ushort)NetMessage.ID_CLIENT_HANDLER_COUNT_REPORT, originatorType)
+        public ClientHandlerCountReport(eOriginatorType originatorType, int active, int total) : base(NetMessage.ID_CLIENT_HANDLER_COUNT_REPORT, originatorType)
         {
             _active = active;
             _total = total;

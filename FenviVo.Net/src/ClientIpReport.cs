@@ -21,7 +21,7 @@ namespace FenviVo.Net
         #endregion
 
         #region Constructors
-        public ClientIpReport(eOriginatorType originatorType, IPEndPoint ip, string ua) : base((ushort)NetMessage.ID_CLIENT_IP_REPORT, originatorType)
+        public ClientIpReport(eOriginatorType originatorType, IPEndPoint ip, string ua) : base(NetMessage.ID_CLIENT_IP_REPORT, originatorType)
         {
             _ip = ip;
             _userAgent = ua;

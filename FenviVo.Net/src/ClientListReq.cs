@@ -19,7 +19,7 @@ namespace FenviVo.Net
         #endregion
 
         #region Constructors
-        public ClientListReq(eOriginatorType originatorType, eOriginatorType listType) : base((ushort)NetMessage.ID_CLIENT_LIST_REQ, originatorType)
+        public ClientListReq(eOriginatorType originatorType, eOriginatorType listType) : base(NetMessage.ID_CLIENT_LIST_REQ, originatorType)
         {
             _clientType = listType;
         }

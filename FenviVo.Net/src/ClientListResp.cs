@@ -20,7 +20,7 @@ namespace FenviVo.Net
         #endregion 
 
         #region Constructors
-        public ClientListResp(eOriginatorType originatorType, ArrayList clientList) : base((ushort)NetMessage.ID_CLIENT_LIST_RESP, originatorType)
+        public ClientListResp(eOriginatorType originatorType, ArrayList clientList) : base(NetMessage.ID_CLIENT_LIST_RESP, originatorType)
         {
             _clientList = clientList;
         }

@@ -19,7 +19,7 @@ namespace FenviVo.Net
 		private DateTime		_time	 = DateTime.Now.Add( TimeZone.CurrentTimeZone.GetUtcOffset( DateTime.Now ) );
 		private Image			_preview = null;
 
-		public MotionDetectionNotification( eOriginatorType originatorType, Guid grabber, Image preview ) : base( (ushort)NetMessage.ID_MOTION_DETECTION_NOTIFICATION, originatorType )
+		public MotionDetectionNotification( eOriginatorType originatorType, Guid grabber, Image preview ) : base( NetMessage.ID_MOTION_DETECTION_NOTIFICATION, originatorType )
 		{
 			_grabber = grabber;
 			_preview = preview;

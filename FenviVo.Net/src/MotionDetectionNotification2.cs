@@ -23,7 +23,7 @@ namespace FenviVo.Net
 		/// </summary>
 		private ArrayList		_recipients = new ArrayList();
 	
-		public MotionDetectionNotification2( eOriginatorType originatorType, Guid cam, byte[] preview, ArrayList recipients ) : base( (ushort)NetMessage.ID_MOTION_DETECTION_NOTIFICATION_2, originatorType )
+		public MotionDetectionNotification2( eOriginatorType originatorType, Guid cam, byte[] preview, ArrayList recipients ) : base( NetMessage.ID_MOTION_DETECTION_NOTIFICATION_2, originatorType )
 		{
 			_cam		= cam;
 			_preview	= preview;

@@ -16,7 +16,7 @@ namespace FenviVo.Net
 		/// </summary>
 		private int	_size;
 
-		public OutQueueSizeReport( eOriginatorType originatorType, int size ) : base( (ushort)NetMessage.ID_OUT_QUEUE_SIZE_REPORT, originatorType )
+		public OutQueueSizeReport( eOriginatorType originatorType, int size ) : base( NetMessage.ID_OUT_QUEUE_SIZE_REPORT, originatorType )
 		{
 			_size = size;
 		}

@@ -11,7 +11,7 @@ namespace FenviVo.Net
 		/// <summary>
 		/// A command with no body; the base header alone carries its meaning.
 		/// </summary>
-		public PauseBroadcast( eOriginatorType originatorType ) : base( (ushort)NetMessage.ID_PAUSE_BROADCAST, originatorType )
+		public PauseBroadcast( eOriginatorType originatorType ) : base( NetMessage.ID_PAUSE_BROADCAST, originatorType )
 		{
 		}
 

@@ -19,7 +19,7 @@ namespace FenviVo.Net
 		private long				_status = 0;
 		private string				_login = "";
 	
-		public Ping( eOriginatorType originatorType, string login, Version version ) : base( (ushort)NetMessage.ID_PING, originatorType )
+		public Ping( eOriginatorType originatorType, string login, Version version ) : base( NetMessage.ID_PING, originatorType )
 		{
 			// Ticks of local time, in 100 ns units, not Unix milliseconds.
 			_timestamp	= DateTime.Now.Ticks;

@@ -20,7 +20,7 @@ namespace FenviVo.Net
 		private const long			MEDIA_TRANSPORT_MASK = 0xFF00000000;
 		private const long			ACCOUNT_LEVEL_MASK	= 0xFF0000000000;
 
-		public PingReply(eOriginatorType originatorType, long timestamp, eUserAccountStatus userAccountStatus, bool authenticated, UserInfo.eServiceType serviceType, eVersionUpdateStatus versionUpdate, eTransport mediaTransport, UserInfo.eLevel acountLevel ) : base((ushort)NetMessage.ID_PING_REPLY, originatorType)
+		public PingReply(eOriginatorType originatorType, long timestamp, eUserAccountStatus userAccountStatus, bool authenticated, UserInfo.eServiceType serviceType, eVersionUpdateStatus versionUpdate, eTransport mediaTransport, UserInfo.eLevel acountLevel ) : base(NetMessage.ID_PING_REPLY, originatorType)
 		{
 			_timestamp = 0;
 			_status = 0;

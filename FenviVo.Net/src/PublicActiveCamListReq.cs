@@ -16,7 +16,7 @@ namespace FenviVo.Net
 		private string				_user = "";
 		private eGrabberMode		_mode = eGrabberMode.none;
 
-		public PublicActiveCamListReq( eOriginatorType originatorType, string user, eGrabberMode mode, IPEndPoint originatorIP ) : base( (ushort)NetMessage.ID_PUBLIC_ACTIVE_CAM_LIST_REQ, originatorType )
+		public PublicActiveCamListReq( eOriginatorType originatorType, string user, eGrabberMode mode, IPEndPoint originatorIP ) : base( NetMessage.ID_PUBLIC_ACTIVE_CAM_LIST_REQ, originatorType )
 		{
 			_originatorIP	= originatorIP;
 			_user			= user;

@@ -30,7 +30,7 @@ namespace FenviVo.Net
         /// serialization reads its address and port.
         /// </summary>
         public SetGrabberParamReq(eOriginatorType originatorType, IPEndPoint originatorIP, string grabber, 
-            bool capture, bool publik, bool audio, eGrabberMode grabberMode) : base((ushort)NetMessage.ID_SET_GRABBER_PARAM_REQ, originatorType)
+            bool capture, bool publik, bool audio, eGrabberMode grabberMode) : base(NetMessage.ID_SET_GRABBER_PARAM_REQ, originatorType)
         {
             _originatorIP = originatorIP;
             _grabber = grabber;

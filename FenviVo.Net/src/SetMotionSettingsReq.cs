@@ -27,7 +27,7 @@ namespace FenviVo.Net
         /// serialized body.
         /// </summary>
         public SetMotionSettingsReq(eOriginatorType originatorType, IPEndPoint originatorIP, string grabber, MotionSettings settings) : 
-            base((ushort)NetMessage.ID_SET_MOTION_SETTINGS_REQ, originatorType)
+            base(NetMessage.ID_SET_MOTION_SETTINGS_REQ, originatorType)
         {
             _originatorIP = originatorIP;
             _grabber = grabber;

@@ -25,7 +25,7 @@ namespace FenviVo.Net
         /// Success reply; the error text stays empty, so Successful is true.
         /// </summary>
         public SetMotionSettingsResp(eOriginatorType originatorType, string grabber, MotionSettings settings) : 
-            base((ushort)NetMessage.ID_SET_MOTION_SETTINGS_RESP, originatorType)
+            base(NetMessage.ID_SET_MOTION_SETTINGS_RESP, originatorType)
         {
             _grabber = grabber;
             _settings = settings;
@@ -35,7 +35,7 @@ namespace FenviVo.Net
         /// Reply with an error text; any non-empty text makes Successful false.
         /// </summary>
         public SetMotionSettingsResp(eOriginatorType originatorType, string grabber, MotionSettings settings, string error) : 
-            base((ushort)NetMessage.ID_SET_MOTION_SETTINGS_RESP, originatorType)
+            base(NetMessage.ID_SET_MOTION_SETTINGS_RESP, originatorType)
         {
             _grabber = grabber;
             _settings = settings;

@@ -24,7 +24,7 @@ namespace FenviVo.Net
         /// The restart flag travels with the settings in the same request.
         /// </summary>
         public SetPresenceServerSettingsReq(eOriginatorType originatorType, PresenceServerSettings settings, 
-            bool restart) : base((ushort)NetMessage.ID_SET_PRESENCE_SERVER_SETTINGS_REQ, originatorType)
+            bool restart) : base(NetMessage.ID_SET_PRESENCE_SERVER_SETTINGS_REQ, originatorType)
         {
             _settings = settings;
             _restart = restart;

@@ -17,7 +17,7 @@ namespace FenviVo.Net
         /// <summary>
         /// The request has no payload; the body is an empty data element.
         /// </summary>
-        public SystemInfoReq(eOriginatorType originatorType) : base((ushort)NetMessage.ID_SYSTEM_INFO_REQ, originatorType)
+        public SystemInfoReq(eOriginatorType originatorType) : base(NetMessage.ID_SYSTEM_INFO_REQ, originatorType)
         {
         }
 

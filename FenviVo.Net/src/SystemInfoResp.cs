@@ -23,7 +23,7 @@ namespace FenviVo.Net
         /// A null info is replaced by a fresh one so serialization always has an object to write.
         /// </summary>
         public SystemInfoResp(eOriginatorType originatorType, SystemInfo info) : 
-            base((ushort)NetMessage.ID_SYSTEM_INFO_RESP, originatorType)
+            base(NetMessage.ID_SYSTEM_INFO_RESP, originatorType)
         {
             _info = (null == info) ? new SystemInfo() : info;
         }

@@ -25,7 +25,7 @@ namespace FenviVo.Net
         /// message.
         /// </summary>
         public TunnelTransporter(eOriginatorType originatorType, IPEndPoint destinationIP, byte[] transportedMessage) : 
-            base((ushort)NetMessage.ID_TUNNEL_TRANSPORTER, originatorType)
+            base(NetMessage.ID_TUNNEL_TRANSPORTER, originatorType)
         {
             _destinationIP = destinationIP;
 
