@@ -21,7 +21,7 @@ namespace FenviVo.Net
 
 		public Alert(byte[] msg)
 		{
-			this.DeSerialize(0, msg);
+			this.DeSerialize(Common.eSerializationVersion.v1, msg);
 		}
 
 		/// <summary>

@@ -28,7 +28,7 @@ namespace FenviVo.Net
 
 		public AuthenticationResp(byte[] msg)
 		{
-			this.DeSerialize(0, msg);
+			this.DeSerialize(Common.eSerializationVersion.v1, msg);
 		}
 
 		protected override int DeSerialize(Common.eSerializationVersion version, byte[] msg)

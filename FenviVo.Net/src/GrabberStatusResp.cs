@@ -22,7 +22,7 @@ namespace FenviVo.Net
 		private bool		_image2HexString = false;
 
 		public GrabberStatusResp(eOriginatorType originatorType, string sender, ArrayList grabberStatusList, string receiver) 
-			: base(5, originatorType)
+			: base(ID_GRABBER_STATUS_RESP, originatorType)
 		{
 			_grabberStatusList = grabberStatusList;
 			_sender = sender;
@@ -30,7 +30,7 @@ namespace FenviVo.Net
 		}
 
 		public GrabberStatusResp(eOriginatorType originatorType, string sender, ArrayList grabberStatusList, string receiver, bool image2HexString)
-			: base(5, originatorType)
+			: base(ID_GRABBER_STATUS_RESP, originatorType)
 		{
 			_grabberStatusList = grabberStatusList;
 			_sender = sender;

@@ -14,7 +14,7 @@ namespace FenviVo.Net
 		private int _size;
 
 		public InQueueSizeReport(eOriginatorType originatorType, int size)
-			:base(26, originatorType)
+			:base(ID_IN_QUEUE_SIZE_REPORT, originatorType)
 		{
 			_size = size;
 		}

@@ -17,7 +17,7 @@ namespace FenviVo.Net
 		private LocalStationParameters _params;
 
 		public LocalStationsParametersReport(eOriginatorType originatorType, LocalStationParameters param) 
-			: base(44, originatorType)
+			: base(ID_LOCAL_STATION_PARAMETERS_REPORT, originatorType)
 		{
 			_params = param;
 		}

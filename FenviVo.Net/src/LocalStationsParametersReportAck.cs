@@ -12,7 +12,7 @@ namespace FenviVo.Net
 	public class LocalStationsParametersReportAck : NetMessage
 	{
 		public LocalStationsParametersReportAck(eOriginatorType originatorType) 
-			: base(45, originatorType)
+			: base(ID_LOCAL_STATION_PARAMETERS_REPORT_ACK, originatorType)
 		{
 		}
 

@@ -15,7 +15,7 @@ namespace FenviVo.Net
 		/// A request with no fields; the parameters come back in a LocalStationsParametersResp.
 		/// </summary>
 		public LocalStationsParametersReq(eOriginatorType originatorType) 
-			: base(46, originatorType)
+			: base(ID_LOCAL_STATION_PARAMETERS_REQ, originatorType)
 		{
 		}
 

@@ -16,7 +16,7 @@ namespace FenviVo.Net
 		/// code.
 		/// </summary>
 		public LocalStationsParametersReq2(eOriginatorType originatorType) 
-			: base(67, originatorType)
+			: base(ID_LOCAL_STATION_PARAMETERS_REQ_2, originatorType)
 		{
 		}
 

@@ -14,7 +14,7 @@ namespace FenviVo.Net
 		private LocalStationParameters _params;
 
 		public LocalStationsParametersResp(eOriginatorType originatorType, LocalStationParameters param) 
-			: base(47, originatorType)
+			: base(ID_LOCAL_STATION_PARAMETERS_RESP, originatorType)
 		{
 			_params = param;
 		}

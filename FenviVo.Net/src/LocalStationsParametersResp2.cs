@@ -19,7 +19,7 @@ namespace FenviVo.Net
 		private ArrayList _params = new ArrayList();
 		
 		public LocalStationsParametersResp2(eOriginatorType originatorType, ArrayList paramz) 
-			: base(68, originatorType)
+			: base(ID_LOCAL_STATION_PARAMETERS_RESP_2, originatorType)
 		{
 			// Throws if the list is null.
 			_params.AddRange(paramz);

@@ -20,7 +20,7 @@ namespace FenviVo.Net
 
         public MediaServerPing(eOriginatorType originatorType,
                                int pubPoints, int mobileSpectators, int webSpectators, int queueProcRate)
-            : base(84, originatorType)
+            : base(ID_MEDIA_SERVER_PING, originatorType)
         {
             // Values wider than 16 bits, or negative ones, spill into the next field, because
             // nothing masks them. For example, 3 publishing points and 5 web spectators give
