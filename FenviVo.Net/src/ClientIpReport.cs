@@ -49,17 +49,17 @@ namespace FenviVo.Net
 
         public override byte[] Serialize(eSerializationVersion version)
         {
-            byte[] xmlBytes, data, payload;
+            byte[] header, data, payload;
             int pos = 0;
 
-            xmlBytes = base.Serialize(version);
+            header = base.Serialize(version);
             data = DataToXml();
 
             // The header and the XML are joined with no length field, so the XML must be last in
             // the buffer.
-            payload = new byte[xmlBytes.Length + data.Length];
-            Util.CopyArray(xmlBytes, 0, payload, pos, xmlBytes.Length);
-            pos += xmlBytes.Length;
+            payload = new byte[header.Length + data.Length];
+            Util.CopyArray(header, 0, payload, pos, header.Length);
+            pos += header.Length;
 
             Util.CopyArray(data, 0, payload, pos, data.Length);
             pos += data.Length;

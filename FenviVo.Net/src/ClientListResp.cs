@@ -48,15 +48,15 @@ namespace FenviVo.Net
 
         public override byte[] Serialize(eSerializationVersion version)
         {
-            byte[] xmlBytes, clients, payload;
+            byte[] header, clients, payload;
             int pos = 0;
 
-            xmlBytes = base.Serialize(version);
+            header = base.Serialize(version);
             clients = ClientListToXml();
 
-            payload = new byte[xmlBytes.Length + clients.Length];
-            Util.CopyArray(xmlBytes, 0, payload, pos, xmlBytes.Length);
-            pos += xmlBytes.Length;
+            payload = new byte[header.Length + clients.Length];
+            Util.CopyArray(header, 0, payload, pos, header.Length);
+            pos += header.Length;
 
             Util.CopyArray(clients, 0, payload, pos, clients.Length);
             pos += clients.Length;

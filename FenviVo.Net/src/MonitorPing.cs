@@ -59,22 +59,22 @@ namespace FenviVo.Net
 		/// </summary>
 		public override byte[] Serialize( eSerializationVersion version )
 		{
-			byte[]	tmp = base.Serialize( version );
-			byte[]	data = new byte[ tmp.Length + 8 + 8 + 1 + 1 ];
+			byte[]	header = base.Serialize( version );
+			byte[]	data = new byte[ header.Length + 8 + 8 + 1 + 1 ];
 
 			int		pos = 0;
-			byte[]	tmp2 = null;
+			byte[]	bytes = null;
 
-			Util.CopyArray( tmp, 0, data, pos, tmp.Length );
-			pos += tmp.Length;
+			Util.CopyArray( header, 0, data, pos, header.Length );
+			pos += header.Length;
 
-			tmp2 = BitConverter.GetBytes( _connDurationMillisec );
-			Util.CopyArray( tmp2, 0, data, pos, tmp2.Length );
-			pos += tmp2.Length;
+			bytes = BitConverter.GetBytes( _connDurationMillisec );
+			Util.CopyArray( bytes, 0, data, pos, bytes.Length );
+			pos += bytes.Length;
 
-			tmp2 = BitConverter.GetBytes( Util.DateTimeToUnixMilliseconds( _connTime ) );
-			Util.CopyArray( tmp2, 0, data, pos, tmp2.Length );
-			pos += tmp2.Length;
+			bytes = BitConverter.GetBytes( Util.DateTimeToUnixMilliseconds( _connTime ) );
+			Util.CopyArray( bytes, 0, data, pos, bytes.Length );
+			pos += bytes.Length;
 
 			data[pos] = _attempt;
 			pos++;

@@ -77,30 +77,30 @@ namespace FenviVo.Net
 		/// </summary>
 		public override byte[] Serialize( eSerializationVersion version )
 		{
-			byte[]	tmp		= base.Serialize( version );
-			byte[]	data1	= Util.Image2ByteArray( _preview );
+			byte[]	header	= base.Serialize( version );
+			byte[]	previewBytes	= Util.Image2ByteArray( _preview );
 			// 16 + 8 + 4 are the fixed field widths; the image bytes follow them.
-			byte[]	data	= new byte[ tmp.Length + 16 + 8 + 4 + data1.Length ];
+			byte[]	data	= new byte[ header.Length + 16 + 8 + 4 + previewBytes.Length ];
 
 			int		pos = 0;
-			byte[]	data2 = null;
+			byte[]	timeBytes = null;
 
-			Util.CopyArray( tmp, 0, data, pos, tmp.Length );
-			pos += tmp.Length;
+			Util.CopyArray( header, 0, data, pos, header.Length );
+			pos += header.Length;
 
 			Util.CopyArray( _grabber.ToByteArray(), 0, data, pos, 16 );
 			pos += 16;
 		
-			data2 = BitConverter.GetBytes( Util.DateTimeToUnixMilliseconds( _time ) );
-			Util.CopyArray( data2, 0, data, pos, data2.Length );
-			pos += data2.Length;
+			timeBytes = BitConverter.GetBytes( Util.DateTimeToUnixMilliseconds( _time ) );
+			Util.CopyArray( timeBytes, 0, data, pos, timeBytes.Length );
+			pos += timeBytes.Length;
 		
 			// The length prefix lets the reader know where the image bytes end.
-			Util.CopyArray( BitConverter.GetBytes(data1.Length), 0, data, pos, 4 );
+			Util.CopyArray( BitConverter.GetBytes(previewBytes.Length), 0, data, pos, 4 );
 			pos += 4;
 
-			Util.CopyArray( data1, 0, data, pos, data1.Length );
-			pos += data1.Length;
+			Util.CopyArray( previewBytes, 0, data, pos, previewBytes.Length );
+			pos += previewBytes.Length;
 		
 			return data;
 		}

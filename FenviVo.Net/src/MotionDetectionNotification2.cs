@@ -58,17 +58,17 @@ namespace FenviVo.Net
 		/// </summary>
 		public override byte[] Serialize( eSerializationVersion version )
 		{
-			byte[]	tmp = base.Serialize( version );
-			byte[]	tmp2 = DataToXml();
-			byte[]	data = new byte[tmp.Length + tmp2.Length];
+			byte[]	header = base.Serialize( version );
+			byte[]	xml = DataToXml();
+			byte[]	data = new byte[header.Length + xml.Length];
 
 			int pos = 0;
 
-			Util.CopyArray( tmp, 0, data, pos, tmp.Length );
-			pos += tmp.Length;
+			Util.CopyArray( header, 0, data, pos, header.Length );
+			pos += header.Length;
 
-			Util.CopyArray( tmp2, 0, data, pos, tmp2.Length );
-			pos += tmp2.Length;
+			Util.CopyArray( xml, 0, data, pos, xml.Length );
+			pos += xml.Length;
 
 			return data;
 		}
@@ -99,13 +99,13 @@ namespace FenviVo.Net
 				xn.InnerText= Util.DateTimeToUnixMilliseconds(_timestamp).ToString();
 				xd.DocumentElement.AppendChild( xn );
 
-				XmlNode xn1 = xd.CreateElement("recipients");
-				xd.DocumentElement.AppendChild(xn1);
+				XmlNode recipientsNode = xd.CreateElement("recipients");
+				xd.DocumentElement.AppendChild(recipientsNode);
 				foreach (string recipient in _recipients)
 				{
 					xn = xd.CreateElement("recipient");
 					xn.InnerText = recipient;
-					xn1.AppendChild(xn);
+					recipientsNode.AppendChild(xn);
 				}
 
 				return Encoding.UTF8.GetBytes( xd.OuterXml );

@@ -45,17 +45,17 @@ namespace FenviVo.Net
 
 		public override byte[] Serialize( eSerializationVersion version )
 		{
-			byte[]	tmp = base.Serialize( version );
-			byte[]	tmp2 = DataToXml();
-			byte[]	data = new byte[tmp.Length + tmp2.Length];
+			byte[]	header = base.Serialize( version );
+			byte[]	xml = DataToXml();
+			byte[]	data = new byte[header.Length + xml.Length];
 
 			int pos = 0;
 
-			Util.CopyArray( tmp, 0, data, pos, tmp.Length );
-			pos += tmp.Length;
+			Util.CopyArray( header, 0, data, pos, header.Length );
+			pos += header.Length;
 
-			Util.CopyArray( tmp2, 0, data, pos, tmp2.Length );
-			pos += tmp2.Length;
+			Util.CopyArray( xml, 0, data, pos, xml.Length );
+			pos += xml.Length;
 
 			return data;
 		}

@@ -63,26 +63,26 @@ namespace FenviVo.Net
 
 		public override byte[] Serialize( eSerializationVersion version )
 		{
-			byte[]		tmp = base.Serialize( version );
-			byte[]		data = new byte[ tmp.Length + 16 + Encoding.UTF8.GetByteCount(_login) ];
+			byte[]		header = base.Serialize( version );
+			byte[]		data = new byte[ header.Length + 16 + Encoding.UTF8.GetByteCount(_login) ];
 
-			byte[]		tmp2 = null;
+			byte[]		bytes = null;
 			int			pos = 0;
 
-			Util.CopyArray( tmp, 0, data, pos, tmp.Length );
-			pos += tmp.Length;
+			Util.CopyArray( header, 0, data, pos, header.Length );
+			pos += header.Length;
 
-			tmp2 = BitConverter.GetBytes( _timestamp );
-			Util.CopyArray( tmp2, 0, data, pos, tmp2.Length ); 
-			pos += tmp2.Length;
+			bytes = BitConverter.GetBytes( _timestamp );
+			Util.CopyArray( bytes, 0, data, pos, bytes.Length ); 
+			pos += bytes.Length;
 
-			tmp2 = BitConverter.GetBytes( _status );
-			Util.CopyArray( tmp2, 0, data, pos, tmp2.Length );
-			pos += tmp2.Length;
+			bytes = BitConverter.GetBytes( _status );
+			Util.CopyArray( bytes, 0, data, pos, bytes.Length );
+			pos += bytes.Length;
 
-			tmp2 = Encoding.UTF8.GetBytes( _login );
-			Util.CopyArray( tmp2, 0, data, pos, tmp2.Length );
-			pos += tmp2.Length; 
+			bytes = Encoding.UTF8.GetBytes( _login );
+			Util.CopyArray( bytes, 0, data, pos, bytes.Length );
+			pos += bytes.Length; 
 
 			return data;
 		}

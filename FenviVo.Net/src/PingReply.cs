@@ -20,7 +20,7 @@ namespace FenviVo.Net
 		private const long			MEDIA_TRANSPORT_MASK = 0xFF00000000;
 		private const long			ACCOUNT_LEVEL_MASK	= 0xFF0000000000;
 
-		public PingReply(eOriginatorType originatorType, long timestamp, eUserAccountStatus userAccountStatus, bool authenticated, UserInfo.eServiceType serviceType, eVersionUpdateStatus versionUpdate, eTransport mediaTransport, UserInfo.eLevel acountLevel ) : base(NetMessage.ID_PING_REPLY, originatorType)
+		public PingReply(eOriginatorType originatorType, long timestamp, eUserAccountStatus userAccountStatus, bool authenticated, UserInfo.eServiceType serviceType, eVersionUpdateStatus versionUpdate, eTransport mediaTransport, UserInfo.eLevel accountLevel ) : base(NetMessage.ID_PING_REPLY, originatorType)
 		{
 			_timestamp = 0;
 			_status = 0;
@@ -33,7 +33,7 @@ namespace FenviVo.Net
 			_status |= (long)serviceType << 16;
 			_status |= (long)versionUpdate << 24;
 			_status |= (long)mediaTransport << 32;
-			_status |= (long)acountLevel << 40;
+			_status |= (long)accountLevel << 40;
 		}
 		private long				_timestamp = 0;
 		private long				_status = 0;
@@ -68,22 +68,22 @@ namespace FenviVo.Net
 
 		public override byte[] Serialize( eSerializationVersion version )
 		{
-			byte[]	tmp = base.Serialize( version );
-			byte[]	data = new byte[ tmp.Length + 16 ];
+			byte[]	header = base.Serialize( version );
+			byte[]	data = new byte[ header.Length + 16 ];
 
 			int		pos	= 0;
-			byte[]	tmp2 = null;
+			byte[]	bytes = null;
 
-			Util.CopyArray( tmp, 0, data, pos, tmp.Length );
-			pos += tmp.Length;
+			Util.CopyArray( header, 0, data, pos, header.Length );
+			pos += header.Length;
 
-			tmp2 = BitConverter.GetBytes( _timestamp );
-			Util.CopyArray( tmp2, 0, data, pos, tmp2.Length );
-			pos += tmp2.Length;
+			bytes = BitConverter.GetBytes( _timestamp );
+			Util.CopyArray( bytes, 0, data, pos, bytes.Length );
+			pos += bytes.Length;
 
-			tmp2 = BitConverter.GetBytes( _status );
-			Util.CopyArray( tmp2, 0, data, pos, tmp2.Length );
-			pos += tmp2.Length;
+			bytes = BitConverter.GetBytes( _status );
+			Util.CopyArray( bytes, 0, data, pos, bytes.Length );
+			pos += bytes.Length;
 
 			return data;
 		}

@@ -47,17 +47,17 @@ namespace FenviVo.Net
 
 		public override byte[] Serialize( eSerializationVersion version )
 		{
-			byte[]	tmp = base.Serialize( version );
-			byte[]	tmp2 = DataToXml();
-			byte[]	data = new byte[tmp.Length + tmp2.Length];
+			byte[]	header = base.Serialize( version );
+			byte[]	xml = DataToXml();
+			byte[]	data = new byte[header.Length + xml.Length];
 
 			int pos = 0;
 
-			Util.CopyArray( tmp, 0, data, pos, tmp.Length );
-			pos += tmp.Length;
+			Util.CopyArray( header, 0, data, pos, header.Length );
+			pos += header.Length;
 
-			Util.CopyArray( tmp2, 0, data, pos, tmp2.Length );
-			pos += tmp2.Length;
+			Util.CopyArray( xml, 0, data, pos, xml.Length );
+			pos += xml.Length;
 
 			return data;
 		}
@@ -81,18 +81,18 @@ namespace FenviVo.Net
 
 				// <data>
 				//    <ip>
-				XmlNode xn1 = xd.CreateElement( "ip" );
-				xd.DocumentElement.AppendChild( xn1 );
+				XmlNode ipNode = xd.CreateElement( "ip" );
+				xd.DocumentElement.AppendChild( ipNode );
 
 				//      <addr>
 				xn			= xd.CreateElement( "addr" );
 				xn.InnerText= _originatorIP.Address.ToString();
-				xn1.AppendChild( xn );
+				ipNode.AppendChild( xn );
 
 				//      <port>
 				xn			= xd.CreateElement( "port" );
 				xn.InnerText= _originatorIP.Port.ToString();
-				xn1.AppendChild( xn );
+				ipNode.AppendChild( xn );
 
 				//    <grab_mode>
 				xn			= xd.CreateElement( "grab_mode" );

@@ -71,11 +71,11 @@ namespace FenviVo.Net
             byte[] dataArray = DataToXml();
 
             byte[] result = new byte[baseArray.Length + dataArray.Length];
-            int baseIdx = 0;
-            Util.CopyArray(baseArray, 0, result, baseIdx, baseArray.Length);
-            baseIdx += baseArray.Length;
-            Util.CopyArray(dataArray, 0, result, baseIdx, dataArray.Length);
-            baseIdx += dataArray.Length;
+            int pos = 0;
+            Util.CopyArray(baseArray, 0, result, pos, baseArray.Length);
+            pos += baseArray.Length;
+            Util.CopyArray(dataArray, 0, result, pos, dataArray.Length);
+            pos += dataArray.Length;
 
             return result;
         }
