@@ -6,7 +6,7 @@ namespace FenviVo.Net
 {
 	/// <summary>
 	/// Login result, sent as the numeric enum value plus a description. The default result is
-	/// ACCESS_DENIED.
+	/// rAccessDenied.
 	/// </summary>
 	public class AuthenticationResp : NetMessage
 	{
@@ -99,7 +99,7 @@ namespace FenviVo.Net
 				// Otherwise the lookups run against the wrong node.
 				XmlNode root = xmldoc.FirstChild;
 
-				// A missing auth_res element falls back to ACCESS_DENIED, so an incomplete reply
+				// A missing auth_res element falls back to rAccessDenied, so an incomplete reply
 				// reads as a denial.
 				this._authResult = (Common.eAuthenticationResult)Generic.Util.GetXmlNodeData(root, "auth_res", (byte)Common.eAuthenticationResult.rAccessDenied);
 				this._errorDescription = Generic.Util.GetXmlNodeData(root,"descr");

@@ -12,7 +12,7 @@ namespace FenviVo.Net
 	{
         #region Member Variables
         /// <summary>
-        /// Holds the kind of client the sender wants listed; it stays eUnknown until it is set or
+        /// Holds the kind of client the sender wants listed; it stays undefined until it is set or
         /// parsed.
         /// </summary>
         private eOriginatorType _clientType = eOriginatorType.undefined;

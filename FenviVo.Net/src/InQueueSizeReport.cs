@@ -96,7 +96,7 @@ namespace FenviVo.Net
 
 				// create document
 				doc.LoadXml(str);
-				// The 0 passed in is presumably the fallback when the size element is absent.
+				// A missing size element falls back to 0.
 				_size = Util.GetXmlNodeData(doc.DocumentElement, "size", 0);
 				return true;
 			}

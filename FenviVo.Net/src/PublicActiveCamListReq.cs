@@ -131,7 +131,7 @@ namespace FenviVo.Net
 				// message is invalid.
 				_originatorIP = new IPEndPoint( IPAddress.Parse( Util.GetXmlNodeData( xd, "/data/ip/addr" ) ), Int32.Parse( Util.GetXmlNodeData( xd, "/data/ip/port" ) ) );
 
-				// A missing grab_mode element falls back to USE_LOCAL.
+				// A missing grab_mode element falls back to none.
 				_mode = (eGrabberMode)Util.GetXmlNodeData( xd, "/data/grab_mode", (byte)eGrabberMode.none );
 
 				return true;

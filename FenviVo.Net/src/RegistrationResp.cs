@@ -12,7 +12,7 @@ namespace FenviVo.Net
 	public class RegistrationResp : NetMessage
 	{
         /// <summary>
-        /// Defaults to ERROR so a reply built or parsed without a status never reads as success.
+        /// Defaults to sUnknown so a reply built or parsed without a status never reads as success.
         /// </summary>
         FenviVo.Common.eUserAccountStatus _userAccountStatus = eUserAccountStatus.sUnknown;
 		string _errorDescription = "";
@@ -144,7 +144,7 @@ namespace FenviVo.Net
 
 				XmlNode rootNode = xmlDoc.FirstChild;
 
-                // A missing account_status becomes ERROR rather than failing the parse.
+                // A missing account_status becomes sUnknown rather than failing the parse.
                 _userAccountStatus = (eUserAccountStatus)Util.GetXmlNodeData(rootNode, "account_status", (byte)eUserAccountStatus.sUnknown);
                 // FirstChild as root assumes no XML declaration precedes data, which holds for
                 // payloads from DataToXml.

@@ -51,10 +51,8 @@ namespace FenviVo.Net
         /// </summary>
         public override byte[] Serialize(eSerializationVersion version)
         {
-            byte[] baseArray = base.Serialize(version);
-
             // No XML is appended, so the wire form is the header only.
-            return baseArray;
+            return base.Serialize(version);
         }
 
         /// <summary>

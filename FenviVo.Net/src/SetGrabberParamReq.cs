@@ -173,7 +173,7 @@ namespace FenviVo.Net
                 _originatorIP = new IPEndPoint(IPAddress.Parse(Util.GetXmlNodeData(root, "ip/addr")),
                     int.Parse(Util.GetXmlNodeData(root, "ip/port")));
                 _grabber = Util.GetXmlNodeData(root, "grab");
-                // Missing flags fall back to false and a missing mode to high quality, so older
+                // Missing flags fall back to false and a missing mode to web, so older
                 // bodies still parse.
                 _capture = Util.GetXmlNodeData(root, "capture", false);
                 _public = Util.GetXmlNodeData(root, "public", false);
