@@ -61,14 +61,14 @@ namespace FenviVo.Net
             byte[] netMsg = base.Serialize(version);
             byte[] msg = new byte[netMsg.Length + 8];
             int index = 0;
-            byte[] b = null;
+            byte[] statusBytes = null;
 
             Util.CopyArray(netMsg, 0, msg, index, netMsg.Length);
             index += netMsg.Length;
 
-            b = BitConverter.GetBytes(_status);
-            Util.CopyArray(b, 0, msg, index, b.Length);
-            index += b.Length;
+            statusBytes = BitConverter.GetBytes(_status);
+            Util.CopyArray(statusBytes, 0, msg, index, statusBytes.Length);
+            index += statusBytes.Length;
 
             return msg;
         }

@@ -95,8 +95,8 @@ namespace FenviVo.Net
 				// With no resolver, external entities and DTDs in the received XML are not
 				// fetched.
 				xd.XmlResolver = null;
-				string		s = Encoding.UTF8.GetString( raw, index, count );
-				xd.LoadXml( s );
+				string		xml = Encoding.UTF8.GetString( raw, index, count );
+				xd.LoadXml( xml );
 			
 				// A missing size element falls back to 0.
 				_size = Util.GetXmlNodeData( xd.DocumentElement, "size", 0 );

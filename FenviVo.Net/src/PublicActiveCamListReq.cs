@@ -122,8 +122,8 @@ namespace FenviVo.Net
 				// Turning off the resolver stops the received XML from fetching external
 				// resources.
 				xd.XmlResolver = null;
-				string		s = Encoding.UTF8.GetString( raw, index, count );
-				xd.LoadXml( s );
+				string		xml = Encoding.UTF8.GetString( raw, index, count );
+				xd.LoadXml( xml );
 			
 				_user = Util.GetXmlNodeData( xd, "/data/login" );
 
