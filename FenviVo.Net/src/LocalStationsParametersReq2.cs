@@ -99,7 +99,7 @@ namespace FenviVo.Net
 		public override string ToString()
 		{
 			// The label printed here carries an extra "2" compared with the class name.
-			return string.Format("LocalStationsParametersReq22:{0}",
+			return string.Format("LocalStationsParametersReq2:{0}",
 				base.ToString());
 		}
 	}
