@@ -188,7 +188,7 @@ namespace FenviVo.Audio
         /// maximum of 65535 and 0.5, the value 32767 is written after truncation. Returns false for
         /// an unresolved device or an unmapped control.
         /// </summary>
-        public bool SetConrolValue(eControl control, double percentage)
+        public bool SetControlValue(eControl control, double percentage)
         {
             bool result = false;
             //If got valid ID
@@ -196,7 +196,7 @@ namespace FenviVo.Audio
             {
                 // UInt32.MaxValue means "not selected". The check below relies on ctrl staying at
                 // that value when the switch has no case for the control.
-                UInt32 type = UInt32.MaxValue;
+                UInt32 src = UInt32.MaxValue;
                 UInt32 dst = UInt32.MaxValue;
                 UInt32 ctrl = UInt32.MaxValue;
                 switch (control)
@@ -204,7 +204,7 @@ namespace FenviVo.Audio
                     case eControl.cVolume:
                         {
                             //select volume of the system
-                            type = Mixer.NO_SOURCE;
+                            src = Mixer.NO_SOURCE;
                             dst = MIXERLINE_COMPONENTTYPE_DST_SPEAKERS;
                             ctrl = MIXERCONTROL_CONTROLTYPE_VOLUME;
                             break;
@@ -212,7 +212,7 @@ namespace FenviVo.Audio
                     case eControl.cWave:
                         {
                             //select volume of the wave
-                            type = MIXERLINE_COMPONENTTYPE_SRC_WAVEOUT;
+                            src = MIXERLINE_COMPONENTTYPE_SRC_WAVEOUT;
                             dst = MIXERLINE_COMPONENTTYPE_DST_SPEAKERS;
                             ctrl = MIXERCONTROL_CONTROLTYPE_VOLUME;
                             break;
@@ -220,7 +220,7 @@ namespace FenviVo.Audio
                     case eControl.cMic:
                         {
                             //Select volume of the mic
-                            type = MIXERLINE_COMPONENTTYPE_SRC_MICROPHONE;
+                            src = MIXERLINE_COMPONENTTYPE_SRC_MICROPHONE;
                             dst = MIXERLINE_COMPONENTTYPE_DST_WAVEIN;
                             ctrl = MIXERCONTROL_CONTROLTYPE_VOLUME;
                             break;
@@ -233,7 +233,7 @@ namespace FenviVo.Audio
                     // If that call fails, the level is not written.
                     if (Mixer.eControl.cMic == control)
                     {
-                        result = EnableConrol(control, false);
+                        result = EnableControl(control, false);
                     }
                     else
                     {
@@ -243,10 +243,10 @@ namespace FenviVo.Audio
                     if (result)
                     {
                         //get maximum value of the control
-                        UInt32 maxVal = GetMixerControlMaxValue(_deviceID, dst, type, ctrl);
+                        UInt32 maxVal = GetMixerControlMaxValue(_deviceID, dst, src, ctrl);
 
                         //set value
-                        result = SetMixerControlValue(_deviceID, dst, type, ctrl, (UInt32)(maxVal * percentage));
+                        result = SetMixerControlValue(_deviceID, dst, src, ctrl, (UInt32)(maxVal * percentage));
                     }
                 }
             }
@@ -258,13 +258,13 @@ namespace FenviVo.Audio
         /// destination. Any other value leaves ctrl unset and returns false. The flag is passed to
         /// native code unchanged.
         /// </summary>
-        public bool EnableConrol(eControl control, bool enable)
+        public bool EnableControl(eControl control, bool enable)
         {
             bool result = false;
             //If got valid ID
             if (INVALID_DEVICE_ID != _deviceID)
             {
-                UInt32 type = UInt32.MaxValue;
+                UInt32 src = UInt32.MaxValue;
                 UInt32 dst = UInt32.MaxValue;
                 UInt32 ctrl = UInt32.MaxValue;
                 switch (control)
@@ -272,7 +272,7 @@ namespace FenviVo.Audio
                     case eControl.cMic:
                         {
                             //Select mute of the mic
-                            type = MIXERLINE_COMPONENTTYPE_SRC_MICROPHONE;
+                            src = MIXERLINE_COMPONENTTYPE_SRC_MICROPHONE;
                             dst = MIXERLINE_COMPONENTTYPE_DST_WAVEIN;
                             ctrl = MIXERCONTROL_CONTROLTYPE_MUTE;
                             break;
@@ -281,14 +281,14 @@ namespace FenviVo.Audio
                 //If got valid control
                 if (UInt32.MaxValue != ctrl)
                 {
-                    result = EnableMixerControl(_deviceID, dst, type, ctrl, enable);
+                    result = EnableMixerControl(_deviceID, dst, src, ctrl, enable);
                 }
             }
             return result;
         }
 
         /// <summary>
-        /// Each value must have a case in SetConrolValue, or setting it returns false.
+        /// Each value must have a case in SetControlValue, or setting it returns false.
         /// </summary>
         public enum eControl
         {

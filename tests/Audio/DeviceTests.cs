@@ -195,15 +195,15 @@ namespace FenviVo.Tests.Audio
 			// The microphone starts muted; setting its level switches the mute off.
 			Mixer.EnableMixerControl(0, WAVEIN, MICROPHONE, MUTE, true);
 
-			Assert.True(mixer.SetConrolValue(Mixer.eControl.cMic, 0.5));
+			Assert.True(mixer.SetControlValue(Mixer.eControl.cMic, 0.5));
 			Assert.Equal(32767u, Mixer.GetMixerControlValue(0, WAVEIN, MICROPHONE, VOLUME));
 			Assert.Equal(0u, Mixer.GetMixerControlValue(0, WAVEIN, MICROPHONE, MUTE));
-			Assert.True(mixer.SetConrolValue(Mixer.eControl.cVolume, 1.0));
+			Assert.True(mixer.SetControlValue(Mixer.eControl.cVolume, 1.0));
 			Assert.Equal(65535u, Mixer.GetMixerControlValue(0, Mixer.MIXERLINE_COMPONENTTYPE_DST_SPEAKERS, Mixer.NO_SOURCE, VOLUME));
-			Assert.True(mixer.SetConrolValue(Mixer.eControl.cWave, 0.25));
+			Assert.True(mixer.SetControlValue(Mixer.eControl.cWave, 0.25));
 			Assert.Equal(16383u, Mixer.GetMixerControlValue(0, Mixer.MIXERLINE_COMPONENTTYPE_DST_SPEAKERS, Mixer.MIXERLINE_COMPONENTTYPE_SRC_WAVEOUT, VOLUME));
-			Assert.False(mixer.EnableConrol(Mixer.eControl.cWave, true));
-			Assert.False(new Mixer(Int32.MaxValue).SetConrolValue(Mixer.eControl.cMic, 0.5));
+			Assert.False(mixer.EnableControl(Mixer.eControl.cWave, true));
+			Assert.False(new Mixer(Int32.MaxValue).SetControlValue(Mixer.eControl.cMic, 0.5));
 		}
 	}
 }
