@@ -52,8 +52,8 @@ public class ALawEncoder
         {
         }
         // Exponent 0 takes bits 4 to 7. Otherwise the four bits below the leading one are taken.
-        int manitssa = (pcm >> (exponent == 0 ? 4 : (exponent + 3))) & 0x0f;
-        byte alaw = (byte)(sign | (exponent << 4) | manitssa);
+        int mantissa = (pcm >> (exponent == 0 ? 4 : (exponent + 3))) & 0x0f;
+        byte alaw = (byte)(sign | (exponent << 4) | mantissa);
         // The XOR with 0xD5 inverts the even bits, and the sign bit for positive values, matching
         // the XOR undone by the decoder.
         alaw = (byte)(alaw ^ 0xd5);

@@ -35,7 +35,7 @@ namespace FenviVo.Audio
             sample += 1;
 
             // Shift up by the exponent bits
-            sample <<= (int)(exponent + 2);
+            sample <<= exponent + 2;
             // Example: 0xFF inverts to 0x00, giving 0x21 << 2 = 0x84, minus 0x84 = 0. 0x80 inverts
             // to 0x7F, giving 0x3F << 9 = 32256, minus 132 = 32124.
             sample -= 0x84;
