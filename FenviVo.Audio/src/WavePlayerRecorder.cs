@@ -23,7 +23,7 @@ namespace FenviVo.Audio
             [DllImport("AudioApi.dll")]
             public static extern void SetPhoneAudioFormat(Int64 id);
             [DllImport("AudioApi.dll")]
-            public static extern void SetAudioFormat(Int64 id, UInt32 dwSampleRate, UInt16 wChannels, UInt16 wBitsPerSample, UInt16 wFormaTag);
+            public static extern void SetAudioFormat(Int64 id, UInt32 dwSampleRate, UInt16 wChannels, UInt16 wBitsPerSample, UInt16 wFormatTag);
             [DllImport("AudioApi.dll")]
             public static extern WinMMAPI.PCMWAVEFORMAT GetAudioFormat(Int64 id);
             [DllImport("AudioApi.dll")]
@@ -423,9 +423,9 @@ namespace FenviVo.Audio
                 1);
         }
 
-        public void SetAudioFormat(UInt32 dwSampleRate, UInt16 wChannels, UInt16 wBitsPerSample, UInt16 wFormaTag)
+        public void SetAudioFormat(UInt32 dwSampleRate, UInt16 wChannels, UInt16 wBitsPerSample, UInt16 wFormatTag)
         {
-            AudioApi.SetAudioFormat(_id, dwSampleRate, wChannels, wBitsPerSample, wFormaTag);
+            AudioApi.SetAudioFormat(_id, dwSampleRate, wChannels, wBitsPerSample, wFormatTag);
         }
 
         /// <summary>

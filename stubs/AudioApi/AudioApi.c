@@ -454,13 +454,13 @@ API void DestroyPlayerRecorder(int64_t id)
 	}
 }
 
-API void SetAudioFormat(int64_t id, uint32_t dwSampleRate, uint16_t wChannels, uint16_t wBitsPerSample, uint16_t wFormaTag)
+API void SetAudioFormat(int64_t id, uint32_t dwSampleRate, uint16_t wChannels, uint16_t wBitsPerSample, uint16_t wFormatTag)
 {
 	device_t *d = get_device(id);
 	if (d)
 	{
 		pthread_mutex_lock(&d->lock);
-		set_format(d, dwSampleRate, wChannels, wBitsPerSample, wFormaTag);
+		set_format(d, dwSampleRate, wChannels, wBitsPerSample, wFormatTag);
 		pthread_mutex_unlock(&d->lock);
 		release_object(&d->base);
 	}
