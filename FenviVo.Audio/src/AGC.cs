@@ -44,7 +44,7 @@ namespace FenviVo.Audio
         double _lastFactor = 1.0;
         FrameHistory _frameHistory = null;
         int _silenceDelayFrames = 0;
-        short MAX_SILENCE_THRESHOLD = 2000;
+        short _maxSilenceThreshold = 2000;
         ArrayList _latencyBuff = null;
         bool _isFirstFrame = true;
 
@@ -66,7 +66,7 @@ namespace FenviVo.Audio
 
         private void OnThresholdChanged(short threshold)
         {
-            MAX_SILENCE_THRESHOLD = threshold;
+            _maxSilenceThreshold = threshold;
         }
 
         private byte[] ProcessAGC(byte[] frame, eAudioActivity audioActivity)

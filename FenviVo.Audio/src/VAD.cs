@@ -44,10 +44,10 @@ namespace FenviVo.Audio
                 monoDataReader = new BinaryReader(new MemoryStream(frame, 0, frame.Length));
                 for (idx = 0; idx < frame.Length / 2; idx++)
                 {
-                    short tempSample = monoDataReader.ReadInt16();
-                    if (Math.Abs((int)tempSample) > buffMaxLevel)
+                    short sample = monoDataReader.ReadInt16();
+                    if (Math.Abs((int)sample) > buffMaxLevel)
                     {
-                        buffMaxLevel = Math.Abs((int)tempSample);
+                        buffMaxLevel = Math.Abs((int)sample);
                     }
                 }
 
@@ -70,24 +70,24 @@ namespace FenviVo.Audio
         {
             Frame    result = new Frame();
             _inputLevelPercent = inputLevelPercent;
-            int _dynamicRangeFraction = 0;
-            short _threshold;
-            short _staticThreshold;
+            int dynamicThreshold = 0;
+            short threshold;
+            short staticThreshold;
 
             // Example: an input level of 0.5 gives 220*0.5+22 = 132, and an input level of 0 gives
             // 22.
-            _staticThreshold = (short)((220.0f * _inputLevelPercent) + 22.0f);
+            staticThreshold = (short)((220.0f * _inputLevelPercent) + 22.0f);
             // The threshold is the lower of 1.8 x the recent valley level and the static
             // threshold, with the static one used while no valley is known. For example, a valley
             // of 50 gives 90, which beats 132.
-            _dynamicRangeFraction = (int)(_frameHistory.RecentValleyLevel * 1.8);
-            if (_frameHistory.RecentValleyLevel == 0 || _dynamicRangeFraction > _staticThreshold)
+            dynamicThreshold = (int)(_frameHistory.RecentValleyLevel * 1.8);
+            if (_frameHistory.RecentValleyLevel == 0 || dynamicThreshold > staticThreshold)
             {
-                _threshold = _staticThreshold;
+                threshold = staticThreshold;
             }
             else
             {
-                _threshold = (short)_dynamicRangeFraction;
+                threshold = (short)dynamicThreshold;
             }
 
             result.maxLevel = VAD.GetBuffMaxLevel(frame);
@@ -95,14 +95,14 @@ namespace FenviVo.Audio
             _frameTime = _frameTime + _frameHistory.BytesToTime(result.lengthBytes);
             VAD.VADLog(String.Format("[{0}] ", _frameTime));
             VAD.VADLog("recent valley level = " + _frameHistory.RecentValleyLevel +
-                       " , static threshold = " + _staticThreshold +
-                       " , threshold = " + _threshold +
+                       " , static threshold = " + staticThreshold +
+                       " , threshold = " + threshold +
                        " , max level = " + result.maxLevel +
                        " , silenceDelay = " + _silenceDelay +
                        " , timeSinceLastActive = " + _timeSinceLastActive +
                        " , recordingLevelPercent = " +  _inputLevelPercent);
 
-            result.activity = (result.maxLevel > _threshold) ? eAudioActivity.aActive : eAudioActivity.aSilent;
+            result.activity = (result.maxLevel > threshold) ? eAudioActivity.aActive : eAudioActivity.aSilent;
 
             // decide activity using additional filter considering statistics
             eAudioActivity activity = eAudioActivity.aActive;
