@@ -24,8 +24,7 @@ namespace FenviVo.Audio
 			// buffers must hold at least one PCM frame and one compressed frame.
 			fixed(byte* pcmFramePtr = &pcmFrame[0], compressedFramePtr = &compressedFrame[0])
 			{
-				int retVal = ICodecApi.CompressFrame(_id, pcmFramePtr, compressedFramePtr);
-				return retVal;
+				return ICodecApi.CompressFrame(_id, pcmFramePtr, compressedFramePtr);
 			}
 		}
 		
@@ -35,8 +34,7 @@ namespace FenviVo.Audio
 			{
 				// Only the PCM length is passed; bitStream must hold at least pcmStream.Length /
 				// GetCompressionRatio() bytes.
-				int retVal = ICodecApi.Compress(_id, pcmStreamPtr, pcmStream.Length, bitStreamPtr);
-				return retVal;
+				return ICodecApi.Compress(_id, pcmStreamPtr, pcmStream.Length, bitStreamPtr);
 			}
 		}
 
@@ -44,8 +42,7 @@ namespace FenviVo.Audio
 		{
 			fixed(byte* compressedFramePtr = &compressedFrame[0], pcmFramePtr = &pcmFrame[0])
 			{
-				int retVal = ICodecApi.DeCompressFrame(_id, compressedFramePtr, pcmFramePtr);
-				return retVal;
+				return ICodecApi.DeCompressFrame(_id, compressedFramePtr, pcmFramePtr);
 			}
 		}
 		
@@ -53,8 +50,7 @@ namespace FenviVo.Audio
 		{
 			fixed(byte* bitStreamPtr = &bitStream[0], pcmStreamPtr = &pcmStream[0])
 			{
-				int retVal = ICodecApi.DeCompress(_id, bitStreamPtr, bitStream.Length, pcmStreamPtr);
-				return retVal;
+				return ICodecApi.DeCompress(_id, bitStreamPtr, bitStream.Length, pcmStreamPtr);
 			}
 		}
 		

@@ -171,11 +171,10 @@ namespace FenviVo.Audio
             {
                 fixed (char* pName = name)
                 {
-                    Int64 id = AudioApi.CreatePlayerRecorder(config, pName);
-                    _id = id;
+                    _id = AudioApi.CreatePlayerRecorder(config, pName);
                     // Init (DTMF tables and native init) runs only for a valid handle; on failure
                     // the object still exists with a bad id.
-                    if (id > 0)
+                    if (_id > 0)
                     {
                         Init();
                         Logger.WriteLog("created " + config + ", " + name + "(id = " + _id + ")", Logger.LOGLEVEL.LOGLEVEL_INFO);
@@ -194,9 +193,8 @@ namespace FenviVo.Audio
             unsafe
             {
                 // A null name asks the native library for the default device of the given kind.
-                Int64 id = AudioApi.CreatePlayerRecorder(config, null);
-                _id = id;
-                if (id > 0)
+                _id = AudioApi.CreatePlayerRecorder(config, null);
+                if (_id > 0)
                 {
                     Init();
                 }
