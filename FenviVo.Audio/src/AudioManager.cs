@@ -67,7 +67,7 @@ namespace FenviVo.Audio
 		}
 
 		public AudioManager()
-			: this("ZMM USB Phone", "ZMM USB Phone")
+			: this(WavePlayerRecorder.DEFAULT_AUDIO_DEVICE_NAME, WavePlayerRecorder.DEFAULT_AUDIO_DEVICE_NAME)
 		{
 		}
 
@@ -220,7 +220,7 @@ namespace FenviVo.Audio
 				InitPlayer();
 			_player.WaveOutPlayFrameFinished -= new WaveOutDeviceEventHandler(OnPlayFileFinishedEvent);
 
-				if (!_player.Play(buff, _loopedPlay, frameId))
+			if (!_player.Play(buff, _loopedPlay, frameId))
 			{
 				retVal = false;
 			}
