@@ -28,7 +28,7 @@ namespace FenviVo.Audio
             // not lengths.
             byte[] processedFrame = new byte[frame.Length];
 
-            //get a pinter to the source
+            //get a pointer to the source
             GCHandle inPtr = GCHandle.Alloc(frame, GCHandleType.Pinned);
 
             //get a pointer to the destination
