@@ -2,17 +2,17 @@ using FenviVo.Common;
 
 namespace FenviVo.Grabber
 {
-	public class UserAccountStatusChnagedNotification
+	public class UserAccountStatusChangedNotification
 	{
 		eUserAccountStatus	_status			= eUserAccountStatus.sValid;
 		string				_description	= "";
 
-		public UserAccountStatusChnagedNotification( eUserAccountStatus status )
+		public UserAccountStatusChangedNotification( eUserAccountStatus status )
 		{
 			_status = status;
 		}
 
-		public UserAccountStatusChnagedNotification( eUserAccountStatus status, string description )
+		public UserAccountStatusChangedNotification( eUserAccountStatus status, string description )
 		{
 			_status = status;
 			_description = description;
