@@ -213,7 +213,7 @@ namespace FenviVo.Grabber
         {
             switch (NetMessage.ExtractID(e.Data))
             {
-                case 225: // close streaming
+                case NetMessage.ID_MOBILE_END_OF_VIDEO_SESSION: // close streaming
                     // The reader is stopped before base handling, so no more file frames are read.
                     StopReader();
                     base.OnNetEvent(sender, e);

@@ -43,10 +43,9 @@ namespace FenviVo.Grabber
 		{
 			base.HandleNetEvent( sender, e );
 
-			ushort msgId = NetMessage.ExtractID( e.Data );
-			switch ( msgId )
+			switch ( NetMessage.ExtractID( e.Data ) )
 			{
-				case 2:
+				case NetMessage.ID_PING_REPLY:
 				{
 					PingReply reply = new PingReply( e.Data );
 					if ( reply.IsValid && eOriginatorType.presence_server == reply.OriginatorType )

@@ -42,10 +42,9 @@ namespace FenviVo.Grabber
 		{
 			base.HandleNetEvent( sender, e );
 
-			ushort msgId = NetMessage.ExtractID( e.Data );
-			switch ( msgId )
+			switch ( NetMessage.ExtractID( e.Data ) )
 			{
-				case 2:
+				case NetMessage.ID_PING_REPLY:
 				{
 					PingReply reply = new PingReply( e.Data );
 					if ( reply.IsValid && eOriginatorType.presence_server == reply.OriginatorType )
@@ -54,7 +53,7 @@ namespace FenviVo.Grabber
 					}
 					break;
 				}
-				case 11:
+				case NetMessage.ID_REGISTRATION_RESP:
 				{
 					RegistrationResp reply = new RegistrationResp( e.Data );
 					if ( reply.IsValid && eOriginatorType.presence_server == reply.OriginatorType )
@@ -80,7 +79,7 @@ namespace FenviVo.Grabber
 					}
 					break;
 				}
-				case 13:
+				case NetMessage.ID_AUTHENTICATION_RESP:
 				{
 					AuthenticationResp reply = new AuthenticationResp( e.Data );
 					if ( reply.IsValid && eOriginatorType.presence_server == reply.OriginatorType )
