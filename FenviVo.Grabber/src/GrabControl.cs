@@ -41,7 +41,7 @@ namespace FenviVo.Grabber
 
         private const string PROFILE_DB_FILE = "grabprofdb.xml";
 
-        private const int INTERVAL_BEETWEEN_PINGS = 5000; // In milliseconds
+        private const int INTERVAL_BETWEEN_PINGS = 5000; // In milliseconds
         private const int PRESENCE_SERVER_ABSENCE_TIMEOUT = 5000; // In milliseconds
         private const int SCHEDULE_TIMER_INTERVAL = 1000; // In milliseconds
 
@@ -451,7 +451,7 @@ namespace FenviVo.Grabber
         /// </summary>
         public void StartScheduledTasks()
         {
-            _tmrScheduler = new System.Timers.Timer(1000); //1 sec
+            _tmrScheduler = new System.Timers.Timer(SCHEDULE_TIMER_INTERVAL);
             _tmrScheduler.Elapsed += new ElapsedEventHandler(OnSchedulerEvent);
             _tmrScheduler.AutoReset = true;
             _tmrScheduler.Enabled = true;
@@ -489,9 +489,9 @@ namespace FenviVo.Grabber
         {
             if (IsSchedulerActive)
             {
-                if (((System.Timers.Timer)source).Interval != 1000)
+                if (((System.Timers.Timer)source).Interval != SCHEDULE_TIMER_INTERVAL)
                 {
-                    ((System.Timers.Timer)source).Interval = 1000;
+                    ((System.Timers.Timer)source).Interval = SCHEDULE_TIMER_INTERVAL;
                 }
                 Schedule();
             }
@@ -573,7 +573,7 @@ namespace FenviVo.Grabber
         {
             get
             {
-                return (null != _tmrScheduler ? true : false);
+                return null != _tmrScheduler;
             }
         }
 
@@ -805,16 +805,16 @@ namespace FenviVo.Grabber
             {
                 bool equals = false;
                 IPAddress[] addressList = Dns.GetHostByName(Dns.GetHostName()).AddressList;
-                IPAddress[] loopback = new IPAddress[addressList.Length + 1];
+                IPAddress[] localAddresses = new IPAddress[addressList.Length + 1];
                 for (int i = 0; i < addressList.Length; i++)
                 {
-                    loopback[i] = addressList[i];
+                    localAddresses[i] = addressList[i];
                 }
-                loopback[loopback.Length - 1] = IPAddress.Parse("127.0.0.1");
+                localAddresses[localAddresses.Length - 1] = IPAddress.Parse("127.0.0.1");
 
-                for (int i = 0; (i < loopback.Length) && !equals; i++)
+                for (int i = 0; (i < localAddresses.Length) && !equals; i++)
                 {
-                    equals = Util.CompareByteArrays(_externalIP.Address.GetAddressBytes(), loopback[i].GetAddressBytes());
+                    equals = Util.CompareByteArrays(_externalIP.Address.GetAddressBytes(), localAddresses[i].GetAddressBytes());
                 }
 
                 return equals;
@@ -859,7 +859,7 @@ namespace FenviVo.Grabber
         /// Entry 0 is always "Default", followed by the recording devices the system reports, so
         /// the list is never empty.
         /// </summary>
-        public string[] CaptureAudiDevices
+        public string[] CaptureAudioDevices
         {
             get
             {

@@ -75,7 +75,7 @@ namespace FenviVo.Grabber
 			_chkPublic.Checked = _grabber.Profile.Public;
 
 			// Audio
-			_cmbAudioDevices.Items.AddRange(_grabControl.CaptureAudiDevices);
+			_cmbAudioDevices.Items.AddRange(_grabControl.CaptureAudioDevices);
 			if(	_cmbAudioDevices.Items.Contains(_grabber.Profile.AudioDevice) )
 				_cmbAudioDevices.SelectedItem = _grabber.Profile.AudioDevice;
 			else if( _cmbAudioDevices.Items.Count > 0 )
