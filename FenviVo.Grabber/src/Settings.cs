@@ -74,7 +74,6 @@ namespace FenviVo.Grabber
 			}
 			// do after presence servers creation
 			Logger.Type = _clientSettings.LogLevel;	
-			Logger.Type = _clientSettings.LogLevel;	
 			Logger.Url  = _clientSettings.WebLog ? _clientSettings.LogUrl : "";	
 		}
 
@@ -99,7 +98,7 @@ namespace FenviVo.Grabber
 					doc.Load( reader );
 				}
 				
-				int version = Util.GetXmlNodeData( doc, VERSION_NODE_XPATH, (int)1 );
+				int version = Util.GetXmlNodeData( doc, VERSION_NODE_XPATH, 1 );
 				_user = new UserInfo( Util.GetXmlNodeData( doc, LOGIN_NODE_XPATH ), Util.GetXmlNodeData( doc, PASSWORD_NODE_XPATH ), Guid );
 				_user.Level = UserInfo.eLevel.lRestricted;
 				if ( version >= VERSION )
@@ -142,15 +141,14 @@ namespace FenviVo.Grabber
 				doc.DocumentElement.AppendChild( userInfoRoot );
 
 				// create login node
-				XmlNode loginNode = null;
-				loginNode = doc.CreateElement( "login" );
+				XmlNode loginNode = doc.CreateElement( "login" );
 				loginNode.InnerText = _user.Login;
 				userInfoRoot.AppendChild( loginNode );
 		
 				// create password node
-				loginNode = doc.CreateElement( "psw" );
-				loginNode.InnerText = Convert.ToBase64String( System.Text.Encoding.UTF8.GetBytes( _user.Password ) );
-				userInfoRoot.AppendChild( loginNode );
+				XmlNode passwordNode = doc.CreateElement( "psw" );
+				passwordNode.InnerText = Convert.ToBase64String( System.Text.Encoding.UTF8.GetBytes( _user.Password ) );
+				userInfoRoot.AppendChild( passwordNode );
 
 				// create check updates node
 				XmlNode checkForUpdateNode = doc.CreateElement( "check_for_update" ); 
@@ -158,14 +156,14 @@ namespace FenviVo.Grabber
 				doc.DocumentElement.AppendChild( checkForUpdateNode );
 
 				// create client settings url node
-				XmlNode clientSettigsUrl = doc.CreateElement( "client_settings_url" ); 
-				clientSettigsUrl.InnerText = _clientSettingsUrl ;
-				doc.DocumentElement.AppendChild( clientSettigsUrl );
+				XmlNode clientSettingsUrlNode = doc.CreateElement( "client_settings_url" ); 
+				clientSettingsUrlNode.InnerText = _clientSettingsUrl ;
+				doc.DocumentElement.AppendChild( clientSettingsUrlNode );
 
 				// create ip settings url node
-				XmlNode ipSettigsUrl = doc.CreateElement( "ip_settings_url" ); 
-				ipSettigsUrl.InnerText = _ipSettingsUrl ;
-				doc.DocumentElement.AppendChild( ipSettigsUrl );
+				XmlNode ipSettingsUrlNode = doc.CreateElement( "ip_settings_url" ); 
+				ipSettingsUrlNode.InnerText = _ipSettingsUrl ;
+				doc.DocumentElement.AppendChild( ipSettingsUrlNode );
 
 				// write doc to the file
 				XmlTextWriter writer = new XmlTextWriter( _fileName, System.Text.Encoding.UTF8 );
