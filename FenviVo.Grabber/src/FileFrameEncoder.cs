@@ -170,14 +170,14 @@ namespace FenviVo.Grabber
                             // The requested position is kept only if more than 10 whole seconds
                             // remain; otherwise playback starts at frame 1. Example: 3000 frames
                             // at 25 fps, position 2800 leaves 200/25 = 8, so frame 1.
-                            _reader.CurrentFrame = (ulong)(((ulong)((long)_reader.FramesCount - position) / (ulong)_reader.FrameRate) > 10 ? position : 1);
-                            Logger.WriteLog(String.Format("FILE READER started"), 8);
+                            _reader.CurrentFrame = (ulong)(((ulong)(_reader.FramesCount - position) / (ulong)_reader.FrameRate) > 10 ? position : 1);
+                            Logger.WriteLog("FILE READER started", 8);
                             return true;
                         }
                         return false;
                     case ePlayerCommand.stop:
                         StopReader();
-                        Logger.WriteLog(String.Format("FILE READER stopped"), 8);
+                        Logger.WriteLog("FILE READER stopped", 8);
                         return true;
                     // Same as stop, without logging.
                     case ePlayerCommand.end:
@@ -186,7 +186,7 @@ namespace FenviVo.Grabber
                     case ePlayerCommand.set_position:
                         if (_reader != null && _reader.IsActive)
                         {
-                            _reader.CurrentFrame = (ulong)(((ulong)((long)_reader.FramesCount - position) / (ulong)_reader.FrameRate) > 10 ? position : 1);
+                            _reader.CurrentFrame = (ulong)(((ulong)(_reader.FramesCount - position) / (ulong)_reader.FrameRate) > 10 ? position : 1);
                             Logger.WriteLog(String.Format("FILE READER set pos: {0}", _reader.CurrentFrame), 8);
                             return true;
                         }

@@ -61,7 +61,7 @@ namespace FenviVo.Grabber
             _codecParameters.Param[0] = p;
         }
         #endregion conversion and utilities
-        #region publitc members
+        #region public members
         public System.Net.IPEndPoint RemoteEP
         {
             get { return _endpoint; }
@@ -130,8 +130,7 @@ namespace FenviVo.Grabber
             // A null frame yields an empty stream, so HandleFrame passes on an empty array.
             if (frame != null)
             {
-                Image resized = null;
-                resized = frame.Scale(_frameSize.Width, _frameSize.Height);
+                Image resized = frame.Scale(_frameSize.Width, _frameSize.Height);
                 AdjustQuality();
                 resized.Save(ms, _codec, _codecParameters);
                 resized.Dispose();
