@@ -177,11 +177,11 @@ namespace FenviVo.Audio
                     if (_id > 0)
                     {
                         Init();
-                        Logger.WriteLog("created " + config + ", " + name + "(id = " + _id + ")", Logger.LOGLEVEL.LOGLEVEL_INFO);
+                        Logger.WriteLog("created " + config + ", " + name + "(id = " + _id + ")", Logger.LogLevel.INFO);
                     }
                     else
                     {
-                        Logger.WriteLog("failed to create " + config + ", " + name, Logger.LOGLEVEL.LOGLEVEL_ERROR);
+                        Logger.WriteLog("failed to create " + config + ", " + name, Logger.LogLevel.ERROR);
                     }
                 }
             }
@@ -200,7 +200,7 @@ namespace FenviVo.Audio
                 }
                 else
                 {
-                    Logger.WriteLog("failed to create default " + config, Logger.LOGLEVEL.LOGLEVEL_ERROR);
+                    Logger.WriteLog("failed to create default " + config, Logger.LogLevel.ERROR);
                 }
             }
         }
@@ -325,8 +325,8 @@ namespace FenviVo.Audio
             }
             catch (Exception exc)
             {
-                Logger.WriteLog(exc.Message, Logger.LOGLEVEL.LOGLEVEL_ERROR);
-                Logger.WriteLog(exc.StackTrace, Logger.LOGLEVEL.LOGLEVEL_ERROR);
+                Logger.WriteLog(exc.Message, Logger.LogLevel.ERROR);
+                Logger.WriteLog(exc.StackTrace, Logger.LogLevel.ERROR);
             }
             return played;
         }
@@ -501,8 +501,8 @@ namespace FenviVo.Audio
             }
             catch (Exception exc)
             {
-                Logger.WriteLog(exc.Message, Logger.LOGLEVEL.LOGLEVEL_ERROR);
-                Logger.WriteLog(exc.StackTrace, Logger.LOGLEVEL.LOGLEVEL_ERROR);
+                Logger.WriteLog(exc.Message, Logger.LogLevel.ERROR);
+                Logger.WriteLog(exc.StackTrace, Logger.LogLevel.ERROR);
             }
         }
 
@@ -682,8 +682,8 @@ namespace FenviVo.Audio
             }
             catch (Exception exc)
             {
-                Logger.WriteLog(exc.Message, Logger.LOGLEVEL.LOGLEVEL_ERROR);
-                Logger.WriteLog(exc.StackTrace, Logger.LOGLEVEL.LOGLEVEL_ERROR);
+                Logger.WriteLog(exc.Message, Logger.LogLevel.ERROR);
+                Logger.WriteLog(exc.StackTrace, Logger.LogLevel.ERROR);
             }
 
             return null;

@@ -59,7 +59,7 @@ namespace FenviVo.Common
 							}
 						}
 					}
-					catch (Exception x) { Logger.WriteLog(x.Message, Logger.eLogLevel.lError); Logger.WriteLog(x.StackTrace, Logger.eLogLevel.lError); }
+					catch (Exception x) { Logger.WriteLog(x.Message, Logger.LogLevel.ERROR); Logger.WriteLog(x.StackTrace, Logger.LogLevel.ERROR); }
 					break;
 				}
 			}

@@ -125,7 +125,7 @@ namespace FenviVo.Common
 
 				ret = true;
 			}
-			catch (System.Exception x) { Logger.WriteLog(x.Message, Logger.eLogLevel.lError); Logger.WriteLog(x.StackTrace, Logger.eLogLevel.lError); ret = false; }
+			catch (System.Exception x) { Logger.WriteLog(x.Message, Logger.LogLevel.ERROR); Logger.WriteLog(x.StackTrace, Logger.LogLevel.ERROR); ret = false; }
 
 			return ret; 
 		}
@@ -154,7 +154,7 @@ namespace FenviVo.Common
 					_recipients.Add(node.InnerText);
 				}
 			}
-			catch (System.Exception x) { Logger.WriteLog(x.Message, Logger.eLogLevel.lError); Logger.WriteLog(x.StackTrace, Logger.eLogLevel.lError); }
+			catch (System.Exception x) { Logger.WriteLog(x.Message, Logger.LogLevel.ERROR); Logger.WriteLog(x.StackTrace, Logger.LogLevel.ERROR); }
 		}
 	}
 }

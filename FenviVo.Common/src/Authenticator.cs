@@ -68,7 +68,7 @@ namespace FenviVo.Common
 
 				return hash.Hash;
 			}
-			catch (System.Exception x) { Logger.WriteLog(x.Message, Logger.eLogLevel.lError); Logger.WriteLog(x.StackTrace, Logger.eLogLevel.lError); }
+			catch (System.Exception x) { Logger.WriteLog(x.Message, Logger.LogLevel.ERROR); Logger.WriteLog(x.StackTrace, Logger.LogLevel.ERROR); }
 
 			return null;
 		}

@@ -271,8 +271,8 @@ namespace FenviVo.Common
 				return true;
 			}
 			catch(Exception e) {
-				Logger.WriteLog(e.Message, Logger.eLogLevel.lError);
-				Logger.WriteLog(e.StackTrace, Logger.eLogLevel.lError);
+				Logger.WriteLog(e.Message, Logger.LogLevel.ERROR);
+				Logger.WriteLog(e.StackTrace, Logger.LogLevel.ERROR);
 				
 				return false;
 			}			
@@ -307,8 +307,8 @@ namespace FenviVo.Common
 				_sentBytes = Util.GetXmlNodeData(doc.FirstChild,"download", (long)0);
 			}
 			catch(Exception e) {
-				Logger.WriteLog(e.Message, Logger.eLogLevel.lError);
-				Logger.WriteLog(e.StackTrace, Logger.eLogLevel.lError);
+				Logger.WriteLog(e.Message, Logger.LogLevel.ERROR);
+				Logger.WriteLog(e.StackTrace, Logger.LogLevel.ERROR);
 			}		
 		}
 

@@ -206,8 +206,8 @@ namespace FenviVo.Common
 			{
 				// A bad document leaves every default, not a mix.
 				SetDefaults();
-				Logger.WriteLog(e.Message, Logger.eLogLevel.lError);
-				Logger.WriteLog(e.StackTrace, Logger.eLogLevel.lError);
+				Logger.WriteLog(e.Message, Logger.LogLevel.ERROR);
+				Logger.WriteLog(e.StackTrace, Logger.LogLevel.ERROR);
 			}
 			
 			return false;

@@ -57,8 +57,8 @@ namespace FenviVo.Common
 			}
 			catch(Exception e)
 			{
-				Logger.WriteLog(e.Message, Logger.eLogLevel.lError);
-				Logger.WriteLog(e.StackTrace, Logger.eLogLevel.lError);
+				Logger.WriteLog(e.Message, Logger.LogLevel.ERROR);
+				Logger.WriteLog(e.StackTrace, Logger.LogLevel.ERROR);
 			}
 			
 			return result;

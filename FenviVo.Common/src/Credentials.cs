@@ -81,8 +81,8 @@ namespace FenviVo.Common
 			}
 			catch(Exception e)
 			{
-				Logger.WriteLog(e.Message, Logger.eLogLevel.lError);
-				Logger.WriteLog(e.StackTrace, Logger.eLogLevel.lError);
+				Logger.WriteLog(e.Message, Logger.LogLevel.ERROR);
+				Logger.WriteLog(e.StackTrace, Logger.LogLevel.ERROR);
 				
 				return false;
 			}			
@@ -105,8 +105,8 @@ namespace FenviVo.Common
 			}
 			catch(Exception e)
 			{
-				Logger.WriteLog(e.Message, Logger.eLogLevel.lError);
-				Logger.WriteLog(e.StackTrace, Logger.eLogLevel.lError);
+				Logger.WriteLog(e.Message, Logger.LogLevel.ERROR);
+				Logger.WriteLog(e.StackTrace, Logger.LogLevel.ERROR);
 			}		
 		}
 		

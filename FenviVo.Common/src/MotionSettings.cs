@@ -86,8 +86,8 @@ namespace FenviVo.Common
 			}
 			catch ( Exception exc )
 			{
-				Generic.Logger.WriteLog( exc.Message, Generic.errorlevel.diagnostics );
-				Generic.Logger.WriteLog( exc.StackTrace, Generic.errorlevel.diagnostics );
+				Generic.Logger.WriteLog( exc.Message, Generic.Logger.LogLevel.LOW );
+				Generic.Logger.WriteLog( exc.StackTrace, Generic.Logger.LogLevel.LOW );
 				return false;
 			}
 
@@ -110,8 +110,8 @@ namespace FenviVo.Common
 			}
 			catch ( Exception exc )
 			{
-				Generic.Logger.WriteLog( exc.Message, Generic.errorlevel.diagnostics );
-				Generic.Logger.WriteLog( exc.StackTrace, Generic.errorlevel.diagnostics );
+				Generic.Logger.WriteLog( exc.Message, Generic.Logger.LogLevel.LOW );
+				Generic.Logger.WriteLog( exc.StackTrace, Generic.Logger.LogLevel.LOW );
 			}
 		}
 		#region IBinSerializable Members
@@ -156,8 +156,8 @@ namespace FenviVo.Common
 				}
 				catch( Exception exc )
 				{
-					Generic.Logger.WriteLog( exc.Message, Generic.errorlevel.diagnostics );
-					Generic.Logger.WriteLog( exc.StackTrace, Generic.errorlevel.diagnostics );
+					Generic.Logger.WriteLog( exc.Message, Generic.Logger.LogLevel.LOW );
+					Generic.Logger.WriteLog( exc.StackTrace, Generic.Logger.LogLevel.LOW );
 				}
 			}
 			return -1;

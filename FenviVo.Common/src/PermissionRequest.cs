@@ -117,8 +117,8 @@ namespace FenviVo.Common
 			}
 			catch ( Exception exc )
 			{
-				Generic.Logger.WriteLog( exc.Message, Generic.errorlevel.diagnostics );
-				Generic.Logger.WriteLog( exc.StackTrace, Generic.errorlevel.diagnostics );
+				Generic.Logger.WriteLog( exc.Message, Generic.Logger.LogLevel.LOW );
+				Generic.Logger.WriteLog( exc.StackTrace, Generic.Logger.LogLevel.LOW );
 				return false;
 			}
 		}

@@ -103,8 +103,8 @@ namespace FenviVo.Common
 					ret = FromXmlNode(doc.InnerXml);
 				}
 				catch (Exception ex) {
-					Logger.WriteLog(ex.Message,			Logger.eLogLevel.lError);
-					Logger.WriteLog(ex.StackTrace,		Logger.eLogLevel.lError);
+					Logger.WriteLog(ex.Message,			Logger.LogLevel.ERROR);
+					Logger.WriteLog(ex.StackTrace,		Logger.LogLevel.ERROR);
 				}
 			}
 			return ret;
@@ -129,8 +129,8 @@ namespace FenviVo.Common
 				else {ret = false;}
 			}
 			catch (Exception ex) {
-				Logger.WriteLog(ex.Message,			Logger.eLogLevel.lError);
-				Logger.WriteLog(ex.StackTrace,		Logger.eLogLevel.lError);
+				Logger.WriteLog(ex.Message,			Logger.LogLevel.ERROR);
+				Logger.WriteLog(ex.StackTrace,		Logger.LogLevel.ERROR);
 			}
 			return ret;
 		}
@@ -409,8 +409,8 @@ namespace FenviVo.Common
 				ret = true;
 			}
 			catch (Exception ex) {
-				Logger.WriteLog(ex.Message,			Logger.eLogLevel.lError);
-				Logger.WriteLog(ex.StackTrace,		Logger.eLogLevel.lError);
+				Logger.WriteLog(ex.Message,			Logger.LogLevel.ERROR);
+				Logger.WriteLog(ex.StackTrace,		Logger.LogLevel.ERROR);
 			}
 			return ret;
 		}
@@ -469,8 +469,8 @@ namespace FenviVo.Common
 				return true;
 			}
 			catch (Exception ex) {
-				Logger.WriteLog(ex.Message,			Logger.eLogLevel.lError);
-				Logger.WriteLog(ex.StackTrace,		Logger.eLogLevel.lError);
+				Logger.WriteLog(ex.Message,			Logger.LogLevel.ERROR);
+				Logger.WriteLog(ex.StackTrace,		Logger.LogLevel.ERROR);
 			}
 			return false;
 		}
@@ -487,8 +487,8 @@ namespace FenviVo.Common
 				ret = Save();
 			}
 			catch (Exception ex) {
-				Logger.WriteLog(ex.Message,			Logger.eLogLevel.lError);
-				Logger.WriteLog(ex.StackTrace,		Logger.eLogLevel.lError);
+				Logger.WriteLog(ex.Message,			Logger.LogLevel.ERROR);
+				Logger.WriteLog(ex.StackTrace,		Logger.LogLevel.ERROR);
 			}
 
 			return ret;

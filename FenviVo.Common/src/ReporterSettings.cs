@@ -43,8 +43,8 @@ namespace FenviVo.Common
 					ret = FromXmlNode(doc.InnerXml);
 				}
 				catch (Exception ex) {
-					Logger.WriteLog(ex.Message,			Logger.eLogLevel.lError);
-					Logger.WriteLog(ex.StackTrace,		Logger.eLogLevel.lError);
+					Logger.WriteLog(ex.Message,			Logger.LogLevel.ERROR);
+					Logger.WriteLog(ex.StackTrace,		Logger.LogLevel.ERROR);
 				}
 			}
 			return ret;
@@ -66,8 +66,8 @@ namespace FenviVo.Common
 				else {ret = false;}
 			}
 			catch (Exception ex) {
-				Logger.WriteLog(ex.Message,			Logger.eLogLevel.lError);
-				Logger.WriteLog(ex.StackTrace,		Logger.eLogLevel.lError);
+				Logger.WriteLog(ex.Message,			Logger.LogLevel.ERROR);
+				Logger.WriteLog(ex.StackTrace,		Logger.LogLevel.ERROR);
 			}
 			return ret;
 		}
@@ -137,8 +137,8 @@ namespace FenviVo.Common
 				ret = true;
 			}
 			catch (Exception ex) {
-				Logger.WriteLog(ex.Message,			Logger.eLogLevel.lError);
-				Logger.WriteLog(ex.StackTrace,		Logger.eLogLevel.lError);
+				Logger.WriteLog(ex.Message,			Logger.LogLevel.ERROR);
+				Logger.WriteLog(ex.StackTrace,		Logger.LogLevel.ERROR);
 			}
 			return ret;
 		}
@@ -164,8 +164,8 @@ namespace FenviVo.Common
 				return true;
 			}
 			catch (Exception ex) {
-				Logger.WriteLog(ex.Message,			Logger.eLogLevel.lError);
-				Logger.WriteLog(ex.StackTrace,		Logger.eLogLevel.lError);
+				Logger.WriteLog(ex.Message,			Logger.LogLevel.ERROR);
+				Logger.WriteLog(ex.StackTrace,		Logger.LogLevel.ERROR);
 			}
 			return false;
 		}
@@ -180,8 +180,8 @@ namespace FenviVo.Common
 				ret = Save();
 			}
 			catch (Exception ex) {
-				Logger.WriteLog(ex.Message,			Logger.eLogLevel.lError);
-				Logger.WriteLog(ex.StackTrace,		Logger.eLogLevel.lError);
+				Logger.WriteLog(ex.Message,			Logger.LogLevel.ERROR);
+				Logger.WriteLog(ex.StackTrace,		Logger.LogLevel.ERROR);
 			}
 
 			return ret;

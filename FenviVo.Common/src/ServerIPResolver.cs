@@ -66,8 +66,8 @@ namespace FenviVo.Common
 				ret = true;
 			}
 			catch (Exception ex) {
-				Logger.WriteLog(ex.Message,			Logger.eLogLevel.lError);
-				Logger.WriteLog(ex.StackTrace,		Logger.eLogLevel.lError);
+				Logger.WriteLog(ex.Message,			Logger.LogLevel.ERROR);
+				Logger.WriteLog(ex.StackTrace,		Logger.LogLevel.ERROR);
 				// On any failure the list becomes a single loopback endpoint on port 1234 and the
 				// method still returns true.
 				try { _ip = new IPEndPoint[] { new IPEndPoint(Dns.GetHostByName("127.0.0.1").AddressList[0], 1234) }; }

@@ -52,8 +52,8 @@ namespace FenviVo.Common
 				// load default policy in case of any problems
 				CreateDefaultPolicy();
 
-				Generic.Logger.WriteLog(ex.Message,			Generic.Logger.eLogLevel.lError);
-				Generic.Logger.WriteLog(ex.StackTrace,		Generic.Logger.eLogLevel.lError);
+				Generic.Logger.WriteLog(ex.Message,			Generic.Logger.LogLevel.ERROR);
+				Generic.Logger.WriteLog(ex.StackTrace,		Generic.Logger.LogLevel.ERROR);
 			}
 		}
 		// create default policy - basic
@@ -88,8 +88,8 @@ namespace FenviVo.Common
 				ret = true;
 			}
 			catch (Exception ex) {
-				Generic.Logger.WriteLog(ex.Message,			Generic.Logger.eLogLevel.lError);
-				Generic.Logger.WriteLog(ex.StackTrace,		Generic.Logger.eLogLevel.lError);
+				Generic.Logger.WriteLog(ex.Message,			Generic.Logger.LogLevel.ERROR);
+				Generic.Logger.WriteLog(ex.StackTrace,		Generic.Logger.LogLevel.ERROR);
 			}
 			return ret;
 		}

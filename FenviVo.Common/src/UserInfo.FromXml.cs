@@ -54,8 +54,8 @@ namespace FenviVo.Common {
                     _settings = new UserSettings(settings.OuterXml);
                 }
             } catch(Exception e) {
-                Logger.WriteLog(e.Message, Logger.eLogLevel.lError);
-                Logger.WriteLog(e.StackTrace, Logger.eLogLevel.lError);
+                Logger.WriteLog(e.Message, Logger.LogLevel.ERROR);
+                Logger.WriteLog(e.StackTrace, Logger.LogLevel.ERROR);
             }
         }
     }

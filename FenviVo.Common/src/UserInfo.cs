@@ -320,8 +320,8 @@ namespace FenviVo.Common {
 
                 return true;
             } catch(Exception e) {
-                Logger.WriteLog(e.Message, Logger.eLogLevel.lError);
-                Logger.WriteLog(e.StackTrace, Logger.eLogLevel.lError);
+                Logger.WriteLog(e.Message, Logger.LogLevel.ERROR);
+                Logger.WriteLog(e.StackTrace, Logger.LogLevel.ERROR);
             }
 
             return false;

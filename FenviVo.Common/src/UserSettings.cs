@@ -164,8 +164,8 @@ namespace FenviVo.Common {
 
                 return true;
             } catch(Exception e) {
-                Logger.WriteLog(e.Message, Logger.eLogLevel.lError);
-                Logger.WriteLog(e.StackTrace, Logger.eLogLevel.lError);
+                Logger.WriteLog(e.Message, Logger.LogLevel.ERROR);
+                Logger.WriteLog(e.StackTrace, Logger.LogLevel.ERROR);
             }
 
             return false;
@@ -189,8 +189,8 @@ namespace FenviVo.Common {
             } catch(Exception e) {
                 // After a failure, fields read before it keep their new values and the rest keep
                 // their old ones.
-                Logger.WriteLog(e.Message, Logger.eLogLevel.lError);
-                Logger.WriteLog(e.StackTrace, Logger.eLogLevel.lError);
+                Logger.WriteLog(e.Message, Logger.LogLevel.ERROR);
+                Logger.WriteLog(e.StackTrace, Logger.LogLevel.ERROR);
             }
         }
         /// <summary>
@@ -219,8 +219,8 @@ namespace FenviVo.Common {
 
                     return bytesRead;
                 } catch(Exception e) {
-                    Logger.WriteLog(e.Message, Logger.eLogLevel.lError);
-                    Logger.WriteLog(e.StackTrace, Logger.eLogLevel.lError);
+                    Logger.WriteLog(e.Message, Logger.LogLevel.ERROR);
+                    Logger.WriteLog(e.StackTrace, Logger.LogLevel.ERROR);
                 }
 
                 

@@ -6,41 +6,19 @@ using System.Text;
 namespace FenviVo.Generic
 {
 	/// <summary>
-	/// Level of the socket diagnostics (the bit of value 4 in the mask).
-	/// </summary>
-	public enum errorlevel : ulong
-	{
-		diagnostics = 4
-	}
-
-	/// <summary>
 	/// The program's log: timestamped lines appended to the file given to OpenLog, and posted to
 	/// Url when one is set. A line is written when its level shares a bit with the mask set through
-	/// Type (1 errors, 4 socket diagnostics, 8 info, 128 lifecycle).
+	/// Type, made of LogLevel bits: ERROR, LOW (socket diagnostics), INFO and HIGH (lifecycle).
 	/// </summary>
 	public static class Logger
 	{
-		public enum tracelevel : ulong
-		{
-			LOW = 4,
-			HIGH = 128,
-			ALL = ulong.MaxValue
-		}
-
-		public enum eLogLevel : ulong
-		{
-			lError = 1
-		}
-
-		public enum LOGLEVEL : ulong
-		{
-			LOGLEVEL_INFO = 8,
-			LOGLEVEL_ERROR = 1
-		}
-
 		public enum LogLevel : ulong
 		{
-			INFO = 8
+			ERROR = 1,
+			LOW = 4,
+			INFO = 8,
+			HIGH = 128,
+			ALL = ulong.MaxValue
 		}
 
 		// variables
@@ -94,7 +72,7 @@ namespace FenviVo.Generic
 
 		public static void WriteLog(string message)
 		{
-			WriteLog(message, tracelevel.ALL);
+			WriteLog(message, LogLevel.ALL);
 		}
 
 		public static void WriteLog(string message, ulong level)
@@ -116,20 +94,12 @@ namespace FenviVo.Generic
 				Post(line);
 		}
 
-		public static void WriteLog(string format, ulong level, params object[] args)
+		public static void WriteLog(string format, LogLevel level, params object[] args)
 		{
-			WriteLog(String.Format(format, args), level);
+			WriteLog(String.Format(format, args), (ulong)level);
 		}
 
-		public static void WriteLog(string message, tracelevel level) { WriteLog(message, (ulong)level); }
-
-		public static void WriteLog(string message, eLogLevel level) { WriteLog(message, (ulong)level); }
-
-		public static void WriteLog(string message, LOGLEVEL level) { WriteLog(message, (ulong)level); }
-
 		public static void WriteLog(string message, LogLevel level) { WriteLog(message, (ulong)level); }
-
-		public static void WriteLog(string message, errorlevel level) { WriteLog(message, (ulong)level); }
 
 		private static void Post(string line)
 		{

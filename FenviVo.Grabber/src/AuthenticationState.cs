@@ -27,7 +27,7 @@ namespace FenviVo.Grabber
 
 		public override void	Init( GrabControl app )
 		{
-			Logger.WriteLog( "Entering " + ToString(), 8 ); 
+			Logger.WriteLog( "Entering " + ToString(), Logger.LogLevel.INFO ); 
 			_app = app;
 			_app.SetUI( this, new UICallbackEventArgs( UICallbackEventArgs.eType.tControlStateChanged, (byte)_state ) );
 			_app.SetUI( this, new UICallbackEventArgs( UICallbackEventArgs.eType.tSetStatusMessage, "Authenticating, please wait..." ) );
@@ -39,7 +39,7 @@ namespace FenviVo.Grabber
 		{
 			_message = null;
 			StopControlTimer();
-			Logger.WriteLog( "Leaving " + ToString(), 8 ); 
+			Logger.WriteLog( "Leaving " + ToString(), Logger.LogLevel.INFO ); 
 		}
 
 		public override void	HandleNetEvent( object sender, NetEventArgs e )

@@ -64,7 +64,7 @@ namespace FenviVo.Grabber
             }
             catch (Exception e)
             {
-                Logger.WriteLog(String.Format("CaptureFileReader: {0}", e.Message), 1);
+                Logger.WriteLog(String.Format("CaptureFileReader: {0}", e.Message), Logger.LogLevel.ERROR);
                 Stop();
                 return false;
             }
@@ -109,7 +109,7 @@ namespace FenviVo.Grabber
             int length = _reader.ReadInt32();
             if (length < 0 || length > left - FRAME_HEADER_LENGTH)
             {
-                Logger.WriteLog(String.Format("CaptureFileReader: corrupt frame {0} ({1} B)", _currentFrame, length), 1);
+                Logger.WriteLog(String.Format("CaptureFileReader: corrupt frame {0} ({1} B)", _currentFrame, length), Logger.LogLevel.ERROR);
                 return null;
             }
             Frame frame = new Frame(codec, _reader.ReadBytes(length));

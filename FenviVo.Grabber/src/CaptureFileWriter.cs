@@ -63,7 +63,7 @@ namespace FenviVo.Grabber
                     _writer = new BinaryWriter(new FileStream(file, FileMode.Create, FileAccess.Write, FileShare.Read));
                     _writer.Write(_frameRate);
                     _writer.Write(_framesCount);
-                    Logger.WriteLog(String.Format("capture started: {0}", file), 8);
+                    Logger.WriteLog(String.Format("capture started: {0}", file), Logger.LogLevel.INFO);
                     return true;
                 }
                 catch (Exception e)
@@ -146,7 +146,7 @@ namespace FenviVo.Grabber
             {
                 _writer.Seek(4, SeekOrigin.Begin);
                 _writer.Write(_framesCount);
-                Logger.WriteLog(String.Format("capture ended: {0}, {1} frames", _file, _framesCount), 8);
+                Logger.WriteLog(String.Format("capture ended: {0}, {1} frames", _file, _framesCount), Logger.LogLevel.INFO);
             }
             catch (Exception e)
             {
@@ -162,7 +162,7 @@ namespace FenviVo.Grabber
         private void Fail(string description)
         {
             _lastErrorDescription = description;
-            Logger.WriteLog(String.Format("capture {0}: {1}", _file, description), 1);
+            Logger.WriteLog(String.Format("capture {0}: {1}", _file, description), Logger.LogLevel.ERROR);
         }
         #endregion writing
 
@@ -236,7 +236,7 @@ namespace FenviVo.Grabber
                 }
                 catch (Exception e)
                 {
-                    Logger.WriteLog(String.Format("capture {0}: {1}", file, e.Message), 1);
+                    Logger.WriteLog(String.Format("capture {0}: {1}", file, e.Message), Logger.LogLevel.ERROR);
                 }
             }
             return infos;

@@ -126,8 +126,8 @@ namespace FenviVo.Grabber
                 {
                     // Errors are logged and reported but the timer keeps running, so the next tick
                     // reads on.
-                    Logger.WriteLog(String.Format("FileFrameEncoder: {0}", e.Message), 1);
-                    Logger.WriteLog(e.StackTrace, 1);
+                    Logger.WriteLog(String.Format("FileFrameEncoder: {0}", e.Message), Logger.LogLevel.ERROR);
+                    Logger.WriteLog(e.StackTrace, Logger.LogLevel.ERROR);
                     NotifyStateEventListeners(new GrabberStateEventArgs(eGrabberMode.file, eGrabberState.error, e.Message));
                 }
             }
@@ -157,7 +157,7 @@ namespace FenviVo.Grabber
 
         public bool SetMedia(string device, ePlayerCommand command, long position)
         {
-            Logger.WriteLog(String.Format("FILE READER received: {0}/{1}", command, position), 8);
+            Logger.WriteLog(String.Format("FILE READER received: {0}/{1}", command, position), Logger.LogLevel.INFO);
             lock (_lock)
             {
                 switch (command)
@@ -171,13 +171,13 @@ namespace FenviVo.Grabber
                             // remain; otherwise playback starts at frame 1. Example: 3000 frames
                             // at 25 fps, position 2800 leaves 200/25 = 8, so frame 1.
                             _reader.CurrentFrame = (ulong)(((ulong)(_reader.FramesCount - position) / (ulong)_reader.FrameRate) > 10 ? position : 1);
-                            Logger.WriteLog("FILE READER started", 8);
+                            Logger.WriteLog("FILE READER started", Logger.LogLevel.INFO);
                             return true;
                         }
                         return false;
                     case ePlayerCommand.stop:
                         StopReader();
-                        Logger.WriteLog("FILE READER stopped", 8);
+                        Logger.WriteLog("FILE READER stopped", Logger.LogLevel.INFO);
                         return true;
                     // Same as stop, without logging.
                     case ePlayerCommand.end:
@@ -187,14 +187,14 @@ namespace FenviVo.Grabber
                         if (_reader != null && _reader.IsActive)
                         {
                             _reader.CurrentFrame = (ulong)(((ulong)(_reader.FramesCount - position) / (ulong)_reader.FrameRate) > 10 ? position : 1);
-                            Logger.WriteLog(String.Format("FILE READER set pos: {0}", _reader.CurrentFrame), 8);
+                            Logger.WriteLog(String.Format("FILE READER set pos: {0}", _reader.CurrentFrame), Logger.LogLevel.INFO);
                             return true;
                         }
                         else if (StartReader(device))
                         {
                             SetFrameRate(_reader.FrameRate);
                             _reader.CurrentFrame = 1;
-                            Logger.WriteLog(String.Format("FILE READER started and set pos: {0}", _reader.CurrentFrame), 8);
+                            Logger.WriteLog(String.Format("FILE READER started and set pos: {0}", _reader.CurrentFrame), Logger.LogLevel.INFO);
                             return true;
                         }
                         return false;

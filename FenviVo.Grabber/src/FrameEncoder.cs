@@ -140,7 +140,7 @@ namespace FenviVo.Grabber
                 }
                 catch (Exception e)
                 {
-                    Logger.WriteLog(String.Format("FrameEncoder: {0}", e.Message), 1);
+                    Logger.WriteLog(String.Format("FrameEncoder: {0}", e.Message), Logger.LogLevel.ERROR);
                     started = false;
                 }
 
@@ -160,7 +160,7 @@ namespace FenviVo.Grabber
                 _captureTimer.Elapsed += new ElapsedEventHandler(OnCaptureTimer);
                 _captureTimer.AutoReset = true;
                 _captureTimer.Start();
-                Logger.WriteLog(String.Format("FrameEncoder: started {0} on port {1} ({2}, {3})", _owner.Profile.Alias, port, transport, serverMode ? "server mode" : "client mode, media server " + ep), 8);
+                Logger.WriteLog(String.Format("FrameEncoder: started {0} on port {1} ({2}, {3})", _owner.Profile.Alias, port, transport, serverMode ? "server mode" : "client mode, media server " + ep), Logger.LogLevel.INFO);
             }
             NotifyStateEventListeners(new GrabberStateEventArgs(_owner.Profile.Mode, eGrabberState.running));
             return true;
@@ -246,7 +246,7 @@ namespace FenviVo.Grabber
             bool sent = _commHandler != null && _commHandler.Send(new MediaServerPing(eOriginatorType.broadcaster, 0, 0, 0, 0).Serialize(eSerializationVersion.v1));
             if (!answered || !sent)
             {
-                Logger.WriteLog(String.Format("FrameEncoder: media server {0} {1}", _commHandler != null ? _commHandler.RemoteEP : null, sent ? "did not answer" : "unreachable"), 1);
+                Logger.WriteLog(String.Format("FrameEncoder: media server {0} {1}", _commHandler != null ? _commHandler.RemoteEP : null, sent ? "did not answer" : "unreachable"), Logger.LogLevel.ERROR);
             }
             return answered && sent;
         }
@@ -355,11 +355,11 @@ namespace FenviVo.Grabber
                 {
                     return true;
                 }
-                Logger.WriteLog(String.Format("FrameEncoder: sound recorder {0} did not start", device), 1);
+                Logger.WriteLog(String.Format("FrameEncoder: sound recorder {0} did not start", device), Logger.LogLevel.ERROR);
             }
             catch (Exception e)
             {
-                Logger.WriteLog(String.Format("FrameEncoder: sound recorder {0}: {1}", device, e.Message), 1);
+                Logger.WriteLog(String.Format("FrameEncoder: sound recorder {0}: {1}", device, e.Message), Logger.LogLevel.ERROR);
             }
             StopSoundRecorder();
             return false;
@@ -456,7 +456,7 @@ namespace FenviVo.Grabber
             }
             catch (Exception exc)
             {
-                Logger.WriteLog(String.Format("FrameEncoder: {0}", exc.Message), 1);
+                Logger.WriteLog(String.Format("FrameEncoder: {0}", exc.Message), Logger.LogLevel.ERROR);
             }
         }
 
@@ -470,7 +470,7 @@ namespace FenviVo.Grabber
 
         protected virtual void OnErrorEvent(object sender, Events.ErrorEventArgs e)
         {
-            Logger.WriteLog(String.Format("FrameEncoder: {0}", e), 1);
+            Logger.WriteLog(String.Format("FrameEncoder: {0}", e), Logger.LogLevel.ERROR);
         }
 
         protected FrameEncoderClient GetClient(IPEndPoint ep)
@@ -502,7 +502,7 @@ namespace FenviVo.Grabber
                     client = new FrameEncoderClient(ep, quality, _codec, parameters);
                     _clients[client.Hash] = client;
                     _qualities[client.Hash] = quality;
-                    Logger.WriteLog(String.Format("FrameEncoder: client {0} connected", ep), 8);
+                    Logger.WriteLog(String.Format("FrameEncoder: client {0} connected", ep), Logger.LogLevel.INFO);
                 }
                 return client;
             }
@@ -517,7 +517,7 @@ namespace FenviVo.Grabber
                 {
                     _clients.Remove(client.Hash);
                     _qualities.Remove(client.Hash);
-                    Logger.WriteLog(String.Format("FrameEncoder: client {0} ended its session", ep), 8);
+                    Logger.WriteLog(String.Format("FrameEncoder: client {0} ended its session", ep), Logger.LogLevel.INFO);
                 }
             }
         }

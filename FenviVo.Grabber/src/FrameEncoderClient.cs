@@ -119,7 +119,7 @@ namespace FenviVo.Grabber
                     _packetLength = value;
                     _lastSeen = DateTime.Now;
                 }
-                Logger.WriteLog(String.Format("FrameEncoderClient: updated packet length to {0} B", _packetLength), 8);
+                Logger.WriteLog(String.Format("FrameEncoderClient: updated packet length to {0} B", _packetLength), Logger.LogLevel.INFO);
             }
         }
         #endregion public members
@@ -222,7 +222,7 @@ namespace FenviVo.Grabber
                             // the call returns false.
                             if (!sent)
                             {
-                                Logger.WriteLog(String.Format("FrameEncoder: {0} frame {1}B to {2} ({3}/{4}/{5})", sent ? "sent" : "failed to send", length, _endpoint, format, counter, total), 8);
+                                Logger.WriteLog(String.Format("FrameEncoder: {0} frame {1}B to {2} ({3}/{4}/{5})", sent ? "sent" : "failed to send", length, _endpoint, format, counter, total), Logger.LogLevel.INFO);
                                 // stop if not sent (to not generate more issue
                                 break;
                             }
@@ -234,7 +234,7 @@ namespace FenviVo.Grabber
                         sent = commHandler.SendTo(new MobileMediaFrame(eOriginatorType.broadcaster, timestamp, 1, 1, format, frame, 0, frame.Length).Serialize(eSerializationVersion.v1), _endpoint);
                         if (!sent)
                         {
-                            Logger.WriteLog(String.Format("FrameEncoder: {0} frame {1}B to {2} ({3}/{4}/{5})", sent ? "sent" : "failed to send", frame.Length, _endpoint, format, 1, 1), 8);
+                            Logger.WriteLog(String.Format("FrameEncoder: {0} frame {1}B to {2} ({3}/{4}/{5})", sent ? "sent" : "failed to send", frame.Length, _endpoint, format, 1, 1), Logger.LogLevel.INFO);
                         }
                     }
                 }

@@ -232,8 +232,8 @@ namespace FenviVo.Grabber
             }
             catch(Exception exc)
             {
-                Logger.WriteLog(exc.Message, 1);
-                Logger.WriteLog(exc.StackTrace, 1);
+                Logger.WriteLog(exc.Message, Logger.LogLevel.ERROR);
+                Logger.WriteLog(exc.StackTrace, Logger.LogLevel.ERROR);
             }
 
         }
@@ -249,8 +249,8 @@ namespace FenviVo.Grabber
             }
             catch (Exception exc)
             {
-                Logger.WriteLog(exc.Message, 1);
-                Logger.WriteLog(exc.StackTrace, 1);
+                Logger.WriteLog(exc.Message, Logger.LogLevel.ERROR);
+                Logger.WriteLog(exc.StackTrace, Logger.LogLevel.ERROR);
             }
         }
 
@@ -301,7 +301,7 @@ namespace FenviVo.Grabber
         /// </summary>
         private void InitGrabber(int id, GrabberProfile profile)
         {
-            Logger.WriteLog("initializing grabber {0}", 8, profile.Alias);
+            Logger.WriteLog("initializing grabber {0}", Logger.LogLevel.INFO, profile.Alias);
 
             Grabber grabber = new Grabber(id, profile, this);
             grabber.Init();
@@ -310,7 +310,7 @@ namespace FenviVo.Grabber
             grabber.MotionDetectionEventHandler += new EventHandler(OnMotionDetectionEvent);
             _grabbers.Add(grabber.Guid.ToString().ToUpper(), grabber);
 
-            Logger.WriteLog("initialized grabber {0}", 8, profile.Alias);
+            Logger.WriteLog("initialized grabber {0}", Logger.LogLevel.INFO, profile.Alias);
         }
 
         public void Init()
@@ -776,12 +776,12 @@ namespace FenviVo.Grabber
                     client.DownloadFile(uri, file);
                 }
 
-                Logger.WriteLog("latest version downloaded to " + file, 8);
+                Logger.WriteLog("latest version downloaded to " + file, Logger.LogLevel.INFO);
                 SetUI(this, new UICallbackEventArgs(UICallbackEventArgs.eType.tShowPopupNotifier, new Notification("The latest version has been downloaded to " + file)));
             }
             catch (Exception exc)
             {
-                Logger.WriteLog(exc.Message, 1);
+                Logger.WriteLog(exc.Message, Logger.LogLevel.ERROR);
                 SetUI(this, new UICallbackEventArgs(UICallbackEventArgs.eType.tShowPopupNotifier, new Notification("The latest version could not be downloaded: " + exc.Message, Notification.eType.tError)));
             }
         }

@@ -42,7 +42,7 @@ namespace FenviVo.Grabber
 
         public void Init()
         {
-            Logger.WriteLog(string.Format("grabber {0}: {1} on {2}", _id, _profile.Alias, _profile.Grabber), 8);
+            Logger.WriteLog(string.Format("grabber {0}: {1} on {2}", _id, _profile.Alias, _profile.Grabber), Logger.LogLevel.INFO);
         }
 
         public void UnInit()
@@ -152,7 +152,7 @@ namespace FenviVo.Grabber
                 }
                 _restartTimer = null;
             }
-            Logger.WriteLog(string.Format("grabber {0}: restarting", _profile.Alias), 8);
+            Logger.WriteLog(string.Format("grabber {0}: restarting", _profile.Alias), Logger.LogLevel.INFO);
             Start(_direct, _transport, _restart);
         }
 
@@ -185,7 +185,7 @@ namespace FenviVo.Grabber
                 _lastErrorDescription = description;
             }
 
-            Logger.WriteLog(string.Format("grabber {0}: {1} {2}", _profile.Alias, state, description), 8);
+            Logger.WriteLog(string.Format("grabber {0}: {1} {2}", _profile.Alias, state, description), Logger.LogLevel.INFO);
 
             if (StateEventHandler != null)
             {
@@ -216,7 +216,7 @@ namespace FenviVo.Grabber
                 }
                 if (_motionDetector.Detect(frame, DateTime.Now))
                 {
-                    Logger.WriteLog(string.Format("grabber {0}: motion level {1:F2}", _profile.Alias, _motionDetector.MotionLevel), 8);
+                    Logger.WriteLog(string.Format("grabber {0}: motion level {1:F2}", _profile.Alias, _motionDetector.MotionLevel), Logger.LogLevel.INFO);
                     if (motion.ActivateCaptureOnMotionDetection && _captureWriter == null)
                     {
                         StartCapture(DateTime.Now.AddMinutes(motion.CaptureLength));

@@ -59,14 +59,14 @@ namespace FenviVo.Grabber
 
                     bool success = _commHandler.Init();
 
-                    Logger.WriteLog(string.Format("net handler {0} to {1}: {2}", _transport, server, success ? "open" : "failed"), 8);
+                    Logger.WriteLog(string.Format("net handler {0} to {1}: {2}", _transport, server, success ? "open" : "failed"), Logger.LogLevel.INFO);
 
                     return success;
                 }
                 catch (Exception exc)
                 {
-                    Logger.WriteLog(exc.Message, 1);
-                    Logger.WriteLog(exc.StackTrace, 1);
+                    Logger.WriteLog(exc.Message, Logger.LogLevel.ERROR);
+                    Logger.WriteLog(exc.StackTrace, Logger.LogLevel.ERROR);
                 }
 
                 return false;
@@ -114,7 +114,7 @@ namespace FenviVo.Grabber
                 return false;
             }
 
-            Logger.WriteLog(">>> " + msg.ToString(), 8);
+            Logger.WriteLog(">>> " + msg.ToString(), Logger.LogLevel.INFO);
 
             return handler.Send(msg.Serialize(eSerializationVersion.v1));
         }

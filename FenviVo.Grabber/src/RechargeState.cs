@@ -25,7 +25,7 @@ namespace FenviVo.Grabber
 
 		public override void	Init( GrabControl app )
 		{
-			Logger.WriteLog( "Entering " + ToString(), 8 ); 
+			Logger.WriteLog( "Entering " + ToString(), Logger.LogLevel.INFO ); 
 			_app = app;
 
 			_app.StopScheduledTasks();
@@ -36,7 +36,7 @@ namespace FenviVo.Grabber
     
 		public override void	UnInit()
 		{
-			Logger.WriteLog( "Leaving " + ToString(), 8 ); 
+			Logger.WriteLog( "Leaving " + ToString(), Logger.LogLevel.INFO ); 
 		}
     
 		public override void	HandleNetEvent( object sender, NetEventArgs e )

@@ -23,7 +23,7 @@ namespace FenviVo.Grabber
 		
 		public override void	Init( GrabControl app )
 		{
-			Logger.WriteLog( "Entering " + ToString(), 8 ); 
+			Logger.WriteLog( "Entering " + ToString(), Logger.LogLevel.INFO ); 
 			_app = app;
 			_app.Settings.User.Login = "";
 			_app.Settings.User.Password = "";
@@ -35,7 +35,7 @@ namespace FenviVo.Grabber
 		{
 			_message = null;
 			StopControlTimer();
-			Logger.WriteLog( "Leaving " + ToString(), 8 ); 
+			Logger.WriteLog( "Leaving " + ToString(), Logger.LogLevel.INFO ); 
 		}
     
 		public override void	HandleNetEvent( object sender, NetEventArgs e )

@@ -116,8 +116,8 @@ namespace FenviVo.Grabber
 			}
 			catch ( Exception e )
 			{
-				Logger.WriteLog( e.Message, 1 );
-				Logger.WriteLog( e.StackTrace, 1 );
+				Logger.WriteLog( e.Message, Logger.LogLevel.ERROR );
+				Logger.WriteLog( e.StackTrace, Logger.LogLevel.ERROR );
 			}
 			return isSuccess;
 		}
@@ -175,8 +175,8 @@ namespace FenviVo.Grabber
 			}
 			catch ( Exception e )
 			{
-				Logger.WriteLog( e.Message, 1 );
-				Logger.WriteLog( e.StackTrace, 1 );
+				Logger.WriteLog( e.Message, Logger.LogLevel.ERROR );
+				Logger.WriteLog( e.StackTrace, Logger.LogLevel.ERROR );
 			}
 
 			return isSuccess;
@@ -191,8 +191,8 @@ namespace FenviVo.Grabber
 			}
 			catch ( Exception e )
 			{
-				Logger.WriteLog( e.Message, 1 );
-				Logger.WriteLog( e.StackTrace, 1 );
+				Logger.WriteLog( e.Message, Logger.LogLevel.ERROR );
+				Logger.WriteLog( e.StackTrace, Logger.LogLevel.ERROR );
 			}
 			return isSuccess;
 		}

@@ -95,7 +95,7 @@ namespace FenviVo.Net
 				_login = Generic.Util.GetXmlNodeData(xmldoc.DocumentElement, "login", "").ToLower();
 				_response = Generic.Util.HexString2ByteArray(Generic.Util.GetXmlNodeData(xmldoc.DocumentElement, "response", "").ToLower());
 
-				Generic.Logger.WriteLog("b64 challenge response received", 8ul);
+				Generic.Logger.WriteLog("b64 challenge response received", Generic.Logger.LogLevel.INFO);
 
 				return true;
 			}

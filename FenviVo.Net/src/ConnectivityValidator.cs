@@ -51,7 +51,7 @@ namespace FenviVo.Net
             // Only true when the callback delivered exactly the two ASCII bytes "OK" in its first
             // receive.
             bool connected = false;
-            Logger.WriteLog( string.Format("validating connectivity: {0}/{1}", _ep, _timeout), 8 );
+            Logger.WriteLog( string.Format("validating connectivity: {0}/{1}", _ep, _timeout), Logger.LogLevel.INFO );
 
             try
             {
@@ -86,8 +86,8 @@ namespace FenviVo.Net
             }
             catch( Exception e )
             {
-                Logger.WriteLog( e.Message, 8 );
-                Logger.WriteLog( e.StackTrace, 1 );
+                Logger.WriteLog( e.Message, Logger.LogLevel.INFO );
+                Logger.WriteLog( e.StackTrace, Logger.LogLevel.ERROR );
             }
             finally
             {
@@ -103,7 +103,7 @@ namespace FenviVo.Net
 
             }
 
-            Logger.WriteLog( string.Format("connectivity validation succeeded: {0}", connected), 8 );
+            Logger.WriteLog( string.Format("connectivity validation succeeded: {0}", connected), Logger.LogLevel.INFO );
             return connected;
         }
 

@@ -70,7 +70,7 @@ namespace FenviVo.Net
 		/// </summary>
 		protected override void ReceiverThreadProc()
 		{
-			Logger.WriteLog( this.ToString() + "started", Logger.tracelevel.HIGH );
+			Logger.WriteLog( this.ToString() + "started", Logger.LogLevel.HIGH );
 
 			// Drop any half message left over from a previous connection before reading again.
 			_messageAccumulator.Reset();
@@ -120,8 +120,8 @@ namespace FenviVo.Net
 
 				if( _reportErrors )
 				{
-					Logger.WriteLog( this.ToString() + e.Message, 1 );
-					Logger.WriteLog( this.ToString() + e.StackTrace, 1 );
+					Logger.WriteLog( this.ToString() + e.Message, Logger.LogLevel.ERROR );
+					Logger.WriteLog( this.ToString() + e.StackTrace, Logger.LogLevel.ERROR );
 				}
 			}
 
@@ -134,8 +134,8 @@ namespace FenviVo.Net
 			}
 			catch (Exception e)
 			{
-				Logger.WriteLog( this.ToString() + e.Message, 1 );
-				Logger.WriteLog( this.ToString() + e.StackTrace, 1 );
+				Logger.WriteLog( this.ToString() + e.Message, Logger.LogLevel.ERROR );
+				Logger.WriteLog( this.ToString() + e.StackTrace, Logger.LogLevel.ERROR );
 			}
 
 			// Close TCP connection.
@@ -145,8 +145,8 @@ namespace FenviVo.Net
 			}
 			catch (Exception e)
 			{
-				Logger.WriteLog( this.ToString() + e.Message, 1 );
-				Logger.WriteLog( this.ToString() + e.StackTrace, 1 );
+				Logger.WriteLog( this.ToString() + e.Message, Logger.LogLevel.ERROR );
+				Logger.WriteLog( this.ToString() + e.StackTrace, Logger.LogLevel.ERROR );
 			}
 
 			// Lets the owner forget this handler once its connection has ended on its own.
@@ -154,7 +154,7 @@ namespace FenviVo.Net
 
 			_socket = null;
 
-			Logger.WriteLog( this.ToString() + "terminated", Logger.tracelevel.HIGH );
+			Logger.WriteLog( this.ToString() + "terminated", Logger.LogLevel.HIGH );
 
 			// Forces a collection so the closed socket's resources are released promptly.
 			GC.Collect();			
@@ -206,8 +206,8 @@ namespace FenviVo.Net
             }
             catch(Exception e)
             {
-                Logger.WriteLog( this.ToString() + e.Message, 1 );
-                Logger.WriteLog( this.ToString() + e.StackTrace, 1 );
+                Logger.WriteLog( this.ToString() + e.Message, Logger.LogLevel.ERROR );
+                Logger.WriteLog( this.ToString() + e.StackTrace, Logger.LogLevel.ERROR );
 				_isActive = false;
 
 				// A failed connect leaves the socket unusable, so it is discarded and the next
@@ -235,7 +235,7 @@ namespace FenviVo.Net
 
             try
             {
-                Logger.WriteLog( this.ToString() + "uninitializing...", Logger.tracelevel.HIGH );
+                Logger.WriteLog( this.ToString() + "uninitializing...", Logger.LogLevel.HIGH );
 
 				// Disable socket asynchronous operations.
 				if( _socket != null )
@@ -252,8 +252,8 @@ namespace FenviVo.Net
 					}
 					catch(Exception e)
 					{
-						Logger.WriteLog( this.ToString() + e.Message, 1 );
-						Logger.WriteLog( this.ToString() + e.StackTrace, 1 );
+						Logger.WriteLog( this.ToString() + e.Message, Logger.LogLevel.ERROR );
+						Logger.WriteLog( this.ToString() + e.StackTrace, Logger.LogLevel.ERROR );
 					}
 					
 					try
@@ -262,8 +262,8 @@ namespace FenviVo.Net
 					}
 					catch(Exception e)
 					{
-						Logger.WriteLog( this.ToString() + e.Message, 1 );
-						Logger.WriteLog( this.ToString() + e.StackTrace, 1 );
+						Logger.WriteLog( this.ToString() + e.Message, Logger.LogLevel.ERROR );
+						Logger.WriteLog( this.ToString() + e.StackTrace, Logger.LogLevel.ERROR );
 					}
 
 					_socket = null;
@@ -274,10 +274,10 @@ namespace FenviVo.Net
             }
             catch(Exception e)
             {
-                Logger.WriteLog( this.ToString() + e.Message, 1 );
-                Logger.WriteLog( this.ToString() + e.StackTrace, 1 );
+                Logger.WriteLog( this.ToString() + e.Message, Logger.LogLevel.ERROR );
+                Logger.WriteLog( this.ToString() + e.StackTrace, Logger.LogLevel.ERROR );
             }
-			Logger.WriteLog( this.ToString() + "uninitialized", Logger.tracelevel.HIGH );
+			Logger.WriteLog( this.ToString() + "uninitialized", Logger.LogLevel.HIGH );
 
             return success;
         }
@@ -316,8 +316,8 @@ namespace FenviVo.Net
 
 					if( _reportErrors )
 					{
-						Logger.WriteLog( this.ToString() + e.Message, 1 );
-						Logger.WriteLog( this.ToString() + e.StackTrace, 1 );
+						Logger.WriteLog( this.ToString() + e.Message, Logger.LogLevel.ERROR );
+						Logger.WriteLog( this.ToString() + e.StackTrace, Logger.LogLevel.ERROR );
 					}
 				}
 			}
@@ -352,7 +352,7 @@ namespace FenviVo.Net
 		/// </summary>
 		public override bool JoinMulticastGroup(IPAddress multicastAddr)
 		{
-			Logger.WriteLog( this.ToString() + "IGMP insupported", 1 );
+			Logger.WriteLog( this.ToString() + "IGMP insupported", Logger.LogLevel.ERROR );
 			return false;
 		}
 
@@ -361,7 +361,7 @@ namespace FenviVo.Net
 		/// </summary>		
 		public override bool JoinMulticastGroup(int ifindex,IPAddress multicastAddr)
 		{
-			Logger.WriteLog( this.ToString() + "IGMP insupported", 1 );
+			Logger.WriteLog( this.ToString() + "IGMP insupported", Logger.LogLevel.ERROR );
 			return false;
 		}
 	
@@ -370,7 +370,7 @@ namespace FenviVo.Net
 		/// </summary>		
 		public override bool JoinMulticastGroup(IPAddress multicastAddr, int timeToLive)
 		{
-			Logger.WriteLog( this.ToString() + "IGMP insupported", 1 );
+			Logger.WriteLog( this.ToString() + "IGMP insupported", Logger.LogLevel.ERROR );
 			return false;
 		}
 
@@ -379,12 +379,12 @@ namespace FenviVo.Net
 		/// </summary>				
 		public override void DropMulticastGroup(IPAddress multicastAddr)
 		{
-			Logger.WriteLog( this.ToString() + "IGMP insupported", 1 );
+			Logger.WriteLog( this.ToString() + "IGMP insupported", Logger.LogLevel.ERROR );
 		}
 
 		public override void DropMulticastGroup(IPAddress multicastAddr,int ifindex)
 		{
-			Logger.WriteLog( this.ToString() + "IGMP insupported", 1 );
+			Logger.WriteLog( this.ToString() + "IGMP insupported", Logger.LogLevel.ERROR );
 
 		}
     }

@@ -176,8 +176,8 @@ namespace FenviVo.Net
 				}
 				catch(Exception e)
 				{
-					Logger.WriteLog(e.Message, Logger.tracelevel.ALL);
-					Logger.WriteLog(e.StackTrace, Logger.tracelevel.ALL);
+					Logger.WriteLog(e.Message, Logger.LogLevel.ALL);
+					Logger.WriteLog(e.StackTrace, Logger.LogLevel.ALL);
 					if(_dispatcherThreadQueue != null)
 					{
 						DispatchEvent(new ErrorEventArgs(ErrorEventArgs.eType.tcp_socket_error, e.Message));
@@ -257,8 +257,8 @@ namespace FenviVo.Net
 			}
 			catch(Exception e)
 			{
-				Logger.WriteLog(e.Message, Logger.tracelevel.ALL);
-				Logger.WriteLog(e.StackTrace, Logger.tracelevel.ALL);
+				Logger.WriteLog(e.Message, Logger.LogLevel.ALL);
+				Logger.WriteLog(e.StackTrace, Logger.LogLevel.ALL);
 			}
 
 			// Reset even on failure so Init can be called again afterwards.
@@ -292,12 +292,12 @@ namespace FenviVo.Net
 				}				
 			}
 
-			Logger.WriteLog(String.Format("{0}: found {1} zombies", this, idleList.Count), Logger.tracelevel.HIGH);
+			Logger.WriteLog(String.Format("{0}: found {1} zombies", this, idleList.Count), Logger.LogLevel.HIGH);
 			
 			// destroy idle comm handlers and remove from active list
 			foreach(CommHandler ch in idleList)
 			{
-				Logger.WriteLog(String.Format("{0}: removing zombie: {1}", this, ch.RemoteEP), Logger.tracelevel.HIGH);
+				Logger.WriteLog(String.Format("{0}: removing zombie: {1}", this, ch.RemoteEP), Logger.LogLevel.HIGH);
 
 				// Owner is cleared first so the handler does not remove itself as well; removal
 				// happens exactly once, through RemoveFromList.
@@ -305,7 +305,7 @@ namespace FenviVo.Net
 				ch.UnInit();
 				RemoveFromList(ch);
 
-				Logger.WriteLog(String.Format("{0}: removed zombie", this), Logger.tracelevel.HIGH);
+				Logger.WriteLog(String.Format("{0}: removed zombie", this), Logger.LogLevel.HIGH);
 			}
 		}
 
@@ -345,7 +345,7 @@ namespace FenviVo.Net
 		{
 			if(commHandler != null)
 			{
-				Logger.WriteLog(String.Format("{0}removing ({1}), {2}/{3} connections", ToString(), commHandler, _commHandlerList.Count, _maxConnections), Logger.tracelevel.HIGH);
+				Logger.WriteLog(String.Format("{0}removing ({1}), {2}/{3} connections", ToString(), commHandler, _commHandlerList.Count, _maxConnections), Logger.LogLevel.HIGH);
 
 				// The endpoint is captured before removal so the disconnect event still carries
 				// the client address.
@@ -359,7 +359,7 @@ namespace FenviVo.Net
 
                 DispatchEvent(new InternalEventArgs(InternalEventArgs.eType.tClientHandlerRemoved, client));
 				
-				Logger.WriteLog(String.Format("{0}removed ({1}), {2}/{3} connections", ToString(), client, _commHandlerList.Count, _maxConnections), Logger.tracelevel.HIGH);
+				Logger.WriteLog(String.Format("{0}removed ({1}), {2}/{3} connections", ToString(), client, _commHandlerList.Count, _maxConnections), Logger.LogLevel.HIGH);
 			}
 		}
 
@@ -369,7 +369,7 @@ namespace FenviVo.Net
 		/// <param name="e"></param>
 		private void NotifyEventListeners(ErrorEventArgs e)
 		{
-			Logger.WriteLog(ToString() + "received: " + e.ToString(), Logger.tracelevel.ALL);
+			Logger.WriteLog(ToString() + "received: " + e.ToString(), Logger.LogLevel.ALL);
 
             if(ErrorEventHandler != null)
 			{
@@ -383,7 +383,7 @@ namespace FenviVo.Net
 		/// <param name="e"></param>
 		private void NotifyEventListeners(InternalEventArgs e)
 		{
-			Logger.WriteLog(ToString()+ "received: " + e.ToString(), Logger.tracelevel.LOW);
+			Logger.WriteLog(ToString()+ "received: " + e.ToString(), Logger.LogLevel.LOW);
 
 			if(InternalEventHandler != null)
 			{
@@ -400,7 +400,7 @@ namespace FenviVo.Net
 		/// </summary>
 		protected void ListenerThreadProc()
 		{
-			Logger.WriteLog(ToString() + "started", Logger.tracelevel.HIGH);
+			Logger.WriteLog(ToString() + "started", Logger.LogLevel.HIGH);
 
 			while(_socket != null)
 			{
@@ -411,7 +411,7 @@ namespace FenviVo.Net
 						try
 						{
 							// let us know we are running...
-							Logger.WriteLog(ToString() + "listening...", Logger.tracelevel.HIGH);
+							Logger.WriteLog(ToString() + "listening...", Logger.LogLevel.HIGH);
 
 							// check for incoming connection requests...
 							TcpClientEx client = new TcpClientEx(_socket.AcceptSocket());
@@ -422,7 +422,7 @@ namespace FenviVo.Net
 							{							
 								try
 								{
-									Logger.WriteLog(String.Format("{0}rejected connection, {1}/{2} connections", ToString(), _commHandlerList.Count, _maxConnections), Logger.tracelevel.HIGH);
+									Logger.WriteLog(String.Format("{0}rejected connection, {1}/{2} connections", ToString(), _commHandlerList.Count, _maxConnections), Logger.LogLevel.HIGH);
 									client.Close();
 								}
 								catch(Exception)
@@ -451,7 +451,7 @@ namespace FenviVo.Net
 
 								if(ch.Init())
 								{
-									Logger.WriteLog(ToString() + "accepted connection from " + ((IPEndPoint)client.Socket.RemoteEndPoint).ToString(), Logger.tracelevel.HIGH);
+									Logger.WriteLog(ToString() + "accepted connection from " + ((IPEndPoint)client.Socket.RemoteEndPoint).ToString(), Logger.LogLevel.HIGH);
 
 									ch.Owner = this;
 
@@ -459,23 +459,23 @@ namespace FenviVo.Net
 									ch.Hash = IP2Hash(ch.RemoteEP);
 									_commHandlerList.Add(ch.Hash, ch);
 									DispatchEvent(new InternalEventArgs(InternalEventArgs.eType.tClientHandlerAdded, ch.RemoteEP));
-									Logger.WriteLog(String.Format("{0}{1}/{2} connections", ToString(), _commHandlerList.Count, _maxConnections), Logger.tracelevel.HIGH);
+									Logger.WriteLog(String.Format("{0}{1}/{2} connections", ToString(), _commHandlerList.Count, _maxConnections), Logger.LogLevel.HIGH);
 								}
 								else
 								{
-									Logger.WriteLog(ToString() + "failed to initialize TcpCommHandler for " + ((IPEndPoint)client.Socket.RemoteEndPoint).ToString(), Logger.tracelevel.ALL);
+									Logger.WriteLog(ToString() + "failed to initialize TcpCommHandler for " + ((IPEndPoint)client.Socket.RemoteEndPoint).ToString(), Logger.LogLevel.ALL);
 								}
 							}
 							catch(Exception e)
 							{
-								Logger.WriteLog(ToString() + e.Message, Logger.tracelevel.ALL);
-								Logger.WriteLog(e.StackTrace, Logger.tracelevel.ALL);
+								Logger.WriteLog(ToString() + e.Message, Logger.LogLevel.ALL);
+								Logger.WriteLog(e.StackTrace, Logger.LogLevel.ALL);
 							}
 						}
 						catch(Exception e)
 						{
-							Logger.WriteLog(ToString() + e.Message, Logger.tracelevel.ALL);
-							Logger.WriteLog(e.StackTrace, Logger.tracelevel.ALL);
+							Logger.WriteLog(ToString() + e.Message, Logger.LogLevel.ALL);
+							Logger.WriteLog(e.StackTrace, Logger.LogLevel.ALL);
 							if(_reportErrors == true)
 							{
 								DispatchEvent(new ErrorEventArgs(ErrorEventArgs.eType.tcp_socket_error, e.Message));
@@ -511,8 +511,8 @@ namespace FenviVo.Net
 				}
 				catch(Exception e)
 				{
-					Logger.WriteLog(ToString() + e.Message, Logger.tracelevel.ALL);
-					Logger.WriteLog(e.StackTrace, Logger.tracelevel.ALL);
+					Logger.WriteLog(ToString() + e.Message, Logger.LogLevel.ALL);
+					Logger.WriteLog(e.StackTrace, Logger.LogLevel.ALL);
 
 					if(_reportErrors == true)
 					{
@@ -523,7 +523,7 @@ namespace FenviVo.Net
 				}
 			}
 
-			Logger.WriteLog(ToString() + "listener stopped", Logger.tracelevel.HIGH);
+			Logger.WriteLog(ToString() + "listener stopped", Logger.LogLevel.HIGH);
 		}
 
 		/// <summary>
@@ -553,7 +553,7 @@ namespace FenviVo.Net
 				}
 			}
 
-			Logger.WriteLog(ToString() + "internal dispatcher stopped", Logger.tracelevel.HIGH);
+			Logger.WriteLog(ToString() + "internal dispatcher stopped", Logger.LogLevel.HIGH);
 		}
 
 
@@ -620,8 +620,8 @@ namespace FenviVo.Net
 				}
 				catch(Exception e)
 				{
-					Logger.WriteLog(e.Message, Logger.tracelevel.ALL);
-					Logger.WriteLog(e.StackTrace, Logger.tracelevel.ALL);
+					Logger.WriteLog(e.Message, Logger.LogLevel.ALL);
+					Logger.WriteLog(e.StackTrace, Logger.LogLevel.ALL);
 				}
 			}
 

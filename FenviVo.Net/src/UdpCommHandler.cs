@@ -75,7 +75,7 @@ namespace FenviVo.Net
 		/// </summary>
 		protected override void ReceiverThreadProc()
 		{
-			Logger.WriteLog(ToString() + "started...", Logger.tracelevel.HIGH);
+			Logger.WriteLog(ToString() + "started...", Logger.LogLevel.HIGH);
 
 			_isActive = true;
 
@@ -111,8 +111,8 @@ namespace FenviVo.Net
 				}
 				catch(Exception e)
 				{
-					Logger.WriteLog(ToString() + e.Message, Logger.tracelevel.ALL);
-					Logger.WriteLog(ToString() + e.StackTrace, Logger.tracelevel.ALL);
+					Logger.WriteLog(ToString() + e.Message, Logger.LogLevel.ALL);
+					Logger.WriteLog(ToString() + e.StackTrace, Logger.LogLevel.ALL);
 					// UnInit clears _isActive before closing the socket, so the exception that
 					// closing causes is not reported as an error.
 					if(_reportErrors == true && _isActive == true)
@@ -120,7 +120,7 @@ namespace FenviVo.Net
 						DispatchEvent(new ErrorEventArgs(ErrorEventArgs.eType.udp_socket_error, e.Message));
 					}
 							
-					Logger.WriteLog(ToString() + "active: " + _isActive, Logger.tracelevel.LOW);
+					Logger.WriteLog(ToString() + "active: " + _isActive, Logger.LogLevel.LOW);
 
 					// wee...a must if we continue to use connected udp sockets otherwise we don't receive anymore...
 					// UnInit closes and nulls the socket under the same lock, so a socket it has
@@ -129,7 +129,7 @@ namespace FenviVo.Net
 					{
 						if(_isActive == true && _socket != null)
 						{
-							Logger.WriteLog(ToString() + "recreating socket...", Logger.tracelevel.LOW);
+							Logger.WriteLog(ToString() + "recreating socket...", Logger.LogLevel.LOW);
 					
 							try
 							{
@@ -146,7 +146,7 @@ namespace FenviVo.Net
 							// bound to a different port than before.
 							_socket = (_localPort == 0) ? new UdpClientEx() : new UdpClientEx(_localPort);
 							
-							Logger.WriteLog(ToString() + "socket recreated", Logger.tracelevel.LOW);
+							Logger.WriteLog(ToString() + "socket recreated", Logger.LogLevel.LOW);
 						}
 					}
 				}
@@ -176,8 +176,8 @@ namespace FenviVo.Net
 			}
 			catch(Exception e)
 			{
-				Logger.WriteLog(ToString() + e.Message, Logger.tracelevel.ALL);
-				Logger.WriteLog(ToString() + e.StackTrace, Logger.tracelevel.ALL);
+				Logger.WriteLog(ToString() + e.Message, Logger.LogLevel.ALL);
+				Logger.WriteLog(ToString() + e.StackTrace, Logger.LogLevel.ALL);
 
 				if(_socket != null)
 				{
@@ -211,7 +211,7 @@ namespace FenviVo.Net
 			// as shutdown and does not recreate the socket.
 			_isActive = false;
 
-			Logger.WriteLog(ToString() + "uninitializing...", Logger.tracelevel.HIGH);
+			Logger.WriteLog(ToString() + "uninitializing...", Logger.LogLevel.HIGH);
 
 			try
 			{	
@@ -230,8 +230,8 @@ namespace FenviVo.Net
 			}
 			catch(Exception e)
 			{
-				Logger.WriteLog(ToString() + e.Message, Logger.tracelevel.ALL);
-				Logger.WriteLog(ToString() + e.StackTrace, Logger.tracelevel.ALL);
+				Logger.WriteLog(ToString() + e.Message, Logger.LogLevel.ALL);
+				Logger.WriteLog(ToString() + e.StackTrace, Logger.LogLevel.ALL);
 			}
 
 			return result;
@@ -278,8 +278,8 @@ namespace FenviVo.Net
 				{
 					if(_reportErrors == true)
 					{
-						Logger.WriteLog(ToString() + e.Message, Logger.tracelevel.ALL);
-						Logger.WriteLog(ToString() + e.StackTrace, Logger.tracelevel.ALL);
+						Logger.WriteLog(ToString() + e.Message, Logger.LogLevel.ALL);
+						Logger.WriteLog(ToString() + e.StackTrace, Logger.LogLevel.ALL);
 						// Send errors are raised on the caller's thread, not through the
 						// dispatcher queue.
 						NotifyErrorEventListeners(new ErrorEventArgs(ErrorEventArgs.eType.udp_socket_error, e.Message));
@@ -319,8 +319,8 @@ namespace FenviVo.Net
 			}
 			catch(Exception e)
 			{
-				Logger.WriteLog(ToString() + e.Message, Logger.tracelevel.ALL);
-				Logger.WriteLog(ToString() + e.StackTrace, Logger.tracelevel.ALL);
+				Logger.WriteLog(ToString() + e.Message, Logger.LogLevel.ALL);
+				Logger.WriteLog(ToString() + e.StackTrace, Logger.LogLevel.ALL);
 			}
 
 			return result;
@@ -337,8 +337,8 @@ namespace FenviVo.Net
 			}
 			catch(Exception e)
 			{
-				Logger.WriteLog(ToString() + e.Message, Logger.tracelevel.ALL);
-				Logger.WriteLog(ToString() + e.StackTrace, Logger.tracelevel.ALL);
+				Logger.WriteLog(ToString() + e.Message, Logger.LogLevel.ALL);
+				Logger.WriteLog(ToString() + e.StackTrace, Logger.LogLevel.ALL);
 			}
 
 			return result;
@@ -355,8 +355,8 @@ namespace FenviVo.Net
 			}
 			catch(Exception e)
 			{
-				Logger.WriteLog(ToString() + e.Message, Logger.tracelevel.ALL);
-				Logger.WriteLog(ToString() + e.StackTrace, Logger.tracelevel.ALL);
+				Logger.WriteLog(ToString() + e.Message, Logger.LogLevel.ALL);
+				Logger.WriteLog(ToString() + e.StackTrace, Logger.LogLevel.ALL);
 			}
 
 			return result;
@@ -370,8 +370,8 @@ namespace FenviVo.Net
 			}
 			catch(Exception e)
 			{
-				Logger.WriteLog(ToString() + e.Message, Logger.tracelevel.ALL);
-				Logger.WriteLog(ToString() + e.StackTrace, Logger.tracelevel.ALL);
+				Logger.WriteLog(ToString() + e.Message, Logger.LogLevel.ALL);
+				Logger.WriteLog(ToString() + e.StackTrace, Logger.LogLevel.ALL);
 			}
 		}
 
@@ -383,8 +383,8 @@ namespace FenviVo.Net
 			}
 			catch(Exception e)
 			{
-				Logger.WriteLog(ToString() + e.Message, Logger.tracelevel.ALL);
-				Logger.WriteLog(ToString() + e.StackTrace, Logger.tracelevel.ALL);
+				Logger.WriteLog(ToString() + e.Message, Logger.LogLevel.ALL);
+				Logger.WriteLog(ToString() + e.StackTrace, Logger.LogLevel.ALL);
 			}
 		}
 
@@ -405,7 +405,7 @@ namespace FenviVo.Net
 
 			result = base.StartThreads();
 
-			Logger.WriteLog(ToString() + " Comm threads started.", Logger.tracelevel.LOW);
+			Logger.WriteLog(ToString() + " Comm threads started.", Logger.LogLevel.LOW);
 
 			return result;
 		}
@@ -424,7 +424,7 @@ namespace FenviVo.Net
 				_thrdDispatcher = null;
 			}
 
-			Logger.WriteLog(ToString() + " Comm threads stopped.", Logger.tracelevel.LOW);
+			Logger.WriteLog(ToString() + " Comm threads stopped.", Logger.LogLevel.LOW);
 
 			return result;
 		}

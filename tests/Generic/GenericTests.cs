@@ -21,11 +21,11 @@ namespace FenviVo.Tests.Generic
 			{
 				Logger.OpenLog(file, null);
 				Logger.Type = 1;
-				Logger.WriteLog("an error line", 1);
+				Logger.WriteLog("an error line", Logger.LogLevel.ERROR);
 				Logger.WriteLog("an info line", Logger.LogLevel.INFO);
-				Logger.WriteLog("grabber {0}", 1, "cam1");
+				Logger.WriteLog("grabber {0}", Logger.LogLevel.ERROR, "cam1");
 				Logger.CloseLog();
-				Logger.WriteLog("after close", 1);
+				Logger.WriteLog("after close", Logger.LogLevel.ERROR);
 
 				string text = File.ReadAllText(file);
 				Assert.Contains("an error line", text);
