@@ -584,9 +584,9 @@ namespace FenviVo.Common
         }
         #endregion
 
-        #region Peroperties
+        #region Properties
         /// <summary>
-        /// Wowner of this capture device
+        /// Owner of this capture device
         /// </summary>
         public string Owner
         {
